@@ -1,0 +1,6 @@
+namespace Peldetix.Device.Driver.Lib.Mathematics
+{
+    public class resultsBase
+    {
+    }
+}

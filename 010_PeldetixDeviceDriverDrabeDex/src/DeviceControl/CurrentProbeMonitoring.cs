@@ -1,0 +1,45 @@
+using static Peldetix.Device.Driver.DrabeDex.MAtosMessage;
+using Peldetix.Device.Driver.DrabeDex.DRM;
+using Peldetix.Device.Driver.Lib.DeviceControl;
+using Peldetix.Device.Driver.DrabeDex.ExCept;
+
+namespace Peldetix.Device.Driver.DrabeDex.DeviceControl;
+
+public class CurrentProbeMonitoring {
+  public bool Enabled { get; set; }
+
+  public void Config(DRM_Config drm_config, bool ThrowExecption) {
+    // A null config turns monitoring off; it is on only when the DRM mode has Imotor.
+    Enabled = drm_config != null && drm_config.DRM_Mode.Imotor;
+    if (isProbeMissing()) {
+      DeviceControlDev.GetInstance().SendInfo(ErrCurrentProbeNotReady);
+      if (ThrowExecption)
+        throw new ExcCurrentProbeMissing();
+    }
+  }
+
+  /// <summary>
+  /// The handler is tied to the shared flag; only the finalizer removes it, so the instance stays
+  /// referenced until then.
+  /// </summary>
+  public CurrentProbeMonitoring() {
+    Enabled =  false;
+    DeviceControlDev.MAtosFlgs.WR_CurrentProbeAvailable.OnChange += WR_CurrentProbeAvailable_OnChange;
+  }
+  ~CurrentProbeMonitoring() {
+    DeviceControlDev.MAtosFlgs.WR_CurrentProbeAvailable.OnChange -= WR_CurrentProbeAvailable_OnChange;
+  }
+
+  private void WR_CurrentProbeAvailable_OnChange(object sender, bool e) {
+    Check(WarnCurrentProbeNotReady);
+  }
+
+  /// <summary>
+  /// A missing probe counts only while monitoring is on.
+  /// </summary>
+  public bool isProbeMissing() => Enabled && !DeviceControlDev.MAtosFlgs.WR_CurrentProbeAvailable.Value;
+  public void Check(DCMessage.DeviceMessage msg) {
+    if (isProbeMissing()) 
+      DeviceControlDev.GetInstance().SendInfo(msg);
+  }
+}

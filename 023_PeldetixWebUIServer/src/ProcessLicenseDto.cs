@@ -1,0 +1,4 @@
+public class ProcessLicenseDto
+{
+    public string LicenseCode { get; set; } = string.Empty;
+}
