@@ -1059,7 +1059,7 @@ private sBlankCheck AllBlankCheckCommand()
 
         public void StartBootLoader()
         {
-            if (H8Board.BootloaderStart == TargetController.BootloaderSource.StartCommand)
+            if (H8Board.BootloaderStart == TargetController.eBootLoaderStart.RxDCommand)
                 {
                     SendPSOCCommand(H8Board.Cmd_StartBoot);
 

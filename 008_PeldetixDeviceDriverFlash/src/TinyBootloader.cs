@@ -80,7 +80,7 @@ namespace Peldetix.Device.Driver.Flash
         {
             // Boot mode is only started here when the board uses a separate port; otherwise
             // nothing is sent.
-            if (H8Board.BootloaderStart == PeldetixStruct.BootloaderInsertion.SeparePort)
+            if (H8Board.BootloaderStart == TargetController.eBootLoaderStart.RxDCommand)
             {
                 // psoc command 
                 if (!string.IsNullOrEmpty(H8Board.Cmd_StartBoot0))

@@ -125,9 +125,7 @@ namespace Peldetix.Device.TransformerTable.Transformer
 							hrt = z(trafoCombinationsWR, relaisCombi, phase);
 						}
 						string sci = ";";
-						// The SCI lookup always asks for phase A only, so the same SCI pair
-						// appears on every phase row.
-						RelaisCombination relaisCombinationSCI = RelaisCombination.GetRelaisCombinationSCI(trafoCombie, relaisCombi.Kennz, OnlyPhaseA: true, relaisCombi.D13);
+						RelaisCombination relaisCombinationSCI = RelaisCombination.GetRelaisCombinationSCI(trafoCombie, relaisCombi.Kennz, measureHSide: true, relaisCombi.D13);
 						if (relaisCombinationSCI != null)
 						{
 							sci = relaisCombinationSCI.PrimSec.Prim.Bez + ";" + relaisCombinationSCI.PrimSec.Sec.Value;
