@@ -36,20 +36,11 @@ namespace Peldetix.DrabeDex.Tools.Starter {
             string command = args[0];
             string GetBashSourceArguments(string script) {
                var arguments = GetCommandArguments();
-               return $"-c \"source {script} {arguments}\"";
+               return $"-c \"source {script} {arguments.Replace("\"", "\\\"")}\"";
             }
             string GetCommandArguments() {
-               // Unfortunately we cannot use the args[] array because of how bash treats double-quotes
-               // So we use Environment.CommandLine and remove parts until we get to the arguments passed to the command
-
-               var commandLine = Environment.CommandLine;
-               var commandIndex = commandLine.IndexOf(" " + command + " ", StringComparison.Ordinal);
-               if (commandIndex >= 0) {
-                  return commandLine.Substring(commandIndex + command.Length + 2).Trim();
-               }
-               else {
-                  return string.Empty;
-               }
+               // The caller quotes file names itself, so the arguments are passed on as they came
+               return string.Join(" ", args, 1, args.Length - 1);
             }
 
             // Wait for up to 60 seconds that the command exits

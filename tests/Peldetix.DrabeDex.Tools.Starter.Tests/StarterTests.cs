@@ -34,6 +34,27 @@ public class StarterTests
    }
 
    [Fact]
+   public void QuotedFileNamesWithSpacesArePassedOn()
+   {
+      // The server quotes file names (e.g. "drabedex-logs_… (2).zip") before handing them to the starter.
+      var dir = Path.Combine(Path.GetTempPath(), $"starter {Guid.NewGuid():N}");
+      Directory.CreateDirectory(dir);
+      try {
+         var file = Path.Combine(dir, "notes (2).txt");
+         File.WriteAllText(file, "quoted");
+         Assert.Equal((0, "quoted"), RunStarter($"type \\\"{file}\\\""));
+
+         // collect-logs goes through bash to the device's script (stubs/device-os/install.sh installs it).
+         var zip = Path.Combine(dir, "logs (2).zip");
+         Assert.Equal(0, RunStarter($"collect-logs \\\"{zip}\\\"").ExitCode);
+         Assert.True(File.Exists(zip));
+      }
+      finally {
+         Directory.Delete(dir, true);
+      }
+   }
+
+   [Fact]
    public void UnknownCommandIsRefused()
    {
       var (exitCode, output) = RunStarter("frobnicate now");

@@ -1,0 +1,20 @@
+#!/usr/bin/env bash
+# Stand-in for the instrument's operating system: installs the built starter (024) at
+# /opt/firmware/act/Starter and a plain stand-in for each device-only program it runs.
+# Run as root. This machine's own reboot, chvt, openvt and connmanctl are never replaced.
+set -euo pipefail
+here="$(cd "$(dirname "$0")" && pwd)"
+repo="$(cd "$here/../.." && pwd)"
+
+mkdir -p /opt/firmware/act/scripts /var/www/drabedex-log /var/lib/peldetix-device-os /media/peldetix/usb1
+PELDETIX_BUILD_ID=device-os dotnet publish "$repo/024_PeldetixDrabeDexToolsStarter/Peldetix.DrabeDex.Tools.Starter.csproj" \
+   -c Release -o /opt/firmware/act/starter --nologo -v quiet >/dev/null
+ln -sf /opt/firmware/act/starter/Peldetix.DrabeDex.Tools.Starter /opt/firmware/act/Starter
+
+for script in record.sh drabeDex-settings.sh drabeDex-logging.sh drabeDex-collect-logs.sh; do
+   install -m 755 "$here/$script" /opt/firmware/act/scripts/$script
+done
+for program in eject-usb remount-usb upgrade-restart start-bypass; do
+   install -m 755 "$here/$program" /usr/bin/$program
+done
+echo "device-os stand-ins installed; USB root /media/peldetix (stick usb1)"
