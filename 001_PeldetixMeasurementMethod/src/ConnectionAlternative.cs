@@ -1,7 +1,7 @@
 /*
  * Splits a four-letter winding connection into an H-side and an X-side two-letter code, and
  * classifies each side as phase-phase, phase-neutral or none. Instances come from Create, which
- * accepts only the eight listed connection values and throws for any other, including xxxx. All
+ * accepts only the eight listed connection values and throws for any other, including unkn. All
  * properties are init-only, so they are fixed once constructed.
  */
 using System.Diagnostics;
@@ -14,7 +14,7 @@ public class ConnectionAlternative
 {
     private ConnectionAlternative()
     {
-        Connection = Transformer.ePPPN.xxxx;
+        Connection = Transformer.ePPPN.unkn;
         HSideConnection = ConnectionHelpers.NoSideConnection;
         HSideType = ConnectionType.None;
         XSideConnection = ConnectionHelpers.NoSideConnection;
@@ -41,7 +41,7 @@ public class ConnectionAlternative
     public ConnectionType HSideType { get; init; }
     public ConnectionType XSideType { get; init; }
     /// <summary>
-    /// Every value that Create accepts has at least one connected side. xxxx and any value outside
+    /// Every value that Create accepts has at least one connected side. unkn and any value outside
     /// the list throw ArgumentOutOfRangeException, so callers that pass parsed or default values
     /// must expect the exception.
     /// </summary>

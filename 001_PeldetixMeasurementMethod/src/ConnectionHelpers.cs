@@ -112,7 +112,7 @@ public static class ConnectionHelpers
 
     public static string CreateConnectionName(DbModels.PowerSupplyMode powerSupplyMode, Transformer.ePPPN connection)
     {
-        // ConnectionAlternative.Create throws for xxxx and for unlisted values, so this overload
+        // ConnectionAlternative.Create throws for unkn and for unlisted values, so this overload
         // throws for them as well.
         return CreateConnectionName(powerSupplyMode, ConnectionAlternative.Create(connection));
     }
@@ -184,7 +184,7 @@ public static class ConnectionHelpers
     public static Dtos.AllowedConnection[] GetAllowedConnections(List<Transformer.ePPPN> connectionAlternatives)
     {
         var result = new List<Dtos.AllowedConnection>();
-        // If the list holds xxxx or an unlisted value, Create throws and the whole call fails.
+        // If the list holds unkn or an unlisted value, Create throws and the whole call fails.
         var allowedCombinations = connectionAlternatives.Select(x => ConnectionAlternative.Create(x)).ToList();
 
         // FirstOrDefault keeps only the first match, so repeated side types add no further

@@ -1,9 +1,10 @@
 /*
  * Pairs a licence option with a device licence group. AvailableOptions is the fixed lookup table,
- * and in it Firmware maps to LicGroupNone.
+ * and in it Firmware maps to the Firmware group. The methods without a group of their own (turns
+ * ratio, magnetic balance, demagnetization) come with the Firmware group.
  */
 using System.Diagnostics;
-using Peldetix.Device.Driver.DrabeDex;
+using License = Peldetix.Device.Driver.DrabeDex.License;
 
 namespace Peldetix.MeasurementMethod;
 
@@ -22,11 +23,14 @@ public class LicenseGroup
     /// </summary>
     public static readonly LicenseGroup[] AvailableOptions = new[]
     {
-        new LicenseGroup(LicenseOption.Firmware, License.eLicGroup.LicGroupNone),
-        new LicenseGroup(LicenseOption.AutomaticHeatRunTest, License.eLicGroup.LicGroupHeat),
-        new LicenseGroup(LicenseOption.FrequencyResponseOfStrayLosses, License.eLicGroup.LicGroupFrc),
-        new LicenseGroup(LicenseOption.ShortCircuitImpedance, License.eLicGroup.LicGroupImp),
-        new LicenseGroup(LicenseOption.DynamicResistanceMeasurement, License.eLicGroup.LicGroupDynamicRs),
+        new LicenseGroup(LicenseOption.Firmware, License.eLicGroup.Firmware),
+        new LicenseGroup(LicenseOption.AutomaticHeatRunTest, License.eLicGroup.AHRT),
+        new LicenseGroup(LicenseOption.FrequencyResponseOfStrayLosses, License.eLicGroup.FRSL),
+        new LicenseGroup(LicenseOption.ShortCircuitImpedance, License.eLicGroup.SCRC),
+        new LicenseGroup(LicenseOption.DynamicResistanceMeasurement, License.eLicGroup.DRM),
+        new LicenseGroup(LicenseOption.TurnsRatio, License.eLicGroup.Firmware),
+        new LicenseGroup(LicenseOption.OLTC, License.eLicGroup.Firmware),
+        new LicenseGroup(LicenseOption.WindingResistanceDemagnetization, License.eLicGroup.Firmware),
     };
 
     public LicenseOption Option { get; set; }

@@ -13,5 +13,8 @@ public enum LicenseOption
     AutomaticHeatRunTest,
     FrequencyResponseOfStrayLosses,
     ShortCircuitImpedance,
-    DynamicResistanceMeasurement
+    DynamicResistanceMeasurement,
+    TurnsRatio,
+    OLTC,
+    WindingResistanceDemagnetization
 }

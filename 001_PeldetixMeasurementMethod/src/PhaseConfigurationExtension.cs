@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using Peldetix.Common;
-using Peldetix.Common.Validation;
 using Peldetix.Device.TransformerTable.Standard;
 using Peldetix.Device.TransformerTable.Transformer;
 using Peldetix.MeasurementMethod.Dtos;
@@ -52,11 +51,11 @@ public static class PhaseConfigurationExtension
 
     /// <summary>
     /// The stored winding index is zero-based while WS starts one higher, so index 0 maps to (WS)1
-    /// and index 1 to (WS)2. WS.W2 is always passed as the fixed second argument.
+    /// and index 1 to (WS)2. WS.Secondary is always passed as the fixed second argument.
     /// </summary>
     private static string GetDirectConnection(TerminalNames terminalNames, string terminalConfig, int windingIndex)
     {
-        return terminalNames.GetRelaisDescription(terminalConfig, (WS)(windingIndex + 1), WS.W2);
+        return terminalNames.GetRelaisDescription(terminalConfig, (WS)(windingIndex + 1), WS.Secondary);
     }
 
     private static PhaseInfo ToNormalizedPhaseInfo(this DbModels.PhaseConfiguration phaseConfiguration, TerminalNames terminalNames)
@@ -72,7 +71,7 @@ public static class PhaseConfigurationExtension
     /// </summary>
     private static string GetNormalizedConnection(TerminalNames terminalNames, string phase, string terminalConfig, int windingIndex)
     {
-        return terminalNames.GetNormalizedRelaisDescription(phase, terminalConfig, (WS)(windingIndex + 1), WS.W2);
+        return terminalNames.GetNormalizedRelaisDescription(phase, terminalConfig, (WS)(windingIndex + 1), WS.Secondary);
     }
 
     private static PhaseInfo ToInvertedPhaseInfo(this DbModels.PhaseConfiguration phaseConfiguration, TerminalNames terminalNames)
@@ -84,7 +83,7 @@ public static class PhaseConfigurationExtension
 
     private static string GetInvertedConnection(TerminalNames terminalNames, string terminalConfig, int windingIndex)
     {
-        return terminalNames.GetInvertedRelaisDescription(terminalConfig, (WS)(windingIndex + 1), WS.W2);
+        return terminalNames.GetInvertedRelaisDescription(terminalConfig, (WS)(windingIndex + 1), WS.Secondary);
     }
 
     /// <summary>

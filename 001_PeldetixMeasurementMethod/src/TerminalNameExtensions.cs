@@ -18,7 +18,7 @@ public static class TerminalNameExtensions
     /// </summary>
     public static string GetRelaisDescription(this TerminalNames terminalNames, string terminalConfig,
         Transformer.WS wsH,
-        Transformer.WS wsX = Transformer.WS.Both)
+        Transformer.WS wsX = Transformer.WS.Secondary)
     {
         if (string.IsNullOrEmpty(terminalConfig))
         {
@@ -47,7 +47,7 @@ public static class TerminalNameExtensions
     /// </summary>
     public static string GetNormalizedRelaisDescription(this TerminalNames terminalNames, string phase,
         string terminalConfig, Transformer.WS wsH,
-        Transformer.WS wsX = Transformer.WS.Both)
+        Transformer.WS wsX = Transformer.WS.Secondary)
     {
         var normalizedTerminalConfig = GetNormalizedTerminalConfig(phase, terminalConfig);
         return GetRelaisDescription(terminalNames, normalizedTerminalConfig, wsH, wsX);
@@ -58,7 +58,7 @@ public static class TerminalNameExtensions
     /// </summary>
     public static string GetInvertedRelaisDescription(this TerminalNames terminalNames, string terminalConfig,
         Transformer.WS wsH,
-        Transformer.WS wsX = Transformer.WS.Both)
+        Transformer.WS wsX = Transformer.WS.Secondary)
     {
         var invertedTerminalConfig = GetInvertedTerminalConfig(terminalConfig);
         return GetRelaisDescription(terminalNames, invertedTerminalConfig, wsH, wsX);

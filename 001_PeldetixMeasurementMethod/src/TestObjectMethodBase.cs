@@ -17,6 +17,7 @@ using Peldetix.Device.Driver.Lib.Printer;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
 using Peldetix.Measurement.DbModels;
 using Peldetix.MeasurementMethod.Contracts;
+using Peldetix.MeasurementMethod.DbModels;
 using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.MeasurementMethod.Report;
 using Peldetix.Service.Models;

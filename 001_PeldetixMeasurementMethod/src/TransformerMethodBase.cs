@@ -260,14 +260,14 @@ public abstract class TransformerMethodBase : TestObjectMethodBase
         // itself.
         var automaticLimits = tapsControlParameters.TapMode == TapsOptimizedMode;
         var singlePhaseChangeType = TapController.TapChanger.Type == TapChangerType.OnLoad
-            ? DeviceControlDev.TapChangerType.OnLoad
-            : DeviceControlDev.TapChangerType.DeEnergized;
+            ? DeviceControlDev.TapChangerType.OLTC
+            : DeviceControlDev.TapChangerType.DeTC;
 
         // In the all-phase modes the changer type is forced to on-load regardless of the
         // configured type.
         if (tapsControlParameters.TapMode is TapsOptimizedMode or AbcPhaseMode)
         {
-            singlePhaseChangeType = DeviceControlDev.TapChangerType.OnLoad;
+            singlePhaseChangeType = DeviceControlDev.TapChangerType.OLTC;
         }
 
         return new DeviceControlDev.TapControllerParameter
@@ -276,10 +276,10 @@ public abstract class TransformerMethodBase : TestObjectMethodBase
             TapCount = tapCount,
             Direction = tapsControlParameters.DirectionUp
                 ? DeviceControlDev.TapControllerDir.Up
-                : DeviceControlDev.TapControllerDir.Down,
+                : DeviceControlDev.TapControllerDir.Dn,
             ControllerType = automatic
-                ? DeviceControlDev.TapControllerType.Automatic
-                : DeviceControlDev.TapControllerType.Stepwise,
+                ? DeviceControlDev.TapControllerType.RelTap
+                : DeviceControlDev.TapControllerType.GUI,
             ChangerType = singlePhaseChangeType,
             AutoStepOrder = automaticLimits,
             Delay_s = 0,

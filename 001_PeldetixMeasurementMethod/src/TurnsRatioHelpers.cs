@@ -12,7 +12,7 @@ public static class TurnsRatioHelpers
     public static readonly FormatTR.TR_I FormatterITest = DrabeDexFormatter.Fmt_TR_Itest;
     public static readonly FormatTR.TR_Angle FormatterAngle = DrabeDexFormatter.Fmt_Angle;
     public static readonly FormatTR.TR_Ratio FormatterTurnsRatio = DrabeDexFormatter.Fmt_TRatio;
-    public static readonly FormatTR.TR_Ratio FormatterTurnsRatioShort = new (FormatTR.TR_Ratio.Reso.Display);
+    public static readonly FormatTR.TR_Ratio FormatterTurnsRatioShort = new (FormatTR.TR_Ratio.Reso.D4);
     public static readonly FormatTR.TR_diff FormatterError = DrabeDexFormatter.Fmt_TRdev;
     public static readonly FormatGeneric.Urated_kV FormatterRatedVoltage = new ();
     public static readonly Func<double, string> FormatTestVoltageWithUnit = value => FormatterURange.Format(value, "vpu");

@@ -12,10 +12,8 @@ namespace Peldetix.MeasurementMethod.MagneticBalance
     using System.Linq;
     using System.Runtime.CompilerServices;
 
-    using Peldetix.Device.Driver.Lib.Devices.MT24;
     using Peldetix.Device.Driver.DrabeDex.Devices;
     using Peldetix.Device.Driver.DrabeDex.Format;
-    using Peldetix.Device.TransformerTable.Formats;
     using Peldetix.Measurement.DbModels;
     using Peldetix.MeasurementMethod.MagneticBalance.DbModels;
     using Peldetix.MeasurementMethod.MagneticBalance.Dtos;
@@ -39,12 +37,15 @@ namespace Peldetix.MeasurementMethod.MagneticBalance
 
         public static int CalculateTestCount(TransformerMethodInfo transformerMethodInfo)
         {
-            return 0;
+            // Each phase is injected and measured on every other phase: 3 phases give 6 pairs.
+            return transformerMethodInfo.PhaseCount * (transformerMethodInfo.PhaseCount - 1);
         }
 
         public static int GetCompletedTestCount(MbResultsModel result)
         {
-            return 0;
+            // The diagonal entries ("B.B") are the reference cells stored with each measurement,
+            // not tests of their own.
+            return result.Results.Keys.Count(key => key.Length != 3 || key[0] != key[2]);
         }
 
         public static DateTimeOffset? GetLastResultTimestamp(MbResultsModel result)

@@ -22,10 +22,8 @@ namespace Peldetix.MeasurementMethod.MagneticBalance
     using Peldetix.Device.Driver.DrabeDex.Format;
     using Peldetix.Device.TransformerTable.Transformer;
     using Peldetix.Measurement.DbModels;
-    using Peldetix.Measurement.DbModels.Templates;
     using Peldetix.MeasurementMethod.Contracts;
     using Peldetix.MeasurementMethod.Dtos;
-    using Peldetix.MeasurementMethod.Extensions;
     using Peldetix.MeasurementMethod.MagneticBalance.DbModels;
     using Peldetix.MeasurementMethod.MagneticBalance.Dtos;
     using Peldetix.MeasurementMethod.MagneticBalance.Report;
@@ -180,7 +178,7 @@ namespace Peldetix.MeasurementMethod.MagneticBalance
                                      };
 
             // The return value is the device's own report of whether the measurement started.
-            return Device.StartTRMeasure(DeviceControlDev.eTRMeasureMode.MagneticBalance,
+            return Device.StartTRMeasure(DeviceControlDev.eTRMeasureMode.Measure_MagBalance,
                                            trMeasureParameter,
                                            FindMagneticBalanceTrafoCombinationsKz());
         }
@@ -190,7 +188,7 @@ namespace Peldetix.MeasurementMethod.MagneticBalance
            // Ignores anything that is not a turns-ratio result in magnetic balance AC mode.
            if(measurementResult is not GotResultTR
                {
-                   ACMode: GotResultTR.eACMode.MagneticBalance
+                   ACMode: GotResultTR.eACMode.RatioMagBal
                } mbResult)
                return;
 
@@ -210,7 +208,7 @@ namespace Peldetix.MeasurementMethod.MagneticBalance
                if(mbResult.MeasFlgs.bClear)
                {
                    _resultProvider.ClearResults(phaseA, phaseB);
-                   SendMeasurementResult(_resultProvider.CreatePhaseMeasurementResult(phaseA));
+                   SendMeasurementResult(_resultProvider.CreatePhaseMeasurementResult(phaseA, phaseB));
 
                    if(mbResult.MeasFlgs.bStore)
                        await SaveResultsAsync(_resultProvider.ActualResult).ConfigureAwait(false);
@@ -389,7 +387,7 @@ namespace Peldetix.MeasurementMethod.MagneticBalance
 
             if(settingsUpdate.DeleteExistingResults is true)
             {
-                ClearResults();
+                _resultProvider.ClearResults();
                 saveResults    = true;
                 clearView      = true;
                 // Deleting results also resets the completed count so that the saved inspection

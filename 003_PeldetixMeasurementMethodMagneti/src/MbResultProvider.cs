@@ -151,7 +151,7 @@ internal class MbResultProvider : TransformerResultProviderBase
         };
         tableData.Rows.AddRange(MbHelpers.EnumerateTableRows(ActualResult));
 
-        ResultView tableView = new ResultView(name, supportsNormalize: false)
+        ResultView tableView = new ResultView(name, isGraphView: false)
         {
             Parameters =
             {
@@ -164,7 +164,7 @@ internal class MbResultProvider : TransformerResultProviderBase
 
     private ResultView GetGraphView(string name)
     {
-        ResultView graphView = new ResultView(name, supportsNormalize: true)
+        ResultView graphView = new ResultView(name, isGraphView: true)
         {
             GraphData = MbGraph.CreateReportGraphData(this),
         };

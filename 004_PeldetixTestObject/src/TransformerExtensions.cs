@@ -43,7 +43,7 @@ public static class TransformerExtensions
     public static bool IsAutoTransformer(this TransformerModel transformer)
     {
         return transformer.WindingCount() >= 2 &&
-               transformer.Windings[1].WindingType is WindingType.Auto or WindingType.AuxiliaryWinding;
+               transformer.Windings[1].WindingType is WindingType.StarAuto or WindingType.SingleAuto;
     }
 
     // ---- Helper methods

@@ -17,7 +17,7 @@ namespace Peldetix.Measurement.Factory
         /// </summary>
         internal static readonly List<MeasurementKind> ActivatedMeasurements =
         [
-            MeasurementKind.MbRatio,
+            MeasurementKind.MB,
             MeasurementKind.MbPhaseShift,
 
             MeasurementKind.WindingResistance,
@@ -29,17 +29,17 @@ namespace Peldetix.Measurement.Factory
 
             MeasurementKind.WrInterval,
 
-            MeasurementKind.FrslFrequencyResponseOfStrayLoss,
+            MeasurementKind.FRSL,
 
-            MeasurementKind.WraAutoTransformer,
+            MeasurementKind.WRA,
 
             MeasurementKind.SciShortCircuitImpedance,
-            MeasurementKind.TrpsRatio,
+            MeasurementKind.TurnsRatioPst,
             MeasurementKind.WrpsResistance,
 
-            MeasurementKind.DrmTurnsRatio,
+            MeasurementKind.DynamicResistanceMeasurement,
 
-            MeasurementKind.HrtHeatRun,
+            MeasurementKind.HeatRunTest,
         ];
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace Peldetix.Measurement.Factory
             List<MeasurementKind> result = [];
             // A pair with a phase shift gets the phase-shift variant of magnetic balance instead
             // of the plain ratio; the two never appear together in one plan.
-            result.Add(methodInfo.HasPhaseShift ? MeasurementKind.MbPhaseShift : MeasurementKind.MbRatio);
+            result.Add(methodInfo.HasPhaseShift ? MeasurementKind.MbPhaseShift : MeasurementKind.MB);
             result.Add(MeasurementKind.WindingResistance);
             result.Add(MeasurementKind.TrRatio);
 
@@ -179,9 +179,9 @@ namespace Peldetix.Measurement.Factory
             result.Add(MeasurementKind.TrPhaseShift);
             result.Add(MeasurementKind.WrInterval);
             result.Add(MeasurementKind.Demagnetization);
-            result.Add(MeasurementKind.FrslFrequencyResponseOfStrayLoss);
+            result.Add(MeasurementKind.FRSL);
             result.Add(MeasurementKind.SciShortCircuitImpedance);
-            result.Add(MeasurementKind.HrtHeatRun);
+            result.Add(MeasurementKind.HeatRunTest);
             return result;
         }
 
@@ -190,11 +190,11 @@ namespace Peldetix.Measurement.Factory
             List<MeasurementKind> result = [];
             bool isAutoTransformerTestPlan = AutoTransformerHelpers.IsAutoTransformerTestPlan(methodInfo);
 
-            result.Add(MeasurementKind.MbRatio);
+            result.Add(MeasurementKind.MB);
             // A winding pair that counts as an auto-transformer pair uses the auto-transformer
             // resistance method in place of the normal one, and skips the transfer phase shift in
             // the full plan.
-            result.Add(isAutoTransformerTestPlan ? MeasurementKind.WraAutoTransformer : MeasurementKind.WindingResistance);
+            result.Add(isAutoTransformerTestPlan ? MeasurementKind.WRA : MeasurementKind.WindingResistance);
             result.Add(MeasurementKind.TrRatio);
 
             if(onlyDefault)
@@ -208,7 +208,7 @@ namespace Peldetix.Measurement.Factory
             }
             result.Add(MeasurementKind.WrInterval);
             result.Add(MeasurementKind.Demagnetization);
-            result.Add(MeasurementKind.FrslFrequencyResponseOfStrayLoss);
+            result.Add(MeasurementKind.FRSL);
             return result;
         }
 

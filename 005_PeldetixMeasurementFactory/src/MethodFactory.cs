@@ -92,7 +92,14 @@ public static class MethodFactory
 
     internal static IMeasurementMethodFactory GetMeasurementMethodFactory(MeasurementKind kind)
     {
-        if (MethodFactories.TryGetValue(kind, out IMeasurementMethodFactory? measurementMethodFactory))
+        // The plan variants of magnetic balance and turns ratio are run by the factory of their kind.
+        MeasurementKind factoryKind = kind switch
+        {
+            MeasurementKind.MbPhaseShift or MeasurementKind.MbButterfly => MeasurementKind.MB,
+            MeasurementKind.TrPhaseShift => MeasurementKind.TrRatio,
+            _ => kind
+        };
+        if (MethodFactories.TryGetValue(factoryKind, out IMeasurementMethodFactory? measurementMethodFactory))
         {
             return measurementMethodFactory;
         }

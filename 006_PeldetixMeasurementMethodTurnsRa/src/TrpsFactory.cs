@@ -28,7 +28,7 @@ public class TrpsFactory : IMeasurementMethodFactory
         {
         // Runs the shared factory check on this instance as it is built; the returned value is
         // discarded.
-        _ = IMeasurementMethodFactory.CheckFactory(this);
+        IMeasurementMethodFactory.CheckFactory(this);
         }
 
     public MeasurementKind Kind { get; } = TrpsHelpers.TurnsRatioPstKind;

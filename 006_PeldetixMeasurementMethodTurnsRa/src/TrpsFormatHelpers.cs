@@ -3,7 +3,7 @@
  * test current, ratio in full and short form, angle, rated voltage and error.
  */
 using Peldetix.Device.Driver.DrabeDex.Format;
-using Peldetix.Device.Driver.DrabeDex.Format.FormatGeneric;
+using static Peldetix.Device.Driver.DrabeDex.Format.FormatGeneric;
 
 namespace Peldetix.MeasurementMethod.TurnsRatioPst;
 
@@ -15,4 +15,5 @@ internal static class TrpsFormatHelpers
     public static readonly FormatTR.TR_Angle FormatterAngle = TurnsRatioHelpers.FormatterAngle;
     public static readonly Urated_kV FormatterRatedVoltage = TurnsRatioHelpers.FormatterRatedVoltage;
     public static readonly FormatTR.TR_diff FormatterError = TurnsRatioHelpers.FormatterError;
+    public static readonly FormatTR.TR_U FormatterVoltage = TurnsRatioHelpers.FormatterURange;
     }

@@ -14,7 +14,7 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst;
 
 internal static class TrpsHelpers
     {
-    public const MeasurementKind TurnsRatioPstKind = (MeasurementKind)10;
+    public const MeasurementKind TurnsRatioPstKind = MeasurementKind.TurnsRatioPst;
     public const string Shortname = "TRPS";
     public const string AbbreviateResultsName = "trps";
 

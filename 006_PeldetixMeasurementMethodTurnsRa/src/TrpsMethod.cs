@@ -257,7 +257,7 @@ internal class TrpsMethod : TransformerMethodBase
             {
             var tapsMeasurementParameters = ExtractTapsControlParameters(startParameters.Parameters);
             var tapControllerParameter = CreateTapControllerParameter(tapsMeasurementParameters);
-            tapControllerParameter.ChangerType = DeviceControlDev.TapChangerType.TR_Ratio;
+            tapControllerParameter.ChangerType = DeviceControlDev.TapChangerType.DeTC;
             tapControllerParameter.AutoStepOrder = false;
 
             param.TapControllerParameter = tapControllerParameter;
@@ -271,7 +271,7 @@ internal class TrpsMethod : TransformerMethodBase
         var phaseInfo = GetPhaseConnection(goMode[0].ToString());
         _voltageMeterParameter.SetStartValues(Settings.Voltage, phaseInfo.HSideConnection, 0);
 
-        return Device.StartTRMeasure(DeviceControlDev.eTRMeasureMode.Ratio, param, TransformerMethodInfo.TrTrafoCombinationKz);
+        return Device.StartTRMeasure(DeviceControlDev.eTRMeasureMode.MeasureRatio, param, TransformerMethodInfo.TrTrafoCombinationKz);
         }
 
     public override bool GoContinuous()
@@ -302,8 +302,8 @@ internal class TrpsMethod : TransformerMethodBase
 
     protected override async Task ProcessResultAsync(GotResult measurementResult)
         {
-        // Only primary-injection TR results are handled; anything else returns at once.
-        if (measurementResult is not GotResultTR trResult || trResult.ACMode != GotResultTR.eACMode.PrimaryInjection)
+        // Only ratio TR results are handled; anything else returns at once.
+        if (measurementResult is not GotResultTR trResult || trResult.ACMode != GotResultTR.eACMode.Ratio)
             {
             return;
             }

@@ -1,11 +1,12 @@
+using Peldetix.MeasurementMethod.DbModels;
 using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.MeasurementMethod.Report;
+using Peldetix.MeasurementMethod.TurnsRatioPst.Report;
 using Peldetix.MeasurementMethod.TurnsRatioPst.DbModels;
 using Peldetix.MeasurementMethod.TurnsRatioPst.Dtos;
 using Peldetix.Measurement.DbModels;
 using Microsoft.Extensions.Logging;
 using Peldetix.Service.Models;
-using Peldetix.Service.Models.Json;
 using Peldetix.TestObject.DbModels;
 using System;
 using System.Collections.Generic;

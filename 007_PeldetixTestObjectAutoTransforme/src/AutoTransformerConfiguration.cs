@@ -46,36 +46,36 @@ public class AutoTransformerConfiguration
     /// </summary>
     public static AutoTransformerConfiguration Ssa = new AutoTransformerConfiguration(strWindingCombi.Combi_S_sa, [
         // RSerie
-        new TerminalCombination(ePPPN._3T, TerminalConnection.H1_H2, TerminalConnection.H1_X1, TerminalConnection.X1_X2),
+        new TerminalCombination(ePPPN.AH1H0_Rs_Rc, TerminalConnection.H1_H2, TerminalConnection.H1_X1, TerminalConnection.X1_X2),
 
         // RInline
-        new TerminalCombination(ePPPN._4T, TerminalConnection.X1_X2, TerminalConnection.H1_H2, TerminalConnection.X1_H1),
+        new TerminalCombination(ePPPN.AX1X0_Rc_Ri, TerminalConnection.X1_X2, TerminalConnection.H1_H2, TerminalConnection.X1_H1),
 
         // RH
-        new TerminalCombination(ePPPN._R_H, TerminalConnection.H1_H2, TerminalConnection.H1_H2, TerminalConnection.Unused),
+        new TerminalCombination(ePPPN.AH1H0_Rsc, TerminalConnection.H1_H2, TerminalConnection.H1_H2, TerminalConnection.Unused),
 
         // RHX
-        new TerminalCombination(ePPPN.rHX, TerminalConnection.H1_X1, TerminalConnection.H1_X1, TerminalConnection.Unused),
+        new TerminalCombination(ePPPN.AH1X1_Rsi, TerminalConnection.H1_X1, TerminalConnection.H1_X1, TerminalConnection.Unused),
 
         // RX
-        new TerminalCombination(ePPPN._R_X, TerminalConnection.X1_X2, TerminalConnection.Unused, TerminalConnection.X1_X2)
+        new TerminalCombination(ePPPN.AX1X0_Rci, TerminalConnection.X1_X2, TerminalConnection.Unused, TerminalConnection.X1_X2)
     ]);
 
     public static AutoTransformerConfiguration Ynya = new AutoTransformerConfiguration(strWindingCombi.Combi_Ynya, [
         // RSerie
-        new TerminalCombination(ePPPN._3T, TerminalConnection.H1_H0, TerminalConnection.H1_X1, TerminalConnection.X1_X0),
+        new TerminalCombination(ePPPN.AH1H0_Rs_Rc, TerminalConnection.H1_H0, TerminalConnection.H1_X1, TerminalConnection.X1_X0),
 
         // RInline
-        new TerminalCombination(ePPPN._4T, TerminalConnection.X1_X0, TerminalConnection.H1_H0, TerminalConnection.X1_H1),
+        new TerminalCombination(ePPPN.AX1X0_Rc_Ri, TerminalConnection.X1_X0, TerminalConnection.H1_H0, TerminalConnection.X1_H1),
 
         // RH
-        new TerminalCombination(ePPPN._R_H, TerminalConnection.H1_H0, TerminalConnection.H1_H0, TerminalConnection.Unused),
+        new TerminalCombination(ePPPN.AH1H0_Rsc, TerminalConnection.H1_H0, TerminalConnection.H1_H0, TerminalConnection.Unused),
 
         // RHX
-        new TerminalCombination(ePPPN.rHX, TerminalConnection.H1_X1, TerminalConnection.H1_X1, TerminalConnection.Unused),
+        new TerminalCombination(ePPPN.AH1X1_Rsi, TerminalConnection.H1_X1, TerminalConnection.H1_X1, TerminalConnection.Unused),
 
         // RX
-        new TerminalCombination(ePPPN._R_X, TerminalConnection.X1_X0, TerminalConnection.Unused, TerminalConnection.X1_X0)
+        new TerminalCombination(ePPPN.AX1X0_Rci, TerminalConnection.X1_X0, TerminalConnection.Unused, TerminalConnection.X1_X0)
     ]);
 
     /// <summary>
@@ -84,19 +84,19 @@ public class AutoTransformerConfiguration
     /// </summary>
     public static AutoTransformerConfiguration Yya = new AutoTransformerConfiguration(strWindingCombi.Combi_Y_Ya, [
         // RSerie
-        new TerminalCombination(ePPPN._3T, TerminalConnection.H1_H2, TerminalConnection.H1_X1, TerminalConnection.X1_X3),
+        new TerminalCombination(ePPPN.AH1H0_Rs_Rc, TerminalConnection.H1_H2, TerminalConnection.H1_X1, TerminalConnection.X1_X3),
 
         // RInline
-        new TerminalCombination(ePPPN._4T, TerminalConnection.X1_X2, TerminalConnection.H1_H3, TerminalConnection.X1_H1),
+        new TerminalCombination(ePPPN.AX1X0_Rc_Ri, TerminalConnection.X1_X2, TerminalConnection.H1_H3, TerminalConnection.X1_H1),
 
         // RH
-        new TerminalCombination(ePPPN._R_H, TerminalConnection.H1_H2, TerminalConnection.H1_H3, TerminalConnection.Unused),
+        new TerminalCombination(ePPPN.AH1H0_Rsc, TerminalConnection.H1_H2, TerminalConnection.H1_H3, TerminalConnection.Unused),
 
         // RHX
-        new TerminalCombination(ePPPN.rHX, TerminalConnection.H1_X1, TerminalConnection.H1_X1, TerminalConnection.Unused),
+        new TerminalCombination(ePPPN.AH1X1_Rsi, TerminalConnection.H1_X1, TerminalConnection.H1_X1, TerminalConnection.Unused),
 
         // RX
-        new TerminalCombination(ePPPN._R_X, TerminalConnection.X1_X2, TerminalConnection.Unused, TerminalConnection.X1_X3)
+        new TerminalCombination(ePPPN.AX1X0_Rci, TerminalConnection.X1_X2, TerminalConnection.Unused, TerminalConnection.X1_X3)
     ]);
 
     /// <summary>

@@ -56,23 +56,23 @@ public class AutoWindingResistanceHelpers
     }
 
     /// <summary>
-    /// Series, common and their combination map to _3T, while inline and its combination map to
-    /// _4T. None maps to nn, which no wiring table contains, so the method info returns an empty
+    /// Series, common and their combination map to AH1H0_Rs_Rc, while inline and its combination map to
+    /// AX1X0_Rc_Ri. None maps to unkn, which no wiring table contains, so the method info returns an empty
     /// assignment for it.
     /// </summary>
     public static ePPPN GetConnection(AutoMeasure measure)
     {
         return measure switch
         {
-            AutoMeasure.RSerieAndRCommon => ePPPN._3T,
-            AutoMeasure.RSerie => ePPPN._3T,
-            AutoMeasure.RCommon => ePPPN._3T,
-            AutoMeasure.RCommonAndRInline => ePPPN._4T,
-            AutoMeasure.RInline => ePPPN._4T,
-            AutoMeasure.RH => ePPPN._R_H,
-            AutoMeasure.RX => ePPPN._R_X,
-            AutoMeasure.RHX => ePPPN.rHX,
-            AutoMeasure.None => ePPPN.nn,
+            AutoMeasure.RSerieAndRCommon => ePPPN.AH1H0_Rs_Rc,
+            AutoMeasure.RSerie => ePPPN.AH1H0_Rs_Rc,
+            AutoMeasure.RCommon => ePPPN.AH1H0_Rs_Rc,
+            AutoMeasure.RCommonAndRInline => ePPPN.AX1X0_Rc_Ri,
+            AutoMeasure.RInline => ePPPN.AX1X0_Rc_Ri,
+            AutoMeasure.RH => ePPPN.AH1H0_Rsc,
+            AutoMeasure.RX => ePPPN.AX1X0_Rci,
+            AutoMeasure.RHX => ePPPN.AH1X1_Rsi,
+            AutoMeasure.None => ePPPN.unkn,
             _ => throw new ArgumentOutOfRangeException(nameof(measure), measure, null)
         };
     }

@@ -12,12 +12,10 @@ using System.Reflection;
 using Microsoft.Extensions.Logging;
 using Peldetix.Common.Json;
 using Peldetix.Measurement.DbModels;
-using Peldetix.Measurement.Procedures;
 using Peldetix.MeasurementMethod.Contracts;
 using Peldetix.MeasurementMethod.Demagnetization.Dtos;
 using Peldetix.MeasurementMethod.Demagnetization.DbModels;
 using Peldetix.MeasurementMethod.DbModels;
-using Peldetix.MeasurementMethod.Demagnetization.Measurement;
 using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.TestObject;
 

@@ -272,7 +272,7 @@ namespace Peldetix.MeasurementMethod.Demagnetization
                 Caption = new mAtosCaption("DM"),
                 GoParameter = new mAtosGoParameter("DM", mode, true),
                 Demag = new WRDemag("DM", _actualIStart, _actualSteps, demagMode),
-                TimeOffset = new(WRTimeOffset.TimeOffsetSync.Off, 0),
+                TimeOffset = new(WRTimeOffset.TimeOffsetSync.None, 0),
                 Nameplate = WindingResistanceHelpers.GetNameplate(MeasurementInfo),
                 TapChanger = WindingResistanceHelpers.GetTapChanger(TransformerMethodInfo, true)
             };
@@ -288,7 +288,7 @@ namespace Peldetix.MeasurementMethod.Demagnetization
             _resultProvider.ActualResult.LastResult = _lastMeasurementResultDto;
 
             // The return value from the device becomes the start result.
-            return Device.StartWRMeasure(eWRMeasureMode.eDualTakeover, measureParameter, tmsSettings);
+            return Device.StartWRMeasure(eWRMeasureMode.Demag_TrafoVG, measureParameter, tmsSettings);
         }
 
         protected override async Task ProcessResultAsync(GotResult measurementResult)
@@ -300,13 +300,7 @@ namespace Peldetix.MeasurementMethod.Demagnetization
 
             try
             {
-                LogResultInfo($"### " +
-                              $"New Result {"DM"}: " +
-                              $"RelTime_ms={measurementResult.RelTime_ms}, " +
-                              $"Flags='{gotDemagResult.MeasFlgs}', " +
-                              $"Cycle='{gotDemagResult.Cycle}', " +
-                              $"I={gotDemagResult.It_end}, " +
-                              $"Flux={gotDemagResult.IntUi_dt_abs}");
+                LogResultInfo($"### New Result {"DM"}: RelTime_ms={measurementResult.RelTime_ms}, Flags='{gotDemagResult.MeasFlgs}', Cycle='{gotDemagResult.Cycle}', I={gotDemagResult.It_end}, Flux={gotDemagResult.IntUi_dt_abs}");
 
                 var point = CreatePoint(gotDemagResult);
 

@@ -73,12 +73,13 @@ internal static class DemagHelpers
 
 	public static int CalculateTestCount(TransformerMethodInfo transformerMethodInfo)
 	{
-		return 0;
+		// The results hold one demagnetization (the last one run), so there is one test.
+		return 1;
 	}
 
 	public static int GetCompletedTestCount(DemagResultsModel result)
 	{
-		return 0;
+		return result.LastResult?.Timestamp != null ? 1 : 0;
 	}
 
 	public static DateTimeOffset? GetLastResultTimestamp(DemagResultsModel result)
@@ -141,7 +142,7 @@ internal static class DemagHelpers
 	{
 		// Only phase-shifting transformers ignore their own winding combination; every other kind
 		// uses the one already on the method info, and the connection argument is not read.
-		if (transformerMethodInfo.Transformer.Kind != TestObjectKind.Pst)
+		if (transformerMethodInfo.Transformer.Kind != TestObjectKind.PhaseShiftingTransformer)
 		{
 			return transformerMethodInfo.TrTrafoCombinationKz;
 		}

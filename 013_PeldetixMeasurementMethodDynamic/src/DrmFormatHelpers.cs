@@ -3,9 +3,9 @@
  * frequency settings into display text.
  */
 using Peldetix.Device.Driver.DrabeDex.Format;
-using Peldetix.Device.Driver.DrabeDex.Format.FormatDRM;
-using Peldetix.Device.Driver.DrabeDex.Format.FormatGeneric;
-using Peldetix.Device.Driver.DrabeDex.Format.FormatWR;
+using static Peldetix.Device.Driver.DrabeDex.Format.FormatDRM;
+using static Peldetix.Device.Driver.DrabeDex.Format.FormatGeneric;
+using static Peldetix.Device.Driver.DrabeDex.Format.FormatWR;
 
 namespace Peldetix.MeasurementMethod.DynamicResistanceMeasurement;
 
@@ -26,12 +26,12 @@ internal static class DrmFormatHelpers
     public static readonly DRM_ImAcyc FormatMotorAcycle = new DRM_ImAcyc();
     public static readonly DRM_ImAsec FormatMotorAsec = new DRM_ImAsec();
 
-    public static string ConnectionToString(bool usePhaseNeutralConnection)
+    public static string ConnectionToString(this bool usePhaseNeutralConnection)
     {
         return usePhaseNeutralConnection ? "Phase-Neutral" : "Phase-Phase";
     }
 
-    public static string TcFrequencyToString(double tcFrequency)
+    public static string TcFrequencyToString(this double tcFrequency)
     {
         // Only exactly 0, 50 and 60 get named labels; any other value, e.g. 400, becomes "400Hz"
         // with no AC or DC prefix.

@@ -19,17 +19,17 @@ namespace Peldetix.MeasurementMethod.DynamicResistanceMeasurement
 {
     internal static class DrmHelpers
     {
-        public const MeasurementKind DynamicResistanceMeasurementKind = MeasurementKind.DynamicResistance;
+        public const MeasurementKind DynamicResistanceMeasurementKind = MeasurementKind.DynamicResistanceMeasurement;
         public const string Shortname = "DRM";
         public const string AbbreviateResultsName = "drm";
-        public static readonly LicenseOption License = LicenseOption.TrsDynamicResistanceMeasurement;
+        public static readonly LicenseOption License = LicenseOption.DynamicResistanceMeasurement;
 
         public static bool CheckLicense(ICollection<LicenseOption> validOptions)
         {
-            // Both the DRM option and the general Trs option must be present, so an empty
+            // Both the DRM option and the general Firmware option must be present, so an empty
             // collection gives false.
             return validOptions.Contains(License)
-                    && validOptions.Contains(LicenseOption.Trs);
+                    && validOptions.Contains(LicenseOption.Firmware);
         }
 
         public static bool DoesNewSettingsInvalidateResults(DrmMethodSettings oldSettings, DrmMethodSettings newSettings)
@@ -69,7 +69,7 @@ namespace Peldetix.MeasurementMethod.DynamicResistanceMeasurement
         {
             // Phase-phase is the default, and it is also the fallback when phase-neutral is
             // requested but no possible connection has PN on the chosen side.
-            Transformer.ePPPN connection = Transformer.ePPPN.ePP;
+            Transformer.ePPPN connection = Transformer.ePPPN.PPPP;
             if (forPhaseNeutral)
             {
                 connection = possibleConnections.FirstOrDefault(
@@ -86,7 +86,7 @@ namespace Peldetix.MeasurementMethod.DynamicResistanceMeasurement
             return connection;
         }
 
-        public static (float prePostTime, float postTime) GetSlowPrePostTime(DrmMethodSettings settings)
+        public static (float Pretime, float Posttime) GetSlowPrePostTime(DrmMethodSettings settings)
         {
             if (settings.TcMeasureMotorCurrent)
             {
@@ -102,7 +102,7 @@ namespace Peldetix.MeasurementMethod.DynamicResistanceMeasurement
             return (preTime, postTime);
         }
 
-        public static (float prePostTime, float postTime) GetFastPrePostTime(DrmMethodSettings settings)
+        public static (float Pretime, float Posttime) GetFastPrePostTime(DrmMethodSettings settings)
         {
             // The pre-time is a tenth of the post-trigger time rounded to two decimals, e.g. 0.5
             // gives (0.05, 0.5).
@@ -116,7 +116,7 @@ namespace Peldetix.MeasurementMethod.DynamicResistanceMeasurement
         /// Rounding to six decimals strips the binary error that builds up when times are summed
         /// from a start and a step.
         /// </summary>
-        public static float RoundDrmDataTime(float time)
+        public static float RoundDrmDataTime(this float time)
         {
             return (float)Math.Round(time, 6);
         }
@@ -126,7 +126,7 @@ namespace Peldetix.MeasurementMethod.DynamicResistanceMeasurement
             return (float)Math.Round(time, 6);
         }
 
-        public static float GetDrmDataValueTime(DrmData data, int index)
+        public static float GetDrmDataValueTime(this DrmData data, int index)
         {
             // For example, start 0.1, step 0.0001 and index 3 give 0.1003 rather than a value with
             // a trailing float error.

@@ -20,9 +20,8 @@ using Peldetix.Device.Driver.Lib.Printer;
 using Peldetix.Device.Driver.DrabeDex;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
 using Peldetix.Device.Driver.DrabeDex.Devices;
-using Peldetix.Device.Driver.DrabeDex.Devices.WRDRM;
+using static Peldetix.Device.Driver.DrabeDex.Devices.WRDRM;
 using Peldetix.Device.Driver.DrabeDex.DRM;
-using Peldetix.Device.Driver.DrabeDex.Messages;
 using Peldetix.Device.TransformerTable;
 using Peldetix.Measurement.DbModels;
 using Peldetix.MeasurementMethod.Contracts;
@@ -40,14 +39,14 @@ namespace Peldetix.MeasurementMethod.DynamicResistanceMeasurement;
 
 internal class DrmMethod : TransformerMethodBase
 {
-    private const MeasurementKind OwnMeasurementKind = MeasurementKind.Drm;
+    private const MeasurementKind OwnMeasurementKind = MeasurementKind.DynamicResistanceMeasurement;
 
     /// <summary>
     /// Full list before Initialize narrows it to what the settings allow; the entries are resource
     /// key names used directly as view type strings.
     /// </summary>
     private static readonly List<string> AllViewTypes = new()
-        { nameof(Strings.DrmDrmView), nameof(Strings.DrmMotorView) };
+        { nameof(DrmConstants.DrmDrmView), nameof(DrmConstants.DrmMotorView) };
 
     private readonly IMeterService _meterService;
     private readonly IAttachmentProvider _attachmentProvider;
@@ -258,9 +257,9 @@ internal class DrmMethod : TransformerMethodBase
     {
         // The DRM view is always allowed and first; the motor view is added only when motor
         // current is measured.
-        var allowedViewTypes = new List<string> { nameof(Strings.DrmDrmView) };
+        var allowedViewTypes = new List<string> { nameof(DrmConstants.DrmDrmView) };
         if (settings.TcMeasureMotorCurrent)
-            allowedViewTypes.Add(nameof(Strings.DrmMotorView));
+            allowedViewTypes.Add(nameof(DrmConstants.DrmMotorView));
 
         return allowedViewTypes;
     }
@@ -303,9 +302,9 @@ internal class DrmMethod : TransformerMethodBase
     {
         return viewType switch
         {
-            DrmView.Drm => nameof(Strings.DrmDrmView),
-            DrmView.Motor => nameof(Strings.DrmMotorView),
-            _ => nameof(Strings.DrmDrmView)
+            DrmView.Drm => nameof(DrmConstants.DrmDrmView),
+            DrmView.Motor => nameof(DrmConstants.DrmMotorView),
+            _ => nameof(DrmConstants.DrmDrmView)
         };
     }
 
@@ -314,8 +313,8 @@ internal class DrmMethod : TransformerMethodBase
         // Unknown or null names map to DrmView.Drm.
         return viewType switch
         {
-            nameof(Strings.DrmDrmView) => DrmView.Drm,
-            nameof(Strings.DrmMotorView) => DrmView.Motor,
+            nameof(DrmConstants.DrmDrmView) => DrmView.Drm,
+            nameof(DrmConstants.DrmMotorView) => DrmView.Motor,
             _ => DrmView.Drm
         };
     }
@@ -375,7 +374,7 @@ internal class DrmMethod : TransformerMethodBase
         // Returns false without throwing when starting is not permitted or the recording thread
         // has stopped; a tap changer that is not OLTC throws instead.
         if (!CanStart || !DrmHandler.IsRunning) return false;
-        if (TapController.TapChanger is not { Type: TapChangerType.OLTC })
+        if (TapController.TapChanger is not { Type: TapChangerType.OnLoad })
             throw new InvalidOperationException("Unable to start. Tap changer must be of type OLTC.");
 
         LogMeasurementStart(startParameters);
@@ -451,8 +450,8 @@ internal class DrmMethod : TransformerMethodBase
             tapControllerParameter.AutoStepOrder = false;
             tapControllerParameter.AutoReverse = tapParameters.ReverseAutomatically;
             tapControllerParameter.RecoveryTime = Settings.RecoveryTime;
-            tapControllerParameter.ChangerType = DeviceControlDev.TapChangerType.OffLoad;
-            tapControllerParameter.MeasureType = DeviceControlDev.MeasureType.Tap;
+            tapControllerParameter.ChangerType = DeviceControlDev.TapChangerType.DeTC;
+            tapControllerParameter.MeasureType = DeviceControlDev.MeasureType.DRM;
             measurementParameter.TapControllerParameter = tapControllerParameter;
 
             // The config's transition and its Transitons2Measure count both come from this
@@ -481,7 +480,7 @@ internal class DrmMethod : TransformerMethodBase
         _resultProvider.ClearCachedSerie();
 
         // The device's start result becomes Start's result.
-        return Device.StartWRMeasure(DeviceControlDev.eWRMeasureMode.DRM, measurementParameter, combis);
+        return Device.StartWRMeasure(DeviceControlDev.eWRMeasureMode.Trafo_VG, measurementParameter, combis);
     }
 
     private DRM_Config CreateConfig(bool useHSidePowerSupply)

@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using Microsoft.Extensions.Logging;
 using Peldetix.Device.Driver.Lib.Printer;
 using Peldetix.Device.Driver.DrabeDex.Devices;
-using Peldetix.Device.TransformerTable.Tables;
 using Peldetix.Measurement.DbModels;
 using Peldetix.MeasurementMethod;
 using Peldetix.MeasurementMethod.DbModels;
@@ -17,7 +16,7 @@ namespace Peldetix.MeasurementMethod.FrequencyResponseOfStrayLosses;
 
 internal class FrslResultProvider : TransformerResultProviderBase
 {
-   private const MeasurementKind OwnMeasurementKind = MeasurementKind.Frsl;
+   private const MeasurementKind OwnMeasurementKind = MeasurementKind.FRSL;
 
    private WRConverterRrefBase? _resistanceConverter;
 

@@ -60,9 +60,9 @@ namespace Peldetix.MeasurementMethod.HeatRunTest
             if (testObjectMethodInfo is TransformerMethodInfo transformerMethodInfo && HrtHelpers.CheckLicense(validOptions))
             {
                 var allowedConnections = ConnectionHelpers.GetAllowedConnections(transformerMethodInfo.ConnectionAlternatives);
-                // Prefers the first allowed connection in PowerSupply mode and otherwise takes the
+                // Prefers the first allowed connection that supplies both sides and otherwise takes the
                 // first allowed connection; the first H-side power supply of that choice is used.
-                var firstPowerSupplyMode = allowedConnections.FirstOrDefault(x => x.PowerSupplyMode == PowerSupplyMode.PowerSupply, allowedConnections.First());
+                var firstPowerSupplyMode = allowedConnections.FirstOrDefault(x => x.PowerSupplyMode == PowerSupplyMode.Both, allowedConnections.First());
                 return new HrtMethodModel()
                 {
                     TestCount = HrtHelpers.CalculateTestCount(new HrtMethodModel().Settings),

@@ -18,7 +18,7 @@ namespace Peldetix.MeasurementMethod.HeatRunTest
         /// Each code maps to a fixed message; null or any unlisted code gives an empty string. The
         /// 20% text matches the (Count - 1) / 5 limit applied in HrtAnalyzer.
         /// </summary>
-        public static string FormatAnalysisResultCode(AnalysisResultCode? resultCode) => resultCode switch
+        public static string FormatAnalysisResultCode(this AnalysisResultCode? resultCode) => resultCode switch
         {
             AnalysisResultCode.NotAnalysed => "Analysis is pending.",
             AnalysisResultCode.Success => "Analysis successful.",
@@ -57,7 +57,7 @@ namespace Peldetix.MeasurementMethod.HeatRunTest
         /// <summary>
         /// Enum values outside the listed ones give "Unknown" instead of throwing.
         /// </summary>
-        public static string FormatOilTemperatureModel(OilTemperatureModel oilTemperatureModel) => oilTemperatureModel switch
+        public static string FormatOilTemperatureModel(this OilTemperatureModel oilTemperatureModel) => oilTemperatureModel switch
         {
             OilTemperatureModel.None => TextAttributes.None,
             OilTemperatureModel.Constant => TextAttributes.Constant,
@@ -83,6 +83,12 @@ namespace Peldetix.MeasurementMethod.HeatRunTest
         /// comma-separated model text.
         /// </summary>
         internal static string FormatTemperature(double? temperature) => FormatHelpers.FormatTemperatureWithUnit(temperature).Trim();
+
+        /// <summary>
+        /// Elapsed time as h:mm:ss; withUnit appends the unit.
+        /// </summary>
+        internal static string FormatElapsedSeconds(this double elapsedSeconds, bool withUnit) =>
+            FormatterRelativeTime.Format(elapsedSeconds, withUnit ? "vu" : "v").Trim();
 
         /// <summary>
         /// Labels assembled into the model text; the θ labels name the oil start, end and ecm

@@ -18,15 +18,15 @@ namespace Peldetix.MeasurementMethod.HeatRunTest
         public const MeasurementKind HeatRunTestKind = MeasurementKind.HeatRunTest;
         public const string Shortname = "HRT";
         public const string AbbreviateResultsName = "hrt";
-        public static readonly LicenseOption License = LicenseOption.LicType8;
+        public static readonly LicenseOption License = LicenseOption.AutomaticHeatRunTest;
 
         /// <summary>
-        /// Both the heat-run license option and LicFunc1 must be present; either one alone returns
+        /// Both the heat-run license option and the Firmware option must be present; either one alone returns
         /// false.
         /// </summary>
         public static bool CheckLicense(System.Collections.Generic.ICollection<LicenseOption> validOptions)
         {
-            return validOptions.Contains(License) && validOptions.Contains(LicenseOption.LicFunc1);
+            return validOptions.Contains(License) && validOptions.Contains(LicenseOption.Firmware);
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace Peldetix.MeasurementMethod.HeatRunTest
             return result.Results.Max(x => x.Timestamp);
         }
 
-        public static TemperatureSettings GetOilTemperatureSettings(HrtAnalysisSettings analysisSettings)
+        public static TemperatureSettings GetOilTemperatureSettings(this HrtAnalysisSettings analysisSettings)
         {
             // Outside the TemperatureProbe model, a default TemperatureSettings is returned
             // regardless of TemperatureProbes.

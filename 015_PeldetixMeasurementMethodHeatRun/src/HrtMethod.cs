@@ -23,7 +23,7 @@ namespace Peldetix.MeasurementMethod.HeatRunTest;
 
 internal class HrtMethod : TransformerMethodBase
 {
-	private const MeasurementKind OwnMeasurementKind = MeasurementKind.Hrt;
+	private const MeasurementKind OwnMeasurementKind = MeasurementKind.HeatRunTest;
 
 	#region Fields
 
@@ -60,7 +60,7 @@ internal class HrtMethod : TransformerMethodBase
 
 	#endregion
 
-	public override MeasurementKind ActualMeasurementKind => MeasurementKind.Hrt;
+	public override MeasurementKind ActualMeasurementKind => MeasurementKind.HeatRunTest;
 	public override IResultProvider ResultProvider => _resultProvider;
 	private HrtMethodModel MeasurementMethod => (HrtMethodModel)MeasurementInfo.MeasurementMethod;
 
@@ -77,7 +77,7 @@ internal class HrtMethod : TransformerMethodBase
 		TestObjectState testObjectState,
 		DrabeDex.DeviceControl.DeviceControlDev device)
 	{
-		if (measurementInfo.MeasurementMethod.Kind != MeasurementKind.Hrt || !(measurementInfo.MeasurementMethod is HrtMethodModel))
+		if (measurementInfo.MeasurementMethod.Kind != MeasurementKind.HeatRunTest || !(measurementInfo.MeasurementMethod is HrtMethodModel))
 		{
 			throw new ParameterException("Wrong measurement method.");
 		}
@@ -244,7 +244,7 @@ internal class HrtMethod : TransformerMethodBase
 		// reset when the measurement stops.
 		_measuringOilTemperatureCalculator = _resultProvider.GetMeasuringOilTemperatureCalculator();
 
-		return Device.StartWRMeasure(DrabeDex.DeviceControl.DeviceControlDev.eWRMeasureMode.OIL, measParameter, trafoCombinationsKz);
+		return Device.StartWRMeasure(DrabeDex.DeviceControl.DeviceControlDev.eWRMeasureMode.Trafo_VG, measParameter, trafoCombinationsKz);
 	}
 
 	protected override async Task ProcessResultAsync(DrabeDex.DeviceControl.GotResult measurementResult)
@@ -564,7 +564,7 @@ internal class HrtMethod : TransformerMethodBase
 
 	public override async Task<bool> UpdateSettingsAsync(MeasurementSettingsUpdate settingsUpdate)
 	{
-		if (settingsUpdate.Kind != MeasurementKind.Hrt || settingsUpdate is not HrtSettingsUpdateDto hrtSettingsUpdate)
+		if (settingsUpdate.Kind != MeasurementKind.HeatRunTest || settingsUpdate is not HrtSettingsUpdateDto hrtSettingsUpdate)
 		{
 			throw new ParameterException("Wrong measurement settings.");
 		}

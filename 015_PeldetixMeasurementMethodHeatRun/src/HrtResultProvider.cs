@@ -218,7 +218,7 @@ internal class HrtResultProvider : TransformerResultProviderBase
 
     private ResultView GetTableView(string name, Lazy<List<HrtResultExtended>> lazyTableResults, bool useHSide, string connectionName, TapInfo? tapInfo)
     {
-        ResultView tableView = new(name, isGraph: false);
+        ResultView tableView = new(name, isGraphView: false);
         var windingIndex = useHSide ? TransformerMethodInfo.HSideWindingIndex : TransformerMethodInfo.XSideWindingIndex;
         tableView.Parameters["windingIndex"] = windingIndex;
         tableView.Parameters["connectionName"] = connectionName;
@@ -251,7 +251,7 @@ internal class HrtResultProvider : TransformerResultProviderBase
 
     private ResultView GetGraphView(string name, Lazy<List<HrtResultExtended>> lazyTableResults, bool useHSide, string connectionName, TapInfo? tapInfo)
     {
-        ResultView graphView = new(name, isGraph: true);
+        ResultView graphView = new(name, isGraphView: true);
         var windingIndex = useHSide ? TransformerMethodInfo.HSideWindingIndex : TransformerMethodInfo.XSideWindingIndex;
         graphView.Parameters["windingIndex"] = windingIndex;
         graphView.Parameters["connectionName"] = connectionName;
@@ -270,7 +270,7 @@ internal class HrtResultProvider : TransformerResultProviderBase
 
     private ResultView GetAnalysisGraphView(string name, Lazy<List<HrtResultExtended>> lazyTableResults, bool useHSide, string connectionName, TapInfo? tapInfo)
     {
-        ResultView graphView = new(name, isGraph: true);
+        ResultView graphView = new(name, isGraphView: true);
         var windingIndex = useHSide ? TransformerMethodInfo.HSideWindingIndex : TransformerMethodInfo.XSideWindingIndex;
         graphView.Parameters["windingIndex"] = windingIndex;
         graphView.Parameters["connectionName"] = connectionName;
@@ -342,7 +342,7 @@ internal class HrtResultProvider : TransformerResultProviderBase
     /// analysis.
     /// </summary>
     private HrtAnalysisResult? ConvertSideAnalysisResults(HrtResultSideAnalysis? resultSideAnalysis) =>
-        resultSideAnalysis == null || resultSideAnalysis.ResultCode == HrtAnalysisResultCode.None
+        resultSideAnalysis == null || resultSideAnalysis.ResultCode == AnalysisResultCode.None
             ? null
             : new HrtAnalysisResult(resultSideAnalysis);
 
@@ -565,7 +565,7 @@ internal class HrtResultProvider : TransformerResultProviderBase
         CsvWriteHeaderLine(writer, csvSeparator, $"θt=0 [{FormatHelpers.TemperatureUnit}]", Settings.AnalysisSettings.OilStartTemperature.FormatTemperature());
         CsvWriteHeaderLine(writer, csvSeparator, $"θt=end [{FormatHelpers.TemperatureUnit}]", Settings.AnalysisSettings.OilEndTemperature.FormatTemperature());
         CsvWriteHeaderLine(writer, csvSeparator, $"θecm [{FormatHelpers.TemperatureUnit}]", Settings.AnalysisSettings.OilEcmTemperature.FormatTemperature());
-        CsvWriteHeaderLine(writer, csvSeparator, $"Oil Temp. Probes", Settings.AnalysisSettings.GetOilTemperatureSettings().FormatEnabledTemperatureProbes());
+        CsvWriteHeaderLine(writer, csvSeparator, $"Oil Temp. Probes", TemperatureHelpers.FormatEnabledTemperatureProbes(Settings.AnalysisSettings.GetOilTemperatureSettings()));
         CsvWriteHeaderLine(writer, csvSeparator, $"Skip Data Points", $"{Settings.AnalysisSettings.SkippedDatapointCount}");
     }
 

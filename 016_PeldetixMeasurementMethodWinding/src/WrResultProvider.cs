@@ -367,7 +367,7 @@ namespace Peldetix.MeasurementMethod.WindingResistance
             }
         }
 
-        private WrMeasurementResultDto ConvertWindingResistanceResult(WrResult result, bool isHSide)
+        internal WrMeasurementResultDto ConvertWindingResistanceResult(WrResult result, bool isHSide)
         {
             return new WrMeasurementResultDto
             {
@@ -473,7 +473,7 @@ namespace Peldetix.MeasurementMethod.WindingResistance
             else
             {
                 // First HSide...
-                if (viewParameters.SelectedPowerSupplyMode != PowerSupplyMode.XSideOnly)
+                if (viewParameters.SelectedPowerSupplyMode != PowerSupplyMode.XSide)
                 {
                     string key = WrResultKey.CreateKey(true, viewParameters.SelectedConnectionAlternative);
                     if (ActualResult.SideResults.TryGetValue(key, out WrResultsSide hSideResults))
@@ -483,7 +483,7 @@ namespace Peldetix.MeasurementMethod.WindingResistance
                 }
 
                 // ...then XSide
-                if (viewParameters.SelectedPowerSupplyMode != PowerSupplyMode.HSideOnly)
+                if (viewParameters.SelectedPowerSupplyMode != PowerSupplyMode.HSide)
                 {
                     string key = WrResultKey.CreateKey(false, viewParameters.SelectedConnectionAlternative);
                     if (ActualResult.SideResults.TryGetValue(key, out WrResultsSide xSideResults))

@@ -27,7 +27,7 @@ internal static class WriGraph
         graphData.Title = $"WR Interval ({measuredSideName})";
         graphData.GraphType = "WRI-GraphInterval";
         graphData.XAxis.Label = "Time";
-        graphData.XAxis.ValueType = AxisValueType.TimeSeconds;
+        graphData.XAxis.ValueType = AxisValueType.TimeInSeconds;
         graphData.YAxis.Label = "Resistance [Ω]";
         graphData.YAxis.ValueType = AxisValueType.Float;
 

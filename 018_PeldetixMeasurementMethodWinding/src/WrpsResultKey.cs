@@ -23,15 +23,15 @@ namespace Peldetix.MeasurementMethod.WindingResistancePst {
         public static string CreateKey(Transformer.ePPPN alternative) {
             switch (alternative) {
                 // Each alternative has its own fixed key; HX has no PP/PN suffix.
-                case Transformer.ePPPN.PP:
+                case Transformer.ePPPN.PST_RH_PP:
                     return "PST_RH_PP";
-                case Transformer.ePPPN.PN:
+                case Transformer.ePPPN.PST_RH_PN:
                     return "PST_RH_PN";
-                case Transformer.ePPPN.XPP:
+                case Transformer.ePPPN.PST_RX_PP:
                     return "PST_RX_PP";
-                case Transformer.ePPPN.XPN:
+                case Transformer.ePPPN.PST_RX_PN:
                     return "PST_RX_PN";
-                case Transformer.ePPPN.HX:
+                case Transformer.ePPPN.PST_RHX:
                     return "PST_RHX";
 
                 default:

@@ -8,7 +8,7 @@ namespace Peldetix.Service.Device
 {
     public interface IConfigurationService
     {
-        T GetConfigurationValueOrDefault<T>(string name, T defaultValue);
+        T GetConfigurationValueOrDefault<T>(string name, T defaultValue = default!);
 
         Task SetConfigurationAsync<T>(string name, T value, bool save = true);
     }

@@ -60,7 +60,7 @@ public class GraphBase
 
         // Text values are drawn on a category axis, where each label index is one position along
         // the axis.
-        if (data.XAxis.ValueType == AxisValueType.Text)
+        if (data.XAxis.ValueType == AxisValueType.Category)
         {
             var xFormatter = RangeFormatterFactory.CreateRangeFormatter(data.XAxis, true);
             xAxis = new CategoryAxis
@@ -76,7 +76,7 @@ public class GraphBase
         {
             var xLinearAxis = new LinearAxis();
             // Elapsed-time axes get 6 intervals instead of 10, because their labels are wider.
-            var optRange = SetAxisOptimalRange(xLinearAxis, data.XAxis.Range, data.XAxis.ValueType == AxisValueType.ElapsedTime ? 6 : 10);
+            var optRange = SetAxisOptimalRange(xLinearAxis, data.XAxis.Range, data.XAxis.ValueType == AxisValueType.TimeInSeconds ? 6 : 10);
             var xFormatter = RangeFormatterFactory.CreateRangeFormatter(data.XAxis, optRange, true);
 
             xLinearAxis.LabelFormatter = value => xFormatter.Format(value); // This needs to be set at creation or before Plot gets updated
@@ -270,12 +270,12 @@ public class GraphBase
         model.Axes.Add(yAxis);
 
         // Series
-        if (data.Series.Count != 3 || data.Series.All(x => x.Points.Count != 2))
+        if (data.Series.Count != 3 || data.Series.Any(x => x.Points.Count != 2))
         {
             throw new InvalidDataException("Invalid number of series or points.");
         }
 
-        if (data.Limits.Count != 3 || data.Limits.All(x => x.Points.Count != 2))
+        if (data.Limits.Count != 3 || data.Limits.Any(x => x.Points.Count != 2))
         {
             throw new InvalidDataException("Invalid number of limits series or points.");
         }

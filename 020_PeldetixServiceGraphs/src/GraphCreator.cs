@@ -11,13 +11,13 @@ public static class GraphCreator
     public static Graph CreateStandardGraph(GraphData data)
     {
         var model = GraphBase.CreateStandardGraph(data);
-        return new Graph(data.GraphType, content: CreateImage(model));
+        return new Graph(data.GraphType, data: CreateImage(model));
     }
 
     public static Graph CreateMagneticBalanceBarGraph(GraphData data)
     {
         var model = GraphBase.CreateMagneticBalanceBarGraph(data);
-        return new Graph(data.GraphType, content: CreateImage(model));
+        return new Graph(data.GraphType, data: CreateImage(model));
     }
 
     /// <summary>
@@ -33,13 +33,13 @@ public static class GraphCreator
         // The ScottPlot plot is disposed after rendering; CreateBitmap must return the bytes
         // before then.
         using var plot = ThermalPrintGraph.CreatePlot(data);
-        return new Graph(data.GraphType, content: CreateBitmap(plot, width, height));
+        return new Graph(data.GraphType, data: CreateBitmap(plot, width, height));
     }
 
     public static Graph CreateMagneticBalanceThermalPrintGraph(GraphData data, int width, int height)
     {
         using var plot = ThermalPrintGraph.CreateMagneticBalancePlot(data);
-        return new Graph(data.GraphType, content: CreateBitmap(plot, width, height));
+        return new Graph(data.GraphType, data: CreateBitmap(plot, width, height));
     }
 
     private static byte[] CreatePng(PlotModel model)

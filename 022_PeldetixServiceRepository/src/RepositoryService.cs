@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Web;
 using Flurl.Http;
+using Flurl.Http.Configuration;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -649,11 +650,19 @@ public class RepositoryService : IRepositoryService
 	private void RemoveDocumentFromCache(string documentId)
 	{
 		_cache.Remove(documentId);
+		_cache.Remove(GetAttachmentsCacheKey(documentId));
 	}
+
+	/// <summary>
+	/// Attachment dictionaries are cached under their own key, apart from the document cached under
+	/// the same ID.
+	/// </summary>
+	private static object GetAttachmentsCacheKey(string attachmentsId) => ("attachments", attachmentsId);
 
 	private T? TryGetFromCache<T>(string documentId)
 	{
-		if (_cache.TryGetValue(documentId, out JsonElement result))
+		// An Undefined element is the cached "no document" marker, not a document.
+		if (_cache.TryGetValue(documentId, out JsonElement result) && result.ValueKind != JsonValueKind.Undefined)
 			return JsonSerializer.Deserialize<T>(result, JsonOptions);
 
 		return default;
@@ -676,10 +685,9 @@ public class RepositoryService : IRepositoryService
 
 	private Dictionary<string, JsonElement> GetAttachmentsFromCache(string attachmentsId)
 	{
-		// The attachment dictionary shares the cache and its key space with documents. Its
-		// contents are changed in place, and only under _attachmentCacheLock.
+		// The attachment dictionary is changed in place, and only under _attachmentCacheLock.
 		var cachedAttachments = _cache.GetOrCreate(
-			attachmentsId,
+			GetAttachmentsCacheKey(attachmentsId),
 			cacheEntry =>
 			{
 				cacheEntry.SlidingExpiration = DefaultCacheEntryOptions.SlidingExpiration;
@@ -692,7 +700,7 @@ public class RepositoryService : IRepositoryService
 
 	private Dictionary<string, JsonElement>? TryGetAttachmentsFromCache(string attachmentsId)
 	{
-		return _cache.TryGetValue(attachmentsId, out Dictionary<string, JsonElement>? result) ? result : null;
+		return _cache.TryGetValue(GetAttachmentsCacheKey(attachmentsId), out Dictionary<string, JsonElement>? result) ? result : null;
 	}
 
 	private void RemoveAttachmentFromCache(string attachmentsId, string attachmentName)

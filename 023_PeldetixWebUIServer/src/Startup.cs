@@ -31,7 +31,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System.IO.Abstractions;
 using AspNetCoreRateLimit;
-using Peldetix.WebUI.Server.Services.Print;
 using Peldetix.WebUI.Server.WebAPI.Models;
 
 namespace Peldetix.WebUI.Server

@@ -35,7 +35,7 @@ public class Connection : IEquatable<Connection>
     public PowerSupplyMode PowerSupplyMode { get; set; }
 
     [JsonIgnore] // These are the cross-version save-safe fields. Alternative field below is used when serializing
-    public Transformer.ePPPN AlternativeValue { get; set; } = Transformer.ePPPN.ePN;
+    public Transformer.ePPPN AlternativeValue { get; set; } = Transformer.ePPPN.PPPP;
 
     public PowerSupply HSidePowerSupply { get; set; }
 

@@ -9,7 +9,6 @@ using System;
 using System.Linq;
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
-using Peldetix.Common.Utils;
 
 namespace Peldetix.TestObject.DbModels;
 

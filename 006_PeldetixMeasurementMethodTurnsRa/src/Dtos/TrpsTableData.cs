@@ -12,7 +12,7 @@ public class TrpsTableData : TableData
 {
     public TrpsTableData()
     {
-        Kind = MeasurementKind.TransformerRatioPst;
+        Kind = MeasurementKind.TurnsRatioPst;
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.Report
                 // Shapes and colours cycle through ScatShapes. After the first full cycle, series
                 // are drawn with markers only, so reused colours can still be told apart.
                 var (scatterShape, color) = ScatShapes[serieIndex++];
-                DrawChartSerie(serie, color, scatterShape: scatterShape, timeAxis: offsetX, lines: lines, markers: true);
+                DrawChartSerie(serie, color, shape: scatterShape, xOffset: offsetX, showSerieLine: lines);
                 if (serieIndex >= ScatShapes.Length)
                 {
                     serieIndex = 0;

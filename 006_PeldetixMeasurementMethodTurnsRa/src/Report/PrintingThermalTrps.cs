@@ -57,7 +57,7 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.Report
             // Rows whose voltage ratio is null or NaN are dropped, so every later step, including
             // the empty check and the graph threshold, only counts rows that have a measured
             // ratio.
-            bool isModeSkip = Parameters.PrintEmptyResults == PrintingSkipEmptyResults.SkipEmpty;
+            bool isModeSkip = Parameters.PrintEmptyResults == PrintingSkipEmptyResults.Skip;
             _results = _resultProvider
                 .EnumerateAllResults(isModeSkip, _viewParameters?.Taps, CancellationToken.None)
                 .Where(x => !double.IsNaN(x.VoltageRatio ?? double.NaN))
@@ -79,7 +79,7 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.Report
                 PrintResultsHeader();
             }
 
-            if (Parameters.PrintResults == PrintingResults.AllResults)
+            if (Parameters.PrintResults == PrintingResults.Normal)
             {
                 // Assumes PhaseInfos is non-empty; Last() throws otherwise. Rows are expected to
                 // arrive grouped by tap with phases in PhaseInfos order, so hitting the last phase
@@ -103,12 +103,12 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.Report
                 {
                     // Graph data is built from the provider, not from the filtered _results, so
                     // graphs may include rows the table skipped.
-                    var graphDataAbs = TrpsGraph.CreateAbsoluteGraphData(_resultProvider, symmetrized: true, CancellationToken.None);
+                    var graphDataAbs = TrpsGraph.CreateAbsoluteGraphData(_resultProvider, forThermalPrint: true, CancellationToken.None);
                     PrintGraph(PrintingThermalGraphTrps.PrintGraphType.GraphVRabs, graphDataAbs);
                 }
                 if (PrintGraphs.Contains("TRPS-GraphVoltageRatioRelative"))
                 {
-                    var graphDataRel = TrpsGraph.CreateRelativeGraphData(_resultProvider, symmetrized: true, CancellationToken.None);
+                    var graphDataRel = TrpsGraph.CreateRelativeGraphData(_resultProvider, forThermalPrint: true, CancellationToken.None);
                     PrintGraph(PrintingThermalGraphTrps.PrintGraphType.GraphVRrel, graphDataRel);
                 }
             }
@@ -134,13 +134,13 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.Report
             // tap.
             if (_viewParameters?.Taps != null)
             {
-                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(HSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterTap.Format(GetTap(htaps, _viewParameters.Taps.HSideTapIndex).RatedVoltage, "v") + " V");
-                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(XSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterTap.Format(GetTap(xtaps, _viewParameters.Taps.XSideTapIndex).RatedVoltage, "v") + " V");
+                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(HSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterRatedVoltage.Format(GetTap(htaps, _viewParameters.Taps.HSideTapIndex).RatedVoltage, "v") + " V");
+                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(XSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterRatedVoltage.Format(GetTap(xtaps, _viewParameters.Taps.XSideTapIndex).RatedVoltage, "v") + " V");
             }
             else
             {
-                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(HSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterTap.Format(htaps.First().RatedVoltage, "v") + (htaps.Length > 1 ? $"... {TrpsFormatHelpers.FormatterTap.Format(htaps.Last().RatedVoltage, "v")} V" : " V"));
-                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(XSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterTap.Format(xtaps.First().RatedVoltage, "v") + (xtaps.Length > 1 ? $"... {TrpsFormatHelpers.FormatterTap.Format(xtaps.Last().RatedVoltage, "v")} V" : " V"));
+                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(HSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterRatedVoltage.Format(htaps.First().RatedVoltage, "v") + (htaps.Length > 1 ? $"... {TrpsFormatHelpers.FormatterRatedVoltage.Format(htaps.Last().RatedVoltage, "v")} V" : " V"));
+                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(XSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterRatedVoltage.Format(xtaps.First().RatedVoltage, "v") + (xtaps.Length > 1 ? $"... {TrpsFormatHelpers.FormatterRatedVoltage.Format(xtaps.Last().RatedVoltage, "v")} V" : " V"));
             }
 
             // Only the first character fits the 3-wide column; this assumes GetPrimSecTert returns

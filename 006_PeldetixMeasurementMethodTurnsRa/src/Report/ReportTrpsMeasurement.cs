@@ -13,7 +13,7 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.Report
     /// </summary>
     public class ReportTrpsMeasurement : ReportMeasurement
     {
-        public override string Kind { get; } = MeasurementKind.ThermalTransform.ToString();
+        public override string Kind { get; } = MeasurementKind.TurnsRatioPst.ToString();
 
         public override string MethodShortName { get; } = "TRPS";
 

@@ -285,7 +285,7 @@ internal static class TrpsGraph
         graphData.XAxis.FullRange = AxisRange.GetFullCategoryAxisRange(graphData.XAxis.Values.Count);
 
         graphData.YAxis.Label = "Error [%]";
-        graphData.YAxis.ValueType = AxisValueType.Precent;
+        graphData.YAxis.ValueType = AxisValueType.Percent;
 
         var yAxisRange = new AxisRange
         {

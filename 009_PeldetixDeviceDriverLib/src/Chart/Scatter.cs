@@ -67,9 +67,11 @@ namespace Peldetix.Device.Driver.Lib.Chart
 
             using var lPen = new Pen(color, s.SeriesLineWidth)
             {
-                DashStyle = s.LineStyle,
-                DashPattern = s.DashPattern
+                DashStyle = s.LineStyle
             };
+            // a dash pattern turns any pen into a dashed one: only for custom dashes
+            if (s.LineStyle == DashStyle.Custom && s.DashPattern is { Length: > 0 })
+                lPen.DashPattern = s.DashPattern;
 
             foreach (var point in s)
             {

@@ -1,6 +1,5 @@
 using System;
 using Peldetix.Device.Driver.Lib.SerialDriver;
-using Peldetix.Device.Driver.Lib.Logger;
 
 namespace Peldetix.Device.Driver.Lib.DeviceControl;
 
@@ -24,7 +23,8 @@ public class BoolFlag
     /// </summary>
     public enum ErrorClass
     {
-        NoMsg = 0, Fehler, Warnung, Info
+        /// <summary>Error1: an error the device is told to reset; Error2: a warning.</summary>
+        NoMsg = 0, Error1, Error2, Info
     }
 
     public ErrorClass ErrCl;
@@ -82,6 +82,16 @@ public class BoolFlag
     {
         TRM_pos = pos;
         TRM_neg = neg;
+    }
+
+    public BoolFlag(byte group, byte _ByteNum, byte _BitNum, string _Name, ErrorClass w,
+        DCMessage.DeviceMessage pos) : this(group, _ByteNum, _BitNum, _Name, w)
+    {
+        TRM_pos = pos;
+    }
+
+    public BoolFlag(byte group, byte _ByteNum, byte _BitNum, string _Name) : this(group, _ByteNum, _BitNum, _Name, ErrorClass.NoMsg)
+    {
     }
 
     public BoolFlag(byte group, byte _ByteNum, byte _BitNum, string _Name, ErrorClass w)

@@ -3,17 +3,20 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Peldetix.Device.Driver.Lib.SerialDriver;
-using Peldetix.Device.Driver.Lib.Logger;
 
 namespace Peldetix.Device.Driver.Lib.DeviceControl;
 
 public class BoolFlagGroup
 {
+    /// <summary>
+    /// ERROR: the flag string is not valid; SIGN_POR: an error flag (e.g. power-on reset, fatal)
+    /// was set and the reset command was sent; OK: no error flag set.
+    /// </summary>
     public enum ScanResponse
     {
-        InvalidData,
-        Error,
-        ok
+        ERROR,
+        SIGN_POR,
+        OK
     }
 
     public List<BoolFlag> FlagGroup { get; set; }
@@ -92,7 +95,7 @@ public class BoolFlagGroup
         ulong tmpResetCode = 0;
 
         foreach (var itm in FlagGroup)
-            if ((itm.ErrCl == BoolFlag.ErrorClass.Fehler) && itm.Value)
+            if ((itm.ErrCl == BoolFlag.ErrorClass.Error1) && itm.Value)
                 tmpResetCode |= itm.Mask64;
 
         return tmpResetCode;
@@ -103,7 +106,7 @@ public class BoolFlagGroup
     {
         foreach (var c in Data)
             if ((c & 0b1100_0000) != 0b0100_0000)
-                return ScanResponse.InvalidData;
+                return ScanResponse.ERROR;
 
         var N = DataBit2uint(Data);
         return ScanBits(N);
@@ -116,14 +119,14 @@ public class BoolFlagGroup
         foreach (var itm in FlagGroup)
         {
             itm.ReadBit(N);
-            if (itm.ErrCl == BoolFlag.ErrorClass.Fehler)
+            if (itm.ErrCl == BoolFlag.ErrorClass.Error1)
                 eflag |= itm.Value;
         }
 
         if (eflag)
-            return ScanResponse.Error;
+            return ScanResponse.SIGN_POR;
 
-        return ScanResponse.ok;
+        return ScanResponse.OK;
     }
 
 
@@ -167,7 +170,7 @@ public class BoolFlagGroup
             var res = ScanBits(Para.ToCharArray());
             switch (res)
             {
-                case ScanResponse.Error:
+                case ScanResponse.SIGN_POR:
                     var Code = ErrorResetCode();
 
                     var resetcmd = ResetCommand + "," + Convert_ulong2String(Code);
@@ -179,7 +182,7 @@ public class BoolFlagGroup
 
                     PostScan?.Invoke();
 
-                    return ScanResponse.Error;
+                    return ScanResponse.SIGN_POR;
                 default:
                     return res;
             }

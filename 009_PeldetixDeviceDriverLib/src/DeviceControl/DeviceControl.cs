@@ -108,6 +108,11 @@ namespace Peldetix.Device.Driver.Lib.DeviceControl
             {
             }
 
+            public DeviceMessage(eMessageCat cat, string txt, bool showGUI)
+            : this(cat, txt, showGUI, null)
+            {
+            }
+
             public DeviceMessage(eMessageCat cat, string txt, bool showGUI, string guiTitle, string guiTxt = null)
             {
                 GUITitle = guiTitle;
@@ -208,7 +213,23 @@ namespace Peldetix.Device.Driver.Lib.DeviceControl
             Warning,
             Info,
             Debug,
-            All
+            Answer,
+            Fatal,
+            Fail,
+            Success,
+            All,
+
+            // Names the device messages and the GUI use for the categories above.
+            RequestMessage = Query,
+            Information = Query,
+            LogMsg = Data,
+            Question = Data,
+            GoMessage = Data,
+            USBDATA = Data,
+            ExcMsg = Exception,
+            ErrMsg = Error,
+            WarnMsg = Warning,
+            InfoMsg = Info
         }
 
         public static string ToCatName(int e) => ToCatName((eMessageCat)e);
@@ -488,6 +509,8 @@ namespace Peldetix.Device.Driver.Lib.DeviceControl
             base.Add(Name, new DCOption(Mask, Name, Hidden));
         }
 
+        public void ListAllActiveOptions(StringBuilder sb) => ListAllActiveOptions(sb, false);
+
         public void ListAllActiveOptions(StringBuilder sb, bool showHidden)
         {
             bool br = true;
@@ -528,7 +551,7 @@ namespace Peldetix.Device.Driver.Lib.DeviceControl
         public bool isLeaving { get; private set; }
         public bool isEntering { get; private set; }
 
-        public StateGroup(string Name, StateItem parentstate, StateItem[] group)
+        public StateGroup(string Name, StateItem parentstate, params StateItem[] group)
         {
             this.Name = Name;
             Members = group ?? throw new NotImplementedException("Gruppe muss definiert sein");
@@ -623,6 +646,17 @@ namespace Peldetix.Device.Driver.Lib.DeviceControl
                 return Actual?.Name;
             }
         }
+    }
+
+    public delegate void delTransitions(StateItem OldState, StateItem NewState);
+
+    public delegate void delAction();
+
+    /// <summary>
+    /// Marks a device control (the driver of one instrument).
+    /// </summary>
+    public interface IDeviceControl
+    {
     }
 
     public class StateItem

@@ -87,7 +87,7 @@ namespace Peldetix.Device.Driver.Lib.Gpio
 
             try
             {
-                _controller = new GpioController(PinNumberingScheme.Logical, new System.Device.Gpio.Drivers.LibGpiodDriver(GpioChip));
+                _controller = new GpioController(new System.Device.Gpio.Drivers.LibGpiodDriver(GpioChip));
                 _controller.OpenPin(Pin, PinMode.Output);
                 _controller.Write(Pin, OpenValue);
 

@@ -44,6 +44,35 @@ public class RYI_Responds : IEquatable<RYI_Responds>
     public const byte RYI_Error = 15;
     public const byte RYI_NoCom = 16;
 
+    // Codes under the names the device handlers switch on.
+    /// <summary>Data answer (a line of text), the same code as <see cref="RYI_Term"/>.</summary>
+    public const byte cRYI_Ready = RYI_Term;
+    /// <summary>No answer in time: RecData then returns cRYI_Error.</summary>
+    public const byte cRYI_TimeOut = RYI_Error;
+    /// <summary>The port was closed, so no answer could come.</summary>
+    public const byte cRYI_DelayTimeOut = RYI_NoCom;
+
+    /// <summary>
+    /// Response codes as command handlers read them.
+    /// </summary>
+    public enum enumResp : byte
+    {
+        OkResponse = RYI_Ok,
+        RangeExceeded = RYI_Range,
+        InvalidLogic = RYI_NotAllowed,
+        OkRequest = RYI_Term,
+    }
+
+    /// <summary>
+    /// Response codes; a frequency setter answers TR_varifreq when the device runs with a variable
+    /// frequency.
+    /// </summary>
+    public enum eCode : byte
+    {
+        OK = RYI_Ok,
+        TR_varifreq = RYI_C8,
+    }
+
     /// <summary>
     /// Code 0 has no named constant and stands for no response, with an empty name.
     /// </summary>

@@ -435,10 +435,23 @@ public class RYI_SerialDriver
     /// <param name="TimeOut">Timeout. If zero Default TimeOut.</param>
     /// <param name="SuppressLog">Do not log. This improves performance.</param>
     /// <param name="ReSendIfError">If the response is cRYI_Error the command is sent once more.</param>
+    /// <param name="blindRcv">If <c>true</c> unread input is discarded before the command is sent.</param>
+    /// <param name="critical">If <c>true</c> the command is sent once more after cRYI_Error (as ReSendIfError).</param>
+    /// <param name="debugoutput">Kept for callers of the older driver; the answer is logged as usual.</param>
+    /// <param name="noremove">Kept for callers of the older driver; the answer is read as usual.</param>
+    /// <param name="NoLog">Do not log (as SuppressLog).</param>
     /// <returns>Response - state.</returns>
     /// <exception cref="NotSupportedException">In case of recursive call.</exception>
-    public RYI_Responds ExecCmd(string Cmd, out string Answer, int TimeOut = 0, bool SuppressLog = false, bool ReSendIfError = false)
+    public RYI_Responds ExecCmd(string Cmd, out string Answer, int TimeOut = 0, bool SuppressLog = false, bool ReSendIfError = false,
+        bool blindRcv = false, bool critical = false, bool debugoutput = false, bool noremove = false, bool NoLog = false)
     {
+        SuppressLog |= NoLog;
+        ReSendIfError |= critical;
+        if (blindRcv)
+        {
+            SerPort.DiscardInBuffer();
+        }
+
         RYI_Responds ret = ExecCmdLock(Cmd, out Answer, TimeOut, SuppressLog);
         if (ReSendIfError && ret == RYI_Responds.cRYI_Error)
         {

@@ -2,7 +2,6 @@ using System.Text;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using static Peldetix.Device.Driver.Lib.DeviceControl.DC_Data;
 namespace Peldetix.Device.Driver.DrabeDex.DRM
 {
     public class DRM_DRMTraceCSV : IDRM_CSV

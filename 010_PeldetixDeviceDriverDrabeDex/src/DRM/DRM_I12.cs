@@ -90,7 +90,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
       }
       // In this mode the trigger fires at fixed ticks: falling at the pre-trigger time and rising
       // 0.2 s later, ignoring the current.
-      if (Config.TriggerType== DRM_Trigger.ThreeStageTrigger_x0) 
+      if (Config.TriggerType== DRM_Trigger.OneScan) 
       {
 				int oneScanHlTick = this.Config.FastBuf_PreTriggerTime.Tick;
 				int oneScanLhTick = this.Config.FastBuf_PreTriggerTime.Tick + new DRM_Time(0.2).Tick ;
@@ -260,7 +260,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
     /// </summary>
     public void CorrectTrigger()
 		{
-      if (Config.TriggerType == DRM_Trigger.ThreeStageTrigger_x0)
+      if (Config.TriggerType == DRM_Trigger.OneScan)
 			{
         return;
       }

@@ -116,7 +116,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
       SlowBuffer = new DRM_SlowDataBuffers(config, config.SlowBufferRecordtime);
 
       Period = 0;
-      if (Config.TriggerType == DRM_Trigger.ThreeStageTrigger_x0)
+      if (Config.TriggerType == DRM_Trigger.OneScan)
       {
         var oneScanLhPeriod = this.LineFreq.NumOfPeriods(Config.SlowBuf_PreTriggerTime.sec +0.1);
 
@@ -197,7 +197,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
              data.U12.ScalingFactor * data.U12.Avg(prange),
              data.U12.ScalingFactor * mmu12.Min,
              data.U12.ScalingFactor * mmu12.Max,
-             mmimo.isClipping() ? 1 : 0);
+             mmimo.isClipping(32000) ? 1 : 0);
         NewPeriod(SlowBuffer.IdxLastResult);
         if (Config.DRM_Mode.Imotor)
         {

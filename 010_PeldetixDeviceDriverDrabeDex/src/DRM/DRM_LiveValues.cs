@@ -1,7 +1,6 @@
 using System;
 using System.IO.Ports;
 using System.Runtime;
-using static Peldetix.Device.Driver.Lib.DeviceControl.DC_Data;
 
 namespace Peldetix.Device.Driver.DrabeDex.DRM
 {

@@ -213,14 +213,14 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
             SetHeaderInfoScale_V21(ScaleIac, ScaleI12, ScaleU12, ScaleU21slow);
             break;
           default:
-            if (c >= AdcFastProtocol_V2.FastADC_SyncStart && c <= AdcFastProtocol_V2.FastADC_SyncEnd)
+            if (c >= AdcFastProtocol_V2.FastADC_Sync && c <= AdcFastProtocol_V2.FastADC_Sync_End)
             {
               d = ReadData();
               d2 = ReadData();
               int StartTime = ((((int)c & 0x1F) << 7) | (d & 0x7F)) << 7 | (d2 & 0x7F);
               SetHeaderInfoSync(StartTime);
             }
-            else if (c >= AdcFastProtocol_V2.FastADC_DataStart && c <= AdcFastProtocol_V2.FastADC_DataEnd)
+            else if (c >= AdcFastProtocol_V2.FastADC_IIUData && c <= AdcFastProtocol_V2.FastADC_IIUData_End)
             {
               // Only the first 100 samples of each section are stored; further samples are still
               // read to stay in step with the stream.
@@ -279,7 +279,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
                 this.Data.U21slow.Add(u21_last_valid);
               }
             }
-            else if (c >= AdcFastProtocol_V2.FastADC_DIO && c < AdcFastProtocol_V2.FastADC_SyncStart)
+            else if (c >= AdcFastProtocol_V2.FastADC_ExtInput && c < AdcFastProtocol_V2.FastADC_Sync)
             {
               // Digital inputs are stamped with the current sample index; the low 4 bits are the
               // input states.
@@ -294,7 +294,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
 
                 default:
                   // Unknown commands are counted as errors by passing a value with bit 7 set.
-                  CheckData((int)AdcFastProtocol_V2.FastADC_DataStart);
+                  CheckData((int)AdcFastProtocol_V2.FastADC_IIUData);
                   break;
               }
             }

@@ -1,6 +1,6 @@
 using Peldetix.Device.Driver.Lib.DeviceControl;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
-using Peldetix.Device.Driver.DrabeDex.Devices.WRDRM;
+using static Peldetix.Device.Driver.DrabeDex.Devices.WRDRM;
 using System.Diagnostics;
 using System.IO.Ports;
 
@@ -856,7 +856,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
             bool Correction;
             // These states mean I12 found a falling edge, so correction and the resistance results
             // are meaningful.
-            if (I12.TrigState is TrigStates.Wait4trigstop or TrigStates.HighLevel or TrigStates.FallingMin or TrigStates.LowLevel)
+            if (I12.TrigState is TrigStates.WaitPostTime or TrigStates.triggered)
                 Correction = true;
             else
                 Correction = false;
@@ -867,7 +867,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
                 DeviceControlDev.LogMessage($"SendNewResult(1) {I12.Trigger}");
                 I12.CorrectTrigger();
                 DeviceControlDev.LogMessage($"SendNewResult(2) {I12.Trigger}");
-                I12.CorrectUI12_level100(segmentMax1MaxI12ms: 200, segmentMax1MaxI12maxMin: 100);
+                I12.CorrectUI12_level100(AvgLen: 200, GapLen: 100);
                 DeviceControlDev.LogMessage($"SendNewResult(3) {I12.Trigger}");
             }
 

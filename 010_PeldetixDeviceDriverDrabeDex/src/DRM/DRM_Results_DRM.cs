@@ -1,7 +1,6 @@
 using System.Runtime;
 using Peldetix.Device.Driver.Lib.DeviceControl;
 using Peldetix.Device.Driver.DrabeDex.DRM;
-using static Peldetix.Device.Driver.Lib.DeviceControl.DC_Data;
 
 namespace Peldetix.Device.Driver.DrabeDex.DRM
 {

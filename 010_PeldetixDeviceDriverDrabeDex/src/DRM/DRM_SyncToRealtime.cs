@@ -2,7 +2,6 @@ using System;
 using System.IO.Ports;
 using System.Runtime;
 using System.Threading;
-using static Peldetix.Device.Driver.Lib.DeviceControl.DC_Data;
 
 namespace Peldetix.Device.Driver.DrabeDex.DRM
 {

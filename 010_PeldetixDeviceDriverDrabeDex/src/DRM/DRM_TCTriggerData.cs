@@ -4,7 +4,6 @@ using System.IO.Ports;
 using System.Runtime;
 using System.Runtime.InteropServices;
 
-using static Peldetix.Device.Driver.Lib.DeviceControl.DC_Data;
 
 namespace Peldetix.Device.Driver.DrabeDex.DRM
 {
@@ -24,8 +23,8 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
         /// </summary>
         public bool isTriggerFound() =>
             (TriggerType == DRM_Trigger.Imot_Irms && TriggerAction == TriggerAction.LH &&
-             TriggerSource == TriggerSource.Imot) ||
-            ((TriggerType == DRM_Trigger.I12avg_Off || TriggerType == DRM_Trigger.I12avg_On) &&
+             TriggerSource == TriggerSource.Imotor) ||
+            ((TriggerType == DRM_Trigger.I12_falling || TriggerType == DRM_Trigger.I12_discontinuity) &&
              TriggerAction == TriggerAction.HL && TriggerSource == TriggerSource.I12);
     }
 

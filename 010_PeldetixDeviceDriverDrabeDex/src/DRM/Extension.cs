@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using static Peldetix.Device.Driver.Lib.DeviceControl.DC_Data;
 namespace Peldetix.Device.Driver.DrabeDex.DRM
 {
     public static class Extension

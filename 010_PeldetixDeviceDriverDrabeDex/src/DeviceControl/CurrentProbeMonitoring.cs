@@ -1,7 +1,7 @@
-using static Peldetix.Device.Driver.DrabeDex.MAtosMessage;
+using static Peldetix.Device.Driver.DrabeDex.DeviceControl.MAtosMessage;
 using Peldetix.Device.Driver.DrabeDex.DRM;
 using Peldetix.Device.Driver.Lib.DeviceControl;
-using Peldetix.Device.Driver.DrabeDex.ExCept;
+using static Peldetix.Device.Driver.DrabeDex.DeviceControl.ExCept;
 
 namespace Peldetix.Device.Driver.DrabeDex.DeviceControl;
 

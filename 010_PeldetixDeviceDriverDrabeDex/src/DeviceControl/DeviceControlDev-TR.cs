@@ -2,7 +2,7 @@ using System.Reactive.Linq;
 using System.Threading;
 using System;
 using System.Numerics;
-using ExCept = Peldetix.Device.Driver.DrabeDex.Devices.ExCept;
+using ExCept = Peldetix.Device.Driver.DrabeDex.DeviceControl.ExCept;
 using Peldetix.Device.TransformerTable.Transformer;
 using Peldetix.Device.TransformerTable.MagneticBalance;
 using Peldetix.Device.Driver.DrabeDex.Devices;
@@ -175,7 +175,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                     // The second relay set uses the vector group advanced by one. It is needed
                     // only by the four-terminal branch.
                     var rel2 = RelaisCombination.GetRelaisCombinationTR(trafo.TrafoKZ, trafo.TrafoKZ.VG.IncBy(1));
-                    var RelConf2 = TerminalNames.Actual.GetRelaisConfig(rel2.PrimSec.Phase(step.cStep), WS.A_2, WS.A_3);
+                    var RelConf2 = TerminalNames.Actual.GetRelaisConfig(rel2.PrimSec.Phase(step.cStep), WS.Secondary, WS.Tertiary);
                     // Three-terminal primaries need one measurement per step. Four-terminal
                     // primaries need a second measurement against the phase after next. Any other
                     // terminal count measures nothing.
@@ -216,10 +216,10 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             // is returned with group V0 and D13 off.
             switch (MagBalance.FindOptimalMagBalanceConfiguration(trafoCombination, vectorGroup, d13))
             {
-                case MagBalance.eMagBalBaseType.Delta12: return (new TrafoCombinationsKZ(MagBalD12, VectorGroups.V0, false));
-                case MagBalance.eMagBalBaseType.Delta13: return (new TrafoCombinationsKZ(MagBalD13, VectorGroups.V0, false));
-                case MagBalance.eMagBalBaseType.Star4: return (new TrafoCombinationsKZ(MagBal4, VectorGroups.V0, false));
-                case MagBalance.eMagBalBaseType.StarStripe: return (new TrafoCombinationsKZ(MagBalY, VectorGroups.V0, false));
+                case MagBalance.eMagBalBaseType.M3_D12: return (new TrafoCombinationsKZ(MagBalD12, VectorGroups.V0, false));
+                case MagBalance.eMagBalBaseType.M3_D13: return (new TrafoCombinationsKZ(MagBalD13, VectorGroups.V0, false));
+                case MagBalance.eMagBalBaseType.M4_10: return (new TrafoCombinationsKZ(MagBal4, VectorGroups.V0, false));
+                case MagBalance.eMagBalBaseType.M3_Y: return (new TrafoCombinationsKZ(MagBalY, VectorGroups.V0, false));
                 default: return (new TrafoCombinationsKZ(MagBalD12, VectorGroups.V0, false));
             }
         }

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ExcSelftestBase;
 using Peldetix.Device.Driver.DrabeDex;
 using Peldetix.Device.Driver.DrabeDex.Devices;
+using Peldetix.Device.Driver.Lib.DeviceControl;
 using Peldetix.Device.TransformerTable;
 
 namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
@@ -16,7 +16,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 			WRDemagSteps.Step step,
 			DemagSide mode,
 			Char Phase,
-			bool CopyAstart
+			bool CopyAstart = true
 		)
 		{
 			demagData.Cycle++;
@@ -60,7 +60,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 					else
 					{
 						trafo.MeasParameter.MeasMode = mAtosMeasMode.H_h_;
-						trafo.MeasParameter.UtestH = new WRPSUtest_H(ChargeUseBooster: demagData.Settings.ChargeUseBooster)
+						trafo.MeasParameter.UtestH = new WRPSUtest_H(booster: demagData.Settings.ChargeUseBooster)
 						{
 							Utest = demagData.Settings.ChargePSVolt,
 							TimeRampEnd_s = demagData.Cycle <= 2 ? 7.400 : 0.0

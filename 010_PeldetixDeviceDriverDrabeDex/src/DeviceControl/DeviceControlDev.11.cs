@@ -23,6 +23,8 @@ public partial class DeviceControlDev
 	/// </summary>
 	private void WRMessen_Generic(WRMeas wrmeas,TrafoWR trafo, mAtosGoStep step, out GotResultWR results, Action<GotResultWR> ongotresult)
 	{
+		// Polls the WR status once and hands a result to ongotresult for this step.
+		void en(bool Ignore) { var request = new bi { step = step, ongotresult = ongotresult }; this.en(Ignore, ref request); }
 
 
 		// The out parameter must be assigned before the early return, so it starts as null and
@@ -40,7 +42,7 @@ public partial class DeviceControlDev
 		TestObject.WR_TR_SetValue(Nameplate.VoltageRatio(TapChanger), trafo.TrafoKZ);
 		Switch2Umode.Init(trafo.MeasParameter.Caption.Caption.Contains("DRM"));
 		BoosterReInit();
-		CurrentProbeMonitoring.Config(trafo.MeasParameter.DrmConfig);
+		CurrentProbeMonitoring.Config(trafo.MeasParameter.DrmConfig, true);
 
 		TRmeasCharge ??=new MeasureTR_charge();	
 		TRmeasCharge.Init();

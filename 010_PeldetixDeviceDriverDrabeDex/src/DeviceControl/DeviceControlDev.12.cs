@@ -7,10 +7,7 @@ using System.Threading;
 using Peldetix.Device.Driver.Lib;
 using Peldetix.Device.Driver.Lib.DeviceControl;
 using Peldetix.Device.Driver.Lib.SerialDriver;
-using Peldetix.Device.Driver.Lib.Utility;
 using Peldetix.Device.Driver.DrabeDex.Devices;
-using Peldetix.Device.Driver.DrabeDex.dev;
-using Peldetix.Device.Driver.DrabeDex.Utilities;
 using static Peldetix.Device.Driver.DrabeDex.Devices.mAtosMeasMode;
 
 using Peldetix.Device.TransformerTable.Transformer;
@@ -481,11 +478,11 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                     // on R2 locks the secondary; R1 takes precedence.
                     if (cSrcR1 == '0')
                     {
-                        relaisC = new RelaisCodeCombi(new RelaisCodeH("", "", bLock: true), relaisC.Sec);
+                        relaisC = new RelaisCodeCombi(new RelaisCodeH("", "", self: true), relaisC.Sec);
                     }
                     else if (cSrcR2 == '0')
                     {
-                        relaisC = new RelaisCodeCombi(relaisC.Prim, new RelaisCodeX("", "", bLock: true));
+                        relaisC = new RelaisCodeCombi(relaisC.Prim, new RelaisCodeX("", "", self: true));
                     }
 
                     SetParameterWR(new WRRelaisH(relaisC.Prim.Value));

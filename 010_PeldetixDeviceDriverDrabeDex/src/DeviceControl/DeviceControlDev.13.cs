@@ -8,7 +8,6 @@ using System.Threading;
 using Peldetix.Device.Driver.Lib.DeviceControl;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 using Peldetix.Device.Driver.DrabeDex.Devices;
-using TrafoTable;
 
 namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 {
@@ -132,9 +131,9 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             Timer = 0;
             // When a message containing ", RH" arrives, Timer is reset to TimerEnd. Each delivered
             // result then counts Timer down by one.
-            DCMessage.delMessageHandler messageHandler = delegate(DCMessage msg)
+            DCMessage.delMessageHandler messageHandler = delegate(DCMessage.Data msg)
             {
-                if (((MAtosMessage) msg).ToString().Contains(", RH"))
+                if (msg.MessagePara.Contains(", RH"))
                     Timer = TimerEnd;
             };
             // The handler must be detached in finally. Otherwise every later message would still
@@ -143,11 +142,23 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             {
                 MsgHandler.MessageHandler += messageHandler;
                 GotResultWR result;
-                WRMessen_Generic(WRMeas.WR, trafo, mAtosGoStep.Step_A, out result, delegate(GotResultWR res)
+                // The first measurement is stored as "R1" with its status as "R1Stat"; with a
+                // clean command, that command runs and a second measurement follows as "R2".
+                var measNo = 1;
+                void Store(GotResultWR res)
                 {
+                    res.CauseName = $"R{measNo}";
                     results[res.CauseName] = res;
+                    if (ResultStatus != null) results[res.CauseName + "Stat"] = ResultStatus;
                     Timer--;
-                });
+                }
+                WRMessen_Generic(WRMeas.WR, trafo, mAtosGoStep.Step_A, out result, Store);
+                if (DoClean && !Stop)
+                {
+                    RelClean.ExecCommand();
+                    measNo = 2;
+                    WRMessen_Generic(WRMeas.WR, trafo, mAtosGoStep.Step_A, out result, Store);
+                }
             }
             finally
             {
@@ -174,14 +185,14 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 
         /// <summary>
         /// Runs a procedural test. It executes the start command and then polls the WR status every
-        /// 50 ms until a message whose Data2 contains ", RH" arrives.
+        /// 50 ms until a message whose data contain ", RH" arrives.
         /// </summary>
         private void WRTest_ProcWR(TestPunktWRProc tst)
         {
             var AnswerFound = false;
-            DCMessage.delMessageHandler messageHandler = delegate(DCMessage msg)
+            DCMessage.delMessageHandler messageHandler = delegate(DCMessage.Data msg)
             {
-                if (((MAtosMessage)msg).Data2 != null && ((MAtosMessage)msg).Data2.ToString().Contains(", RH"))
+                if (msg.MessagePara.Contains(", RH"))
                     AnswerFound = true;
             };
             try
@@ -228,7 +239,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 {
                     // First throws if no self-test carries this name. That happens before the try
                     // block, so ErrCalib is not sent for it.
-                    var f = SelfTestWR.GetAllTests.First(a => a.Name == st);
+                    var f = SelfTestWR.GetAllTests.First(a => a.SelfTest == st);
                     tsts = f.Table;
                     f.SendCaption();
                     break;

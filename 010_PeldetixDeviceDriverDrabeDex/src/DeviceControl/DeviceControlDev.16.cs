@@ -7,7 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Timers;
 using Peldetix.Device.Driver.Lib.DeviceControl;
-using Peldetix.Device.Driver.Lib.DeviceControl.DCMessage;
+using static Peldetix.Device.Driver.Lib.DeviceControl.DCMessage;
 using Peldetix.Device.Driver.DrabeDex.Devices;
 using Peldetix.Device.TransformerTable;
 
@@ -291,7 +291,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 					// AutoStepOrder, including the A in "AR".
 					ret.Direction = scmd.Contains("UP") ? TapControllerDir.Up : TapControllerDir.Dn;
 					ret.ControllerType = scmd.Contains("GU") ? TapControllerType.GUI : TapControllerType.RelTap;
-					ret.ChangerType = scmd.Contains("OL") ? TapChangerType.OLTC : TapChangerType.DETC;
+					ret.ChangerType = scmd.Contains("OL") ? TapChangerType.OLTC : TapChangerType.DeTC;
 					ret.AutoStepOrder = scmd.Contains('A');
 					ret.DiscontinuityCheck = scmd.Contains("DC");
 					ret.AutoReverse = scmd.Contains("AR");
@@ -538,7 +538,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 				CalcNextTap();
 				switch (Parameter.ChangerType)
 				{
-					case TapChangerType.DETC:
+					case TapChangerType.DeTC:
 						TcState = TCState.InPosition;
 						break;
 					case TapChangerType.OLTC:
@@ -664,7 +664,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 						}
 						break;
 
-					case TapChangerType.DETC:
+					case TapChangerType.DeTC:
 						break;
 				}
 			}
@@ -703,13 +703,13 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 				switch (TcState)
 				{
 					case TCState.idle:
-						if (Parameter.ControllerType == TapControllerType.GUI && Parameter.ChangerType == TapChangerType.DETC)
+						if (Parameter.ControllerType == TapControllerType.GUI && Parameter.ChangerType == TapChangerType.DeTC)
 						{
 							TcState = TCState.waiting;
 							CalcNextTap();
 							SendInfoGUI_WR();
 						}
-						else if (Parameter.ControllerType == TapControllerType.RelTap && Parameter.ChangerType == TapChangerType.DETC)
+						else if (Parameter.ControllerType == TapControllerType.RelTap && Parameter.ChangerType == TapChangerType.DeTC)
 						{
 							TcState = TCState.waiting;
 							// Here the relay moves in Parameter.Direction, while ActivateTapUpDn
@@ -1075,7 +1075,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 				{
 					// When no voltage ratio is given, only the scaling factor is set, from the
 					// PPPN type, and TR is left as it was.
-					DUT.TRSiFactor = tr.PPPN == Transformer.ePPPN.K ? 1 : 2;
+					DUT.TRSiFactor = tr.PPPN == Transformer.ePPPN.PPPP ? 1 : 2;
 				}
 				else
 				{

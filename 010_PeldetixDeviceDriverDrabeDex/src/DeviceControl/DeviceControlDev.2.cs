@@ -1,5 +1,4 @@
 using Peldetix.Device.Driver.Lib.DeviceControl;
-using Peldetix.Device.Driver.Lib.Miscellaneous;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 using Peldetix.Device.Driver.DrabeDex.Devices;
 using System;

@@ -1,12 +1,11 @@
 using System.Numerics;
-using mAtosAutomat;
 using Peldetix.Device.Driver.Lib;
 using Peldetix.Device.Driver.Lib.DeviceControl;
 using Peldetix.Device.Driver.Lib.Misc;
 using Peldetix.Device.Driver.Lib.Mathematics;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 using Peldetix.Device.Driver.DrabeDex.Devices;
-using Peldetix.Device.Driver.DrabeDex.Parameters;
+using static Peldetix.Device.Driver.DrabeDex.DeviceControl.Parameters;
 using static Peldetix.Device.Driver.DrabeDex.DeviceControl.DeviceControlDev.MAtosFlgs;
 
 namespace Peldetix.Device.Driver.DrabeDex.DeviceControl;
@@ -551,7 +550,7 @@ public partial class DeviceControlDev : IDisposable, IDeviceControl
         // The wait is 1000 for each iteration, with n iterations. The method returns true when the
         // read did not finish.
         var vv = exeReadSysInfoSingle.GOandWAIT(1000,n); 
-        return vv != Testing.Done;
+        return vv != ExecAsync.eResp.Ok;
     }
     private void CheckSysWrite()
     {

@@ -5,13 +5,9 @@ using System.Collections.Generic;
 using System.Threading;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
-using ExtensionMethod;
 using static Peldetix.Device.Driver.Lib.DeviceControl.DCMessage;
 using Peldetix.Device.Driver.Lib.DeviceControl;
-using Peldetix.Device.Driver.Lib.Events.Er;
-using Peldetix.Device.Driver.Lib.Devices;
 using Peldetix.Device.Driver.Lib.Misc;
-using Peldetix.Device.ExceptionV1.Base;
 using Peldetix.Device.TransformerTable;
 using System.Diagnostics;
 
@@ -495,9 +491,9 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                         _Drv.SerPort.Close();
                     try
                     {
-                        // Only a port named exactly "COM1" selects COM1; a null port or any other
-                        // name selects COM2.
-                        StartExtBypass(port is not null && port.PortName == "COM1" ? src.COM1 : src.COM2);
+                        // Only a port named exactly "COM1" selects the host link; a null port or any other
+                        // name selects the USB link.
+                        StartExtBypass(port is not null && port.PortName == "COM1" ? src.host : src.usb);
                         while (!Stop)
                         {
                             Thread.Sleep(100);

@@ -16,7 +16,7 @@ using System.Linq;
 using System.Numerics;
 using System.Reactive.Linq;
 using System.Threading;
-using ExCept;
+using static Peldetix.Device.Driver.DrabeDex.DeviceControl.ExCept;
 using Peldetix.Device.Driver.Lib.DeviceControl;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 using Peldetix.Device.Driver.DrabeDex.Devices;
@@ -88,7 +88,7 @@ public partial class DeviceControlDev : IDisposable, IDeviceControl
 
         void CheckTRHeaderConnection()
         {
-            SendInfo(MAtosMessage.ErrCheckConnection, Terminal);
+            SendInfo(MAtosMessage.WarnCheckConnection, Terminal);
         }
     }
 
@@ -613,7 +613,7 @@ public partial class DeviceControlDev : IDisposable, IDeviceControl
                 {
                     // Without tap parameters the controller restarts with defaults and exactly one
                     // measurement is queued.
-                    TapController.Restart();
+                    TapController.Restart(new TapControllerParameter());
                     QueCmd.NewCmd(MATOSCommands.eCommands.TR_MesseABC, trafo);
                 }
 
@@ -915,15 +915,21 @@ public partial class DeviceControlDev : IDisposable, IDeviceControl
     private void MakeCalibTRRatio(CalibTRParameter calpara, bool Silent)
     {
         int TimeOut = 0;
+
+        // Each process result restarts the timeout window.
+        void nehmeProzssergebniss(object? _, bool val)
+        {
+            if (val) TimeOut = 0;
+        }
         // Calibration is refused with an exception while WR is active.
         if (ActState.isWR())
         {
             throw new ExCept.ExcError();
         }
 
-        // IfNeeded skips the run when the uncalibrated flag is clear and reports the stored
+        // Auto skips the run when the uncalibrated flag is clear and reports the stored
         // calibration date.
-        if ((calpara.Condition == CalibTRParameter.eCondition.IfNeeded) && !MAtosFlgs.TR_Uncalib.Value)
+        if ((calpara.Condition == CalibTRParameter.eCond.Auto) && !MAtosFlgs.TR_Uncalib.Value)
         {
             SendInfo(DCMessage.Info, "Calib not necessary, lastcalibdate= ", Device.Parameter.CalibInfo["Date"]);
             return;

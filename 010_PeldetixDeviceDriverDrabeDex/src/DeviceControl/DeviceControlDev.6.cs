@@ -1,12 +1,8 @@
-using Peldetix.Device.AGG.MAtos;
 using Peldetix.Device.Driver.Lib.DeviceControl;
 using Peldetix.Device.Driver.Lib.Misc;
 using Peldetix.Device.Driver.DrabeDex.Devices;
-using Peldetix.Device.Driver.DrabeDex.ExCept;
-using Peldetix.Device.Driver.DrabeDex.Sensors;
+using static Peldetix.Device.Driver.DrabeDex.DeviceControl.ExCept;
 using Peldetix.Device.TransformerTable;
-using Peldetix.Device.TransformerTable.ModelM5000;
-using Peldetix.Device.TransformerTable.ModelMAtos;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -15,18 +11,9 @@ using System.Reflection.Metadata.Ecma335;
 using System.Resources;
 using System.Text;
 using System.Threading;
-using static Peldetix.Device.Driver.Lib.DeviceControl.DeviceProtocol;
 using static Peldetix.Device.Driver.Lib.DeviceControl.IDeviceControl;
 using static Peldetix.Device.Driver.DrabeDex.DeviceControl.DeviceControlDev.MAtosFlgs;
-using static Peldetix.Device.Driver.DrabeDex.Devices.AdcKanal;
-using static Peldetix.Device.Driver.DrabeDex.Devices.HSignalGenerator;
-using static Peldetix.Device.Driver.DrabeDex.Devices.MAtosDevice;
-using static Peldetix.Device.Driver.DrabeDex.Devices.PowerBufferCharge;
-using static Peldetix.Device.Driver.DrabeDex.Devices.PrepareTRTest;
-using static Peldetix.Device.Driver.DrabeDex.Devices.PrepareXTest;
 using static Peldetix.Device.Driver.DrabeDex.Devices.TRMeasureSetup;
-using static Peldetix.Device.Driver.DrabeDex.Devices.XSignalGenerator;
-using Peldetix.Device.Driver.DrabeDex.Devices.Protocol;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 
 
@@ -575,7 +562,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                     
                     i++;
                     ready = i >= 3 & test;
-                    StringBuilder sb = Res.ToString();
+                    StringBuilder sb = Res.ToString(new StringBuilder());
                     SendInfo(DCMessage.Debug, sb.ToString());
                 } while (!ready && TimeOut1.IsNotEnd);
             }

@@ -16,7 +16,7 @@ using Peldetix.Device.Driver.DrabeDex.Devices;
 using Peldetix.Device.TransformerTable.Standard;
 using Peldetix.Device.TransformerTable.Transformer;
 using static Peldetix.Device.Driver.DrabeDex.DeviceControl.DeviceControlDev;
-using ExCept;
+using static Peldetix.Device.Driver.DrabeDex.DeviceControl.ExCept;
 
 // ReSharper disable UseVerbatimString
 
@@ -73,7 +73,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 
                  rc2 = rc.PrimSec.Phase(step.cStep);
 
-                rel = TerminalNames.Actual.GetRelaisConfig(rc2, WS.Prim, WS.Sec);
+                rel = TerminalNames.Actual.GetRelaisConfig(rc2, WS.Primary, WS.Secondary);
 
                 if (rc.PrimSec.Prim != null)
                     relPwr = rc.PrimSec.Prim.Phase(step.cStep).Value.Substring(0, 1);
@@ -81,14 +81,14 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 
             NewParameter.Clear();
             ActualParameterTR.Invalidate(); // Clear actual device parameters
-            SetParameterTR(step, withClear: true);
+            SetParameterTR(step);
 
-            SetParameterTR(trafo.MeasParameter.GoParameter, withClear:true);
+            SetParameterTR(trafo.MeasParameter.GoParameter);
             NewParameter.Enqueue(trafo.MeasParameter.TRMeasMode);
             NewParameter.Enqueue(trafo.MeasParameter.TRMeasureSetup);
             NewParameter.Enqueue(trafo.MeasParameter.Freq);
             NewParameter.Enqueue(trafo.MeasParameter.TRNorInv);
-            SetParameterTR(trafo.MeasParameter.TempCalc, withClear: true);
+            SetParameterTR(trafo.MeasParameter.TempCalc);
             SetAllParameter();
 
             if (String.IsNullOrEmpty(rel))
@@ -239,7 +239,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                                         switch (ActualParameterTR.MeasureTime.Mode)
                                         {
                                             default:
-                                            case TRMeasureTime.eMeasMode.Average:
+                                            case TRMeasureTime.eMeasMode.Intervall:
                                                 break;
 
                                             case TRMeasureTime.eMeasMode.Single:
@@ -491,12 +491,12 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                         case 0:
                             if (WithAutoTrafo)
                             {
-                                lstx.Add(new WindingCombiKZ(Tables.GenMA_Combi_S_sa.WindingCombi, VectorGroups.V0));
+                                lstx.Add(new WindingCombiKZ(Tables.GenMA_Combi_S_sa.WindingCombi, VectorGroups.V0, null));
                                 SendInfo(MAtosMessage.DataTrafoDetect, "LF1", "S:Sa-0", lstx);
                             }
                             else if (rest > -5 && rest < +5)
                             {
-                                lstx.Add(new WindingCombiKZ(Tables.GenMA_Combi_S_s_.WindingCombi, VectorGroups.V0));
+                                lstx.Add(new WindingCombiKZ(Tables.GenMA_Combi_S_s_.WindingCombi, VectorGroups.V0, null));
                                 SendInfo(MAtosMessage.DataTrafoDetect, "LF1", "S:S-0", lstx);
                             }
                             else
@@ -512,7 +512,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                             }
                             else if (rest > -5 && rest < +5)
                             {
-                                lstx.Add(new WindingCombiKZ(Tables.GenMA_Combi_S_s_.WindingCombi, VectorGroups.V6));
+                                lstx.Add(new WindingCombiKZ(Tables.GenMA_Combi_S_s_.WindingCombi, VectorGroups.V6, null));
                                 SendInfo(MAtosMessage.DataTrafoDetect, "LF1", "S:S-6", lstx);
                             }
                             else
@@ -583,18 +583,18 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 {
                     case 0:
                         if(WithAutoTrafo)
-                            winComb.Add(new WindingCombiKZ(ts.T0 && tn.T0 ? strWindingCombi.Combi_Ynya : strWindingCombi.Combi_Y_Ya, VectorGroups.V0));
+                            winComb.Add(new WindingCombiKZ(ts.T0 && tn.T0 ? strWindingCombi.Combi_Ynya : strWindingCombi.Combi_Y_Ya, VectorGroups.V0, null));
                         else if (!(restx < -5 || restx > +5))
                             winComb = StandardManager.Actual.GetWindingCombiKZs(ltrans, kzx);
                         else
-                            winComb.Add(new WindingCombiKZ(strWindingCombi.Combi_3P3p, VectorGroups.Get(kzx)));
+                            winComb.Add(new WindingCombiKZ(strWindingCombi.Combi_3P3p, VectorGroups.Get(kzx), null));
                         break;
 
                     default:
                         if (!WithAutoTrafo && !(restx < -5 || restx > +5))
                             winComb = StandardManager.Actual.GetWindingCombiKZs(ltrans, kzx);
                         else
-                            winComb.Add(new WindingCombiKZ(strWindingCombi.Combi_3P3p, VectorGroups.Get(kzx)));
+                            winComb.Add(new WindingCombiKZ(strWindingCombi.Combi_3P3p, VectorGroups.Get(kzx), null));
                         break;
                 }
 

@@ -4,7 +4,6 @@ using Peldetix.Device.Driver.Lib.DeviceControl;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 using Peldetix.Device.Driver.DrabeDex.Devices;
 using Peldetix.Device.Driver.DrabeDex.Temperature;
-using VariableHolder;
 
 namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 {
@@ -302,7 +301,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             SetParameterTR(mAtosGoParameter.Go_none);
             // The additional commands are passed again, so the measurement also sees the gain and
             // offset commands it uses.
-            MessenTR2_Generic(t, null, mAtosGoStep.Step_A, out var result, commands: tp.AdditionalCommands);
+            MessenTR2_Generic(t, null, mAtosGoStep.Step_A, out var result, cmds: tp.AdditionalCommands);
             tp.CheckResult(result);
         }
 
@@ -343,10 +342,10 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 case eSelfTest enm:
                     // Enum values with no matching self test are ignored, so First below cannot
                     // throw.
-                    if (SelfTestTR.GetAllTests.All(selt => selt.EnumCode != enm))
+                    if (SelfTestTR.GetAllTests.All(selt => selt.SelfTest != enm))
                         return;
                     // convert
-                    var selftest = SelfTestTR.GetAllTests.First(selt => selt.EnumCode == enm);
+                    var selftest = SelfTestTR.GetAllTests.First(selt => selt.SelfTest == enm);
                     tpArr = selftest.Table;
                     selftest.SendCaption();
                     break;
@@ -572,7 +571,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                         break;
                     case MATOSCommands.eCommands.TR_MakeCalib:
                         var c0 = QueCmd.PeekPara() as CalibTRParameter;
-                        MakeCalibTRRatio(c0);
+                        MakeCalibTRRatio(c0, false);
                         QueCmd.Next();
                         break;
                     case MATOSCommands.eCommands.Wait100ms:

@@ -6,16 +6,13 @@ using System.Reactive.Joins;
 using System.Reactive.Subjects;
 using System.Runtime;
 using System.Runtime.Intrinsics.X86;
-using ExCept;
+using static Peldetix.Device.Driver.DrabeDex.DeviceControl.ExCept;
 using Peldetix.Device.Driver.Lib;
-using Peldetix.Device.Driver.Lib.DesFre;
 using Peldetix.Device.Driver.Lib.DeviceControl;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 using Peldetix.Device.Driver.DrabeDex.Devices;
-using Peldetix.Device.Driver.DrabeDex.Devices.IO;
-using Peldetix.Device.Driver.DrabeDex.Devices.SC;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
-using Peldetix.Device.Driver.DrabeDex.Parameters;
+using static Peldetix.Device.Driver.DrabeDex.DeviceControl.Parameters;
 using Peldetix.Device.TransformerTable;
 
 namespace Peldetix.Device.Driver.DrabeDex.DeviceControl;
@@ -97,7 +94,7 @@ public partial class DeviceControlDev : IDisposable, IDeviceControl
 
 					switch (TapController.Parameter.ChangerType)
 					{
-						case TapChangerType.Unknown:
+						case TapChangerType.DeTC:
 							// One WR_Messe is queued per tap, with a WR_TapWait only between them.
 							// For 3 taps the queue is Messe, Wait, Messe, Wait, Messe. Zero or
 							// fewer taps queue nothing.
@@ -227,7 +224,7 @@ public partial class DeviceControlDev : IDisposable, IDeviceControl
 		try
 		{
 			if (!ActState.isWR()) throw new ExcError();
-			if (calpara.Condition == CalibWRParameter.eCondition.Forced || MAtosFlgs.WR_Uncalib.Value)
+			if (calpara.Condition == CalibWRParameter.eCond.Forced || MAtosFlgs.WR_Uncalib.Value)
 			{
 				ActState.SetSubState(Status.WRTest);
 				WRTPFilter.TP_No.ExecCommand();
@@ -634,7 +631,7 @@ public partial class DeviceControlDev : IDisposable, IDeviceControl
 
 			switch (demagData.Header.Mode.Mode)
 			{
-				case WRDemagSteps.DemagParameter.DemagMode.CycleB0_R1R2:
+				case DemagMode.CycleB0_R1R2:
 					LogMessage(
 						$"MessenWR_Demag({demagData.Header.Mode.Caption}- {demagData.Header.Steps.Caption}) {demagData.Header.StartCurrent:F2}A");
 					var skip12 = demagData.Header.Mode.Skip_Cycle_12;

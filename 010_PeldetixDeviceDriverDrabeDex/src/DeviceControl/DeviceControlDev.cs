@@ -62,7 +62,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
         private Timer CallBackTimer;
         private bool ProtectLevel2Default;
         private bool ProtectLevelAlwaysHigh;
-        private DemagData demagData = null;
+        private DemagData demagData;
         private MeasureTR_charge TRmeasCharge;
         private RelaisSetting RelSettings = null;
         private double[] TemperaturesAtT0;
@@ -153,7 +153,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
         private readonly TRTestVoltage ChkHXEarth_testvolt = new TRTestVoltage(35);
         public TRMeasureTime shrt = new TRMeasureSingle(100, 100, TRTPFilter.TP_No, 500);
 
-        public mAtosGoStep go = new mAtosGoStep("_", NewSettingsButtonEventArgs.Buttoncontrol.None, NewSettingsButtonEventArgs.Buttoncontrol.None, simple: false);
+        public mAtosGoStep go = new mAtosGoStep("_", NewSettingsButtonEventArgs.Buttoncontrol.None, NewSettingsButtonEventArgs.Buttoncontrol.None, lastph: false);
 
         public HiZCalib HiZCaliParameter = new HiZCalib();
         private readonly TROvercurrent TROvercurrent = new TROvercurrent();

@@ -54,7 +54,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 // marked valid, so callers always get a non-null device.
                 mAtosDevice = Device.Equip.mAtosType.ismAtos
                                   ? new mATOS()
-                                  : new mAtosUnkn(isValid: true);
+                                  : new mAtosUnkn(canOpenSerialPort: true);
 
                 // Acquisition is switched off before the port is closed, so the instrument is left
                 // idle.
@@ -65,7 +65,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             {
                 // On failure the device is marked valid only if the port is still open, meaning
                 // the port opened and a later step threw.
-                mAtosDevice = new mAtosUnkn(isValid: Drv.SerPort.IsOpen);
+                mAtosDevice = new mAtosUnkn(canOpenSerialPort: Drv.SerPort.IsOpen);
                 if (Drv.SerPort.IsOpen)
                 {
                     Drv.SerPort.Close();

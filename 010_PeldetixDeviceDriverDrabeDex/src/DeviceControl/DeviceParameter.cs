@@ -6,7 +6,6 @@ using System.Text;
 using Peldetix.Device.Driver.DrabeDex.Devices;
 
 using Peldetix.Device.Driver.Lib;
-using Peldetix.Device.Driver.Lib.Cfg;
 using Peldetix.Device.Driver.Lib.DeviceControl;
 
 namespace Peldetix.Device.Driver.DrabeDex.DeviceControl

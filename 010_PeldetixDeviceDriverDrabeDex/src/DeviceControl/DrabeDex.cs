@@ -1,10 +1,4 @@
-using Peldetix.Device.Driver.Events;
-using Peldetix.Device.Driver.DrabeDex.DevMsgParser;
 using Peldetix.Device.Driver.DrabeDex.Devices;
-using Peldetix.Device.Driver.DrabeDex.Events;
-using Peldetix.Device.Driver.DrabeDex.MeasurePLC;
-using Peldetix.Device.Lib;
-using Peldetix.Device.Lib.UnitExtention;
 using System;
 using System.Linq;
 using System.Reactive;

@@ -124,6 +124,11 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 		public Transformer.TrafoCombinationsKZ TrafoCombiKZ;
 		public WRMeasureParameter MeasParameter;
 		public string Phase { get; set; }
+		/// <summary>
+		/// Name of the result within a self-test point: "R1" first measurement, "R2" the one after
+		/// the clean command.
+		/// </summary>
+		public string CauseName { get; set; }
 
 		public GotResultWR()
 		{

@@ -163,7 +163,10 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             None,
             Cont,
             Next,
-            Go
+            Go,
+            // End of an interval measurement: show the result (single mode) or print it.
+            Display,
+            Print
         }
         public Buttoncontrol Button { get; }
         /// <summary>

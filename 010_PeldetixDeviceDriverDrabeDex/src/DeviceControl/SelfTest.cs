@@ -71,6 +71,11 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 
         public override int TestCount => Table.Length;
 
+        /// <summary>
+        /// True when every point of the table has a verdict (passed or failed).
+        /// </summary>
+        public bool IsDone => Table.All(t => t.Pass.HasValue);
+
         #endregion Properties
 
         protected SelfTestBase(eSelfTest eST, string caption, string prefix)

@@ -1,8 +1,6 @@
 using Peldetix.Device.Driver.Lib.DeviceControl;
-using Peldetix.Device.Driver.Lib.Printer;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 using Peldetix.Device.Driver.DrabeDex.Devices;
-using Peldetix.Device.Driver.ProxyInterface;
 using Peldetix.Device.TransformerTable;
 
 namespace Peldetix.Device.Driver.DrabeDex.DeviceControl;
@@ -78,10 +76,10 @@ public class SelfTest_ACNoise : SelfTestTR
                 // the next command.
                 DeviceControlDev.GetInstance()._Drv.SerPort.ReadExisting();
                 var resCalc = resTrigger[1].Split(';');
-                ParameterHandling.GetValue(resCalc[0], out var Un1);
-                ParameterHandling.GetValue(resCalc[1], out var Un2);
-                ParameterHandling.GetValue(resCalc[2], out var Un3);
-                ParameterHandling.GetValue(resCalc[3], out var Un4);
+                ParameterHandling.GetValue(resCalc[0], out double Un1);
+                ParameterHandling.GetValue(resCalc[1], out double Un2);
+                ParameterHandling.GetValue(resCalc[2], out double Un3);
+                ParameterHandling.GetValue(resCalc[3], out double Un4);
                 if (Ofs)
                 {
                     // Offset relative to a 5,000,000-count range, e.g. 100000 counts gives 0.02,

@@ -1,6 +1,5 @@
 using static Peldetix.Device.Driver.DrabeDex.Devices.TRMeasureSetup;
 using static Peldetix.Device.Driver.DrabeDex.Devices.TRGainMode;
-using static Peldetix.Device.Driver.DrabeDex.Devices.mTR;
 using static Peldetix.Device.Driver.DrabeDex.Devices.WRProtect;
 using Peldetix.Device.Driver.DrabeDex.Devices;
 

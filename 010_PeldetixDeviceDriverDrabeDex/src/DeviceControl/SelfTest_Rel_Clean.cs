@@ -4,7 +4,6 @@ using System.Linq;
 using Peldetix.Device.Driver.DrabeDex.Devices;
 using Peldetix.Device.Driver.Lib;
 using mA = Peldetix.Device.Driver.DrabeDex;
-using Peldetix.Device.Driver.Lib.Devices;
 
 namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Peldetix.Device.Driver.Lib;
 using Peldetix.Device.Driver.DrabeDex.Devices;
-using Peldetix.Device.Driver.Lib.Devices;
 
 namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 {

@@ -1,7 +1,6 @@
 using System;
 using mA = Peldetix.Device.Driver.DrabeDex;
 using Peldetix.Device.Driver.Lib;
-using Peldetix.Device.Driver.Lib.Devices;
 
 namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 {

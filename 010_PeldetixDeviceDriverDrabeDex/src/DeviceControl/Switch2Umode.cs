@@ -3,7 +3,7 @@ using System.Linq;
 using Peldetix.Device.Driver.DrabeDex.DRM;
 using Peldetix.Device.Driver.DrabeDex.Devices;
 using Peldetix.Device.TransformerTable;
-using static Peldetix.Device.Driver.DrabeDex.MAtosMessage;
+using static Peldetix.Device.Driver.DrabeDex.DeviceControl.MAtosMessage;
 
 
 namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
@@ -262,7 +262,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
           } else if (string.IsNullOrEmpty(rCode.Sec.Value)) { 
             //nur Spannung ohne Strom
             var rx = new WRRelaisX(Transformer.RelaisCombination.GetRelaisCombinationWR(( 
-                                   trafo.TrafoKZ.TrafoCombi.RelaisCombisWR.FirstOrDefault(s=>s.PN == Transformer.ePPPN.PN) ?? 
+                                   trafo.TrafoKZ.TrafoCombi.RelaisCombisWR.FirstOrDefault(s=>s.PN == Transformer.ePPPN.PPPN) ?? 
                                    trafo.TrafoKZ.TrafoCombi.RelaisCombisWR.First()), 
                                    trafo.TrafoKZ.VG, trafo.TrafoKZ.D13).PrimSec.Sec.Value);
             RelX_sns   = new WRRelaisXsns(rx);

@@ -3,8 +3,6 @@ using Peldetix.Device.Driver.Lib.DeviceControl;
 using Peldetix.Device.Driver.Lib.Misc;
 using Peldetix.Device.Driver.Lib.Printer;
 using Peldetix.Device.Driver.Lib.SerialDriver;
-using Peldetix.Device.Driver.ProxyInterface;
-using static Peldetix.Device.Driver.Lib.DeviceControl.DeviceControlErrors;
 
 // ReSharper disable InconsistentNaming
 

@@ -1,6 +1,5 @@
 using Peldetix.Device.Driver.DrabeDex;
 using Peldetix.Device.Driver.DrabeDex.Format;
-using Peldetix.Device.Driver.DrabeDex.ValueQualifiers;
 using System;
 
 namespace Peldetix.Device.Driver.DrabeDex.Devices

@@ -11,7 +11,7 @@ using System;
 using System.Globalization;
 using System.Text;
 using Peldetix.Device.Driver.Lib;
-using static Peldetix.Device.Driver.Lib.SerialDriver;
+using Peldetix.Device.Driver.Lib.SerialDriver;
 
 
 namespace Peldetix.Device.Driver.DrabeDex.Devices

@@ -1,5 +1,5 @@
 using Peldetix.Device.Driver.Lib.SerialDriver;
-using Peldetix.Device.Driver.DrabeDex.DeviceControl.ExCept;
+using static Peldetix.Device.Driver.DrabeDex.DeviceControl.ExCept;
 using System;
 using System.Linq;
 

@@ -5,14 +5,11 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Text;
 
-using Peldetix.Device.Driver.Lib.Extensions.List;
 using Peldetix.Device.Driver.Lib.Extensions.Queue;
-using Peldetix.Device.Driver.Lib.Extensions.ReactiveExtensions;
 using Peldetix.Device.Driver.Lib.Misc;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
-using Peldetix.Device.Driver.DrabeDex.DeviceControl.ExCept;
-using Peldetix.Device.Driver.DrabeDex.Misc;
+using static Peldetix.Device.Driver.DrabeDex.DeviceControl.ExCept;
 
 using static Peldetix.Device.Driver.DrabeDex.Devices.TRMeasureTime;
 

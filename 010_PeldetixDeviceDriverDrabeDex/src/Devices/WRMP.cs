@@ -2,7 +2,6 @@
  * Declares a fixed set of shared command instances, each built once during type initialization, so
  * every caller refers to the same object for a given device command.
  */
-using Peldetix.Device.Driver.Lib.Enums;
 using System.Reactive.Linq;
 using System.Runtime.CompilerServices;
 

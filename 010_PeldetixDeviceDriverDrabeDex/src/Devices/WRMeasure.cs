@@ -10,8 +10,6 @@ using Peldetix.Device.Driver.Lib.Mathematics;
 using Peldetix.Device.Driver.Lib.Misc;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
-using Peldetix.Device.Driver.DrabeDex.DeviceControl.DevData;
-using Peldetix.Device.Driver.DrabeDex.DeviceControl.GetData;
 
 namespace Peldetix.Device.Driver.DrabeDex.Devices
 {
@@ -328,8 +326,8 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
                             // refill it.
                             if (C1res > 0.0 && C1res < 2)
                             {
-                                _ = Stab_R1_1s.RemoveOldest();
-                                _ = Stab_R1_1s.RemoveOldest();
+                                Stab_R1_1s.RemoveOldest();
+                                Stab_R1_1s.RemoveOldest();
                             }
                         }
                         if (Stab_R2_1s.Values.Count > 1)
@@ -337,8 +335,8 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
                             double C2res = resOut.CHR_2.QualR;
                             if (C2res > 0.0 && C2res < 2)
                             {
-                                _ = Stab_R2_1s.RemoveOldest();
-                                _ = Stab_R2_1s.RemoveOldest();
+                                Stab_R2_1s.RemoveOldest();
+                                Stab_R2_1s.RemoveOldest();
                             }
                         }
 

@@ -8,9 +8,8 @@
  */
 using System;
 using System.Linq;
-using Peldetix.Device.Driver.DrabeDex.DeviceControl.DeviceControlDev;
+using static Peldetix.Device.Driver.DrabeDex.DeviceControl.DeviceControlDev;
 using Peldetix.Device.Driver.DrabeDex.DRM;
-using Peldetix.Device.Driver.DrabeDex.Measure;
 using Peldetix.Device.TransformerTable;
 
 namespace Peldetix.Device.Driver.DrabeDex.Devices

@@ -13,7 +13,7 @@ using System.Text;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 using Peldetix.Device.Driver.Lib.Misc;
 using Peldetix.Device.TransformerTable;
-using static Peldetix.Device.TransformerTable.Transformer;
+using Peldetix.Device.TransformerTable.Transformer;
 
 namespace Peldetix.Device.Driver.DrabeDex.Devices;
 

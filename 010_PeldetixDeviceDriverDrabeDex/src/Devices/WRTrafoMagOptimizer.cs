@@ -22,13 +22,13 @@ public class WRTrafoMagOptimizer
 
 
     /// <summary>
-    /// The Initial check looks at the mode of the previous call, so the reset happens on the call
-    /// after an Initial one. Optimized and AlwaysChange then start inverted and the other policies
+    /// The Nothing check looks at the mode of the previous call, so the reset happens on the call
+    /// after one without magnetisation. Optimized and AlwaysChange then start inverted and the other policies
     /// start non-inverted before the policy is applied.
     /// </summary>
     public static void OptimalDirection(bool CheckPhase, WRMeasureParameter parameters, string sPhase)
     {
-        if (Last_Mode == mAtosMeasMode.eTrafoMag.Initial)
+        if (Last_Mode == mAtosMeasMode.eTrafoMag.Nothing)
         {
             Last_Relais = null;
             // Reset to an empty string, not null, so the next phase check counts any non-empty

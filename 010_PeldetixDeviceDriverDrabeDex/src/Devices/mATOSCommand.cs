@@ -131,7 +131,7 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
 
 
         
-        public RYI_Responds ExecCmdPara(out string[] Resp, int TimeOut)
+        public RYI_Responds ExecCmdPara(out string[] Resp, int TimeOut = 0)
         {
             RYI_Responds rsp = Dev._Drv.ExecCmd(Cmd, out string _Resp, TimeOut, false, false);
             // The answer is split at every comma, e.g. "1.2,3.4" gives two entries, and an empty
@@ -195,11 +195,11 @@ public class mAtosGoParameter  : mATOSCommand
                 Steps.Add(i == (Phases - 1) 
                     ? new mAtosGoStep(phases[i],
                         showContButton
-                            ? NewSettingsButtonEventArgs.Buttoncontrol.Continue
+                            ? NewSettingsButtonEventArgs.Buttoncontrol.Cont
                             : NewSettingsButtonEventArgs.Buttoncontrol.None,
                         NewSettingsButtonEventArgs.Buttoncontrol.None, true) 
                     : new mAtosGoStep(phases[i], showContButton 
-                        ? NewSettingsButtonEventArgs.Buttoncontrol.Continue 
+                        ? NewSettingsButtonEventArgs.Buttoncontrol.Cont 
                         : NewSettingsButtonEventArgs.Buttoncontrol.None, 
                         NewSettingsButtonEventArgs.Buttoncontrol.Next, false));
         }

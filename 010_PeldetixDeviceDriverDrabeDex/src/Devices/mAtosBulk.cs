@@ -6,10 +6,7 @@
  * two seconds. df turns the last comma-separated field of a read answer back into bytes.
  */
 using Peldetix.Device.Driver.Lib.DeviceControl;
-using Peldetix.Device.Driver.Lib.Logger.V3;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
-using Peldetix.Utils;
-using Peldetix.Utils.DelegateCommand;
 using System;
 using System.Globalization;
 using System.Linq;

@@ -1,4 +1,3 @@
-using Peldetix.Device.Driver.Lib.Inferface.Device;
 using Peldetix.Device.Driver.DrabeDex;
 
 namespace Peldetix.Device.Driver.DrabeDex.Devices

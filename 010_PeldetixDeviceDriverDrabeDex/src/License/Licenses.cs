@@ -1,6 +1,5 @@
 using System;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
-using Peldetix.Device.DriverLib;
 
 namespace Peldetix.Device.Driver.DrabeDex.License
 {
@@ -19,6 +18,11 @@ namespace Peldetix.Device.Driver.DrabeDex.License
             UpdateRTC = 0x0001,
             UseDay_1 = 0x0002,
             UseDay_10 = 0x0003,
+            // The codes License_Check_Code sends as numbers:
+            FullLicense = 82,
+            InitRentTime = 3917,
+            ExtendRentTimeDay = 4713,
+            MakeLicHash = 0x0004,
         }
 
         private readonly DeviceControlDev DC;

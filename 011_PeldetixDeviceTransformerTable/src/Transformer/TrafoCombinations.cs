@@ -43,6 +43,15 @@ namespace Peldetix.Device.TransformerTable.Transformer
         public delKorr_kz_ph Korr_NominalRatio;
 
 
+        /// <summary>
+        /// A combination measured by TR only: no WR tables (an empty list) and, unless given, no
+        /// flux type and no vector group search.
+        /// </summary>
+        public TrafoCombinations(strWindingCombi WindingCombi, measTR2TR _FakRat, eTR2VR _FakTR2VR, RelaisCombination[] RelaisCombiTR, eFlux _flux = eFlux.unkn, Kennzahlsuche _KZS = null)
+            : this(WindingCombi, _FakRat, _FakTR2VR, RelaisCombiTR, _flux, _KZS, Array.Empty<TrafoCombinationsWR>())
+        {
+        }
+
         public TrafoCombinations(strWindingCombi WindingCombi, measTR2TR _FakRat, eTR2VR _FakTR2VR, RelaisCombination[] RelaisCombiTR, eFlux _flux, Kennzahlsuche _KZS, TrafoCombinationsWR[] RelCombiWR)
         {
             // A null winding combination is rejected straight away, because ToString, Limbs and

@@ -42,7 +42,7 @@ namespace Peldetix.MeasurementMethod.Demagnetization.Report
             {
                 PrintMeasurementHeader();
             }
-            if (Parameters.PrintResults == PrintingResults.Digital)
+            if (Parameters.PrintResults == PrintingResults.Normal)
             {
                 Print_DM_Results();
                 Printer.NL();

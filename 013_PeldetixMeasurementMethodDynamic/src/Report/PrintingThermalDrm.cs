@@ -8,7 +8,9 @@
  * shared by both tables.
  */
 using Peldetix.Device.Driver.Lib.Printer;
+using Peldetix.Device.Driver.DrabeDex.Format;
 using Peldetix.MeasurementMethod.DynamicResistanceMeasurement.DbModels;
+using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.MeasurementMethod.Report;
 using Peldetix.Service.Graphs;
 using Peldetix.Service.Models;
@@ -307,7 +309,7 @@ internal class PrintingThermalDrm : PrintingThermalBase
         // The rendered bytes are decoded into a Bitmap from a MemoryStream. System.Drawing needs
         // that stream to stay open while the Bitmap is in use, and the nested usings dispose the
         // bitmap before the stream.
-        GraphRenderResult graphData1 = GraphCreator.CreateStandardThermalPrintGraph(graphData, 640, 384);
+        Graph graphData1 = GraphCreator.CreateStandardThermalPrintGraph(graphData, 640, 384);
         using (MemoryStream stream = new(graphData1.Data))
         using (Bitmap bitmap = new(stream))
         {

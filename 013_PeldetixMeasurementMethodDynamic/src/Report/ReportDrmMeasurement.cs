@@ -1,5 +1,6 @@
 using Peldetix.Measurement.DbModels;
 using System.Collections.Generic;
+using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.MeasurementMethod.Report;
 using Peldetix.Service.Graphs;
 

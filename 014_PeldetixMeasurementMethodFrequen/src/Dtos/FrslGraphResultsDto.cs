@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Peldetix.Service.Graphs;
 using Microsoft.Extensions.Logging;
-using Peldetix.MeasurementMethod.Common.Graphs;
 using Peldetix.MeasurementMethod.FrequencyResponseOfStrayLosses.DbModels;
 using Peldetix.MeasurementMethod.Report;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using Peldetix.MeasurementMethod.Contracts.Print;
 using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.MeasurementMethod.FrequencyResponseOfStrayLosses.Dtos;
 using Peldetix.MeasurementMethod.FrequencyResponseOfStrayLosses.DbModels;
@@ -85,7 +84,7 @@ internal class PrintingThermalFrsl : PrintingThermalBase
 		_phaseInfos = Result.PhaseConfigurations.ToTurnsRatioPhaseInfos(base.Trafo);
 		// The rows are materialized once here, so the table and the count checks all work on the
 		// same filtered list.
-		bool skipEmptyResults = base.Parameters.PrintEmptyResults == PrintingSkipEmptyResults.SkipEmptyResults;
+		bool skipEmptyResults = base.Parameters.PrintEmptyResults == PrintingSkipEmptyResults.Skip;
 		_phaseResults = resultProvider.EnumerateResults(skipEmptyResults).ToList();
 		// With view parameters only the rows of the viewed phase are printed.
 		if (_viewParameters != null)
@@ -114,7 +113,7 @@ internal class PrintingThermalFrsl : PrintingThermalBase
 			PrintMeasurementHeader();
 			PrintFrslResultsHeader();
 		}
-		if (base.Parameters.PrintResults == PrintingResults.PrintResults)
+		if (base.Parameters.PrintResults == PrintingResults.Normal)
 		{
 			if (_showPerPhaseUncorrected)
 			{
@@ -181,7 +180,7 @@ internal class PrintingThermalFrsl : PrintingThermalBase
 
 	private void PrintMeasurementHeader()
 	{
-		PrintMeasurementHeader($"{ResThermalPrinter.PrtRep_Thermal_FrequencyResponseOfStrayLosses} {GetPrimSecTert(HSideWindingIndex)}:{GetPrimSecTert(XSideWindingIndex)} {HSideWinding.GetWindingAndPhaseDisplacement(primary: true)}:{XSideWinding.GetWindingAndPhaseDisplacement(primary: false)}");
+		PrintMeasurementHeader($"{ResThermalPrinter.PrtRep_Thermal_FrequencyResponseOfStrayLosses} {GetPrimSecTert(HSideWindingIndex)}:{GetPrimSecTert(XSideWindingIndex)} {HSideWinding.GetWindingAndPhaseDisplacement(isPrimary: true)}:{XSideWinding.GetWindingAndPhaseDisplacement(isPrimary: false)}");
 	}
 
 	private void PrintFrslConnectionstring()

@@ -45,7 +45,7 @@ internal class PrintingThermalGraphFrsl : PrintingThermalGraphBase
 		foreach (GraphSerie serie in _graphData.Series)
 		{
 			(ScatterShape, Color) tuple = ScatShapes[num++];
-			DrawChartSerie(serie, tuple.Item2, tuple.Item1, xOffset, drawLines: true, drawMarker: true);
+			DrawChartSerie(serie, tuple.Item2, tuple.Item1, xOffset, showSerieLine: true);
 		}
 	}
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Peldetix.Measurement.DbModels;
+using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.MeasurementMethod.Report;
 using Peldetix.Service.Graphs;
 

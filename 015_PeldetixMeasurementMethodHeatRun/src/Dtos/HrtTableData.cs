@@ -15,6 +15,6 @@ public class HrtTableData : TableData
 
     public HrtTableData()
     {
-        Kind = MeasurementKind.HRT;
+        Kind = MeasurementKind.HeatRunTest;
     }
 }

@@ -17,7 +17,7 @@ namespace Peldetix.MeasurementMethod.HeatRunTest.Report;
 /// Builds the heat-run report data: settings, per-side analysis results, one row per measurement
 /// and the selected graphs for each enabled side.
 /// </summary>
-internal class HrtReport : MeasurementReportBase
+internal partial class HrtReport : MeasurementReportBase
 {
     private readonly HrtResultProvider _resultProvider;
     private readonly HrtMethodSettings _methodSettings;
@@ -186,7 +186,7 @@ internal class HrtReport : MeasurementReportBase
 /// </summary>
 public class ReportHrtMeasurement : ReportMeasurement
 {
-    public override string Kind { get; } = MeasurementKind.HRT.ToString();
+    public override string Kind { get; } = MeasurementKind.HeatRunTest.ToString();
     public override string MethodShortName { get; } = "HRT";
 
     public ReportHrtSettings Settings { get; set; } = new ReportHrtSettings();

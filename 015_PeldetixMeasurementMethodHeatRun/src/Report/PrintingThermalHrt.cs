@@ -1,7 +1,7 @@
 using Peldetix.Device.Driver.Lib.Printer;
 using Peldetix.Device.Driver.DrabeDex.Devices;
-using Peldetix.Device.Driver.DrabeDex.DeviceTypes;
 using Peldetix.Device.TransformerTable;
+using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.MeasurementMethod.HeatRunTest.DbModels;
 using Peldetix.MeasurementMethod.HeatRunTest.Dtos;
 using Peldetix.MeasurementMethod.Properties;

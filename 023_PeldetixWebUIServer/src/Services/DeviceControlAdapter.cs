@@ -10,10 +10,7 @@ using Peldetix.WebUI.Server.Services.Tests;
 using Peldetix.WebUI.Server.WebAPI.Models;
 using System.Runtime.InteropServices;
 using Peldetix.Device.Driver.Lib.DeviceControl;
-using Peldetix.Device.Driver.DrabeDex.CommunicationDeviceControlModule;
-using Peldetix.Device.Driver.DrabeDex.DeviceControl.Procedures;
 using Peldetix.Device.Driver.DrabeDex.Devices;
-using Peldetix.Device.Driver.DrabeDex.Tap;
 using Peldetix.MeasurementMethod.Contracts;
 using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.TestObject.DbModels;
@@ -21,7 +18,6 @@ using Peldetix.TestObject;
 using Peldetix.Device.Driver.Lib.Printer;
 using Peldetix.Measurement.DbModels;
 using Peldetix.Service.Models;
-using Peldetix.Device.Driver.DrabeDex.DeviceControl.Station;
 using System.Text.Json.Nodes;
 using System.Runtime.Loader;
 
@@ -681,9 +677,9 @@ namespace Peldetix.WebUI.Server.Services
                 return;
             }
 
-            _state.RunControl.NextVisible = newSettingsButtonEventArgs.Button == NewSettingsButtonEventArgs.Buttoncontrol.GoNext;
-            _state.RunControl.ContinuousVisible = newSettingsButtonEventArgs.Button == NewSettingsButtonEventArgs.Buttoncontrol.GoContinuous;
-            _state.RunControl.RunVisible = newSettingsButtonEventArgs.Button == NewSettingsButtonEventArgs.Buttoncontrol.Run;
+            _state.RunControl.NextVisible = newSettingsButtonEventArgs.Button == NewSettingsButtonEventArgs.Buttoncontrol.Next;
+            _state.RunControl.ContinuousVisible = newSettingsButtonEventArgs.Button == NewSettingsButtonEventArgs.Buttoncontrol.Cont;
+            _state.RunControl.RunVisible = newSettingsButtonEventArgs.Button == NewSettingsButtonEventArgs.Buttoncontrol.Go;
             _state.RunControl.StopVisible = !_state.RunControl.RunVisible;
 
             if (ActiveMethod != null && !_autoDetect.IsRunning)

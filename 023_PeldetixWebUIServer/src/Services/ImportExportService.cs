@@ -214,7 +214,7 @@ public class ImportExportService : IImportExportService
         {
             Language = applicationSettings.Language,
             TemperatureUnit = DrabeDexFormatter.TemperatureUnit,
-            IsNameplateVisible = parameters.NameplateParameters.PrintTestObjectHeader != PrintingSkipEmptyResults.No
+            IsNameplateVisible = parameters.NameplateParameters.PrintTestObjectHeader != PrintingTransformerHeader.No
         };
 
         var reportData = new Peldetix.Service.Report.Data.ReportData { Parameters = reportParameters };
@@ -236,8 +236,8 @@ public class ImportExportService : IImportExportService
                 // Example: PrintResults No with PrintGraphs null still prints, because a null
                 // graph list counts as printing graphs. PrintResults No with an empty graph list
                 // makes printMeasurement false, and the measurement is left out.
-                var skipEmptyResults = measurementToPrint.PrintEmptyResults == PrintingSkipEmptyResults.Yes;
-                var printResults = measurementToPrint.PrintResults != PrintingSkipEmptyResults.No;
+                var skipEmptyResults = measurementToPrint.PrintEmptyResults == PrintingSkipEmptyResults.Skip;
+                var printResults = measurementToPrint.PrintResults != PrintingResults.No;
                 var printGraphs = measurementToPrint.PrintGraphs == null || measurementToPrint.PrintGraphs.Count > 0;
                 var printMeasurement = printResults || printGraphs;
                 if (printMeasurement)

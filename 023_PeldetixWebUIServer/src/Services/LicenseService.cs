@@ -39,7 +39,7 @@ public class LicenseService : ILicenseService
     if (Licenses.GetInstance == null)
     {
       _logger.LogError("Unable to check licenses.");
-      UpdateOption(LicenseOption.None, 0);
+      UpdateOption(LicenseOption.Firmware, 0);
       SendValidOptions();
       return;
     }
@@ -65,7 +65,7 @@ public class LicenseService : ILicenseService
     {
       List<LicenseOption> availableOptions = new();
 
-      if (IsOptionActive(LicenseOption.None))
+      if (IsOptionActive(LicenseOption.Firmware))
       {
         availableOptions.AddRange(
           _availableLicenses.Where(x => x.Value.IsValid).Select(x => x.Key)
@@ -135,12 +135,12 @@ public class LicenseService : ILicenseService
     {
       case CheckLicenseResult.Invalid:
         throw new ArgumentException(Resources.LicenseErrorInvalidLicenseCode);
-      case CheckLicenseResult.AlreadyActivated:
+      case CheckLicenseResult.KeyAlreadyUsed:
         throw new ArgumentException(Resources.LicenseErrorKeyAlreadyUsed);
-      case CheckLicenseResult.ValidSingleOptionChanged:
+      case CheckLicenseResult.CalibDueDate:
         _hub.SendProcessing(ProcessingType.UpdateCalibDueDate);
         break;
-      case >= CheckLicenseResult.Valid:
+      case >= CheckLicenseResult.Ok:
         break;
       default:
         _logger.LogInformation($"Unknown license result: {response.Result}");
@@ -152,7 +152,7 @@ public class LicenseService : ILicenseService
   {
     lock (_lockObject)
     {
-      if (!_availableLicenses.ContainsKey(LicenseOption.None) || _availableLicenses[LicenseOption.None].RemainingDays <= 0)
+      if (!_availableLicenses.ContainsKey(LicenseOption.Firmware) || _availableLicenses[LicenseOption.Firmware].RemainingDays <= 0)
       {
         return false;
       }

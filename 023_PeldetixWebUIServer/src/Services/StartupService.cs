@@ -18,7 +18,6 @@ using static System.Runtime.InteropServices.OSPlatform;
 using static System.Runtime.InteropServices.RuntimeInformation;
 using Peldetix.Service.Report;
 using Peldetix.WebUI.Server.WebAPI.Models;
-using Peldetix.WebUI.Server.Services.Print;
 
 namespace Peldetix.WebUI.Server.Services
 {
@@ -134,7 +133,7 @@ namespace Peldetix.WebUI.Server.Services
             {
                 try
                 {
-                    var programData = IsOSPlatform(Windows)
+                    var programData = IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows)
                         ? Path.Combine(GetFolderPath(SpecialFolder.LocalApplicationData), "ASP.NET", "DataProtection-Keys")
                         : Path.Combine(GetFolderPath(SpecialFolder.MyDocuments), ".aspnet", "DataProtection-Keys");
 

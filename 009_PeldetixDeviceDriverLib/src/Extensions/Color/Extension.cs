@@ -60,7 +60,7 @@ namespace Peldetix.Device.Driver.Lib.Extensions.Color
 
 
 
-        public static eQualityColor QualityColor_from_stdev(double quality, bool enabled, bool AvgFull)
+        public static eQualityColor QualityColor_from_stdev(this double quality, bool enabled, bool AvgFull)
         {
             var dblval = Math.Round(quality, 1);
 

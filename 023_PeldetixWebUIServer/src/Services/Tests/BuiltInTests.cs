@@ -116,16 +116,16 @@ internal static class BuiltInWrTestHelpers
         switch (type)
         {
             case BuiltInWrTestType.BuiltInWrCheckZero:
-                return new CalibWRParameter(CalibWRParameter.eCalibType.Check0, CalibWRParameter.eCond.Normal);
+                return new CalibWRParameter(CalibWRParameter.eCalibType.CheckZero, CalibWRParameter.eCond.Auto);
             
             case BuiltInWrTestType.BuiltInWrCheckURef:
-                return new CalibWRParameter(CalibWRParameter.eCalibType.CheckUref, CalibWRParameter.eCond.Normal);
+                return new CalibWRParameter(CalibWRParameter.eCalibType.CheckVref, CalibWRParameter.eCond.Auto);
             
             case BuiltInWrTestType.BuiltInWrCalibZero:
-                return new CalibWRParameter(CalibWRParameter.eCalibType.Cal0, CalibWRParameter.eCond.Normal);
+                return new CalibWRParameter(CalibWRParameter.eCalibType.CalZero, CalibWRParameter.eCond.Auto);
             
             case BuiltInWrTestType.BuiltInWrCalibURef:
-                return new CalibWRParameter(CalibWRParameter.eCalibType.CalUref, CalibWRParameter.eCond.Normal);
+                return new CalibWRParameter(CalibWRParameter.eCalibType.CalVref, CalibWRParameter.eCond.Auto);
             
             default:
                 throw new ArgumentOutOfRangeException(nameof(type), type, "Invalid built-in WR test type.");

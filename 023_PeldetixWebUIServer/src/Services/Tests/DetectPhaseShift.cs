@@ -25,7 +25,7 @@ public class DetectPhaseShift : DetectBase
 
         var parameters = new TRMeasureParameter
         {
-            MeasureTime = new TRMeasureTime(TRMeasureTime.eMeasMode.Rep, TRMeasureTime.Normal),
+            MeasureTime = new TRMeasureTime(TRMeasureTime.eMeasMode.Single, TRMeasureTime.Normal),
             TRMeasureSetup = TRMeasureSetup.TR_H_hl,
             Freq = mATOS.Freq_55Hz,
             TRMeasMode = TRMeasureMode.Ratio,
@@ -39,7 +39,7 @@ public class DetectPhaseShift : DetectBase
 
         IsRunning = true;
         var trafoConfig = StandardManager.Actual.GetTrafoCombination(command.PrimaryType, command.SecondaryType);
-        var result = Device.StartTRMeasure(DeviceControlDev.eTRMeasureMode.MeashPhAngle, parameters,
+        var result = Device.StartTRMeasure(DeviceControlDev.eTRMeasureMode.MeasureRatio, parameters,
             new TrafoCombinationsKZ(trafoConfig, VectorGroups.V0, 
                 command.UseAlternativePhaseConnection));
         if (!result)

@@ -45,7 +45,7 @@ public class DetectSciTestVoltage : DetectBase
         };
 
         IsRunning = true;
-        bool result = Device.StartTRMeasure(DeviceControlDev.eTRMeasureMode.FreqSwec, parameters,
+        bool result = Device.StartTRMeasure(DeviceControlDev.eTRMeasureMode.Detect_SCIOptimalVoltage, parameters,
             new TrafoCombinationsKZ(trafoConfig, calcMode, configuration.UseAlternativePhaseConnection));
 
         if (!result)

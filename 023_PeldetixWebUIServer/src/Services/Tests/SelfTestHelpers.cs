@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Peldetix.Device.Driver.DrabeDex;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
 using Peldetix.WebUI.Server.WebAPI.Models;
 

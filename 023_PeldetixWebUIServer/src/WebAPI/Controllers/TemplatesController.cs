@@ -119,7 +119,7 @@ public class TemplatesController : RepositoryControllerBase<TemplateModel>
     {
         var decodedId = HttpUtility.UrlDecode(id);
 
-        return await DeleteDocumentAsync(decodedId, force: true).ConfigureAwait(false);
+        return await DeleteDocumentAsync(decodedId, ignoreNotFound: true).ConfigureAwait(false);
     }
 
     [HttpPost("batchDelete")]

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
-namespace Peldetix.WebUI.Server.Util;
+namespace Peldetix.Service.Device;
 
 /// <summary>
 /// Script Runner for .\scripts
@@ -62,7 +62,7 @@ public static class ScriptRunner
     /// <summary>
     /// Set usb drive to readonly or readwrite
     /// </summary>
-    public static async Task<bool> SetUsbReadonlyAsync(string mountPoint, bool setReadonly)
+    public static async Task<bool> SetUsbReadonlyAsync(string mountPoint, bool readOnly)
     {
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             return true;
@@ -70,19 +70,19 @@ public static class ScriptRunner
         if (string.IsNullOrEmpty(mountPoint))
             return true;
 
-        var args = (setReadonly ? "ro" : "rw") + " " + mountPoint;
+        var args = (readOnly ? "ro" : "rw") + " " + mountPoint;
         return await RunAsync("remount-usb", args).ConfigureAwait(false) == 0;
     }
 
     /// <summary>
     /// Set usb drive to readonly or readwrite (synchron / no async)
     /// </summary>
-    public static bool SetUsbReadonly(string mountPoint, bool setReadonly)
+    public static bool SetUsbReadonly(string mountPoint, bool readOnly)
     {
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             return true;
 
-        var args = (setReadonly ? "ro" : "rw") + " " + mountPoint;
+        var args = (readOnly ? "ro" : "rw") + " " + mountPoint;
         return Run("remount-usb", args) == 0;
     }
 
@@ -109,6 +109,44 @@ public static class ScriptRunner
     public static void StartBypass()
     {
         StartProcessWithoutWaiting("start-bypass", "");
+    }
+
+    /// <summary>
+    /// Network state from the connection manager: connected when an ethernet service is ready or
+    /// online
+    /// </summary>
+    public static async Task<EthernetSettings> GetNetworkSettingsAsync()
+    {
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            return new EthernetSettings { IsConnected = true };
+
+        var (output, exitCode) = await StartAsync("network", "services").ConfigureAwait(false);
+        if (exitCode != 0)
+            throw new InvalidOperationException($"Unable to get network services, exit code {exitCode}.");
+
+        // Each service line starts with its flags, e.g. "*AO Wired  ethernet_0800271b6a0f_cable":
+        // the third flag is R (ready) or O (online) once the service has a connection.
+        var isConnected = output
+            .Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Any(line => line.Length > 2 && line[2] is ('R' or 'O') && line.Contains("ethernet_", StringComparison.Ordinal));
+
+        return new EthernetSettings { IsConnected = isConnected };
+    }
+
+    /// <summary>
+    /// Switch the device screen to the console
+    /// </summary>
+    public static void OpenConsole()
+    {
+        StartProcessWithoutWaiting("console", "");
+    }
+
+    /// <summary>
+    /// Restart the device
+    /// </summary>
+    public static void Reboot()
+    {
+        StartProcessWithoutWaiting("reboot", "");
     }
 
     /// <summary>

@@ -1,0 +1,20 @@
+namespace Peldetix.Device.Driver.DrabeDex.Devices
+{
+    /// <summary>
+    /// Demagnetisation procedure selected by WRDemagMode.
+    /// </summary>
+    public enum DemagMode
+    {
+        CycleB0_R1R2,
+        PrimFlux,
+        Symmetrical,
+    }
+
+    /// <summary>
+    /// Winding side the demagnetisation steps drive.
+    /// </summary>
+    public enum DemagSide
+    {
+        Prim,
+    }
+}

@@ -1,0 +1,6 @@
+namespace Peldetix.WebUI.Server.Services;
+
+public interface IRateLimiterPolicyService
+{
+    void EnforceLimits(bool enable);
+}

@@ -1,0 +1,7 @@
+namespace Peldetix.WebUI.Server.WebAPI.Models
+{
+    public class DateTimeInformationDto
+    {
+        public DateTimeOffset DateTime { get; set; }
+    }
+}

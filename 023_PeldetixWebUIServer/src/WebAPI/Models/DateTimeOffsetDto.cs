@@ -1,0 +1,7 @@
+namespace Peldetix.WebUI.Server.WebAPI.Models
+{
+    public class DateTimeOffsetDto
+    {
+        public DateTimeOffset DateTime { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Peldetix.WebUI.Server.WebAPI.Models
+{
+    public class FwUpdateParameterDto
+    {
+        public string? UpdateFilePath { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Peldetix.WebUI.Server.WebAPI.Models
+{
+    public class NoParamsDto
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace Peldetix.WebUI.Server.WebAPI.Models
+{
+    public class TemplateFilterDto : RequestFilterBaseDto
+    {
+        /// <summary>
+        /// Test object kinds to show; none shows all.
+        /// </summary>
+        public List<string>? Kinds { get; set; }
+
+        public bool? OnlyFavorites { get; set; }
+    }
+}

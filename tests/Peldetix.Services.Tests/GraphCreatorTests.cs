@@ -1,0 +1,55 @@
+using Peldetix.Service.Graphs;
+using Xunit;
+
+namespace Peldetix.Services.Tests;
+
+public class GraphCreatorTests
+{
+    [Fact]
+    public void StandardGraphIsExportedAsJpeg()
+    {
+        var data = new GraphData { Title = "Resistance", GraphType = "Test-Graph" };
+        data.XAxis.Label = "Time [s]";
+        data.XAxis.ValueType = AxisValueType.Time;
+        data.XAxis.Range = AxisRange.GetFixAxisRange(0, 10);
+        data.YAxis.Label = "R [Ω]";
+        data.YAxis.ValueType = AxisValueType.Float;
+        data.YAxis.Range = new GraphAxisRange(0.1f, 0.5f);
+        var serie = new GraphSerie("Phase A", "#FF0000");
+        for (var x = 0; x <= 10; x++)
+            serie.Points.Add(new GraphPoint(x, 0.1f + x * 0.04f));
+        data.Series.Add(serie);
+
+        var graph = GraphCreator.CreateStandardGraph(data);
+
+        Assert.Equal("Test-Graph", graph.Type);
+        Assert.True(graph.Data.Length > 1000);
+        // JPEG files start with FF D8 FF.
+        Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, graph.Data.Take(3).ToArray());
+    }
+
+    [Fact]
+    public void MagneticBalanceGraphRefusesAPhaseWithoutTwoBars()
+    {
+        var data = new GraphData { GraphType = "MB" };
+        data.XAxis.Values = ["A", "B", "", "A", "C", "", "B", "C"];
+        data.XAxis.Range = AxisRange.GetFullCategoryAxisRange(data.XAxis.Values.Count);
+        data.YAxis.Range = new GraphAxisRange(0, 1);
+        for (var phase = 0; phase < 3; phase++)
+        {
+            var serie = new GraphSerie(string.Empty, "#0000FF", false, SerieType.Bar);
+            serie.Points.Add(new GraphPoint(0, 0.4f));
+            // The last phase lacks its second bar.
+            if (phase < 2)
+                serie.Points.Add(new GraphPoint(1, 0.6f));
+            data.Series.Add(serie);
+
+            var limits = new GraphSerie(string.Empty, "#000000");
+            limits.Points.Add(new GraphPoint(0, 0.5f));
+            limits.Points.Add(new GraphPoint(1, 0.5f));
+            data.Limits.Add(limits);
+        }
+
+        Assert.Throws<InvalidDataException>(() => GraphCreator.CreateMagneticBalanceBarGraph(data));
+    }
+}
