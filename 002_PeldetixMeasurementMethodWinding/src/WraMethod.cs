@@ -147,6 +147,13 @@ namespace Peldetix.MeasurementMethod.WindingResistanceAuto
                 LogResultInfo($"### New Result WRA: RelTime_ms={wrResult.RelTime_ms}, Phase='{wrResult.Phase}', Flags='{wrResult.MeasFlgs}'");
 
                 var tasks = new List<Task>();
+                // The empty, cleared result that opens each phase drops the earlier reading.
+                if (wrResult.MeasFlgs.bClear)
+                {
+                    _resultProvider.GetOrCreateMeasureResults(_measuredParts).Results.Remove(WraResult.CreateKey(SelectedTapIndex, wrResult.Phase));
+                    return;
+                }
+
                 if (wrResult.MeasFlgs.bShow || wrResult.MeasFlgs.bStore)
                 {
                     var result = WraHelpers.CreateResult(wrResult, SelectedTapIndex, wrResult.Phase);

@@ -26,7 +26,7 @@ public static class TransformerExtensions
     /// Returns -1 when the text is not exactly A, B or C; the match is case sensitive, so "a" also
     /// gives -1.
     /// </summary>
-    public static int GetPhaseIndex(string phase)
+    public static int GetPhaseIndex(this string phase)
     {
         return AllPhases.FindIndex(x => x == phase);
     }

@@ -237,7 +237,7 @@ internal class TrpsMethod : TransformerMethodBase
         TRMeasureParameter param = new()
             {
             Caption = new("TRPS"),
-            MeasureTime = new(TRMeasureTime.eMeasMode.Continuous, TRMeasureTime.Normal),
+            MeasureTime = new(TRMeasureTime.eMeasMode.Cont, TRMeasureTime.Normal),
             TRMeasureSetup = TRMeasureSetup.TR_H_hl,
             Freq = mATOS.Freq_55Hz,
             TRMeasMode = TRMeasureMode.Ratio,

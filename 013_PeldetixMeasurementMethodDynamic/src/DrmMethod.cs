@@ -230,10 +230,10 @@ internal class DrmMethod : TransformerMethodBase
                 h => DrmHandler.NewPeriodicEvent -= h)
             .Select(x => x.EventArgs);
         _drmNewPeriodicSubscriber?.Dispose();
-        // Periodic events of type Unknown are dropped; the others are not sampled, so each slow
-        // event is handled.
+        // Periodic data events are dropped; the others (first and last of a recording) are not
+        // sampled, so each of them is handled.
         _drmNewPeriodicSubscriber = newPeriodicEv
-            .Where(x => x.PeriodicType != DRM_PeriodicType.Unknown)
+            .Where(x => x.PeriodicType != DRM_PeriodicType.Data)
             .ObserveOn(Scheduler.Default) // ensure async execution
             .Subscribe(ProcessNewPeriodicEvent); // Process handler asynchronously
 
@@ -428,7 +428,7 @@ internal class DrmMethod : TransformerMethodBase
             RelaisReverser = WRRelaisReverser.Optimized,
             UuAutoInvert = WRUUAutoInvert.PM_AutoInv_Off,
             TimeOffset =
-                new WRTimeOffset(WRTimeOffset.TimeOffsetSync.Direct, 0.0)
+                new WRTimeOffset(WRTimeOffset.TimeOffsetSync.RX, 0.0)
         };
 
         // The negated flag again means true takes the H-side tap changer data.
@@ -516,7 +516,7 @@ internal class DrmMethod : TransformerMethodBase
                 fastTimes.Pretime, fastTimes.Posttime);
         }
 
-        drmConfig.Probe = DRM_ItRange.ProbeType.Probe_A;
+        drmConfig.Probe = DRM_ItRange.ProbeType.Peldetix_Probe_RCP01;
         drmConfig.DynamicShortCircuit = Settings.DynamicAutoShortcircuit;
         drmConfig.LogFileStream_bin = null;
         // Absolute trigger level is a quarter of the test current, e.g. 8 gives 2.
@@ -554,7 +554,7 @@ internal class DrmMethod : TransformerMethodBase
         {
             LogResultInfo(
                 (FormattableString)
-                    $"### New Result {nameof(DRM)} WREmpty: RelTime_ms={result.RelTime_ms}, Phase='{result.Phase}', Flags='{result.MeasFlgs}', CH1_R={result.CHR_1.R}, CH2_R={result.CHR_2.R}");
+                    $"### New Result {DrmHelpers.Shortname} WREmpty: RelTime_ms={result.RelTime_ms}, Phase='{result.Phase}', Flags='{result.MeasFlgs}', CH1_R={result.CHR_1.R}, CH2_R={result.CHR_2.R}");
 
             // The first result of a run sets the meter label to the energized connection of the
             // selected phase.
@@ -611,9 +611,9 @@ internal class DrmMethod : TransformerMethodBase
     {
         try
         {
-            // Only slow events with a config present announce the current transition as running
+            // Only the first event of a recording, with a config present, announces the current transition as running
             // and send an empty graph for it.
-            if (args.PeriodicType == DRM_PeriodicType.Slow && _drmConfig != null)
+            if (args.PeriodicType == DRM_PeriodicType.First && _drmConfig != null)
             {
                 LogResultInfo(
                     (FormattableString)
@@ -646,7 +646,7 @@ internal class DrmMethod : TransformerMethodBase
         {
             LogResultInfo(
                 (FormattableString)
-                    $"### New Result {nameof(DRM)} record finished: finished={drmResult.LastResult}, tap index: from {drmResult.Result?.Transition.TapFrom} to {drmResult.Result?.Transition.TapTo}, config tap index: from {drmResult.Config.TapChangerTransition.TapFrom} to {drmResult.Config.TapChangerTransition.TapTo}, stats: {drmResult.Stats}");
+                    $"### New Result {DrmHelpers.Shortname} record finished: finished={drmResult.LastResult}, tap index: from {drmResult.Result?.Transition.TapFrom} to {drmResult.Result?.Transition.TapTo}, config tap index: from {drmResult.Config.TapChangerTransition.TapFrom} to {drmResult.Config.TapChangerTransition.TapTo}, stats: {drmResult.Stats}");
             var tasks = new List<Task>();
 
             // The last record closes the streams, resets the announced tap, refreshes all views

@@ -156,7 +156,8 @@ internal class FrslMethod : TransformerMethodBase
 
    protected override async Task ProcessResultAsync(GotResult measurementResult)
    {
-      if (measurementResult is not GotResultTR trResult || string.IsNullOrEmpty(trResult.Phase))
+      // A cleared result only opens a phase; the runs were already reset at the start.
+      if (measurementResult is not GotResultTR trResult || string.IsNullOrEmpty(trResult.Phase) || trResult.MeasFlgs?.bClear == true)
       {
          return;
       }

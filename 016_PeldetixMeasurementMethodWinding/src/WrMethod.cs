@@ -181,6 +181,23 @@ namespace Peldetix.MeasurementMethod.WindingResistance
                 var measMode = wrResult.MeasParameter?.MeasMode;
                 var tasks = new List<Task>();
 
+                // The driver opens every phase of a run with an empty, cleared result: the earlier
+                // reading of that tap and phase is dropped on the measured sides.
+                if (wrResult.MeasFlgs.bClear)
+                {
+                    foreach (bool isHSide in new[] { true, false })
+                    {
+                        bool isMeasured = isHSide ? measMode?.WR_R1valid == true : measMode?.WR_R2valid == true;
+                        if (isMeasured && _resultProvider.SideResultsForConnectionExists(isHSide, _selectedConnection))
+                        {
+                            _resultProvider.GetSideResultsForConnection(isHSide, _selectedConnection).Results
+                                .Remove(WrResult.CreateKey(isHSide ? HSideSelectedTapIndex : XSideSelectedTapIndex, wrResult.Phase));
+                        }
+                    }
+
+                    return;
+                }
+
                 if (wrResult.MeasFlgs.bShow || wrResult.MeasFlgs.bStore)
                 {
                     var results = new List<WrMeasurementResultDto>();

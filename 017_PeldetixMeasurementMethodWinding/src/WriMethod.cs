@@ -142,6 +142,12 @@ internal class WriMethod : TransformerMethodBase
             LogResultInfo($"### New Result WRI: RelTime_ms={wrResult.RelTime_ms}, Phase='{wrResult.Phase}', Flags='{wrResult.MeasFlgs}', Elapsed={wrResult.RelTime_s}");
 
             var tasks = new List<Task>();
+            // The empty, cleared result that opens a run carries no reading.
+            if (wrResult.MeasFlgs.bClear)
+            {
+                return;
+            }
+
             if (wrResult.MeasFlgs.bShow || wrResult.MeasFlgs.bStore)
             {
                 var resultDto = WriHelpers.CreateResult(wrResult);

@@ -155,6 +155,13 @@ namespace Peldetix.MeasurementMethod.WindingResistancePst
 
                 var tasks = new List<Task>();
                 var side = _resultProvider.GetSideResults(_measuredConnection);
+                // The empty, cleared result that opens each phase drops the earlier reading.
+                if (wrResult.MeasFlgs.bClear)
+                {
+                    side?.Results.Remove(WrResult.CreateKey(side.IsHSide ? HSideSelectedTapIndex : XSideSelectedTapIndex, wrResult.Phase));
+                    return;
+                }
+
                 var measMode = wrResult.MeasParameter?.MeasMode;
                 var channel = measMode?.WR_R1valid == true ? wrResult.CHR_1 : measMode?.WR_R2valid == true ? wrResult.CHR_2 : null;
                 if (side != null && channel != null && (wrResult.MeasFlgs.bShow || wrResult.MeasFlgs.bStore))

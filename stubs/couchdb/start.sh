@@ -19,7 +19,9 @@ read -r host port <<< "$host_port"
 
 if ! node -e 'fetch(process.argv[1]).then(r => process.exit(r.ok ? 0 : 1), () => process.exit(1))' "http://$host:$port/"; then
     if [ ! -f node_modules/.package-lock.json ] || [ package-lock.json -nt node_modules/.package-lock.json ]; then
-        npm ci --no-audit --no-fund
+        # No install scripts: leveldown loads its bundled prebuilt binary, and the optional
+        # sqlite3 adapter, which would try to download one, is not used.
+        npm ci --no-audit --no-fund --ignore-scripts
     fi
     mkdir -p "$data_dir"
     nohup node server.js "$host" "$port" "$data_dir" >> "$data_dir/server.log" 2>&1 &

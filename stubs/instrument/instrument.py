@@ -2,17 +2,19 @@
 """Stand-in for the measuring instrument (the device itself cannot be had here).
 
 It sits behind the serial ports the driver (010) opens: socat links a pseudo-terminal at
-/dev/ttyLP0 (command port, `\r`-terminated ASCII commands) and one at /dev/ttyLP2 (fast port
-of the dynamic-resistance recording) to the two unix sockets this program listens on.
+/dev/ttyLP0 (command port, ASCII commands ending in CR) and one at /dev/ttyLP2 (fast port of
+the dynamic-resistance recording) to the two unix sockets this program listens on.
 It answers what the driver sends and no more: identity and system information, status flag
-strings that follow what it was told, setters with status 1, unknown commands with status 7,
-the EEPROM bulk blocks (a persistent store that starts blank: it holds and grants no licence),
-printer bytes (decoded and appended to a file) and measurement values computed from the
-simulated transformer in the settings file (instrument.conf).  Start it with start.sh.
+strings that follow what it was told, setters with status 1, unknown commands with status 7
+(a known command with a value it cannot take: 3), the EEPROM bulk blocks (a persistent store
+that starts blank: it holds and grants no licence), printer bytes (decoded and appended to a
+file), and measurements computed from the simulated transformer in the settings file
+(instrument.conf): winding-resistance charging, results and discharge, transformer ratio and
+impedance readings, the TR test procedures, tap changes, and the fast recording stream.
+Start it with start.sh.
 """
 
 import argparse
-import cmath
 import configparser
 import math
 import os
@@ -676,14 +678,17 @@ class Instrument:
         u2 = path_voltage(self.s.conn[other], w, sense_o[0], sense_o[1]) if sense_o else 0j
         return {"u1": u1, "u2": u2, "i1": i1, "mode": "UU"}
 
-    def tr_result(self):
+    def tr_result(self, code):
+        """TR line of the result poll "tr<filter> <n>": a new result (periods > 0) once per
+        averaging time, n x 100 ms for n < 0, n x 1 s for n > 0."""
         now = self.now()
         f_hz = self.freq_mhz / 1000.0
+        window = -code * 0.1 if code < 0 else max(code, 1) * 1.0
         periods = 0
         flags = self.tr_flags()
-        if self.ac == "on" and now >= self.ramp_end:
-            periods = max(1, int((now - max(self.tr_last_read, self.ramp_end)) * f_hz))
-        self.tr_last_read = now
+        if self.ac == "on" and now >= self.ramp_end + window and now - self.tr_last_read >= window:
+            periods = max(1, int(window * f_hz))
+            self.tr_last_read = now
         m = self.tr_measure() if self.ac == "on" else {"u1": 0j, "u2": 0j, "i1": 0j, "mode": "UU"}
 
         def c(z, rel=2e-5):
@@ -856,8 +861,9 @@ class Instrument:
         # winding-resistance setup
         if word in ("MMODEWR", "wrselt") and args:
             self.mode = args[0]
-            if self.mode.startswith("T") or self.mode in ("idle", "W___"):
+            if not self.wr_mode_active():
                 self.result = None
+                self.wr[1] &= ~(1 << 4)
             return STATUS_OK
         m = re.fullmatch(r"MR([HX])(.*)", cmd)
         if m:
@@ -968,9 +974,9 @@ class Instrument:
         if m:
             self.tr_meas = m.group(1)
             return STATUS_OK
-        m = re.fullmatch(r"tr(\d) (\d+)", cmd)
+        m = re.fullmatch(r"tr(\d) (-?\d+)", cmd)
         if m:
-            return self.tr_result()
+            return self.tr_result(int(m.group(2)))
         m = re.fullmatch(r"tp ?(-?\d+)", cmd)
         if m:
             n = int(m.group(1))
@@ -1015,6 +1021,7 @@ class FastPort:
         self.thread = None
 
     def attach(self, conn):
+        conn.settimeout(1.0)                 # nobody reading the port: drop data, do not block
         with self.lock:
             self.conn = conn
 
@@ -1023,6 +1030,8 @@ class FastPort:
             if self.conn:
                 try:
                     self.conn.sendall(data)
+                except socket.timeout:
+                    pass
                 except OSError:
                     self.conn = None
 
@@ -1095,7 +1104,7 @@ def keep_line_settings(link):
     .NET refuses the open.  A real UART has no such trouble; here the stop-bit setting, which
     means nothing on a pseudo-terminal, is set back to two shortly after each open, so the
     next open has something to change."""
-    fd, target, seen_clear = None, None, False
+    fd, target, seen_clear = None, None, True
     while True:
         try:
             now = os.path.realpath(link)
@@ -1103,6 +1112,7 @@ def keep_line_settings(link):
                 if fd is not None:
                     os.close(fd)
                 fd, target = os.open(link, os.O_RDWR | os.O_NOCTTY | os.O_NONBLOCK), now
+                seen_clear = True                         # a new terminal: set it at once
             attrs = termios.tcgetattr(fd)
             if attrs[2] & termios.CSTOPB:
                 seen_clear = False
@@ -1120,7 +1130,7 @@ def keep_line_settings(link):
                 except OSError:
                     pass
             fd = None
-            time.sleep(0.2)
+            time.sleep(0.01)
 
 
 def serve_command_port(instr, conn, trace):

@@ -42,13 +42,15 @@ fi
 for port in ttyLP0 ttyLP2; do
     if ! alive "$port"; then
         rm -f "/dev/$port"
-        nohup socat "PTY,link=/dev/$port,raw,echo=0,mode=660" "UNIX-CONNECT:$RUN/$port.sock" >>"$RUN/socat-$port.log" 2>&1 &
+        nohup socat "PTY,link=/dev/$port,raw,echo=0,mode=666" "UNIX-CONNECT:$RUN/$port.sock" >>"$RUN/socat-$port.log" 2>&1 &
         echo $! >"$RUN/$port.pid"
     fi
 done
 
+# ready once both links exist and the stand-in looks after their line settings
 i=0
-while [ ! -e /dev/ttyLP0 ] || [ ! -e /dev/ttyLP2 ]; do
+until [ -e /dev/ttyLP0 ] && [ -e /dev/ttyLP2 ] && stty -F /dev/ttyLP0 -a 2>/dev/null | grep -q ' cstopb' \
+      && stty -F /dev/ttyLP2 -a 2>/dev/null | grep -q ' cstopb'; do
     i=$((i + 1)); [ $i -gt 100 ] && { echo "/dev/ttyLP0 did not appear, see $RUN/socat-ttyLP0.log" >&2; exit 1; }
     sleep 0.1
 done

@@ -57,13 +57,29 @@ public class StatusAndResultTests
     }
 
     [Fact]
-    public void WrsWithResetFlag_SendsTheResetCommand()
+    public void WrsWithFailureFlag_SendsTheResetCommandWithThatFlag()
     {
-        // POR (register 0 bit 1) is a reset-class flag: the driver clears it with WXIR.
-        _instrument.WrsFlags = "B@@@@p@@";
+        // IIC fail (register 0 bit 5, '`' = 0x40 | 0x20) is reset-class: the driver answers with
+        // WXIR and the flag string of the flags to clear.
+        _instrument.WrsFlags = "`@@@@p@@";
         Poll<GotResultWR?>("StatusHandler_WR_MAIN", out _);
 
-        Assert.Contains(_port.Commands, c => c.StartsWith("WXIR", StringComparison.Ordinal));
+        Assert.Contains("WXIR,`@@@@@@@", _port.Commands);
+        _instrument.WrsFlags = "@@@@@p@@";
+        Poll<GotResultWR?>("StatusHandler_WR_MAIN", out _);
+    }
+
+    [Fact]
+    public void WrsWithPowerOnReset_OutsideInit_DropsTheConnection()
+    {
+        // POR (register 0 bit 1) after Init means the instrument restarted under the driver.
+        _instrument.WrsFlags = "B@@@@p@@";
+        var ex = Assert.Throws<TargetInvocationException>(() => Poll<GotResultWR?>("StatusHandler_WR_MAIN", out _));
+        Assert.IsType<ExCept.ExcResetMain>(ex.InnerException);
+
+        _instrument.WrsFlags = "@@@@@p@@";
+        Poll<GotResultWR?>("StatusHandler_WR_MAIN", out _);
+        Assert.False(MAtosFlgs.WR_POR.Value);
     }
 
     [Fact]
@@ -107,7 +123,7 @@ public class StatusAndResultTests
     [Fact]
     public void TrResultLine_IsParsedIntoRatioAndAngle()
     {
-        _dc.ActualParameterTR.MeasureTime = new TRMeasureCont("Cont", 1000, 1000, TRTPFilter.TP_No);
+        _dc.ActualParameterTR.MeasureTime = new TRMeasureCont("Cont", 1000, 1000, TRTPFilter.TP_No, SamplingRate: 10);
         _dc.ActualParameterTR.TRMeasureSetup = TRMeasureSetup.TR_H_hl;
         // U2/U1 = 0.1 at +30°: turns ratio 1/cos-part, angle 30°; 50 periods.
         var u = Complex.FromPolarCoordinates(0.1, Math.PI / 6);
@@ -130,7 +146,7 @@ public class StatusAndResultTests
     [Fact]
     public void TrResultLineWithoutRatioMark_IsAnImpedance()
     {
-        _dc.ActualParameterTR.MeasureTime = new TRMeasureCont("Cont", 1000, 1000, TRTPFilter.TP_No);
+        _dc.ActualParameterTR.MeasureTime = new TRMeasureCont("Cont", 1000, 1000, TRTPFilter.TP_No, SamplingRate: 10);
         _dc.ActualParameterTR.TRMeasureSetup = TRMeasureSetup.Imp_H;
         // Admittance 0.5 S: impedance 2 Ohm.
         _instrument.TrLine = string.Join(',', "TR", "1.0", "@@@@@@", "50.0", "10.0", "10.0", "0.01", "0.01", "0.0", "1.0", "0.02",

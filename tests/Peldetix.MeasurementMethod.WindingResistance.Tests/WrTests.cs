@@ -1,3 +1,4 @@
+using Peldetix.Device.Driver.DrabeDex.DeviceControl;
 using Peldetix.Device.Driver.DrabeDex.Devices;
 using Peldetix.MeasurementMethod.Contracts;
 using Peldetix.MeasurementMethod.Dtos;
@@ -16,7 +17,7 @@ public class WrTests
         Id = "testobject:test",
         PhaseCount = 3,
         ReferenceTemperature = 75.0,
-        Windings = [Winding(WindingType.Delta, tapCount: 3), Winding(WindingType.StarNull)]
+        Windings = [Winding(WindingType.Star, tapCount: 3), Winding(WindingType.StarNull)]
     };
 
     private static List<WrTableRow> MeasuredRows(IResultProvider provider)
@@ -85,7 +86,25 @@ public class WrTests
         var rows = MeasuredRows(method.ResultProvider).Where(x => x.WindingIndex == 0).OrderBy(x => x.Phase).ToList();
         Assert.Equal(3, rows.Count);
         // Mean 1.05: A and B deviate by -4.8 %, C by +9.5 %; the default limit is 2 %.
+        Assert.Equal(-0.05 / 1.05, rows[0].ActualPhDeviation!.Value, 9);
+        Assert.Equal(0.10 / 1.05, rows[2].ActualPhDeviation!.Value, 9);
         Assert.All(rows, x => Assert.False(x.ActualPhDeviationPassed));
-        Assert.True(rows[2].ActualPhDeviation > rows[0].ActualPhDeviation);
+    }
+
+    [Fact]
+    public async Task ARemeasuredPhaseDropsItsEarlierReadingWhenTheDriverClearsIt()
+    {
+        var control = new RecordingControl(LicenseOption.Firmware);
+        var info = CreateMeasurementInfo(WrFactory.Instance, new PowerTransformerMethodInfo(CreateTransformer(), 0, 1), control.GetValidOptions());
+        var method = await CreateMethodAsync(WrFactory.Instance, info, control);
+
+        method.ProcessResult(WrResult("A", mAtosMeasMode.H_h_, 1.00, 0, 20.0));
+        // A new run over phases A and B opens each with an empty, cleared result.
+        method.ProcessResult(new GotResultWREmpty { Phase = "A", MeasFlgs = new mAtosMeasurementFlgs { bClear = true, bStore = true }, MeasParameter = new WRMeasureParameter { MeasMode = mAtosMeasMode.H_h_ } });
+        method.ProcessResult(WrResult("B", mAtosMeasMode.H_h_, 1.02, 0, 20.0));
+        await control.WaitForMessageAsync<WrMeasurementResultDto>("WrResult", 2);
+
+        var row = Assert.Single(MeasuredRows(method.ResultProvider));
+        Assert.Equal(("B", 1.02), (row.Phase, row.ActualResistance!.Value));
     }
 }

@@ -31,7 +31,13 @@ public class RepositoryServiceTests : IClassFixture<CouchDbFixture>
 
     private static TemplateModel CreateTemplate(string name, DateTimeOffset timestamp)
     {
-        var template = new TemplateModel { Name = name, TestObject = new AutoTransformerModel { Name = "Auto " + name } };
+        var testObject = new AutoTransformerModel
+        {
+            Name = "Auto " + name,
+            // A tap whose voltage is not known is stored as NaN.
+            Windings = [new TransformerWinding { Taps = [new TransformerTap(TransformerTap.Unknown)] }]
+        };
+        var template = new TemplateModel { Name = name, TestObject = testObject };
         template.InitializeDocumentBaseFields(RepositoryHelpers.CreateTemplateDocumentId(timestamp), timestamp);
         return template;
     }
@@ -49,7 +55,9 @@ public class RepositoryServiceTests : IClassFixture<CouchDbFixture>
         var readBack = await _couchDb.CreateService().GetDocumentAsync<TemplateModel>(template.Id);
         Assert.Equal("First", readBack.Name);
         Assert.Equal(firstRevision, readBack.Revision);
-        Assert.Equal("Auto First", Assert.IsType<AutoTransformerModel>(readBack.TestObject).Name);
+        var readTestObject = Assert.IsType<AutoTransformerModel>(readBack.TestObject);
+        Assert.Equal("Auto First", readTestObject.Name);
+        Assert.True(double.IsNaN(readTestObject.Windings[0].Taps[0].RatedVoltage!.Value));
 
         readBack.Name = "Renamed";
         var secondRevision = await repository.PutDocumentAsync(readBack);

@@ -30,7 +30,7 @@ namespace Peldetix.MeasurementMethod.WindingResistanceAuto.DbModels
         public bool ChargeHSide { get; set; } = true;
         public double TestCurrent { get; set; } = 1.0;
         public string StabilityCondition { get; set; } = "0.1%/5s";
-        public double MaximumDeviation { get; set; } = 2.0;
+        public double MaximumDeviation { get; set; } = 0.02;
         public TemperatureSettings TemperatureSettings { get; set; } = new();
     }
 }

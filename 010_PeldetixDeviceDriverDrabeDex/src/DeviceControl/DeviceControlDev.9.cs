@@ -631,7 +631,7 @@ public partial class DeviceControlDev : IDisposable, IDeviceControl
 
 			switch (demagData.Header.Mode.Mode)
 			{
-				case DemagMode.CycleB0_R1R2:
+				case DemagMode.PrimFlux:
 					LogMessage(
 						$"MessenWR_Demag({demagData.Header.Mode.Caption}- {demagData.Header.Steps.Caption}) {demagData.Header.StartCurrent:F2}A");
 					var skip12 = demagData.Header.Mode.Skip_Cycle_12;

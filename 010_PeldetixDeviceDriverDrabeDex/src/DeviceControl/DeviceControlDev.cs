@@ -833,8 +833,8 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
         public event EventHandler<NewSettingsEventArgs> EventNewSettings;
 
         /// <summary>
-        /// Drains the queue completely and skips null entries. Each parameter is offered to both
-        /// the TR and the WR setters.
+        /// Drains the queue completely and skips null entries. Each parameter is offered to the
+        /// TR setter first, and to the WR setter when the TR setter does not handle it.
         /// </summary>
         private void SetAllParameter()
         {
@@ -843,8 +843,8 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 var para = NewParameter.Dequeue();
                 if (para != null)
                 {
-                    SetParameterTR(para);
-                    SetParameterWR(para);
+                    if (!SetParameterTR(para, false))
+                        SetParameterWR(para);
                 }
             }
         }

@@ -54,8 +54,8 @@ public class SmoothHXChargeX {
   /// <param name="results">aktuelle Messergebnisse</param>
   /// <returns>True sobald der Strom fließt und der Nennstrom vorgegeben wird</returns>
   public static bool Ramp(GotResultWR results) {
-    // Step 1 waits for more than 0.05 A to flow before the full test current is set; it returns
-    // true only on that transition.
+    // Step 1 waits for more than 0.05 A to flow before the full test current is set; from then
+    // on it returns true.
     var Iout = _dc.ResultStatus.Status['L'].Iout;
     switch (SubState) {
       case 1: 
@@ -91,7 +91,7 @@ public class SmoothHXChargeX {
             }, true);
           }
         }
-        break;
+        return true;
     }
 
     return false;

@@ -5,7 +5,6 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
     /// </summary>
     public enum DemagMode
     {
-        CycleB0_R1R2,
         PrimFlux,
         Symmetrical,
     }

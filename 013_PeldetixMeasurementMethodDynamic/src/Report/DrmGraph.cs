@@ -283,9 +283,9 @@ internal static class DrmGraph
             if (attachment is not null)
             {
                 var dataType = useSlowData ? DrmDataType.DrmSlow : DrmDataType.DrmFast;
-                // Level curves are requested with yMaxLimit 1, the same upper value as the empty Y
+                // Level curves are requested with level100Percent 1, the same upper value as the empty Y
                 // range of this percent axis.
-                serie.Points = resultProvider.GetOrCreateCachedSerie(dataType, attachment, yMaxLimit: 1);
+                serie.Points = resultProvider.GetOrCreateCachedSerie(dataType, attachment, level100Percent: 1);
                 xRange.UpdateMinMax(serie.Points.Select(point => point.X));
                 yRange.UpdateMinMax(serie.Points.Select(point => point.Y??float.NaN));
             }
@@ -551,8 +551,8 @@ internal static class DrmGraph
             var attachment = resultProvider.GetAttachment(result);
             if (attachment?.Drm is not null)
             {
-                // Curves are capped with yMaxLimit 1 as in the all-taps graph.
-                serie.Points = resultProvider.GetOrCreateCachedSerie(DrmDataType.DrmFast, attachment, yMaxLimit: 1);
+                // Curves are capped with level100Percent 1 as in the all-taps graph.
+                serie.Points = resultProvider.GetOrCreateCachedSerie(DrmDataType.DrmFast, attachment, level100Percent: 1);
                 xRange.UpdateMinMax(serie.Points.Select(point => point.X));
                 yRange.UpdateMinMax(serie.Points.Select(point => point.Y ?? float.NaN));
             }
@@ -633,8 +633,8 @@ internal static class DrmGraph
             var attachment = resultProvider.GetAttachment(result);
             if (attachment?.Resistance is not null)
             {
-                // The resistance curve is requested with yMaxLimit 1.
-                serie.Points = resultProvider.GetOrCreateCachedSerie(DrmDataType.Resistance, attachment, yMaxLimit: 1);
+                // The resistance curve is requested with level100Percent 1.
+                serie.Points = resultProvider.GetOrCreateCachedSerie(DrmDataType.Resistance, attachment, level100Percent: 1);
                 xRange.UpdateMinMax(serie.Points.Select(point => point.X));
                 yRange.UpdateMinMax(serie.Points.Select(point => point.Y ?? Single.NaN));
             }
@@ -838,8 +838,8 @@ internal static class DrmGraph
             var attachment = resultProvider.GetAttachment(result);
             if (attachment?.DrmSlow is not null)
             {
-                // The slow DRM curve is capped with yMaxLimit 1 for the percent axis.
-                serieDrm.Points = resultProvider.GetOrCreateCachedSerie(DrmDataType.DrmSlow, attachment, yMaxLimit: 1);
+                // The slow DRM curve is capped with level100Percent 1 for the percent axis.
+                serieDrm.Points = resultProvider.GetOrCreateCachedSerie(DrmDataType.DrmSlow, attachment, level100Percent: 1);
                 xRange.UpdateMinMax(serieDrm.Points.Select(point => point.X));
                 yRangeDrm.UpdateMinMax(serieDrm.Points.Select(point => point.Y ?? float.NaN));
             }

@@ -7,6 +7,7 @@
  * non-empty.
  */
 using Peldetix.MeasurementMethod.DynamicResistanceMeasurement.Dtos;
+using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.MeasurementMethod.Report;
 using Peldetix.Service.Models;
 using System;

@@ -31,9 +31,9 @@ namespace Peldetix.MeasurementMethod.WindingResistance.DbModels
         /// </summary>
         public string StabilityCondition { get; set; } = "0.1%/5s";
         /// <summary>
-        /// Allowed deviation of a phase from the mean of its tap, in percent.
+        /// Allowed deviation of a phase from the mean of its tap, as a fraction (0.02 is 2 %).
         /// </summary>
-        public double MaximumDeviation { get; set; } = 2.0;
+        public double MaximumDeviation { get; set; } = 0.02;
         public TemperatureSettings TemperatureSettings { get; set; } = new();
     }
 }

@@ -283,7 +283,7 @@ public class ImportExportService : IImportExportService
 
     private static ReportMethodParameters GetOrCreateMethodParameters(ReportParameters reportParameters, string methodShortName)
     {
-        if (reportParameters.MethodParameters.TryGetValue(methodShortName, out var methodParameters) || methodParameters == null)
+        if (!reportParameters.MethodParameters.TryGetValue(methodShortName, out var methodParameters) || methodParameters == null)
         {
             methodParameters = new ReportMethodParameters();
             reportParameters.MethodParameters[methodShortName] = methodParameters;

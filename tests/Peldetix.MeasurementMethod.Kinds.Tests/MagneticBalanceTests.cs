@@ -1,0 +1,76 @@
+using System.Numerics;
+using Peldetix.Device.Driver.DrabeDex.DeviceControl;
+using Peldetix.MeasurementMethod.MagneticBalance;
+using Peldetix.MeasurementMethod.MagneticBalance.DbModels;
+using Peldetix.MeasurementMethod.MagneticBalance.Dtos;
+using Peldetix.TestObject.DbModels;
+using static Peldetix.MeasurementMethod.Kinds.Tests.KindHarness;
+
+namespace Peldetix.MeasurementMethod.Kinds.Tests;
+
+public class MagneticBalanceTests
+{
+    private static GotResultTR PairResult(string phase, double relativeVoltage, bool last = false) => new()
+    {
+        ACMode = GotResultTR.eACMode.RatioMagBal,
+        Phase = phase,
+        MeasFlgs = new mAtosMeasurementFlgs { bShow = true, bStore = true, bLast = last },
+        U1 = new Complex(10.0, 0),
+        U2 = new Complex(10.0 * relativeVoltage, 0),
+        U2_U1 = new Complex(relativeVoltage, 0),
+        Itavg = 0.02
+    };
+
+    private static async Task<(TestObjectMethodBase Method, MeasurementInfo Info, RecordingControl Control)> CreateAsync()
+    {
+        var control = new RecordingControl();
+        var info = CreateMeasurementInfo(MbFactory.Instance, Transformer(Winding(WindingType.Star), Winding(WindingType.Star)));
+        var method = await CreateMethodAsync(MbFactory.Instance, info, control);
+        return (method, info, control);
+    }
+
+    [Fact]
+    public async Task PairReadingsFillTheTableAndTheImbalanceOfOppositePairs()
+    {
+        var (method, info, control) = await CreateAsync();
+        Assert.True(await method.UpdateSettingsAsync(new MbSettingsUpdateDto { Settings = new MbMethodSettings { Voltage = 40, Frequency = 60 } }));
+
+        method.ProcessResult(PairResult("A.B", 0.4));
+        method.ProcessResult(PairResult("A.C", 0.6));
+        method.ProcessResult(PairResult("B.A", 0.5));
+        method.ProcessResult(PairResult("B.C", 0.5));
+        method.ProcessResult(PairResult("C.A", 0.3));
+        method.ProcessResult(PairResult("C.B", 0.7, last: true));
+        await control.WaitForMessageAsync<MbMeasurementResultDto>("MbResult", 6);
+
+        var model = (MbMethodModel)info.MeasurementMethod;
+        Assert.Equal(40, model.Settings.Voltage);
+        // Six measured pairs of six; the diagonal reference cells are no tests.
+        Assert.Equal((6, 6), (model.TestCount, model.TestsCompleted));
+
+        var table = (MbTableData)GetTable(method.ResultProvider, "MB-Table");
+        // |(AC - CA) / (AC + CA)| = 0.3 / 0.9, |(BA - BC) / (BA + BC)| = 0, |(AB - CB) / (AB + CB)| = 0.3 / 1.1
+        Assert.Equal((0.3 / 0.9 + 0 + 0.3 / 1.1) / 3, table.TCI, 9);
+        Assert.Equal(["A", "B", "C"], table.Rows.Select(x => x.Phase));
+        Assert.Equal([1.0, 0.4, 0.6], table.Rows[0].VoltageRelatives.Select(x => x!.Value));
+        Assert.Equal([0.3, 0.7, 1.0], table.Rows[2].VoltageRelatives.Select(x => x!.Value));
+        Assert.Equal([5.0, 10.0, 5.0], table.Rows[1].Voltages.Select(x => x!.Value));
+    }
+
+    [Fact]
+    public async Task ANewVoltageIsRefusedWhileResultsExistUntilTheyAreDeleted()
+    {
+        var (method, info, control) = await CreateAsync();
+        method.ProcessResult(PairResult("A.B", 0.4, last: true));
+        await control.WaitForMessageAsync<MbMeasurementResultDto>("MbResult");
+
+        var newSettings = new MbMethodSettings { Voltage = 40, Frequency = 55 };
+        Assert.False(await method.UpdateSettingsAsync(new MbSettingsUpdateDto { Settings = newSettings }));
+        Assert.Equal(10, ((MbMethodModel)info.MeasurementMethod).Settings.Voltage);
+
+        Assert.True(await method.UpdateSettingsAsync(new MbSettingsUpdateDto { Settings = newSettings, DeleteExistingResults = true }));
+        var table = (MbTableData)GetTable(method.ResultProvider, "MB-Table");
+        Assert.All(table.Rows, row => Assert.All(row.VoltageRelatives, Assert.Null));
+        Assert.Equal((40.0, 0), (((MbMethodModel)info.MeasurementMethod).Settings.Voltage, info.MeasurementMethod.TestsCompleted));
+    }
+}
