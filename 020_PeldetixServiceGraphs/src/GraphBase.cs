@@ -58,7 +58,7 @@ public class GraphBase
         // X Axis
         Axis xAxis;
 
-        // Text values are drawn on a category axis, where each label index is one position along
+        // Category values are drawn on a category axis, where each label index is one position along
         // the axis.
         if (data.XAxis.ValueType == AxisValueType.Category)
         {

@@ -93,6 +93,41 @@ internal sealed class DefaultConfiguration : IConfigurationService
     public Task SetConfigurationAsync<T>(string name, T value, bool save = true) => Task.CompletedTask;
 }
 
+/// <summary>
+/// The attachments document of one measurement, kept in memory: each write moves the revision on.
+/// </summary>
+internal sealed class MemoryAttachmentProvider : IAttachmentProvider
+{
+    private readonly ConcurrentDictionary<string, object?> _attachments = new();
+    private int _revision;
+
+    private string NextRevision() => $"{Interlocked.Increment(ref _revision)}-test";
+
+    public Task<string> GetAttachmentsRevisionAsync(string attachmentsId) => Task.FromResult($"{_revision}-test");
+    public Task<AttachmentsDocument?> GetAttachmentsWithDataAsync(string attachmentsId) => Task.FromResult<AttachmentsDocument?>(null);
+    public Task<string> SaveAttachmentsAsync(AttachmentsDocument attachments) => Task.FromResult(NextRevision());
+    public Task<T?> GetAttachmentAsync<T>(string attachmentsId, string attachmentName) =>
+        Task.FromResult(_attachments.TryGetValue(attachmentName, out var value) ? (T?)value : default);
+
+    public Task<string> SaveAttachmentAsync<T>(string attachmentsId, string attachmentName, string attachmentsRevision, T? value)
+    {
+        _attachments[attachmentName] = value;
+        return Task.FromResult(NextRevision());
+    }
+
+    public Task<string> DeleteAttachmentAsync(string attachmentsId, string attachmentName, string attachmentsRevision)
+    {
+        _attachments.TryRemove(attachmentName, out _);
+        return Task.FromResult(NextRevision());
+    }
+
+    public Task<string> ClearAllAttachmentAsync(string attachmentsId, string attachmentsRevision)
+    {
+        _attachments.Clear();
+        return Task.FromResult(NextRevision());
+    }
+}
+
 internal static class KindHarness
 {
     public static TransformerTap[] Taps(params double[] ratedVoltages) =>
@@ -130,7 +165,7 @@ internal static class KindHarness
     /// <summary>
     /// Builds the method from the factory's method type with the services its constructor asks for.
     /// </summary>
-    public static async Task<TestObjectMethodBase> CreateMethodAsync(IMeasurementMethodFactory factory, MeasurementInfo info, RecordingControl control, IMeterService? meterService = null)
+    public static async Task<TestObjectMethodBase> CreateMethodAsync(IMeasurementMethodFactory factory, MeasurementInfo info, RecordingControl control, IMeterService? meterService = null, IAttachmentProvider? attachmentProvider = null)
     {
         var constructor = factory.MeasurementMethodType.GetConstructors().Single();
         var arguments = constructor.GetParameters().Select(parameter => parameter.ParameterType switch
@@ -138,6 +173,7 @@ internal static class KindHarness
             { } t when t == typeof(IMeasurementControl) => control,
             { } t when t == typeof(IMeterService) => meterService ?? new RecordingMeterService(),
             { } t when t == typeof(IConfigurationService) => new DefaultConfiguration(),
+            { } t when t == typeof(IAttachmentProvider) => attachmentProvider ?? new MemoryAttachmentProvider(),
             { IsGenericType: true } t when t.GetGenericTypeDefinition() == typeof(ILogger<>) =>
                 Activator.CreateInstance(typeof(NullLogger<>).MakeGenericType(t.GetGenericArguments())),
             var t => throw new InvalidOperationException($"No service {t}.")

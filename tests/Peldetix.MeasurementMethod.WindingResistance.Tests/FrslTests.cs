@@ -12,8 +12,7 @@ namespace Peldetix.MeasurementMethod.WindingResistance.Tests;
 
 public class FrslTests
 {
-    [Fact]
-    public async Task SweepResultIsStoredPerFrequencyWithInductanceAndCorrectedResistance()
+    private static async Task<(RecordingControl, TestObjectMethodBase)> MeasureAsync()
     {
         var control = new RecordingControl(LicenseOption.FrequencyResponseOfStrayLosses);
         var transformer = new PowerTransformerModel
@@ -40,6 +39,13 @@ public class FrslTests
         };
         method.ProcessResult(sweepResult);
         await control.WaitForMessageAsync<FrslMeasurementResultDto>("FrslResult");
+        return (control, method);
+    }
+
+    [Fact]
+    public async Task SweepResultIsStoredPerFrequencyWithInductanceAndCorrectedResistance()
+    {
+        var (_, method) = await MeasureAsync();
 
         var table = (FrslTableDataDto)GetTable(method.ResultProvider, "FRSL-Table");
         var row = Assert.Single(table.Rows, x => x.Timestamp != null);
@@ -50,5 +56,21 @@ public class FrslTests
         Assert.Equal(2.0 * 309.5 / 254.5, row.CorrectedAcResistance!.Value, 9);
         // The other frequencies of the phase stay in the table, not yet measured.
         Assert.Equal(14, table.Rows.Count(x => x.Phase == "A"));
+    }
+
+    [Fact]
+    public async Task ReportAndThermalPrintCarryTheSweepResult()
+    {
+        var (_, method) = await MeasureAsync();
+
+        var report = (Peldetix.MeasurementMethod.FrequencyResponseOfStrayLosses.Report.ReportFrslMeasurement)method.ResultProvider
+            .GetMeasurementReportCreator([new(), new()]).CreateReportMeasurements(skipEmptyResults: true, onlyGraphs: [], parameters: null);
+        var result = Assert.Single(report.Results);
+        Assert.Equal(("A", "50", "2"), (result.Phase, result.TestFrequency, result.AcResistance));
+
+        var printer = new RecordingPrinter();
+        method.PrintActualView(printer);
+        Assert.Contains(printer.Lines, x => x.Contains("Hz") && x.Contains("15/20/25"));
+        Assert.Contains(printer.Lines, x => x.Contains(" A ") && x.Contains("50"));
     }
 }

@@ -5,6 +5,9 @@
  * controller that records hub messages and saved documents in memory.
  */
 using System.Collections.Concurrent;
+using System.Drawing;
+using System.Text;
+using Peldetix.Device.Driver.Lib.Printer;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -166,4 +169,29 @@ internal static class MethodHarness
         view.Generate!(CancellationToken.None);
         return view.TableData!;
     }
+}
+
+/// <summary>
+/// Keeps what a thermal print writes, line by line.
+/// </summary>
+internal sealed class RecordingPrinter : IPrinter
+{
+    private readonly StringBuilder _line = new();
+
+    public List<string> Lines { get; } = [];
+    public int CharsPerLine { get; private set; } = 32;
+
+    public void Reset() => _line.Clear();
+    public void Write(string text) => _line.Append(text);
+    public void NL()
+    {
+        Lines.Add(_line.ToString());
+        _line.Clear();
+    }
+
+    public void SetFont(PrinterFont font) => CharsPerLine = font == PrinterFont.Chars42 ? 42 : 32;
+    public void SetAlign(TextHorAlign align) { }
+    public void WriteBitmap(Bitmap bitmap) { }
+    public void WriteBitmap(Bitmap bitmap, BitmapScale scale, BitmapRotation rotation) { }
+    public void FF() => NL();
 }

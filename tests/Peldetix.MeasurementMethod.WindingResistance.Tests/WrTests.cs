@@ -2,7 +2,9 @@ using Peldetix.Device.Driver.DrabeDex.DeviceControl;
 using Peldetix.Device.Driver.DrabeDex.Devices;
 using Peldetix.MeasurementMethod.Contracts;
 using Peldetix.MeasurementMethod.Dtos;
+using Peldetix.MeasurementMethod.Report;
 using Peldetix.MeasurementMethod.WindingResistance.Dtos;
+using Peldetix.MeasurementMethod.WindingResistance.Report;
 using Peldetix.TestObject.DbModels;
 using Peldetix.TestObject.PowerTransformer;
 using Peldetix.TestObject.PowerTransformer.DbModels;
@@ -106,5 +108,25 @@ public class WrTests
 
         var row = Assert.Single(MeasuredRows(method.ResultProvider));
         Assert.Equal(("B", 1.02), (row.Phase, row.ActualResistance!.Value));
+    }
+
+    [Fact]
+    public async Task ReportAndThermalPrintOfTheViewCarryTheMeasuredResistance()
+    {
+        var control = new RecordingControl(LicenseOption.Firmware);
+        var info = CreateMeasurementInfo(WrFactory.Instance, new PowerTransformerMethodInfo(CreateTransformer(), 0, 1), control.GetValidOptions());
+        var method = await CreateMethodAsync(WrFactory.Instance, info, control);
+        method.ProcessResult(WrResult("A", mAtosMeasMode.HLhl, 1.2345, 0.0123, 20.0));
+        await control.WaitForMessageAsync<WrMeasurementResultDto>("WrResult", 2);
+
+        var report = (ReportWrMeasurement)method.ResultProvider.GetMeasurementReportCreator([new ReportWindingInfo(), new ReportWindingInfo()])
+            .CreateReportMeasurements(skipEmptyResults: true, onlyGraphs: [], parameters: null);
+        // The measured tap is reported with all its phases, unmeasured ones empty.
+        Assert.Equal(new[] { "1.2345", "", "", "0.0123", "", "" }, report.SideResults.SelectMany(x => x.Results).Select(x => x.ActualResistance));
+
+        var printer = new RecordingPrinter();
+        method.PrintActualView(printer);
+        Assert.Contains(printer.Lines, x => x.Contains("1.2345"));
+        Assert.Contains(printer.Lines, x => x.Contains("0.0123"));
     }
 }

@@ -5,8 +5,7 @@ namespace Peldetix.Services.Tests;
 
 public class GraphCreatorTests
 {
-    [Fact]
-    public void StandardGraphIsExportedAsJpeg()
+    private static GraphData CreateLineGraphData()
     {
         var data = new GraphData { Title = "Resistance", GraphType = "Test-Graph" };
         data.XAxis.Label = "Time [s]";
@@ -19,13 +18,29 @@ public class GraphCreatorTests
         for (var x = 0; x <= 10; x++)
             serie.Points.Add(new GraphPoint(x, 0.1f + x * 0.04f));
         data.Series.Add(serie);
+        return data;
+    }
 
-        var graph = GraphCreator.CreateStandardGraph(data);
+    [Fact]
+    public void StandardGraphIsExportedAsJpeg()
+    {
+        var graph = GraphCreator.CreateStandardGraph(CreateLineGraphData());
 
         Assert.Equal("Test-Graph", graph.Type);
         Assert.True(graph.Data.Length > 1000);
         // JPEG files start with FF D8 FF.
         Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, graph.Data.Take(3).ToArray());
+    }
+
+    [Fact]
+    public void ThermalPrintGraphIsAPngOfThePrinterSize()
+    {
+        var graph = GraphCreator.CreateStandardThermalPrintGraph(CreateLineGraphData(), 640, 384);
+
+        // PNG files start with 89 'P' 'N' 'G'; the width and height follow in the header.
+        Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, graph.Data.Take(4).ToArray());
+        Assert.Equal(640, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(graph.Data.AsSpan(16, 4)));
+        Assert.Equal(384, System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(graph.Data.AsSpan(20, 4)));
     }
 
     [Fact]

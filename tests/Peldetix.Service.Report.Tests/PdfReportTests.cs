@@ -1,0 +1,129 @@
+/*
+ * The PDF report of a stored inspection, built the way ImportExportService.GeneratePdfAsync builds
+ * it: the stored documents are read as the repository hands them over, each measurement's result
+ * provider is made and loaded as the measurement server factory does, ReportDataConverter turns
+ * them into ReportData and ReportService renders it. The PDF is read back with PdfPig.
+ */
+using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
+using Peldetix.Measurement.DbModels;
+using Peldetix.Measurement.Factory;
+using Peldetix.MeasurementMethod.DbModels;
+using Peldetix.Service.Models;
+using Peldetix.Service.Report.Data;
+using Peldetix.TestObject.DbModels;
+using UglyToad.PdfPig;
+
+namespace Peldetix.Service.Report.Tests;
+
+public class PdfReportTests
+{
+    private const string TestObjectJson = """
+        {
+          "_id": "testobject:t1", "kind": "PowerTransformer", "name": "T-Report-7", "configuration": "Dyn5",
+          "manufacturer": "ACME", "serialNumber": "SN-4711", "phaseCount": 3, "maxRatedPower": 630,
+          "referenceTemperature": 75,
+          "namingScheme": { "name": "IEC", "primary": ["1U","1V","1W","1N"], "secondary": ["2U","2V","2W","2N"], "tertiary": ["3U","3V","3W","3N"] },
+          "windings": [
+            { "enabled": true, "windingType": "Delta", "phaseDisplacement": 0, "temperatureCoefficient": 234.5,
+              "taps": [ { "label": "1", "ratedVoltage": 10500 }, { "label": "2", "ratedVoltage": 10000 } ],
+              "tapChanger": { "type": "OnLoad" } },
+            { "enabled": true, "windingType": "StarNull", "phaseDisplacement": 5, "temperatureCoefficient": 234.5,
+              "taps": [ { "label": "1", "ratedVoltage": 400 } ] }
+          ],
+          "inspectionIds": ["testobject:t1.inspection:1"]
+        }
+        """;
+
+    private const string InspectionJson = """
+        {
+          "_id": "testobject:t1.inspection:1", "name": "Commissioning", "weather": "Sunny",
+          "deviceType": "DX", "deviceSerialNumber": "123-456",
+          "testPlans": [ { "hSideWindingIndex": 0, "xSideWindingIndex": 1, "measurements": [
+            { "kind": "MB", "title": "Magnetic balance", "resultsId": "testobject:t1.inspection:1.results_mb_1",
+              "testCount": 6, "testsCompleted": 6, "settings": { "voltage": 40, "frequency": 50 } },
+            { "kind": "Demagnetization", "title": "Demagnetization", "resultsId": "testobject:t1.inspection:1.results_demag_1",
+              "testCount": 1, "testsCompleted": 1 }
+          ] } ]
+        }
+        """;
+
+    private const string MbResultsJson = """
+        {
+          "_id": "testobject:t1.inspection:1.results_mb_1", "kind": "MB", "tci": 0.05,
+          "results": {
+            "A.B": { "iTest": 0.02, "voltage100": 40, "voltage": 16.4, "voltageRelative": 0.41 },
+            "A.C": { "iTest": 0.02, "voltage100": 40, "voltage": 23.6, "voltageRelative": 0.59 },
+            "B.A": { "iTest": 0.02, "voltage100": 40, "voltage": 20.0, "voltageRelative": 0.5 },
+            "B.C": { "iTest": 0.02, "voltage100": 40, "voltage": 20.0, "voltageRelative": 0.5 },
+            "C.A": { "iTest": 0.02, "voltage100": 40, "voltage": 12.0, "voltageRelative": 0.3 },
+            "C.B": { "iTest": 0.02, "voltage100": 40, "voltage": 28.0, "voltageRelative": 0.7 }
+          }
+        }
+        """;
+
+    private const string DemagResultsJson = """
+        {
+          "_id": "testobject:t1.inspection:1.results_demag_1", "kind": "Demagnetization",
+          "lastResult": { "phase": "B", "totalCycles": 12, "cycleNr": 12, "maximalFlux": 1.2345,
+                          "maximalRemanentFlux": 0.4321, "initialRemanentFlux": 0.8, "finalRemanentFlux": 0.02 }
+        }
+        """;
+
+    private static readonly Lazy<bool> FactoryInitialized = new(() =>
+    {
+        MeasurementFactory.Initialize();
+        return true;
+    });
+
+    private static T Stored<T>(string json) =>
+        JsonSerializer.Deserialize<T>(json, ModelSerialization.DefaultJsonSerializerOptions)!;
+
+    /// <summary>
+    /// GeneratePdfAsync's steps with every measurement of the inspection printed; the parameters
+    /// are handed in so a test can set page flags the way GeneratePdfAsync does.
+    /// </summary>
+    private static async Task<List<string>> RenderAsync(ReportParameters parameters)
+    {
+        _ = FactoryInitialized.Value;
+        var testObject = Stored<TestObjectModel>(TestObjectJson);
+        var inspection = Stored<InspectionModel>(InspectionJson);
+        var storedResults = new[] { Stored<MeasurementResultBase>(MbResultsJson), Stored<MeasurementResultBase>(DemagResultsJson) };
+
+        var reportData = new ReportData { Parameters = parameters };
+        var converter = new ReportDataConverter(parameters, testObject, inspection);
+        reportData.TestObject = converter.ConvertTestObject();
+        reportData.Inspection = converter.ConvertInspection();
+        for (var index = 0; index < storedResults.Length; index++)
+        {
+            var info = MeasurementFactory.CreateMeasurementInfo(testObject, inspection, 0, index);
+            var resultProvider = MethodFactory.CreateResultProviderType(info.MeasurementMethod.Kind, NullLogger.Instance);
+            resultProvider.Initialize(info);
+            resultProvider.SetResults(storedResults[index]);
+            var reportMeasurement = converter.ConvertMeasurement(resultProvider, false, null, new ParametersDictionary());
+            Assert.NotNull(reportMeasurement);
+            reportData.Inspection.AddMeasurement(reportMeasurement);
+        }
+
+        using var stream = new MemoryStream();
+        await new ReportService().GeneratePdfReportAsync(stream, reportData);
+
+        using var pdf = PdfDocument.Open(stream.ToArray());
+        return pdf.GetPages().SelectMany(page => page.GetWords()).Select(word => word.Text).ToList();
+    }
+
+    [Fact]
+    public async Task PdfOfAnInspectionHoldsTheTestObjectAndAResultOfEachKind()
+    {
+        var words = await RenderAsync(new ReportParameters());
+
+        Assert.Contains("T-Report-7", words);
+        Assert.Contains("SN-4711", words);
+        Assert.Contains("Commissioning", words);
+        // Magnetic balance: the relative voltage of pair A.B and the setting; demagnetization:
+        // the maximal flux of the last result.
+        Assert.Contains("0.410", words);
+        Assert.Contains("40V", words);
+        Assert.Contains("1.2345", words);
+    }
+}
