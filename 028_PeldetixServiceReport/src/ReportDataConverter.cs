@@ -13,6 +13,7 @@ using Peldetix.MeasurementMethod.Contracts;
 using Peldetix.MeasurementMethod.Report;
 using Peldetix.Service.Models;
 using Peldetix.Service.Report.Data;
+using Peldetix.TestObject;
 using Peldetix.TestObject.DbModels;
 
 namespace Peldetix.Service.Report;
@@ -33,24 +34,42 @@ public class ReportDataConverter
 
     public ReportTestObject ConvertTestObject()
     {
-        var transformer = _testObject as TransformerModel;
-        return new ReportTestObject
+        var reportTestObject = new ReportTestObject
         {
             Name = _testObject.Name,
             Kind = _testObject.Kind.ToString(),
             Configuration = _testObject.Configuration,
             Manufacturer = _testObject.Manufacturer ?? string.Empty,
             Model = _testObject.Model ?? string.Empty,
-            SerialNumber = _testObject.SerialNumber ?? string.Empty,
             YearBuilt = _testObject.YearBuilt ?? string.Empty,
+            SerialNumber = _testObject.SerialNumber ?? string.Empty,
             Location = _testObject.Location ?? string.Empty,
-            Remarks = _testObject.Remarks ?? string.Empty,
-            MaxRatedPower = transformer?.MaxRatedPower.RatedPowerToString(true) ?? string.Empty,
-            // Only enabled windings belong on the nameplate.
-            Windings = _windingInfos
-                .Where(x => transformer != null && transformer.Windings[x.Index].Enabled)
-                .ToList()
+            Remarks = _testObject.Remarks ?? string.Empty
         };
+
+        if (_testObject is TransformerModel transformer)
+        {
+            reportTestObject.PhaseCount = transformer.PhaseCount.ToString(FormatHelpers.FormatProvider);
+            reportTestObject.MaxRatedPower = transformer.MaxRatedPower.RatedPowerToString(true);
+            reportTestObject.ReferenceTemperature = transformer.ReferenceTemperature.FormatTemperatureWithUnit();
+            // Only enabled windings belong on the nameplate; the first of them is the primary,
+            // as in the configuration name.
+            reportTestObject.Windings = transformer.Windings
+                .Select((winding, index) => (Winding: winding, Index: index))
+                .Where(x => x.Winding.Enabled)
+                .Select((x, position) => new ReportTestObjectWinding
+                {
+                    Name = _windingInfos[x.Index].NameLong,
+                    WindingType = x.Winding.Winding,
+                    VectorGroup = x.Winding.GetWindingAndVectorGroup(position == 0),
+                    PhaseShiftAngle = _windingInfos[x.Index].PhaseShiftAngle,
+                    RatedVoltage = FormatRatedVoltages(x.Winding.Taps),
+                    TapCount = _windingInfos[x.Index].TapCount
+                })
+                .ToList();
+        }
+
+        return reportTestObject;
     }
 
     public ReportInspection ConvertInspection()
@@ -99,6 +118,17 @@ public class ReportDataConverter
             TapchangerType = winding.Taps.Length > 1 && winding.TapChanger != null ? winding.TapChanger.Type.ToString() : string.Empty,
             PhaseShiftAngle = FormatHelpers.PhaseShiftAngleToString(winding.NormalizedPhaseShiftAngle)
         }).ToArray();
+    }
+
+    /// <summary>
+    /// One tap gives its voltage, several give the first and the last tap's, e.g. "10500 V / 9500 V".
+    /// </summary>
+    private static string FormatRatedVoltages(TransformerTap[] taps)
+    {
+        var voltages = taps.Length > 1 ? new[] { taps[0], taps[^1] } : taps;
+        return string.Join(" / ", voltages
+            .Where(x => x.RatedVoltage.HasValue && !double.IsNaN(x.RatedVoltage.Value))
+            .Select(x => x.RatedVoltage!.Value.DoubleToString() + " V"));
     }
 
     private static CultureInfo GetCulture(string language)

@@ -15,7 +15,9 @@ using MigraDoc.DocumentObjectModel;
 using MigraDoc.DocumentObjectModel.Tables;
 using MigraDoc.Rendering;
 using Peldetix.Measurement.Factory;
+using Peldetix.MeasurementMethod.MagneticBalance.Report;
 using Peldetix.MeasurementMethod.Report;
+using Peldetix.MeasurementMethod.WindingResistance.Report;
 using Peldetix.Service.Graphs;
 using Peldetix.Service.Models;
 using Peldetix.Service.Report.Data;
@@ -25,8 +27,14 @@ namespace Peldetix.Service.Report;
 public class ReportService : IReportService
 {
     private const string FontName = "DejaVu Sans";
+    private const string TitleStyle = "ReportTitle";
     private static readonly Unit Margin = Unit.FromCentimeter(1.5);
     private static readonly Unit ContentWidth = Unit.FromCentimeter(29.7 - 2 * 1.5);
+
+    /// <summary>
+    /// Flags that tell how to lay out a table rather than values to print.
+    /// </summary>
+    private static readonly HashSet<string> LayoutFlags = ["AddAbsoluteVoltageTable", "DisplayTaps"];
 
     private static readonly HashSet<string> BaseMeasurementProperties =
         typeof(ReportMeasurement).GetProperties().Select(x => x.Name).ToHashSet();
@@ -79,7 +87,7 @@ public class ReportService : IReportService
         footer.AddText(" / ");
         footer.AddNumPagesField();
 
-        section.AddParagraph("Test report", StyleNames.Title);
+        section.AddParagraph("Test report", TitleStyle);
 
         if (parameters.IsNameplateVisible)
         {
@@ -102,7 +110,7 @@ public class ReportService : IReportService
         normal.Font.Name = FontName;
         normal.Font.Size = 9;
 
-        var title = document.Styles[StyleNames.Title] ?? document.Styles.AddStyle(StyleNames.Title, StyleNames.Normal);
+        var title = document.Styles.AddStyle(TitleStyle, StyleNames.Normal);
         title.Font.Size = 18;
         title.Font.Bold = true;
         title.ParagraphFormat.SpaceAfter = Unit.FromPoint(12);
@@ -133,7 +141,7 @@ public class ReportService : IReportService
     {
         section.AddParagraph("Test object", StyleNames.Heading1);
 
-        var rows = new List<(string, string)>
+        var rows = new List<(string, string?)>
         {
             ("Name", testObject.Name),
             ("Kind", testObject.Kind),
@@ -141,7 +149,8 @@ public class ReportService : IReportService
             ("Model", testObject.Model),
             ("Serial number", testObject.SerialNumber),
             ("Year built", testObject.YearBuilt),
-            ("Location", testObject.Location)
+            ("Location", testObject.Location),
+            ("Phases", testObject.PhaseCount)
         };
         if (parameters.ShowNameplateVectorGroups)
         {
@@ -149,13 +158,20 @@ public class ReportService : IReportService
         }
 
         rows.Add(("Max. rated power", testObject.MaxRatedPower));
+        rows.Add(("Reference temperature", testObject.ReferenceTemperature));
         rows.Add(("Remarks", testObject.Remarks));
         AddKeyValueTable(section, rows);
 
         if (parameters.ShowNameplateWindings && testObject.Windings.Count > 0)
         {
             section.AddParagraph("Windings", StyleNames.Heading3);
-            var columns = new List<string> { "Winding", "Type", "Taps", "Tap changer", "Temperature coefficient" };
+            var columns = new List<string> { "Winding", "Type" };
+            if (parameters.ShowNameplateVectorGroups)
+            {
+                columns.Add("Vector group");
+            }
+
+            columns.AddRange(["Rated voltage", "Taps"]);
             if (parameters.ShowNameplatePhaseShifting)
             {
                 columns.Add("Phase shift angle");
@@ -163,10 +179,13 @@ public class ReportService : IReportService
 
             var rowValues = testObject.Windings.Select(winding =>
             {
-                var values = new List<string>
+                var values = new List<string> { winding.Name, winding.WindingType };
+                if (parameters.ShowNameplateVectorGroups)
                 {
-                    winding.NameLong, winding.Type, winding.TapCount, winding.TapchangerType, winding.TemperatureCoefficient
-                };
+                    values.Add(winding.VectorGroup);
+                }
+
+                values.AddRange([winding.RatedVoltage, winding.TapCount]);
                 if (parameters.ShowNameplatePhaseShifting)
                 {
                     values.Add(winding.PhaseShiftAngle);
@@ -181,7 +200,7 @@ public class ReportService : IReportService
     private static void AddInspection(Section section, ReportInspection inspection, ReportParameters parameters)
     {
         section.AddParagraph("Inspection", StyleNames.Heading1);
-        AddKeyValueTable(section, new List<(string, string)>
+        AddKeyValueTable(section, new List<(string, string?)>
         {
             ("Name", inspection.Name),
             ("Modified at", inspection.ModifiedAt),
@@ -237,7 +256,7 @@ public class ReportService : IReportService
 
         var title = string.IsNullOrEmpty(measurement.Title) ? measurement.Kind : measurement.Title;
         section.AddParagraph($"{title} ({measurement.MethodShortName})", StyleNames.Heading1);
-        AddKeyValueTable(section, new List<(string, string)>
+        AddKeyValueTable(section, new List<(string, string?)>
         {
             ("H side", FormatWindingInfo(measurement.HSideWindingInfo)),
             ("X side", FormatWindingInfo(measurement.XSideWindingInfo)),
@@ -245,6 +264,10 @@ public class ReportService : IReportService
             ("Last test", measurement.LastTestTime)
         });
 
+        // The magnetic balance's absolute voltages are printed only when asked for.
+        var hiddenColumns = measurement is ReportMbMeasurement { AddAbsoluteVoltageTable: false }
+            ? new HashSet<string> { "VoltageA", "VoltageB", "VoltageC" }
+            : new HashSet<string>();
         var properties = GetOwnProperties(measurement.GetType());
         var graphs = properties.Where(x => typeof(IEnumerable<Graph>).IsAssignableFrom(x.PropertyType)).ToList();
         var settings = properties.Where(x => !graphs.Contains(x) && IsSettingsProperty(x)).ToList();
@@ -253,13 +276,13 @@ public class ReportService : IReportService
         if (methodParameters.IsSettingsPageVisible && settings.Count > 0)
         {
             section.AddParagraph("Settings", StyleNames.Heading2);
-            AddProperties(section, measurement, settings);
+            AddProperties(section, "Settings", measurement, settings, hiddenColumns);
         }
 
         if (methodParameters.IsResultsPageVisible && results.Count > 0)
         {
             section.AddParagraph("Results", StyleNames.Heading2);
-            AddProperties(section, measurement, results);
+            AddProperties(section, "Results", measurement, results, hiddenColumns);
         }
 
         if (methodParameters.IsGraphsPageVisible)
@@ -294,7 +317,12 @@ public class ReportService : IReportService
                || property.Name == "ConnectionInfos";
     }
 
-    private static void AddProperties(Section section, object owner, IEnumerable<PropertyInfo> properties)
+    /// <summary>
+    /// Plain values go into one two-column table; each object or list gets its own heading, except
+    /// an object named like the page itself (Settings on the settings page).
+    /// </summary>
+    private static void AddProperties(Section section, string pageTitle, object owner, IEnumerable<PropertyInfo> properties,
+        ISet<string> hiddenColumns)
     {
         var scalars = new List<(string, string)>();
         foreach (var property in properties)
@@ -309,13 +337,17 @@ public class ReportService : IReportService
                 AddKeyValueTable(section, scalars);
                 scalars.Clear();
                 section.AddParagraph(ToLabel(property.Name), StyleNames.Heading3);
-                AddList(section, list, GetItemType(property.PropertyType));
+                AddList(section, list, GetItemType(property.PropertyType), hiddenColumns);
             }
             else if (value != null)
             {
                 AddKeyValueTable(section, scalars);
                 scalars.Clear();
-                section.AddParagraph(ToLabel(property.Name), StyleNames.Heading3);
+                if (ToLabel(property.Name) != pageTitle)
+                {
+                    section.AddParagraph(ToLabel(property.Name), StyleNames.Heading3);
+                }
+
                 AddKeyValueTable(section, GetReadableProperties(value.GetType())
                     .Where(x => x.PropertyType != typeof(byte[]))
                     .Select(x => (ToLabel(x.Name), FormatValue(x.GetValue(value))))
@@ -329,9 +361,10 @@ public class ReportService : IReportService
     /// <summary>
     /// Items with lists of their own (e.g. the results of one winding side) are printed as a line
     /// of their plain values followed by their tables; all other items form one table with a
-    /// column per property. Columns that are empty in every row are left out.
+    /// column per property. Columns that are empty in every row are left out, and so are the hidden
+    /// ones: a winding side that does not display taps hides its tap labels.
     /// </summary>
-    private static void AddList(Section section, IEnumerable list, Type itemType)
+    private static void AddList(Section section, IEnumerable list, Type itemType, ISet<string> hiddenColumns)
     {
         var items = list.Cast<object?>().Where(x => x != null).Cast<object>().ToList();
         if (items.Count == 0)
@@ -340,7 +373,9 @@ public class ReportService : IReportService
             return;
         }
 
-        var properties = GetReadableProperties(itemType).Where(x => x.PropertyType != typeof(byte[])).ToList();
+        var properties = GetReadableProperties(itemType)
+            .Where(x => x.PropertyType != typeof(byte[]) && !hiddenColumns.Contains(x.Name))
+            .ToList();
         var listProperties = properties.Where(x => !IsScalar(x.PropertyType) && typeof(IEnumerable).IsAssignableFrom(x.PropertyType)).ToList();
         if (listProperties.Count > 0)
         {
@@ -355,11 +390,17 @@ public class ReportService : IReportService
                 paragraph.Format.Font.Bold = true;
                 paragraph.Format.SpaceBefore = Unit.FromPoint(4);
                 paragraph.Format.KeepWithNext = true;
+                var innerHiddenColumns = new HashSet<string>(hiddenColumns);
+                if (item is ReportWrSideResults { DisplayTaps: false })
+                {
+                    innerHiddenColumns.Add("TapLabel");
+                }
+
                 foreach (var listProperty in listProperties)
                 {
                     if (listProperty.GetValue(item) is IEnumerable inner)
                     {
-                        AddList(section, inner, GetItemType(listProperty.PropertyType));
+                        AddList(section, inner, GetItemType(listProperty.PropertyType), innerHiddenColumns);
                     }
                 }
             }
@@ -490,7 +531,7 @@ public class ReportService : IReportService
     private static List<PropertyInfo> GetReadableProperties(Type type)
     {
         return type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-            .Where(x => x.CanRead && x.GetIndexParameters().Length == 0)
+            .Where(x => x.CanRead && x.GetIndexParameters().Length == 0 && !LayoutFlags.Contains(x.Name))
             .GroupBy(x => x.Name)
             .Select(group => group.OrderByDescending(x => GetDepth(x.DeclaringType)).First())
             .ToList();

@@ -1,5 +1,9 @@
 using System.Numerics;
+using System.Text;
+using Peldetix.Device.Driver.DrabeDex.Devices;
+using Peldetix.Device.Driver.Lib.Printer;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
+using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.MeasurementMethod.MagneticBalance;
 using Peldetix.MeasurementMethod.MagneticBalance.DbModels;
 using Peldetix.MeasurementMethod.MagneticBalance.Dtos;
@@ -72,5 +76,34 @@ public class MagneticBalanceTests
         var table = (MbTableData)GetTable(method.ResultProvider, "MB-Table");
         Assert.All(table.Rows, row => Assert.All(row.VoltageRelatives, Assert.Null));
         Assert.Equal((40.0, 0), (((MbMethodModel)info.MeasurementMethod).Settings.Voltage, info.MeasurementMethod.TestsCompleted));
+    }
+
+    private sealed class RecordingPort : IPrinterPort
+    {
+        public List<byte> Bytes { get; } = new();
+        public void WriteByte(byte b) => Bytes.Add(b);
+        public void WriteString(string s) => Bytes.AddRange(Encoding.Latin1.GetBytes(s));
+        public void ResetAndWait(string cmd) => WriteString(cmd);
+        public void WaitUntilBufferEmpty() { }
+    }
+
+    [Fact]
+    public async Task ThePrintedViewShowsTheImbalanceTheRowsAndTheBarGraph()
+    {
+        var (method, _, control) = await CreateAsync();
+        method.ProcessResult(PairResult("A.B", 0.4));
+        method.ProcessResult(PairResult("C.B", 0.7, last: true));
+        await control.WaitForMessageAsync<MbMeasurementResultDto>("MbResult", 2);
+
+        var port = new RecordingPort();
+        // As the printing service prints a measurement: headers, table and graphs.
+        method.ResultProvider.ThermalPrint(new Printer_GPT4312(port), new ThermalPrintParameters());
+
+        string printed = Encoding.Latin1.GetString(port.Bytes.ToArray());
+        // Only the A.B / C.B pair is measured: |0.4 - 0.7| / 1.1 / 3.
+        Assert.Contains(DrabeDexFormatter.Fmt_MB_P1.Format(0.3 / 1.1 / 3, "vu"), printed);
+        Assert.Contains(DrabeDexFormatter.Fmt_MB_P1.Format(0.7, "v").Trim(), printed);
+        // The bar graph follows the table as a raster image (GS v 0).
+        Assert.Contains("\u001Dv0", printed);
     }
 }

@@ -83,7 +83,8 @@ public class PdfReportTests
     /// GeneratePdfAsync's steps with every measurement of the inspection printed; the parameters
     /// are handed in so a test can set page flags the way GeneratePdfAsync does.
     /// </summary>
-    private static async Task<List<string>> RenderAsync(ReportParameters parameters)
+    private static async Task<(List<string> Words, int Images)> RenderAsync(ReportParameters parameters,
+        ParametersDictionary? measurementParameters = null)
     {
         _ = FactoryInitialized.Value;
         var testObject = Stored<TestObjectModel>(TestObjectJson);
@@ -100,7 +101,7 @@ public class PdfReportTests
             var resultProvider = MethodFactory.CreateResultProviderType(info.MeasurementMethod.Kind, NullLogger.Instance);
             resultProvider.Initialize(info);
             resultProvider.SetResults(storedResults[index]);
-            var reportMeasurement = converter.ConvertMeasurement(resultProvider, false, null, new ParametersDictionary());
+            var reportMeasurement = converter.ConvertMeasurement(resultProvider, false, null, measurementParameters ?? new ParametersDictionary());
             Assert.NotNull(reportMeasurement);
             reportData.Inspection.AddMeasurement(reportMeasurement);
         }
@@ -109,21 +110,46 @@ public class PdfReportTests
         await new ReportService().GeneratePdfReportAsync(stream, reportData);
 
         using var pdf = PdfDocument.Open(stream.ToArray());
-        return pdf.GetPages().SelectMany(page => page.GetWords()).Select(word => word.Text).ToList();
+        var pages = pdf.GetPages().ToList();
+        return (pages.SelectMany(page => page.GetWords()).Select(word => word.Text).ToList(), pages.Sum(page => page.GetImages().Count()));
     }
 
     [Fact]
     public async Task PdfOfAnInspectionHoldsTheTestObjectAndAResultOfEachKind()
     {
-        var words = await RenderAsync(new ReportParameters());
+        var (words, images) = await RenderAsync(new ReportParameters());
 
         Assert.Contains("T-Report-7", words);
         Assert.Contains("SN-4711", words);
         Assert.Contains("Commissioning", words);
-        // Magnetic balance: the relative voltage of pair A.B and the setting; demagnetization:
+        // Magnetic balance: the setting and the relative voltage of pair A.B; demagnetization:
         // the maximal flux of the last result.
-        Assert.Contains("0.410", words);
         Assert.Contains("40V", words);
-        Assert.Contains("1.2345", words);
+        Assert.Contains("41.0%", words);
+        Assert.Contains("1.23", words);
+        // The magnetic balance's bar graph.
+        Assert.Equal(1, images);
+    }
+
+    [Fact]
+    public async Task PagesTheParametersHideAreLeftOut()
+    {
+        var parameters = new ReportParameters { IsNameplateVisible = false };
+        parameters.MethodParameters["MB"] = new ReportMethodParameters { IsVisible = true, IsSettingsPageVisible = true };
+        parameters.MethodParameters["DM"] = new ReportMethodParameters { IsVisible = false, IsResultsPageVisible = true };
+
+        var (words, images) = await RenderAsync(parameters);
+
+        Assert.Contains("T-Report-7", words);
+        Assert.DoesNotContain("ACME", words);
+        Assert.Contains("40V", words);
+        Assert.DoesNotContain("41.0%", words);
+        Assert.Equal(0, images);
+        Assert.DoesNotContain("1.23", words);
+
+        // The magnetic balance's absolute voltages follow the method's own report parameter.
+        var (withoutVoltages, _) = await RenderAsync(new ReportParameters(), new ParametersDictionary { ["mbPdfShowVoltageTable"] = false });
+        Assert.Contains("41.0%", withoutVoltages);
+        Assert.DoesNotContain("16.40V", withoutVoltages);
     }
 }

@@ -24,7 +24,6 @@ using Peldetix.MeasurementMethod.Contracts;
 using Peldetix.MeasurementMethod.DbModels;
 using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.MeasurementMethod.Report;
-using Peldetix.MeasurementMethod.Values;
 using Peldetix.Service.Models;
 using Peldetix.Service.Repository;
 using Peldetix.Service.Repository.CouchDb;

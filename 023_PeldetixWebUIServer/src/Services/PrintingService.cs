@@ -3,7 +3,6 @@ using Peldetix.Device.Driver.Lib.Printer;
 using Peldetix.MeasurementMethod;
 using Peldetix.MeasurementMethod.Contracts;
 using Peldetix.MeasurementMethod.Dtos;
-using Peldetix.MeasurementMethod.Finder;
 using Peldetix.MeasurementMethod.Report;
 using IPrinter = Peldetix.Device.Driver.Lib.Printer.IPrinter;
 

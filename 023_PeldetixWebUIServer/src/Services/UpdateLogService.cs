@@ -9,13 +9,11 @@ namespace Peldetix.WebUI.Server.Services;
 public class UpdateLogService : IUpdateLogService
 {
     private readonly ILogger<UpdateLogService> _logger;
-    private readonly IDeviceInfo _deviceInfo;
     private readonly object _lockObject = new();
 
-    public UpdateLogService(ILogger<UpdateLogService> logger, IConfiguration configuration, IDeviceInfo deviceInfo)
+    public UpdateLogService(ILogger<UpdateLogService> logger, IConfiguration configuration)
     {
         _logger = logger;
-        _deviceInfo = deviceInfo;
         UpdateLogFile = configuration.GetValue<string>("UpdateLogFile") ?? "/var/www/drabedex-log/update.log";
     }
 
@@ -23,7 +21,7 @@ public class UpdateLogService : IUpdateLogService
 
     public void WriteStartHeader()
     {
-        Append($"===== {DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz} {_deviceInfo.Type} {_deviceInfo.SerialNumber} =====");
+        Append($"===== {DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz} =====");
     }
 
     public void WriteEntry(string message)
