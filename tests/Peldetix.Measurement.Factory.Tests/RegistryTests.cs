@@ -87,7 +87,9 @@ public class RegistryTests
     [Fact]
     public void TestPlansPairWinding0WithEachOtherWindingAndLeaveOutUnlicensedMethods()
     {
-        var testObject = Transformer<PowerTransformerModel>(Winding(WindingType.Star, 110000), Winding(WindingType.Star, 11000), Winding(WindingType.Delta, 400));
+        var tertiary = Winding(WindingType.Delta, 400);
+        tertiary.PhaseDisplacement = 11;
+        var testObject = Transformer<PowerTransformerModel>(Winding(WindingType.Star, 110000), Winding(WindingType.Star, 11000), tertiary);
 
         var defaultPlans = testObject.CreateDefaultTestPlans(AllOptions).ToList();
         Assert.Equal([(0, 1), (0, 2)], defaultPlans.Select(x => (x.HSideWindingIndex, x.XSideWindingIndex)));

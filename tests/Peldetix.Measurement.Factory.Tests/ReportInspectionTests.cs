@@ -29,11 +29,11 @@ public class ReportInspectionTests
             var results = provider.CreateNewResults();
             switch (results)
             {
-                case TrResultsModel tr:
-                    tr.Results["0_0_A"] = new TrpsResult { Timestamp = now, Phase = "A", VoltageRatio = 10.02 };
+                case TrResultsModel trResults:
+                    trResults.Results["0_0_A"] = new TrpsResult { Timestamp = now, Phase = "A", VoltageRatio = 10.02 };
                     break;
-                case SciResultsModel sci:
-                    sci.Results["0_0_B"] = new SciResult { Timestamp = now, Phase = "B", Impedance = 5.0 };
+                case SciResultsModel sciResults:
+                    sciResults.Results["0_0_B"] = new SciResult { Timestamp = now, Phase = "B", Impedance = 5.0 };
                     break;
             }
 
@@ -44,7 +44,10 @@ public class ReportInspectionTests
 
         var sections = reportData.Inspection;
         var tr = Assert.Single(sections.TurnsRatioMeasurements);
-        Assert.Equal(("TR", "A", "1"), (tr.MethodShortName, Assert.Single(tr.ReportResults).Phase, Assert.Single(tr.ReportResults).HSideTapLabel));
+        // Only the measured tap pair is reported, with its three phases.
+        Assert.Equal(3, tr.ReportResults.Count);
+        var trResult = tr.ReportResults.Single(x => x.Timestamp != null);
+        Assert.Equal(("TR", "A", "1"), (tr.MethodShortName, trResult.Phase, trResult.HSideTapLabel));
         var sci = Assert.Single(sections.SciMeasurements);
         Assert.Equal(("SCI", "B", "5"), (sci.MethodShortName, sci.Results.Single(x => x.Timestamp != null).Phase, sci.Results.Single(x => x.Timestamp != null).Impedance));
         // The PST turns ratio is a kind of its own and keeps its own section.

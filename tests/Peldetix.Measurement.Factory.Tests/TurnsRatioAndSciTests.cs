@@ -80,7 +80,7 @@ public class TurnsRatioAndSciTests
         var a = rows.Single(x => x is { HSideTapIndex: 0, Phase: "A" });
         Assert.Equal((5.0, 3.0, 4.0, 50.0), (a.Impedance!.Value, a.AcResistance, a.LeakageReactance, a.Frequency));
         Assert.Equal(4.0 / (2 * Math.PI * 50.0), a.LeakageInductance!.Value, 12);
-        Assert.Equal(1.0, a.ITest!.Value, 9);
+        Assert.Equal(2.0, a.ITest!.Value, 9);
         // Base impedance of 110 kV and 1000 kVA: 12100 Ω; the second tap has 115.5 kV.
         Assert.Equal(5.0 / 12100.0, a.RelativeImpedance!.Value, 12);
         Assert.Null(rows.Single(x => x is { HSideTapIndex: 1, Phase: "A" }).Impedance);

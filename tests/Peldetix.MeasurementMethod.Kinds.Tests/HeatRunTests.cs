@@ -4,6 +4,9 @@ using Peldetix.Measurement.DbModels;
 using Peldetix.MeasurementMethod.HeatRunTest;
 using Peldetix.MeasurementMethod.HeatRunTest.DbModels;
 using Peldetix.MeasurementMethod.HeatRunTest.Dtos;
+using Peldetix.MeasurementMethod.HeatRunTest.Report;
+using Peldetix.MeasurementMethod.Report;
+using Peldetix.Service.Models;
 using Peldetix.TestObject.DbModels;
 using static Peldetix.MeasurementMethod.Kinds.Tests.KindHarness;
 
@@ -95,5 +98,24 @@ public class HeatRunTests
         Assert.False(analysis.IsValid);
         Assert.Equal("No oil temperature model selected.", analysis.Error);
         Assert.Null(analysis.DeltaTemperature);
+    }
+
+    [Fact]
+    public async Task TheReportListsEveryIntervalWithProbesAndTheAnalysis()
+    {
+        var (method, control) = await MeasureCoolingAsync(OilTemperatureModel.Constant);
+        await control.WaitForMessageAsync<HrtViewResultsDto>("HrtViewResults", 3);
+
+        var report = (ReportHrtMeasurement)method.ResultProvider
+            .GetMeasurementReportCreator([new ReportWindingInfo { Index = 0 }, new ReportWindingInfo { Index = 1 }])!
+            .CreateReportMeasurements(false, null, new ParametersDictionary());
+
+        // The timer start and the twelve intervals.
+        Assert.Equal(13, report.Results.Count);
+        Assert.Equal(25.0.FormatTemperatureWithUnit(), report.Results[1].Temperature1);
+        Assert.Equal(string.Empty, report.Results[1].Temperature2);
+        Assert.Equal("01:00", report.Results[1].ElapsedSeconds);
+        Assert.True(report.HSideAnalysisResult.IsValid);
+        Assert.Equal(25.0.FormatTemperatureWithUnit(), report.HSideAnalysisResult.DeltaTemperature);
     }
 }

@@ -66,7 +66,6 @@ public class TestPlanTests
             PhaseCount = 3,
             Windings = TestObjects.Dyn5().Windings
         };
-        pst.Windings[1].PhaseShiftAngle = 15;
 
         // The phase-shift variants of magnetic balance and turns ratio are made by their kinds'
         // factories; the butterfly variant is not activated.

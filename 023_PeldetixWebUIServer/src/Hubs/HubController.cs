@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
 using Peldetix.Device.Driver.Lib.DeviceControl;
 using Peldetix.WebUI.Server.Services;
@@ -10,6 +11,7 @@ namespace Peldetix.WebUI.Server.Hubs
     /// hub; the status flags also go to the registered local device. Sending is fire and forget
     /// for the synchronous methods, failures are logged.
     /// </summary>
+    [NonController]
     public class HubController : IHubController
     {
         private readonly ILogger<HubController> _logger;
@@ -67,9 +69,11 @@ namespace Peldetix.WebUI.Server.Hubs
 
         private void Forget(string messageType, Task task)
         {
-            task.ContinueWith(
+            _ = task.ContinueWith(
                 t => _logger.LogWarning(t.Exception, $"Unable to send hub message '{messageType}'."),
-                TaskContinuationOptions.OnlyOnFaulted);
+                CancellationToken.None,
+                TaskContinuationOptions.OnlyOnFaulted,
+                TaskScheduler.Default);
         }
     }
 }
