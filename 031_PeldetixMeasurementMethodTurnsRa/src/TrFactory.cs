@@ -43,8 +43,7 @@ public class TrFactory : IMeasurementMethodFactory
     public MeasurementMethodBase CreateNewMethod(TestObjectMethodInfo testObjectMethodInfo, ICollection<LicenseOption> validOptions)
         {
         // Only transformer test objects with the turns-ratio licence get a method model, and any
-        // other info yields null;
-        // TestCount is the tap-and-phase product from TrHelpers.
+        // other info yields null; TestCount is the tap-and-phase product.
         if (testObjectMethodInfo is TransformerMethodInfo transformerMethodInfo && TrHelpers.CheckLicense(validOptions))
             {
             return new TrMethodModel

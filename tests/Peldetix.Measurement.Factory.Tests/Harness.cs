@@ -156,3 +156,27 @@ internal static class Harness
         return view.TableData!;
     }
 }
+
+/// <summary>
+/// Keeps what a thermal print writes, line by line.
+/// </summary>
+internal sealed class RecordingPrinter : Peldetix.Device.Driver.Lib.Printer.IPrinter
+{
+    private readonly System.Text.StringBuilder _line = new();
+
+    public List<string> Lines { get; } = [];
+    public int CharsPerLine => 42;
+    public void Reset() => _line.Clear();
+    public void Write(string text) => _line.Append(text);
+    public void NL()
+    {
+        Lines.Add(_line.ToString());
+        _line.Clear();
+    }
+
+    public void SetFont(Peldetix.Device.Driver.Lib.Printer.PrinterFont font) { }
+    public void SetAlign(Peldetix.Device.Driver.Lib.Printer.TextHorAlign align) { }
+    public void WriteBitmap(System.Drawing.Bitmap bitmap) { }
+    public void WriteBitmap(System.Drawing.Bitmap bitmap, Peldetix.Device.Driver.Lib.Printer.BitmapScale scale, Peldetix.Device.Driver.Lib.Printer.BitmapRotation rotation) { }
+    public void FF() => NL();
+}

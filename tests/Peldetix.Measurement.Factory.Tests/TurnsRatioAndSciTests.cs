@@ -86,6 +86,12 @@ public class TurnsRatioAndSciTests
         Assert.Null(rows.Single(x => x is { HSideTapIndex: 1, Phase: "A" }).Impedance);
         Assert.Equal(2, method.MeasurementInfo.MeasurementMethod.TestsCompleted);
 
+        // The thermal print lists the measured rows: tap, phase, Z, R, I and Z/Zbase in %.
+        var printer = new RecordingPrinter();
+        method.PrintActualView(printer);
+        Assert.Contains(printer.Lines, x => x.Contains(" A ") && x.Contains("5.0000") && x.Contains("3.0000") && x.Contains("0.04"));
+        Assert.Contains(printer.Lines, x => x.Contains(" B ") && x.Contains("10.0000"));
+
         // Another test frequency makes the stored impedances incomparable, so without a choice
         // about them the settings are refused; keeping them is allowed.
         var newSettings = new SciMethodSettings { TestVoltage = 10.0, TestFrequency = 60.0 };

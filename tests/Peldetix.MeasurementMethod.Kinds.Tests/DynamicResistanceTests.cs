@@ -2,6 +2,9 @@ using Peldetix.Measurement.DbModels;
 using Peldetix.MeasurementMethod.DynamicResistanceMeasurement;
 using Peldetix.MeasurementMethod.DynamicResistanceMeasurement.DbModels;
 using Peldetix.MeasurementMethod.DynamicResistanceMeasurement.Dtos;
+using Peldetix.MeasurementMethod.DynamicResistanceMeasurement.Report;
+using Peldetix.MeasurementMethod.Report;
+using Peldetix.Service.Models;
 using Peldetix.TestObject.DbModels;
 using static Peldetix.MeasurementMethod.Kinds.Tests.KindHarness;
 
@@ -43,5 +46,15 @@ public class DynamicResistanceTests
         Assert.Equal(0.05, measured.DrmSlopePercentagePerMs!.Value, 9);
         // Two transitions per tap step and phase.
         Assert.Equal(2 * 2 * 3, info.MeasurementMethod.TestCount);
+
+        var report = (ReportDrmMeasurement)method.ResultProvider
+            .GetMeasurementReportCreator([new ReportWindingInfo { Index = 0 }, new ReportWindingInfo { Index = 1 }])!
+            .CreateReportMeasurements(true, [], new ParametersDictionary());
+        // The measured transition with its three phases; the other transitions are skipped.
+        Assert.Equal(["A", "B", "C"], report.ReportResults.Select(x => x.Phase));
+        Assert.Equal(("1", "2"), (report.ReportResults[0].FromTapLabel, report.ReportResults[0].ToTapLabel));
+        Assert.NotEqual(string.Empty, report.ReportResults[0].DrmCurrentDrop);
+        Assert.Equal(string.Empty, report.ReportResults[1].DrmCurrentDrop);
+        Assert.Equal(("8A", "Phase-Phase"), (report.Settings.TestCurrent, report.Settings.ConnectionName));
     }
 }

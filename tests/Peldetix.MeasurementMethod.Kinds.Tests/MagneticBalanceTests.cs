@@ -7,6 +7,9 @@ using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.MeasurementMethod.MagneticBalance;
 using Peldetix.MeasurementMethod.MagneticBalance.DbModels;
 using Peldetix.MeasurementMethod.MagneticBalance.Dtos;
+using Peldetix.MeasurementMethod.MagneticBalance.Report;
+using Peldetix.MeasurementMethod.Report;
+using Peldetix.Service.Models;
 using Peldetix.TestObject.DbModels;
 using static Peldetix.MeasurementMethod.Kinds.Tests.KindHarness;
 
@@ -105,5 +108,24 @@ public class MagneticBalanceTests
         Assert.Contains(DrabeDexFormatter.Fmt_MB_P1.Format(0.7, "v").Trim(), printed);
         // The bar graph follows the table as a raster image (GS v 0).
         Assert.Contains("\u001Dv0", printed);
+    }
+
+    [Fact]
+    public async Task TheReportCarriesTheImbalanceInPercentAndOneRowPerInjectedPhase()
+    {
+        var (method, _, control) = await CreateAsync();
+        method.ProcessResult(PairResult("A.B", 0.4));
+        method.ProcessResult(PairResult("C.B", 0.7, last: true));
+        await control.WaitForMessageAsync<MbMeasurementResultDto>("MbResult", 2);
+
+        var report = (ReportMbMeasurement)method.ResultProvider
+            .GetMeasurementReportCreator([new ReportWindingInfo { Index = 0 }, new ReportWindingInfo { Index = 1 }])!
+            .CreateReportMeasurements(false, [], new ParametersDictionary());
+
+        Assert.Equal(0.3 / 1.1 / 3 * 100, report.TCIValue, 9);
+        Assert.Equal(["A", "B", "C"], report.ReportResults.Select(x => x.Phase));
+        Assert.Equal(string.Empty, report.ReportResults[1].VoltagesRelativeA);
+        Assert.Equal(DrabeDexFormatter.Fmt_MB_P1.Format(0.4, "vu"), report.ReportResults[0].VoltagesRelativeB);
+        Assert.Equal(3, report.ConnectionInfos.Count);
     }
 }

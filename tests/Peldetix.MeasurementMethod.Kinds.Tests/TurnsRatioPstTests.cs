@@ -4,6 +4,9 @@ using Peldetix.Measurement.DbModels;
 using Peldetix.MeasurementMethod.TurnsRatioPst;
 using Peldetix.MeasurementMethod.TurnsRatioPst.DbModels;
 using Peldetix.MeasurementMethod.TurnsRatioPst.Dtos;
+using Peldetix.MeasurementMethod.TurnsRatioPst.Report;
+using Peldetix.MeasurementMethod.Report;
+using Peldetix.Service.Models;
 using Peldetix.TestObject.DbModels;
 using static Peldetix.MeasurementMethod.Kinds.Tests.KindHarness;
 
@@ -61,5 +64,25 @@ public class TurnsRatioPstTests
         var a = ((TrpsTableData)GetTable(method.ResultProvider, "TRPS-Table")).Rows.Single(x => x.Phase == "A");
         Assert.Equal((10.1, true), (a.VoltageRatio!.Value, a.TestPassed));
         Assert.False(await method.UpdateSettingsAsync(new TrpsSettingsUpdate { Kind = MeasurementKind.TurnsRatioPst, Settings = new TrpsMethodSettings { Voltage = 40, MaxError = 0.02 } }));
+    }
+
+    [Fact]
+    public async Task TheReportSkipsUnmeasuredTapPairsOnRequest()
+    {
+        var control = new RecordingControl();
+        var info = CreateMeasurementInfo(TrpsFactory.Instance, Transformer(Winding(WindingType.Star, 110000, 115500), Winding(WindingType.Star, 11000)));
+        var method = await CreateMethodAsync(TrpsFactory.Instance, info, control);
+        method.ProcessResult(RatioResult("A", 10.02, last: true));
+        await control.WaitForMessageAsync<TrpsMeasurementResultDto>("TrpsResult");
+
+        var report = (ReportTrpsMeasurement)method.ResultProvider
+            .GetMeasurementReportCreator([new ReportWindingInfo { Index = 0 }, new ReportWindingInfo { Index = 1 }])!
+            .CreateReportMeasurements(true, [], new ParametersDictionary());
+
+        // Only the first tap pair has a reading, so its three phases are reported.
+        Assert.Equal(["A", "B", "C"], report.ReportResults.Select(x => x.Phase));
+        Assert.Equal(string.Empty, report.ReportResults[1].VoltageRatio);
+        Assert.Equal(["A", "B", "C"], report.ConnectionInfos.Select(x => x.Phase));
+        Assert.All(report.ConnectionInfos, x => Assert.False(string.IsNullOrEmpty(x.HSideConnection)));
     }
 }

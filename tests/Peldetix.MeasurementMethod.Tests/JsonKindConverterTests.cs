@@ -74,7 +74,7 @@ public class JsonKindConverterTests
 
     [Theory]
     [InlineData("NoSuchKind")]
-    [InlineData("HeatRunTest")] // a kind whose method is not registered
+    [InlineData("MbButterfly")] // a kind that no factory serves
     public void UnknownMethodKindIsRefused(string kind)
     {
         var json = $$"""{"_id":"i","name":"x","testPlans":[{"hSideWindingIndex":0,"xSideWindingIndex":1,"measurements":[{"kind":"{{kind}}","title":"?"}]}]}""";

@@ -21,6 +21,7 @@ internal sealed class ServerFactory : WebApplicationFactory<Startup>
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
+        Directory.CreateDirectory(_folder);
         builder.UseSetting("SettingsFile", Path.Combine(_folder, "settings.json"));
         builder.UseSetting("UpdateLogFile", Path.Combine(_folder, "update.log"));
         builder.UseSetting("FileBrowser:RootDirectory", _folder);
