@@ -75,12 +75,12 @@ internal static class TrpsHelpers
         return transformerMethodInfo.HSideTapCount * transformerMethodInfo.XSideTapCount * transformerMethodInfo.PhaseCount;
         }
 
-    public static int GetCompletedTestCount(TrpsResultsModel result)
+    public static int GetCompletedTestCount(ITurnsRatioResultsModel result)
         {
         return result.Results.Count;
         }
 
-    public static DateTimeOffset? GetLastResultTimestamp(TrpsResultsModel result)
+    public static DateTimeOffset? GetLastResultTimestamp(ITurnsRatioResultsModel result)
         {
         return result.Results.Values.Max(x => x.Timestamp);
         }

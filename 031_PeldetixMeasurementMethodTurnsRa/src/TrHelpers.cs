@@ -1,10 +1,9 @@
 /*
- * Kind, names and licence check of the turns-ratio test, and the counts and latest timestamp read
- * from its stored results. The ratio calculations (rated ratio, error, pass or fail, test count)
+ * Kind, names and licence check of the turns-ratio test. The ratio calculations (rated ratio,
+ * error, pass or fail, test count) and the counts and latest timestamp read from stored results
  * are those of the turns-ratio PST test and are taken from TrpsHelpers.
  */
 using Peldetix.Measurement.DbModels;
-using Peldetix.MeasurementMethod.TurnsRatio.DbModels;
 
 namespace Peldetix.MeasurementMethod.TurnsRatio;
 
@@ -17,15 +16,5 @@ internal static class TrHelpers
     public static bool CheckLicense(ICollection<LicenseOption> validOptions)
         {
         return validOptions.Contains(LicenseOption.TurnsRatio);
-        }
-
-    public static int GetCompletedTestCount(TrResultsModel result)
-        {
-        return result.Results.Count;
-        }
-
-    public static DateTimeOffset? GetLastResultTimestamp(TrResultsModel result)
-        {
-        return result.Results.Values.Max(x => x.Timestamp);
         }
     }

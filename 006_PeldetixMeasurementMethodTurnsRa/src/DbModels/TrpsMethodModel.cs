@@ -11,7 +11,7 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.DbModels
     /// <summary>
     /// Measurement settings for TRPS
     /// </summary>
-    public class TrpsMethodModel : MeasurementMethodBase
+    public class TrpsMethodModel : MeasurementMethodBase, ITurnsRatioMethodModel
     {
         /// <summary>
         /// Actual method version

@@ -7,7 +7,7 @@ using Peldetix.MeasurementMethod.DbModels;
 
 namespace Peldetix.MeasurementMethod.TurnsRatioPst.DbModels;
 
-public class TrpsResultsModel : MeasurementResultBase
+public class TrpsResultsModel : MeasurementResultBase, ITurnsRatioResultsModel
 {
     public const int ActualDocumentVersion = 1;
 

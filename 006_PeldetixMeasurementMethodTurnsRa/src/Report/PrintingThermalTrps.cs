@@ -36,15 +36,15 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.Report
 
         private readonly PrintTable _tableTrps;
 
-        private readonly TrpsResultProvider _resultProvider;
+        private readonly TurnsRatioResultProviderBase _resultProvider;
         private readonly TrpsPrintViewParameters _viewParameters;
         private readonly List<TrpsTableRow> _results;
 
-        private TrpsMethodSettings Settings => _resultProvider.MeasurementMethod.Settings;
+        private TrpsMethodSettings Settings => _resultProvider.MethodSettings;
 
         public PrintingThermalTrps(
             IPrinter printer,
-            TrpsResultProvider resultProvider,
+            TurnsRatioResultProviderBase resultProvider,
             ThermalPrintParameters printParameters,
             TrpsPrintViewParameters viewParameters)
             : base(printer, resultProvider, printParameters)
@@ -64,7 +64,7 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.Report
                 .ToList();
         }
 
-        protected override List<string> GetAllPrintGraphs() => TrpsConstants.AllReportGraphs.ToList();
+        protected override List<string> GetAllPrintGraphs() => _resultProvider.AllReportGraphs.ToList();
 
         protected override void Print_Results()
         {
@@ -99,14 +99,14 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.Report
             if (_results.Count > 1)
             {
                 // graph
-                if (PrintGraphs.Contains("TRPS-GraphVoltageRatioAbsolute"))
+                if (PrintGraphs.Contains(_resultProvider.GraphVoltageRatioAbsolute))
                 {
                     // Graph data is built from the provider, not from the filtered _results, so
                     // graphs may include rows the table skipped.
                     var graphDataAbs = TrpsGraph.CreateAbsoluteGraphData(_resultProvider, forThermalPrint: true, CancellationToken.None);
                     PrintGraph(PrintingThermalGraphTrps.PrintGraphType.GraphVRabs, graphDataAbs);
                 }
-                if (PrintGraphs.Contains("TRPS-GraphVoltageRatioRelative"))
+                if (PrintGraphs.Contains(_resultProvider.GraphVoltageRatioRelative))
                 {
                     var graphDataRel = TrpsGraph.CreateRelativeGraphData(_resultProvider, forThermalPrint: true, CancellationToken.None);
                     PrintGraph(PrintingThermalGraphTrps.PrintGraphType.GraphVRrel, graphDataRel);

@@ -11,8 +11,10 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.Report
     /// Report data for one TRPS measurement; values are kept as already formatted strings, and
     /// empty strings stand for missing values.
     /// </summary>
-    public class ReportTrpsMeasurement : ReportMeasurement
+    public class ReportTrpsMeasurement : ReportMeasurement, IReportTurnsRatioMeasurement
     {
+        ReportMeasurement IReportTurnsRatioMeasurement.Measurement => this;
+
         public override string Kind { get; } = MeasurementKind.TurnsRatioPst.ToString();
 
         public override string MethodShortName { get; } = "TRPS";

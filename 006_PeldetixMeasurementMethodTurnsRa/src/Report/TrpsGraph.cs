@@ -15,7 +15,7 @@ internal static class TrpsGraph
     /// Creates the TRPS-GraphVoltageRatioAbsolute graph data.
     /// </summary>
     public static GraphData CreateAbsoluteGraphData(
-        TrpsResultProvider resultProvider,
+        TurnsRatioResultProviderBase resultProvider,
         bool forThermalPrint = false,
         CancellationToken cancellationToken = default)
     {
@@ -54,7 +54,7 @@ internal static class TrpsGraph
         var graphData = new GraphData
         {
             Title = "Voltage Ratio",
-            GraphType = TrpsConstants.GraphVoltageRatioAbsolute,
+            GraphType = resultProvider.GraphVoltageRatioAbsolute,
         };
 
         graphData.XAxis.Label = xLegendWindingName;
@@ -113,7 +113,7 @@ internal static class TrpsGraph
         float? GetAndUpdatePoint(int hSideTapIndex, int xSideTapIndex, string phase)
         {
             var key = TrpsResult.CreateTapsAndPhaseKey(hSideTapIndex, xSideTapIndex, phase);
-            if (resultProvider.ActualResult.Results.TryGetValue(key, out var result))
+            if (resultProvider.TapResults.TryGetValue(key, out var result))
             {
                 var voltageRatio = (float)(result.VoltageRatio ?? double.NaN);
                 if (!float.IsNaN(voltageRatio))
@@ -174,7 +174,7 @@ internal static class TrpsGraph
         // lets say just limit for first YAxis tap
         if (yAxisTaps.Length <= 1)
         {
-            var maxError = resultProvider.MeasurementMethod.Settings.MaxError;
+            var maxError = resultProvider.MethodSettings.MaxError;
             var vectorGroupCorrection = methodInfo.TrafoCombination.Korr_VR_2_TR(methodInfo.VectorGroup, 'A');
 
             var limitMaxSerie = new GraphSerie("Limit High", "#FF0000");
@@ -234,7 +234,7 @@ internal static class TrpsGraph
     /// Creates the TRPS-GraphVoltageRatioRelative graph data.
     /// </summary>
     public static GraphData CreateRelativeGraphData(
-        TrpsResultProvider resultProvider,
+        TurnsRatioResultProviderBase resultProvider,
         bool forThermalPrint = false,
         CancellationToken cancellationToken = default)
     {
@@ -266,13 +266,13 @@ internal static class TrpsGraph
 
         // maxErrorRange is 10% above the tolerance, so both limit lines always stay inside the
         // visible y range. Example: 0.005 gives a range of ±0.0055.
-        var maxError = (float)resultProvider.MeasurementMethod.Settings.MaxError;
+        var maxError = (float)resultProvider.MethodSettings.MaxError;
         var maxErrorRange = maxError * 1.1f;
 
         var graphData = new GraphData
         {
             Title = "Error",
-            GraphType = TrpsConstants.GraphVoltageRatioRelative,
+            GraphType = resultProvider.GraphVoltageRatioRelative,
         };
 
         graphData.XAxis.Label = xLegendWindingName;
@@ -374,7 +374,7 @@ internal static class TrpsGraph
         float? GetAndUpdatePoint(int hSideTapIndex, int xSideTapIndex, string phase)
         {
             var key = TrpsResult.CreateTapsAndPhaseKey(hSideTapIndex, xSideTapIndex, phase);
-            if (resultProvider.ActualResult.Results.TryGetValue(key, out var result))
+            if (resultProvider.TapResults.TryGetValue(key, out var result))
             {
                 var ratedVoltageRatio = resultProvider.GetRatedVoltageRatio(hSideTapIndex, xSideTapIndex);
                 if (ratedVoltageRatio is not null)

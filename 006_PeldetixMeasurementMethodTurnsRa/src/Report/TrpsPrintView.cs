@@ -20,8 +20,7 @@ internal class TrpsPrintViewParameters
 /// </summary>
 internal class TrpsReport : MeasurementReportBase
 {
-    private readonly TrpsResultProvider _resultProvider;
-    private readonly TrpsMethodModel _measurementMethod;
+    private readonly TurnsRatioResultProviderBase _resultProvider;
 
     /// <summary>
     /// All values are printed through the shared TRPS formatters in "vp" mode, so the report
@@ -33,11 +32,10 @@ internal class TrpsReport : MeasurementReportBase
     private readonly Func<double, string> _formatError = (value) => ((FormatBase)TrpsFormatHelpers.FormatterError).Format(value, "vp");
     private readonly Func<double, string> _formatAngle = (value) => ((FormatBase)TrpsFormatHelpers.FormatterAngle).Format(value, "vp");
 
-    public TrpsReport(TrpsResultProvider resultProvider, ReportWindingInfo[] windingInfos)
+    public TrpsReport(TurnsRatioResultProviderBase resultProvider, ReportWindingInfo[] windingInfos)
         : base(resultProvider, windingInfos)
     {
         _resultProvider = resultProvider;
-        _measurementMethod = _resultProvider.MeasurementMethod;
     }
 
     /// <summary>
@@ -48,7 +46,7 @@ internal class TrpsReport : MeasurementReportBase
         IList<string>? onlyGraphs,
         ParametersDictionary? parameters)
     {
-        return CreateTrpsReportMeasurements(skipEmptyResults, onlyGraphs ?? TrpsConstants.AllReportGraphs);
+        return CreateTrpsReportMeasurements(skipEmptyResults, onlyGraphs ?? _resultProvider.AllReportGraphs);
     }
 
     /// <summary>
@@ -63,13 +61,13 @@ internal class TrpsReport : MeasurementReportBase
         IList<string> selectedGraphs,
         CancellationToken cancellationToken = default)
     {
-        var reportMeasurement = new ReportTrpsMeasurement();
+        var reportMeasurement = _resultProvider.CreateReportMeasurement();
 
-        FillBaseReportMeasurement(reportMeasurement);
+        FillBaseReportMeasurement(reportMeasurement.Measurement);
 
         reportMeasurement.PhaseShifting = FormatHelpers.PhaseShiftAngleToString(_resultProvider.TransformerMethodInfo.PhaseShift);
-        reportMeasurement.Settings.Voltage = $"{FormatHelpers.DoubleToString(_measurementMethod.Settings.Voltage)}V";
-        reportMeasurement.Settings.MaxError = $"{FormatHelpers.PercentToString(_measurementMethod.Settings.MaxError)}%";
+        reportMeasurement.Settings.Voltage = $"{FormatHelpers.DoubleToString(_resultProvider.MethodSettings.Voltage)}V";
+        reportMeasurement.Settings.MaxError = $"{FormatHelpers.PercentToString(_resultProvider.MethodSettings.MaxError)}%";
         reportMeasurement.ConnectionInfos.AddRange(_resultProvider.PhaseInfos.Select(phaseInfo => new DoubleConnectionInfo(phaseInfo)));
 
         // Empty graphs are left out of the printed report.
@@ -93,19 +91,19 @@ internal class TrpsReport : MeasurementReportBase
         // produces no charts.
         if (reportMeasurement.ReportResults.Count > 0)
         {
-            if (selectedGraphs.Contains(TrpsConstants.GraphVoltageRatioAbsolute))
+            if (selectedGraphs.Contains(_resultProvider.GraphVoltageRatioAbsolute))
             {
                 // Passing false formats labels for the normal report rather than thermal print.
                 AddGraph(TrpsGraph.CreateAbsoluteGraphData(_resultProvider, false, cancellationToken));
             }
 
-            if (selectedGraphs.Contains(TrpsConstants.GraphVoltageRatioRelative))
+            if (selectedGraphs.Contains(_resultProvider.GraphVoltageRatioRelative))
             {
                 AddGraph(TrpsGraph.CreateRelativeGraphData(_resultProvider, false, cancellationToken));
             }
         }
 
-        return reportMeasurement;
+        return reportMeasurement.Measurement;
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ namespace Peldetix.MeasurementMethod.TurnsRatio.DbModels
     /// <summary>
     /// Measurement settings for TR
     /// </summary>
-    public class TrMethodModel : MeasurementMethodBase
+    public class TrMethodModel : MeasurementMethodBase, ITurnsRatioMethodModel
     {
         /// <summary>
         /// Actual method version

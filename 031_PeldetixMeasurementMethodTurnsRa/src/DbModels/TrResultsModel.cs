@@ -7,7 +7,7 @@ using Peldetix.MeasurementMethod.DbModels;
 
 namespace Peldetix.MeasurementMethod.TurnsRatio.DbModels;
 
-public class TrResultsModel : MeasurementResultBase
+public class TrResultsModel : MeasurementResultBase, ITurnsRatioResultsModel
 {
     public const int ActualDocumentVersion = 1;
 

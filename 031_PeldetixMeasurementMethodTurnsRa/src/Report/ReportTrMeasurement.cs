@@ -11,8 +11,10 @@ namespace Peldetix.MeasurementMethod.TurnsRatio.Report
     /// Report data for one TR measurement; values are kept as already formatted strings, and
     /// empty strings stand for missing values.
     /// </summary>
-    public class ReportTrMeasurement : ReportMeasurement
+    public class ReportTrMeasurement : ReportMeasurement, IReportTurnsRatioMeasurement
     {
+        ReportMeasurement IReportTurnsRatioMeasurement.Measurement => this;
+
         public override string Kind { get; } = MeasurementKind.TrRatio.ToString();
 
         public override string MethodShortName { get; } = "TR";
