@@ -7,7 +7,9 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.DbModels;
 /// </summary>
 internal interface ITurnsRatioMethodModel
 {
-    TrpsMethodSettings Settings { get; }
+    TrpsMethodSettings Settings { get; set; }
+
+    TrpsMethodViewSettings ViewSettings { get; set; }
 }
 
 /// <summary>

@@ -8,7 +8,6 @@ namespace Peldetix.MeasurementMethod.TurnsRatio.Dtos;
 /// <summary>
 /// Carries the TR settings in an update; a null Settings value means no settings are sent.
 /// </summary>
-public class TrSettingsUpdate : MeasurementSettingsUpdate
+public class TrSettingsUpdate : Peldetix.MeasurementMethod.TurnsRatioPst.Dtos.TrpsSettingsUpdate
 {
-    public TrpsMethodSettings? Settings { get; set; }
 }
