@@ -1,12 +1,12 @@
 /*
- * Drives one turns-ratio measurement session on the instrument, for either turns-ratio kind
- * (TRPS here, TR in the turns-ratio part); the kind supplies its names and differences. It
- * configures and starts ratio measurements, turns each incoming result into a DTO that is sent
- * to clients and stored in the result provider, and saves results and the inspection model. The result provider owns the method
- * model, its settings and the stored results; this class keeps the live state around them, namely
- * the active view, the rated ratio for the current taps and the phase being measured. Initialize
- * must run first, because settings and view settings are read through the initialized provider.
- * Live voltage goes to the meter service while a measurement runs.
+ * Drives one turns-ratio measurement session on the instrument, for either turns-ratio kind (TRPS
+ * here, TR in the turns-ratio part); the kind supplies its names and differences. It configures
+ * and starts ratio measurements, turns each incoming result into a DTO that is sent to clients and
+ * stored in the result provider, and saves results and the inspection model. The result provider
+ * owns the method model, its settings and the stored results; this class keeps the live state
+ * around them, namely the active view, the rated ratio for the current taps and the phase being
+ * measured. Initialize must run first, because settings and view settings are read through the
+ * initialized provider. Live voltage goes to the meter service while a measurement runs.
  */
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Logging;
