@@ -1,0 +1,149 @@
+using System.Collections.Concurrent;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+using Peldetix.Device.Driver.DrabeDex.DeviceControl;
+using Peldetix.WebUI.Server;
+using Peldetix.WebUI.Server.Services;
+using Xunit;
+
+namespace Peldetix.Instrument.Tests;
+
+/// <summary>
+/// The server as its user starts it, served in memory: Startup with its start-up work, so the
+/// program's DeviceControlAdapter opens the instrument stand-in's port and brings the driver to
+/// Ready. It has a CouchDB database of its own (on the stand-in the settings name) and a folder
+/// for its settings file. One per test process: the driver is one instance per process.
+/// </summary>
+public sealed class InstrumentServer : IAsyncLifetime
+{
+    private readonly Factory _factory = new();
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "peldetix-instrument-tests-" + Guid.NewGuid().ToString("N"));
+    private readonly HttpClient _couchDb = new();
+    private string _databaseUrl = "";
+
+    public IServiceProvider Services => _factory.Services;
+
+    public IDeviceControlAdapter Adapter => Services.GetRequiredService<IDeviceControlAdapter>();
+
+    public DeviceControlDev Device => DeviceControlDev.GetInstance();
+
+    private sealed class Factory : WebApplicationFactory<Startup>
+    {
+        public Dictionary<string, string> Settings { get; } = new();
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            foreach (var (key, value) in Settings)
+                builder.UseSetting(key, value);
+        }
+    }
+
+    public async Task InitializeAsync()
+    {
+        InstrumentStandIn.EnsureRunning();
+        Directory.CreateDirectory(_folder);
+
+        using var settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
+        var couchDb = settings.RootElement.GetProperty("CouchDb");
+        _databaseUrl = $"{new Uri(couchDb.GetProperty("DatabaseUrl").GetString()!).GetLeftPart(UriPartial.Authority)}/peldetix_tests_{Guid.NewGuid():N}";
+        var credentials = $"{couchDb.GetProperty("Username").GetString()}:{couchDb.GetProperty("Password").GetString()}";
+        _couchDb.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)));
+        (await _couchDb.PutAsync(_databaseUrl, null)).EnsureSuccessStatusCode();
+
+        _factory.Settings["SettingsFile"] = Path.Combine(_folder, "settings.json");
+        _factory.Settings["UpdateLogFile"] = Path.Combine(_folder, "update.log");
+        _factory.Settings["CouchDb:DatabaseUrl"] = _databaseUrl;
+        _ = _factory.Server; // starts the host: the adapter opens the port once the application has started
+        var end = DateTime.Now.AddSeconds(30);
+        while (!Device.ActState.isReady() && DateTime.Now < end)
+            await Task.Delay(50);
+        Assert.True(Device.ActState.isReady(), $"device state {Device.ActState}");
+    }
+
+    /// <summary>A client logged in with the credentials of the "Authentication" section.</summary>
+    public async Task<HttpClient> LoginAsync()
+    {
+        var client = _factory.CreateClient();
+        var response = await client.PostAsJsonAsync("/api/v1/users/session", new { username = "admin", password = "peldetix" });
+        response.EnsureSuccessStatusCode();
+        using var json = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", json.RootElement.GetProperty("token").GetString());
+        return client;
+    }
+
+    /// <summary>
+    /// A client of the master hub that keeps every message it receives, by name, as JSON.
+    /// </summary>
+    public async Task<MasterHubClient> ConnectMasterHubAsync(HttpClient loggedIn)
+    {
+        var token = loggedIn.DefaultRequestHeaders.Authorization!.Parameter;
+        var connection = new HubConnectionBuilder()
+            .WithUrl(new Uri(_factory.Server.BaseAddress, "/hubs/_master"), options =>
+            {
+                options.Transports = HttpTransportType.LongPolling;
+                options.HttpMessageHandlerFactory = _ => _factory.Server.CreateHandler();
+                options.AccessTokenProvider = () => Task.FromResult(token);
+            })
+            .Build();
+        var client = new MasterHubClient(connection);
+        await connection.StartAsync();
+        return client;
+    }
+
+    public async Task DisposeAsync()
+    {
+        _factory.Dispose();
+        await _couchDb.DeleteAsync(_databaseUrl);
+        _couchDb.Dispose();
+        if (Directory.Exists(_folder))
+            Directory.Delete(_folder, true);
+    }
+}
+
+/// <summary>Messages a master-hub client received, in order, with their first argument as JSON.</summary>
+public sealed class MasterHubClient : IAsyncDisposable
+{
+    private readonly HubConnection _connection;
+
+    public MasterHubClient(HubConnection connection)
+    {
+        _connection = connection;
+    }
+
+    public ConcurrentQueue<(string Name, JsonElement Message)> Received { get; } = new();
+
+    /// <summary>Keeps the messages of these names from now on.</summary>
+    public void Keep(params string[] names)
+    {
+        foreach (var name in names)
+            _connection.On<JsonElement>(name, message => Received.Enqueue((name, message)));
+    }
+
+    /// <summary>Waits until a message of that name is received and answers the first one.</summary>
+    public async Task<JsonElement> WaitForAsync(string name, TimeSpan timeout, Func<JsonElement, bool>? where = null)
+    {
+        var end = DateTime.Now + timeout;
+        while (DateTime.Now < end)
+        {
+            foreach (var (n, m) in Received)
+                if (n == name && (where == null || where(m)))
+                    return m;
+            await Task.Delay(50);
+        }
+        throw new TimeoutException($"no {name} message in {timeout}");
+    }
+
+    public ValueTask DisposeAsync() => _connection.DisposeAsync();
+}
+
+[CollectionDefinition("Instrument")]
+public sealed class InstrumentCollection : ICollectionFixture<InstrumentServer>
+{
+}
