@@ -372,6 +372,7 @@ namespace Peldetix.MeasurementMethod.WindingResistance
             return new WrMeasurementResultDto
             {
                 Timestamp = result.Timestamp,
+                IsHSide = isHSide,
                 WindingIndex = result.WindingIndex,
                 TapIndex = result.TapIndex,
                 Phase = result.Phase,

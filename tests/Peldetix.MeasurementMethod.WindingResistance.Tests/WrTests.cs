@@ -46,7 +46,9 @@ public class WrTests
         // raise is handed to the method the way the device adapter does.
         await method.StartAsync(new StartMeasurementParameters { Mode = "A" });
         method.ProcessResult(WrResult("A", mAtosMeasMode.HLhl, r1: 1.0, r2: 0.02, temperature: 20.0));
-        await control.WaitForMessageAsync<WrMeasurementResultDto>("WrResult", 2);
+        var messages = new[] { await control.WaitForMessageAsync<WrMeasurementResultDto>("WrResult", 1), await control.WaitForMessageAsync<WrMeasurementResultDto>("WrResult", 2) };
+        // Each live result tells its side.
+        Assert.Equal(new[] { (0, true), (1, false) }, messages.Select(x => (x.WindingIndex, x.IsHSide)).OrderBy(x => x.WindingIndex));
 
         var rows = MeasuredRows(method.ResultProvider);
         var hSide = Assert.Single(rows, x => x.WindingIndex == 0);
