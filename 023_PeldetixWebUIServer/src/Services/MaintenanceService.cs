@@ -57,6 +57,7 @@ public class MaintenanceService : IMaintenanceService
     return code switch
     {
       TOGGLE_TRPS_RESULT_SIGN => Task.FromResult(ToggleTrpsResultSign()),
+      OPEN_CONSOLE => Task.FromResult(OpenConsole()),
       START_BYPASS => Task.FromResult(StartBypass()),
       PRINTER_TEST => PrinterTestAsync(),
       SELF_TEST => Task.FromResult(InitiateSelfTest()),
