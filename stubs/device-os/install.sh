@@ -10,6 +10,9 @@ mkdir -p /opt/firmware/act/scripts /var/www/drabedex-log /var/lib/peldetix-devic
 PELDETIX_BUILD_ID=device-os dotnet publish "$repo/024_PeldetixDrabeDexToolsStarter/Peldetix.DrabeDex.Tools.Starter.csproj" \
    -c Release -o /opt/firmware/act/starter --nologo -v quiet >/dev/null
 ln -sf /opt/firmware/act/starter/Peldetix.DrabeDex.Tools.Starter /opt/firmware/act/Starter
+# The system's version and build (this machine's release and its date), which the server reads.
+(. /etc/os-release; echo "${VERSION_ID:-0}") > /REVISION
+date -r /etc/os-release +%Y%m%d%H%M%S > /REVBUILD
 
 for script in record.sh drabeDex-settings.sh drabeDex-logging.sh drabeDex-collect-logs.sh; do
    install -m 755 "$here/$script" /opt/firmware/act/scripts/$script
