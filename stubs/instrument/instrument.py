@@ -103,17 +103,22 @@ class Eeprom:
 
     HEADER = ("# EEPROM block store of the instrument stand-in (stubs/instrument): one line per written\n"
               "# block, '<block> <32 hex digits>'. Blocks not listed are blank (FF). Delete the file to\n"
-              "# get a blank instrument again.\n")
+              "# get a blank instrument again.\n"
+              "# Calibration dates saved with WNVCSAFE follow as 'WCG,<0 date|1 due date> <ddmmyyyy>'.\n")
 
     def __init__(self, path):
         self.path = path
         self.blocks = {}
+        self.values = {}                     # saved settings: "WCG,<index>" -> value
         if os.path.exists(path):
             with open(path) as f:
                 for line in f:
                     line = line.strip()
                     if line and not line.startswith("#"):
                         n, data = line.split()
+                        if not n.isdigit():
+                            self.values[n] = data
+                            continue
                         self.blocks[int(n)] = bytes.fromhex(data)
 
     def read(self, n):
@@ -121,11 +126,20 @@ class Eeprom:
 
     def write(self, n, data):
         self.blocks[n] = bytes(data)
+        self.save()
+
+    def keep(self, values):
+        self.values.update(values)
+        self.save()
+
+    def save(self):
         tmp = self.path + ".tmp"
         with open(tmp, "w") as f:
             f.write(self.HEADER)
             for k in sorted(self.blocks):
                 f.write(f"{k} {self.blocks[k].hex().upper()}\n")
+            for k in sorted(self.values):
+                f.write(f"{k} {self.values[k]}\n")
         os.replace(tmp, self.path)
 
 
@@ -424,7 +438,7 @@ class Instrument:
         self.tr_last_read = self.now()
         self.tap = settings.tap_position
         self.tap_op = None                   # (motor start time, direction) of a tap change
-        self.nv = {}
+        self.nv = dict(eeprom.values)        # what WNV.../WC... set; the saved calibration dates come back at power-on
         self.proc = None                     # TR test procedure ("tp <n>"): (number, start time, results sent)
 
     def now(self):
@@ -788,7 +802,8 @@ class Instrument:
         if re.fullmatch(r"wc(u|uo|i|io)[12]", cmd):
             return f"{cmd};1.000000,0.000000,0.000000,0.000000,{s.temp_board:.1f}"
         if cmd == "wgc":
-            return self.cal_block("wgc", [("Date", s.cal_date), ("DueDate", s.cal_due), ("Valid", 1)])
+            date, due = self.nv.get("WCG,0", s.cal_date), self.nv.get("WCG,1", s.cal_due)
+            return self.cal_block("wgc", [("Date", date), ("DueDate", due), ("Valid", 1)])
         if cmd == "wgcd":
             return self.cal_block("wgcd", [("Shunt", 0), ("I1_Mux_01", "0.100000,1.000000"), ("I2_Mux_01", "0.010000,0.100000")])
         if re.fullmatch(r"wgcal[1-4]?", cmd):
@@ -799,6 +814,9 @@ class Instrument:
             return self.cal_block("CalAll", items)
         if cmd == "tcvf":
             return self.cal_block("tcvf", [("ValidTR", 1), ("TRDate", s.cal_date)])
+        if cmd == "WNVCSAFE":                                   # calibration saved: its dates outlive a restart
+            self.eeprom.keep({k: v for k, v in self.nv.items() if k.startswith("WCG,")})
+            return STATUS_OK
         if cmd in ("Wnvmread", "Wnvcread", "wnvxread", "tnvmread", "wif", "mIGetAdj",
                    "WNVMSAFE", "WNVXSAFE", "WNVCSAFE", "TNVMSAFE"):
             return STATUS_OK
