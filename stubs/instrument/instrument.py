@@ -412,7 +412,9 @@ class Instrument:
         self.last_step = self.now()
         self.next_result = self.now()
         self.result = None
-        self.integ = {"state": "-", "u": 0.0, "i": 0.0}
+        # integrator of the H side (mINT) and its pulse (mPULUt/mPULI): state "-" no pulse, "A" charging,
+        # "S" stopped at its target, with the values at that moment ("B", read by wrpulb)
+        self.integ = {"state": "-", "u": 0.0, "i": 0.0, "run": False, "r": 0.0, "target": 0.0, "pulse": "", "b": None}
         # transformer-ratio part
         self.freq_mhz = 50000
         self.tr_uset = 0.0
@@ -566,10 +568,17 @@ class Instrument:
                 return src.u * (z_sense.real / z_path.real)
         return 0.0
 
+    def h_current(self):
+        return sum(src.i for name, src in self.src.items() if self.side_of_source(name) == "H")
+
     def integrate(self, dt):
-        if self.integ["state"] != "-":
-            self.integ["u"] += self.channel_voltage("H") * dt
-            self.integ["i"] += self.src["H"].i * dt
+        g, i = self.integ, self.h_current()
+        ui = self.channel_voltage("H") - i * g["r"]
+        if g["run"]:
+            g["u"] += ui * dt
+            g["i"] += i * dt
+        if g["state"] == "A" and abs(g["u"] if g["pulse"] == "mPULUt" else i) >= g["target"]:
+            g["state"], g["b"] = "S", (g["u"], g["i"], i, ui)
 
     def noise(self, x, rel=2e-5, absolute=2e-7):
         return x + self.rng.gauss(0.0, abs(x) * rel + absolute)
@@ -600,7 +609,7 @@ class Instrument:
         gains = self.gain_char(u1) + self.gain_char(u2) + self.gain_char(i1, (5.0, 0.5, 0.05)) + self.gain_char(i2, (20.0, 2.0, 0.2))
         f = [f"{t:.3f}", f"{u1:.7g}", f"{u2:.7g}", f"{i1:.7g}", f"{i2:.7g}", ratio(u1, rsel[0]), ratio(u2, rsel[1]),
              qual(u1), qual(u2), qual(i1), qual(i2), qual(u1), qual(u2), rsel, gains,
-             self.integ["state"], f"{self.integ['u']:.6g}", f"{self.integ['i']:.6g}", f"{self.src['H'].i:.5g}",
+             self.integ["state"], f"{self.integ['u']:.6g}", f"{self.integ['i']:.6g}", f"{self.h_current():.5g}",
              f"{self.channel_voltage('H'):.5g}"]
         return "RESP,Res," + ",".join(f)
 
@@ -841,7 +850,8 @@ class Instrument:
             return (f"wruiset,{h.du_umax * 1000:.0f},{l.du_umax * 1000:.0f},{h.ucomp * 1000:.0f},{l.ucomp * 1000:.0f},"
                     f"{h.u * 1000:.0f},{l.u * 1000:.0f},0,0")
         if cmd == "wrpulb":
-            return f"wrpulb,{self.integ['u']:.6g},{self.integ['i']:.6g},{self.src['H'].i:.5g},{self.channel_voltage('H'):.5g}"
+            u, i, ia, ui = self.integ["b"] or (self.integ["u"], self.integ["i"], self.h_current(), self.channel_voltage("H"))
+            return f"wrpulb,{u:.6g},{i:.6g},{ia:.5g},{ui:.5g}"
 
         # EEPROM bulk blocks
         m = re.fullmatch(r"TRdBulk (\d+)", cmd)
@@ -904,9 +914,14 @@ class Instrument:
             self.report_ms = max(0, int(float(args[0])))
             self.next_result = self.now()
             return STATUS_OK
-        if word in ("mINT", "mPULUt", "mPULI") and args:
-            off = word == "mPULI" and float(args[0] or 0) == 0
-            self.integ = {"state": "-" if off else "S", "u": 0.0, "i": 0.0}
+        if word == "mINT" and args:                               # I run / p pause, C clear, R taken off U
+            self.integ.update(run=args[0][:1] == "I", r=float(args[1]) if len(args) > 1 and args[1] else 0.0)
+            if args[0][1:2] == "C":
+                self.integ.update(u=0.0, i=0.0)
+            return STATUS_OK
+        if word in ("mPULUt", "mPULI") and args:                   # a pulse to V·s (mPULUt) or A (mPULI); 0: none
+            target = float(args[0] or 0)
+            self.integ.update(state="A" if target > 0 else "-", target=target, pulse=word, b=None)
             return STATUS_OK
         if re.fullmatch(r"MBOOST[HL][01]|mgu[12],\d,\d|mIGAINMAX[HL] \d|mfu12 [0-9.,]+|mPROT[HL]?|mPROTU[HL] [HDL]"
                         r"|mISet(Ofs|Scl)[HL] [-0-9.]+|mPMAuFi \d|mUNSAFE [01]|wLamp [01]|gHWD [01]|wwdt [01]"

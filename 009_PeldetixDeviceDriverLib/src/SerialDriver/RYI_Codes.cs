@@ -14,11 +14,11 @@ public static class RYI_Codes
 
 /// <summary>
 /// Response codes under the names the WR discharge loop switches on: a status poll answers Ok (a
-/// data line), Timeout (no answer) or a spurious answer (the poll was skipped).
+/// data line with a result), Timeout (no result came with it) or a spurious answer.
 /// </summary>
 public static class RYI_ResponseCode
 {
     public const byte Ok = RYI_Responds.RYI_Term;
-    public const byte Timeout = RYI_Responds.RYI_Error;
-    public const byte SpuriousResp = RYI_Responds.RYI_NoResult;
+    public const byte Timeout = RYI_Responds.RYI_NoResult;
+    public const byte SpuriousResp = RYI_Responds.RYI_Error;
 }

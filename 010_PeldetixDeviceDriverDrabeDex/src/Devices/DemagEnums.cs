@@ -1,12 +1,13 @@
 namespace Peldetix.Device.Driver.DrabeDex.Devices
 {
     /// <summary>
-    /// Demagnetisation procedure selected by WRDemagMode.
+    /// Demagnetisation procedure selected by WRDemagMode. The instrument has one: flux pulses on the
+    /// primary winding, driven with alternating polarity (symmetrical), so both names are one value.
     /// </summary>
     public enum DemagMode
     {
         PrimFlux,
-        Symmetrical,
+        Symmetrical = PrimFlux,
     }
 
     /// <summary>
