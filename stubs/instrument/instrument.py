@@ -91,6 +91,7 @@ class Settings:
         self.temp_board = tr.getfloat("temp_board")
         self.temp_ps = tr.getfloat("temp_ps")
         self.fan_rpm = tr.getint("fan_rpm")
+        self.demag_time_scale = tr.getfloat("demag_time_scale", fallback=1.0)
 
     def r_now(self, side):
         """Winding resistances at the winding temperature (copper)."""
@@ -393,7 +394,7 @@ class Instrument:
         self.eeprom = eeprom
         self.printer = printer
         self.lock = threading.RLock()
-        self.t0 = time.monotonic()
+        self.wall, self.clock = time.monotonic(), 0.0
         self.rng = random.Random()
         self.drm = None                      # set by the fast-port server
         # status flags: [register] -> bits
@@ -430,7 +431,13 @@ class Instrument:
         self.proc = None                     # TR test procedure ("tp <n>"): (number, start time, results sent)
 
     def now(self):
-        return time.monotonic() - self.t0
+        """The stand-in's time, s: it runs demag_time_scale times faster while the integrator runs (demag)."""
+        with self.lock:
+            wall = time.monotonic()
+            scale = self.s.demag_time_scale if getattr(self, "integ", {}).get("run") else 1.0
+            self.clock += (wall - self.wall) * scale
+            self.wall = wall
+            return self.clock
 
     # ---------------------------------------------------------------- flags
     @staticmethod
