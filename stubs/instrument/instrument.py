@@ -502,9 +502,11 @@ class Instrument:
     def side_of_source(self, name):
         """Which winding side a current source feeds through the relays (None: none)."""
         cfg = self.mode
-        if len(cfg) != 4 or cfg[0] not in "H_" or cfg[1] not in "L_":
+        if not self.wr_mode_active():
             return None
         if name == "H":
+            if cfg[0] == "H" and self.auto_mode() and not self.rel["H"].power() and self.rel["X"].power():
+                return "X"
             return "H" if cfg[0] == "H" and self.rel["H"].power() else None
         if cfg[1] != "L":
             return None
@@ -520,7 +522,7 @@ class Instrument:
 
     def load_of(self, side):
         rel = self.rel[side]
-        z = transfer(self.s.conn[side], self.r_legs(side), rel.p_plus, rel.p_minus)
+        z = transfer(self.wr_conn(side), self.r_legs(side), rel.p_plus, rel.p_minus)
         if z is None:
             return None, 0.0
         r = abs(z.real)
@@ -549,7 +551,17 @@ class Instrument:
                     self.wr[1] |= 1 << 4                                  # ProcResult
 
     def wr_mode_active(self):
-        return len(self.mode) == 4 and self.mode[0] in "H_" and self.mode[1] in "L_" and self.mode != "____"
+        return (len(self.mode) == 4 or self.auto_mode()) and self.mode[0] in "H_" and self.mode[1] in "L_" and self.mode != "____"
+
+    def auto_mode(self):
+        """Auto-transformer modes (H_h_a, _Lh_a, H__la, _L_la, H_hla, _Lhla): the source feeds the
+        side that has power relays, and its current flows on through the other side's sensed
+        windings (series and common windings in series); both channels are read."""
+        return len(self.mode) == 5 and self.mode[4] == "a"
+
+    def wr_conn(self, side):
+        """An auto-transformer's windings are star-connected whatever the settings say."""
+        return "Y" if self.auto_mode() else self.s.conn[side]
 
     def channel_voltage(self, side):
         """Voltage at the sense terminals of one side from the source that feeds it."""
@@ -559,11 +571,15 @@ class Instrument:
             return 0.0
         for name, src in self.src.items():
             if self.side_of_source(name) == side:
-                z_path = transfer(self.s.conn[side], self.r_legs(side), rel.p_plus, rel.p_minus)
-                z_sense = transfer(self.s.conn[side], self.r_legs(side), rel.p_plus, rel.p_minus, *sense)
+                z_path = transfer(self.wr_conn(side), self.r_legs(side), rel.p_plus, rel.p_minus)
+                z_sense = transfer(self.wr_conn(side), self.r_legs(side), rel.p_plus, rel.p_minus, *sense)
                 if z_path is None or z_sense is None or abs(z_path) == 0:
                     return 0.0
                 return src.u * (z_sense.real / z_path.real)
+        for name, src in self.src.items():
+            if self.auto_mode() and self.side_of_source(name) not in (None, side):
+                z = transfer(self.wr_conn(side), self.r_legs(side), {sense[0]}, {sense[1]})
+                return src.i * abs(z.real) if z is not None else 0.0
         return 0.0
 
     def integrate(self, dt):
@@ -583,8 +599,8 @@ class Instrument:
 
     def make_result(self, t):
         cfg = self.mode
-        u1 = self.noise(self.channel_voltage("H")) if cfg[2] == "h" else 0.0
-        u2 = self.noise(self.channel_voltage("X")) if cfg[3] == "l" else 0.0
+        u1 = self.noise(self.channel_voltage("H")) if cfg[2] == "h" or self.auto_mode() else 0.0
+        u2 = self.noise(self.channel_voltage("X")) if cfg[3] == "l" or self.auto_mode() else 0.0
         i1 = self.noise(self.src["H"].i, 1e-5, 1e-6)
         i2 = self.noise(self.src["L"].i, 1e-5, 1e-6)
         rsel = ("1" if cfg[0] == "H" else "2") + ("2" if cfg[1] == "L" else "1")
