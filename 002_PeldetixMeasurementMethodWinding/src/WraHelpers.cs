@@ -6,6 +6,8 @@ using Peldetix.Device.Driver.DrabeDex.DeviceControl;
 using Peldetix.Measurement.DbModels;
 using Peldetix.MeasurementMethod.WindingResistanceAuto.DbModels;
 using Peldetix.TestObject;
+using Peldetix.TestObject.AutoTransformer;
+using Peldetix.TestObject.AutoTransformer.DbModels;
 
 namespace Peldetix.MeasurementMethod.WindingResistanceAuto
 {
@@ -59,10 +61,12 @@ namespace Peldetix.MeasurementMethod.WindingResistanceAuto
         }
 
         /// <summary>
-        /// Channel 1 carries the first winding part and channel 2 the second; a part is taken only
-        /// when the measuring mode marks its channel valid.
+        /// Channel 1 carries the first winding part. Channel 2 carries the second part of the
+        /// combined measurements and the only part of the others (RCommon, RInline, RX), as
+        /// AutoWindingResistanceHelpers gives its terminals; a part is taken only when the measuring
+        /// mode marks its channel valid.
         /// </summary>
-        public static WraResult CreateResult(GotResultWR wrResult, int tapIndex, string phase)
+        public static WraResult CreateResult(GotResultWR wrResult, AutoMeasure measure, int tapIndex, string phase)
         {
             var measMode = wrResult.MeasParameter?.MeasMode;
             var result = new WraResult
@@ -82,7 +86,15 @@ namespace Peldetix.MeasurementMethod.WindingResistanceAuto
 
             if (measMode?.WR_R2valid == true)
             {
-                result.ActualResistancePart2 = wrResult.CHR_2.R;
+                if (AutoWindingResistanceHelpers.GetWindingPart2(measure) == AutoWindingPart.None)
+                {
+                    result.ActualResistancePart1 = wrResult.CHR_2.R;
+                }
+                else
+                {
+                    result.ActualResistancePart2 = wrResult.CHR_2.R;
+                }
+
                 result.ITest ??= wrResult.CHR_2.I;
             }
 

@@ -156,7 +156,7 @@ namespace Peldetix.MeasurementMethod.WindingResistanceAuto
 
                 if (wrResult.MeasFlgs.bShow || wrResult.MeasFlgs.bStore)
                 {
-                    var result = WraHelpers.CreateResult(wrResult, SelectedTapIndex, wrResult.Phase);
+                    var result = WraHelpers.CreateResult(wrResult, _measuredParts, SelectedTapIndex, wrResult.Phase);
                     if (wrResult.MeasFlgs.bStore && (result.ActualResistancePart1.HasValue || result.ActualResistancePart2.HasValue))
                     {
                         _resultProvider.GetOrCreateMeasureResults(_measuredParts).Results[result.Key] = result;
