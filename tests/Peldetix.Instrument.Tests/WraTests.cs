@@ -14,7 +14,7 @@ namespace Peldetix.Instrument.Tests;
 public class WraTests(InstrumentServer server)
 {
     [Fact]
-    public async Task AutoTransformerSeriesAndCommonPartsChargedFromHAreFiledUnderTheirParts()
+    public async Task SeriesAndCommonPartsOfAnAutoTransformerChargedFromHAreFiledUnderTheirParts()
     {
         using var client = await server.LoginAsync();
         await using var hub = await server.ConnectMasterHubAsync(client);
