@@ -16,7 +16,9 @@ public class DeviceInitTests(InstrumentServer server)
     {
         var dc = server.Device;
 
-        Assert.True(dc.ActState.isReady(), $"device state {dc.ActState}");
+        // Ready at the start (the fixture waits for it); a measurement run by an earlier test of
+        // the collection leaves the driver ready in that measurement's mode (e.g. WR/WRReady).
+        Assert.True(dc.ActState.isAnyReady(), $"device state {dc.ActState}");
         Assert.True(dc.Device.Equip.mAtosType.ismAtos);
         Assert.IsType<mATOS>(dc.Device.mAtosDevice);
         Assert.Equal(int.Parse(InstrumentStandIn.Setting("serial")), dc.Device.Equip.iSN);
