@@ -36,7 +36,9 @@ internal static class TrpsHelpers
             return null;
             }
 
-        return General.Calc_Nominal_VR(trafoCombination, hSideRatedVoltage.Value, xSideRatedVoltage.Value, vectorGroup, 'A');
+        // The instrument's ratio is the turns ratio after the combination's factor, so the rated
+        // ratio takes the vector group's voltage-to-turns factor too, as the graph's limits do.
+        return General.Calc_Nominal_TR(trafoCombination, hSideRatedVoltage.Value, xSideRatedVoltage.Value, vectorGroup, 'A');
         }
 
     public static bool? GetTestPassed(double? error, double maxError)

@@ -637,7 +637,7 @@ internal abstract class TurnsRatioMethod<TModel, TResults> : TransformerMethodBa
 
     private void UpdateActualRatedRatio()
         {
-        _actualRatedRatio = _resultProvider.GetRatedVoltageRatio(HSideSelectedTapIndex, XSideSelectedTapIndex);
+        _actualRatedRatio = _resultProvider.GetRatedVoltageRatio(hSideTapIndex: HSideSelectedTapIndex, xSideTapIndex: XSideSelectedTapIndex);
         }
 
     private void CreateAndSendViewResults()

@@ -379,7 +379,7 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst
 
             // Uses the result's own tap indices, so a stored result whose taps no longer exist in
             // the winding throws here.
-            double? ratedVoltageRatio = GetRatedVoltageRatio(result.HSideTapIndex, result.XSideTapIndex);
+            double? ratedVoltageRatio = GetRatedVoltageRatio(hSideTapIndex: result.HSideTapIndex, xSideTapIndex: result.XSideTapIndex);
 
             converted.Error = TrpsHelpers.GetError(result.VoltageRatio, ratedVoltageRatio);
             // Pass or fail is recomputed from the current MaxError setting each time, so changing

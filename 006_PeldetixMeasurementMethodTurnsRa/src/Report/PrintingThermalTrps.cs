@@ -134,13 +134,13 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.Report
             // tap.
             if (_viewParameters?.Taps != null)
             {
-                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(HSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterRatedVoltage.Format(GetTap(htaps, _viewParameters.Taps.HSideTapIndex).RatedVoltage ?? double.NaN, "v") + " V");
-                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(XSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterRatedVoltage.Format(GetTap(xtaps, _viewParameters.Taps.XSideTapIndex).RatedVoltage ?? double.NaN, "v") + " V");
+                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(HSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterTap.Format(GetTap(htaps, _viewParameters.Taps.HSideTapIndex).RatedVoltage ?? double.NaN, "v") + " V");
+                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(XSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterTap.Format(GetTap(xtaps, _viewParameters.Taps.XSideTapIndex).RatedVoltage ?? double.NaN, "v") + " V");
             }
             else
             {
-                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(HSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterRatedVoltage.Format(htaps.First().RatedVoltage ?? double.NaN, "v") + (htaps.Length > 1 ? $"... {TrpsFormatHelpers.FormatterRatedVoltage.Format(htaps.Last().RatedVoltage ?? double.NaN, "v")} V" : " V"));
-                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(XSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterRatedVoltage.Format(xtaps.First().RatedVoltage ?? double.NaN, "v") + (xtaps.Length > 1 ? $"... {TrpsFormatHelpers.FormatterRatedVoltage.Format(xtaps.Last().RatedVoltage ?? double.NaN, "v")} V" : " V"));
+                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(HSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterTap.Format(htaps.First().RatedVoltage ?? double.NaN, "v") + (htaps.Length > 1 ? $"... {TrpsFormatHelpers.FormatterTap.Format(htaps.Last().RatedVoltage ?? double.NaN, "v")} V" : " V"));
+                Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(XSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterTap.Format(xtaps.First().RatedVoltage ?? double.NaN, "v") + (xtaps.Length > 1 ? $"... {TrpsFormatHelpers.FormatterTap.Format(xtaps.Last().RatedVoltage ?? double.NaN, "v")} V" : " V"));
             }
 
             // Only the first character fits the 3-wide column; this assumes GetPrimSecTert returns

@@ -611,9 +611,9 @@ public partial class DeviceControlDev : IDisposable, IDeviceControl
                 }
                 else
                 {
-                    // Without tap parameters the controller restarts with defaults and exactly one
-                    // measurement is queued.
-                    TapController.Restart(new TapControllerParameter());
+                    // Without tap parameters the controller restarts with null, so it reports no
+                    // tap and the tap chosen before stays, and exactly one measurement is queued.
+                    TapController.Restart(null);
                     QueCmd.NewCmd(MATOSCommands.eCommands.TR_MesseABC, trafo);
                 }
 
