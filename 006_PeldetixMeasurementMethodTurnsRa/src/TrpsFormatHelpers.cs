@@ -15,7 +15,8 @@ internal static class TrpsFormatHelpers
     public static readonly FormatTR.TR_Ratio FormatterVoltageRatioShort = TurnsRatioHelpers.FormatterTurnsRatioShort;
     public static readonly FormatTR.TR_Angle FormatterAngle = TurnsRatioHelpers.FormatterAngle;
     public static readonly Urated_kV FormatterRatedVoltage = TurnsRatioHelpers.FormatterRatedVoltage;
-    public static readonly Urated_V FormatterTap = new ();
+    // Like Urated_V, but in volts without a prefix: 9000 prints "9000", 110000 prints "110000".
+    public static readonly Formater2 FormatterTap = new("UtapV", "V", new Formater2.FormatInfoGrp("Utap_V", 7) { FmtTab = [new Formater2.FormatInfo2(9.9e6, "{0:0.###}", '1')] }, 1, 9.9e6);
     public static readonly FormatTR.TR_diff FormatterError = TurnsRatioHelpers.FormatterError;
     public static readonly FormatTR.TR_U FormatterVoltage = TurnsRatioHelpers.FormatterURange;
     }

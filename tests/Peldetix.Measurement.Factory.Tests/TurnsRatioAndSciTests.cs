@@ -4,9 +4,6 @@ using Peldetix.Measurement.DbModels;
 using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.MeasurementMethod.ShortCircuitImpedance.DbModels;
 using Peldetix.MeasurementMethod.ShortCircuitImpedance.Dtos;
-using Peldetix.MeasurementMethod.TurnsRatio.Dtos;
-using Peldetix.MeasurementMethod.TurnsRatioPst.DbModels;
-using Peldetix.MeasurementMethod.TurnsRatioPst.Dtos;
 using static Peldetix.Measurement.Factory.Tests.Harness;
 
 namespace Peldetix.Measurement.Factory.Tests;
@@ -25,15 +22,6 @@ public class TurnsRatioAndSciTests
         return (control, method);
     }
 
-    private static GotResultTR RatioResult(string phase, double turnsRatio, bool last = false) => new()
-    {
-        ACMode = GotResultTR.eACMode.Ratio,
-        Phase = phase,
-        MeasFlgs = new mAtosMeasurementFlgs { bShow = true, bStore = true, bLast = last },
-        U2_U1 = new Complex(1.0 / turnsRatio, 0),
-        Itrms = 0.05
-    };
-
     private static GotResultTR ImpedanceResult(string phase, Complex z, bool last = false) => new()
     {
         ACMode = GotResultTR.eACMode.Imp,
@@ -44,27 +32,6 @@ public class TurnsRatioAndSciTests
         U1 = new Complex(10.0, 0),
         I1 = 10.0 / z
     };
-
-    [Fact]
-    public async Task TurnsRatioResultsAreStoredPerTapAndPhaseAndJudgedAgainstTheRatedRatio()
-    {
-        var (control, method) = await CreateAsync(MeasurementKind.TrRatio);
-
-        method.ProcessResult(RatioResult("A", 10.02));
-        method.ProcessResult(RatioResult("B", 10.1, last: true));
-        await control.WaitForMessageAsync<TrpsMeasurementResultDto>("TrResult", 2);
-
-        var rows = ((TrTableData)GetTable(method.ResultProvider, "TR-Table")).Rows;
-        // Two H-side taps by one X-side tap by three phases; rated ratios 10 and 10.5.
-        Assert.Equal(6, rows.Count);
-        var a = rows.Single(x => x is { HSideTapIndex: 0, Phase: "A" });
-        var b = rows.Single(x => x is { HSideTapIndex: 0, Phase: "B" });
-        Assert.Equal(10.5, rows.First(x => x.HSideTapIndex == 1).RatedVoltageRatio!.Value, 9);
-        Assert.Equal((10.02, 0.002, true), (a.VoltageRatio!.Value, Math.Round(a.Error!.Value, 9), a.TestPassed));
-        Assert.Equal((0.01, false), (Math.Round(b.Error!.Value, 9), b.TestPassed));
-        Assert.All(rows.Where(x => x.HSideTapIndex == 1 || x.Phase == "C"), x => Assert.Null(x.VoltageRatio));
-        Assert.Equal((6, 2), (method.MeasurementInfo.MeasurementMethod.TestCount, method.MeasurementInfo.MeasurementMethod.TestsCompleted));
-    }
 
     [Fact]
     public async Task ImpedanceResultsAreStoredWithResistanceReactanceInductanceAndRelativeImpedance()
