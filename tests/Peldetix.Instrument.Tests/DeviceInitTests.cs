@@ -16,7 +16,8 @@ public class DeviceInitTests(InstrumentServer server)
     {
         var dc = server.Device;
 
-        Assert.True(dc.ActState.isReady(), $"device state {dc.ActState}");
+        // Ready, or the TR/WR unit's ready state that a measurement run in this collection leaves.
+        Assert.True(dc.ActState.isAnyReady(), $"device state {dc.ActState}");
         Assert.True(dc.Device.Equip.mAtosType.ismAtos);
         Assert.IsType<mATOS>(dc.Device.mAtosDevice);
         Assert.Equal(int.Parse(InstrumentStandIn.Setting("serial")), dc.Device.Equip.iSN);

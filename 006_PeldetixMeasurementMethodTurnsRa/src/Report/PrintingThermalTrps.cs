@@ -130,8 +130,8 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst.Report
             Fmt_TrafoHeaderLine5(Properties.ResThermalPrinter.PrtRep_Thermal_TR_Limits, TrpsFormatHelpers.FormatterError.Format(Settings.MaxError, "vp"));
 
             // With a tap selection, a single rated voltage per side is shown; otherwise the first
-            // and last taps give a range, e.g. "110... 132 V", or just "110 V" when there is one
-            // tap.
+            // and last taps give a range in volts, e.g. "9000... 11000 V", or just "1000 V" when
+            // there is one tap.
             if (_viewParameters?.Taps != null)
             {
                 Fmt_TrafoHeaderLine5($"U{GetPrimSecTert(HSideWindingIndex).ToLower()}", TrpsFormatHelpers.FormatterTap.Format(GetTap(htaps, _viewParameters.Taps.HSideTapIndex).RatedVoltage ?? double.NaN, "v") + " V");
