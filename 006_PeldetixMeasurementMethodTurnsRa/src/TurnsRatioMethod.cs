@@ -637,6 +637,7 @@ internal abstract class TurnsRatioMethod<TModel, TResults> : TransformerMethodBa
 
     private void UpdateActualRatedRatio()
         {
+        // Named arguments bind the tap-index form, not the rated-voltage (double?, double?) one.
         _actualRatedRatio = _resultProvider.GetRatedVoltageRatio(hSideTapIndex: HSideSelectedTapIndex, xSideTapIndex: XSideSelectedTapIndex);
         }
 

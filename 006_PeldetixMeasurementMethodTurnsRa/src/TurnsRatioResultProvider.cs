@@ -378,7 +378,8 @@ namespace Peldetix.MeasurementMethod.TurnsRatioPst
             };
 
             // Uses the result's own tap indices, so a stored result whose taps no longer exist in
-            // the winding throws here.
+            // the winding throws here. Named arguments bind the tap-index form, not the
+            // rated-voltage one.
             double? ratedVoltageRatio = GetRatedVoltageRatio(hSideTapIndex: result.HSideTapIndex, xSideTapIndex: result.XSideTapIndex);
 
             converted.Error = TrpsHelpers.GetError(result.VoltageRatio, ratedVoltageRatio);
