@@ -637,7 +637,8 @@ internal abstract class TurnsRatioMethod<TModel, TResults> : TransformerMethodBa
 
     private void UpdateActualRatedRatio()
         {
-        _actualRatedRatio = _resultProvider.GetRatedVoltageRatio(HSideSelectedTapIndex, XSideSelectedTapIndex);
+        // Named arguments bind the tap-index form, not the rated-voltage (double?, double?) one.
+        _actualRatedRatio = _resultProvider.GetRatedVoltageRatio(hSideTapIndex: HSideSelectedTapIndex, xSideTapIndex: XSideSelectedTapIndex);
         }
 
     private void CreateAndSendViewResults()
