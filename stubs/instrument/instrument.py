@@ -251,25 +251,73 @@ def path_legs(conn, a, b):
     return out
 
 
-def leg_voltages(conn, a, b, u):
+def leg_voltages(conn, a, b, u, tied=()):
     """Voltages of the three windings of one side when u is applied between terminals a and b
-    of a three-limb core (the winding voltages add up to zero; least-norm split)."""
-    path = path_legs(conn, a, b)
-    if not path:
+    of a three-limb core (the winding voltages add up to zero; least-norm split); `tied`: pairs
+    of terminals the relays tie together (no voltage between them)."""
+    rows = []
+    for p, q, x in [(a, b, u)] + [(p, q, 0.0) for p, q in tied]:
+        path = path_legs(conn, p, q)
+        if path is None:
+            if x:
+                return None
+            continue
+        row = [0.0, 0.0, 0.0]
+        for leg, s in path:
+            row[leg] += s
+        rows.append((row, x))
+    rows.append(([1.0, 1.0, 1.0], 0.0))
+    # v = A^T (A A^T)^-1 c
+    g = [[sum(r1[k] * r2[k] for k in range(3)) + (1e-12 if i == j else 0.0) for j, (r2, _) in enumerate(rows)]
+         for i, (r1, _) in enumerate(rows)]
+    lam = solve(g, [x for _, x in rows])
+    if lam is None:
         return None
-    row = [0.0, 0.0, 0.0]
-    for leg, s in path:
-        row[leg] += s
-    # v = A^T (A A^T)^-1 [u, 0] with A = [row; 1 1 1]
-    a11 = sum(x * x for x in row)
-    a12 = sum(row)
-    a22 = 3.0
-    det = a11 * a22 - a12 * a12
-    if abs(det) < 1e-12:
+    return [sum(lam[i] * rows[i][0][k] for i in range(len(rows))) for k in range(3)]
+
+
+def core_transfer(conn, zm, plus, minus, s_plus, s_minus):
+    """(voltage at the sense terminals, voltage across the fed terminals) per ampere fed in at
+    `plus` and out at `minus` of one side of a three-limb core with that side's magnetising
+    impedances: the limb fluxes add up to zero, each leg's current is its voltage over its
+    magnetising impedance plus a share common to all legs.  None: no path."""
+    if not plus or not minus or not any(connected(conn, a, b) for a in plus for b in minus):
         return None
-    l1 = a22 * u / det
-    l2 = -a12 * u / det
-    return [row[k] * l1 + l2 for k in range(3)]
+    rep = {t: t for t in range(4)}
+    for group in (plus, minus):
+        for t in group:
+            rep[t] = min(group)
+    p, m = rep[min(plus)], rep[min(minus)]
+    nodes = sorted({rep[t] for t in range(4)} - {m})
+    idx = {t: i for i, t in enumerate(nodes)}
+    n = len(nodes)
+    a = [[1e-12 + 0j if i == j else 0j for j in range(n + 1)] for i in range(n + 1)]
+    for leg, t1, t2 in winding_legs(conn):
+        y, r1, r2 = 1.0 / zm[leg], rep[t1], rep[t2]
+        for u, sign in ((r1, 1), (r2, -1)):                    # leg current y (V1 - V2) + share, t1 -> t2
+            if u in idx:
+                if r1 in idx:
+                    a[idx[u]][idx[r1]] += sign * y
+                if r2 in idx:
+                    a[idx[u]][idx[r2]] -= sign * y
+                a[idx[u]][n] += sign
+        if conn == "Y":                                        # the leg voltages (fluxes) add up to zero
+            if r1 in idx:
+                a[n][idx[r1]] += 1
+            if r2 in idx:
+                a[n][idx[r2]] -= 1
+    if conn != "Y":                                            # a delta's legs add up to zero by themselves
+        a[n] = [0j] * n + [1.0 + 0j]
+    b = [0j] * (n + 1)
+    b[idx[p]] = 1.0
+    v = solve(a, b)
+    if v is None:
+        return None
+
+    def pot(t):
+        return 0j if rep[t] == m else v[idx[rep[t]]]
+
+    return pot(s_plus) - pot(s_minus), pot(p) - pot(m)
 
 
 def path_voltage(conn, legs_v, a, b):
@@ -645,6 +693,14 @@ class Instrument:
         other = "H" if inject == "X" else "X"
         scale = [1.0] * 3 if inject == "H" else [1.0 / (k * k) for k in n]
         rel_i = self.rel[inject]
+        if self.tr_rel == "gsrcalX" and rel_i.power():
+            # X channel on the internal reference (the applied voltage), the H channel on the sense
+            # terminals of the fed side (high impedance): the voltage the core induces there
+            k = core_transfer(self.s.conn[inject], [z * scale[j] for j, z in enumerate(zm_h)], rel_i.p_plus,
+                              rel_i.p_minus, *rel_i.sense())
+            if k is None or k[1] == 0:
+                return {"u1": 0j, "u2": u1, "i1": 0j, "mode": "UU"}
+            return {"u1": u1 * k[0] / k[1], "u2": u1, "i1": u1 / k[1], "mode": "UU"}
         if self.tr_rel.startswith("gsrcal"):                     # internal reference path
             return {"u1": u1, "u2": u1, "i1": u1 / 1e6, "mode": "UU"}
         if self.tr_meas in ("UI", "UIH"):
@@ -663,7 +719,8 @@ class Instrument:
         sense_o = self.rel[other].sense()
         if sense_i is None:
             return {"u1": u1, "u2": 0j, "i1": 0j, "mode": "UU"}
-        v = leg_voltages(self.s.conn[inject], sense_i[0], sense_i[1], u1)
+        tied = [(min(g), t) for g in (rel_i.p_plus, rel_i.p_minus) for t in g if t != min(g)]
+        v = leg_voltages(self.s.conn[inject], sense_i[0], sense_i[1], u1, tied)
         if v is None:
             return {"u1": u1, "u2": 0j, "i1": 0j, "mode": "UU"}
         # magnetising current and the small drop over half the leakage impedance
