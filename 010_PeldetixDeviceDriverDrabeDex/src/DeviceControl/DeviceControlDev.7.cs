@@ -551,15 +551,18 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 
                 H_win.Add(strWinding.Winding_Y_);
                 X_win.Add(strWinding.Winding_Y_);
+                // A side with a neutral is a star; a zig-zag is searched, as without a neutral, only when asked.
+                var N_win = new List<strWinding> { strWinding.Winding_Yn };
 
                 if (trafo.MeasParameter.GoParameter.AddInfo.Contains("WithZ"))
                 {
                     H_win.Add(strWinding.Winding_Z_);
                     X_win.Add(strWinding.Winding_Z_);
+                    N_win = strWinding.Windings_YnZn.ToList();
                 }
 
 
-                var ltrans = StandardManager.Actual.GetTrafoCombinations(ts.T0 ? strWinding.Windings_YnZn : H_win.ToArray(), tn.T0 ? strWinding.Windings_YnZn : X_win.ToArray());
+                var ltrans = StandardManager.Actual.GetTrafoCombinations(ts.T0 ? N_win.ToArray() : H_win.ToArray(), tn.T0 ? N_win.ToArray() : X_win.ToArray());
                 SendInfo(MAtosMessage.DataTrafoDetect, $"T{(ts.T0 ? "4" : "3")}{(tn.T0 ? "4" : "3")}", TrafoCombinations.ListToString(ltrans), new List<WindingCombiKZ>());
 
                 trafo.MeasParameter.MeasureTime = ChkQmQm_mt;

@@ -39,6 +39,10 @@ public class DetectPhaseShift : DetectBase
 
         IsRunning = true;
         var trafoConfig = StandardManager.Actual.GetTrafoCombination(command.PrimaryType, command.SecondaryType);
+        // Windings with no clock-0 wiring (e.g. D/yn) are measured with the three-phase wiring,
+        // whose angle is the whole shift.
+        if (RelaisCombination.GetRelaisCombinationTR(trafoConfig, VectorGroups.V0, command.UseAlternativePhaseConnection) == null)
+            trafoConfig = Tables.Gen_Combi_3P3p;
         var result = Device.StartTRMeasure(DeviceControlDev.eTRMeasureMode.MeasureRatio, parameters,
             new TrafoCombinationsKZ(trafoConfig, VectorGroups.V0, 
                 command.UseAlternativePhaseConnection));
