@@ -36,6 +36,15 @@ public class StatusAndResultTests
         return (T)args[1]!;
     }
 
+    // The driver asks for a TR result at most once a sampling period (TRLockOut), and the other
+    // TR test on this shared driver may have asked within it: wait one period on its clock first.
+    private GotResultTR? PollTr(out RYI_Responds answer)
+    {
+        var start = Environment.TickCount64;
+        while (Environment.TickCount64 - start < _dc.ActualParameterTR.MeasureTime.SamplingRate) Thread.Sleep(1);
+        return Poll<GotResultTR?>("StatusHandler_TR_Res", out answer);
+    }
+
     [Fact]
     public void WrsStatusLine_SetsTheFlagsOfItsCharacters()
     {
@@ -131,7 +140,7 @@ public class StatusAndResultTests
             "t", u.Real.ToString("R"), u.Imaginary.ToString("R"), "10.0", "0.0", u.Real * 10, u.Imaginary * 10,
             "0.1", "0.1", "0.1", "352", "50", "0.0", "0.0", "0.0");
 
-        var result = Poll<GotResultTR?>("StatusHandler_TR_Res", out var answer);
+        var result = PollTr(out var answer);
 
         Assert.Equal(RYI_Responds.cRYI_Ready, answer.Code);
         Assert.Equal(GotResultTR.eACMode.Ratio, result!.ACMode);
@@ -152,7 +161,7 @@ public class StatusAndResultTests
         _instrument.TrLine = string.Join(',', "TR", "1.0", "@@@@@@", "50.0", "10.0", "10.0", "0.01", "0.01", "0.0", "1.0", "0.02",
             "y", "0.5", "0.0", "10.0", "0.0", "5.0", "0.0", "0.1", "0.1", "0.1", "111", "50", "0.0", "0.0", "0.0");
 
-        var result = Poll<GotResultTR?>("StatusHandler_TR_Res", out _);
+        var result = PollTr(out _);
 
         Assert.Equal(GotResultTR.eACMode.Imp, result!.ACMode);
         Assert.Equal(2.0, result.Z1.Real, 6);
