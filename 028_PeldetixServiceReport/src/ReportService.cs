@@ -70,6 +70,9 @@ public class ReportService : IReportService
 
         var section = document.AddSection();
         section.PageSetup = document.DefaultPageSetup.Clone();
+        // The clone carries the default's portrait width and height, which would win over the
+        // orientation set below.
+        section.PageSetup.ResetPageSize();
         section.PageSetup.PageFormat = PageFormat.A4;
         section.PageSetup.Orientation = Orientation.Landscape;
         section.PageSetup.LeftMargin = Margin;

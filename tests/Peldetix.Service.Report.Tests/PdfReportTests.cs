@@ -43,7 +43,9 @@ public class PdfReportTests
             { "kind": "MB", "title": "Magnetic balance", "resultsId": "testobject:t1.inspection:1.results_mb_1",
               "testCount": 6, "testsCompleted": 6, "settings": { "voltage": 40, "frequency": 50 } },
             { "kind": "Demagnetization", "title": "Demagnetization", "resultsId": "testobject:t1.inspection:1.results_demag_1",
-              "testCount": 1, "testsCompleted": 1 }
+              "testCount": 1, "testsCompleted": 1 },
+            { "kind": "TrRatio", "title": "Turns ratio", "resultsId": "testobject:t1.inspection:1.results_tr_1",
+              "testCount": 3, "testsCompleted": 3, "settings": { "voltage": 10, "maxError": 0.005 } }
           ] } ]
         }
         """;
@@ -70,6 +72,16 @@ public class PdfReportTests
         }
         """;
 
+    private const string TrResultsJson = """
+        {
+          "_id": "testobject:t1.inspection:1.results_tr_1", "kind": "TrRatio", "hSideTapCount": 2, "xSideTapCount": 1,
+          "results": {
+            "0_0_A": { "timestamp": "2026-12-18T10:00:00Z", "hSideTapIndex": 0, "xSideTapIndex": 0, "phase": "A",
+                       "iTest": 0.0012, "voltageRatio": 26.3, "angle": 150.01 }
+          }
+        }
+        """;
+
     private static readonly Lazy<bool> FactoryInitialized = new(() =>
     {
         MeasurementFactory.Initialize();
@@ -89,7 +101,8 @@ public class PdfReportTests
         _ = FactoryInitialized.Value;
         var testObject = Stored<TestObjectModel>(TestObjectJson);
         var inspection = Stored<InspectionModel>(InspectionJson);
-        var storedResults = new[] { Stored<MeasurementResultBase>(MbResultsJson), Stored<MeasurementResultBase>(DemagResultsJson) };
+        var storedResults = new[] { Stored<MeasurementResultBase>(MbResultsJson), Stored<MeasurementResultBase>(DemagResultsJson),
+            Stored<MeasurementResultBase>(TrResultsJson) };
 
         var reportData = new ReportData { Parameters = parameters };
         var converter = new ReportDataConverter(parameters, testObject, inspection);
@@ -111,6 +124,9 @@ public class PdfReportTests
 
         using var pdf = PdfDocument.Open(stream.ToArray());
         var pages = pdf.GetPages().ToList();
+        // Nothing runs past the page: every table column and every graph (with its legend) is on it.
+        Assert.All(pages, page => Assert.All(page.GetWords().Select(word => word.BoundingBox)
+            .Concat(page.GetImages().Select(image => image.Bounds)), box => Assert.InRange(box.Right, 0, page.Width)));
         return (pages.SelectMany(page => page.GetWords()).Select(word => word.Text).ToList(), pages.Sum(page => page.GetImages().Count()));
     }
 
@@ -127,8 +143,11 @@ public class PdfReportTests
         Assert.Contains("40V", words);
         Assert.Contains("41.0%", words);
         Assert.Contains("1.23", words);
-        // The magnetic balance's bar graph.
-        Assert.Equal(1, images);
+        // Turns ratio: the last columns of its twelve, the error and pass/fail of phase A.
+        Assert.Contains("0.19", words);
+        Assert.Contains("Yes", words);
+        // The magnetic balance's bar graph and the turns ratio's two graphs.
+        Assert.Equal(3, images);
     }
 
     [Fact]
@@ -144,7 +163,8 @@ public class PdfReportTests
         Assert.DoesNotContain("ACME", words);
         Assert.Contains("40V", words);
         Assert.DoesNotContain("41.0%", words);
-        Assert.Equal(0, images);
+        // Only the turns ratio's graphs: the magnetic balance's graphs page is hidden.
+        Assert.Equal(2, images);
         Assert.DoesNotContain("1.23", words);
 
         // The magnetic balance's absolute voltages follow the method's own report parameter.
