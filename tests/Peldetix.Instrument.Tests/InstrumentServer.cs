@@ -7,8 +7,14 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
+using Peldetix.Measurement.DbModels;
+using Peldetix.MeasurementMethod;
+using Peldetix.MeasurementMethod.Dtos;
+using Peldetix.TestObject.DbModels;
 using Peldetix.WebUI.Server;
 using Peldetix.WebUI.Server.Services;
 using Xunit;
@@ -42,6 +48,12 @@ public sealed class InstrumentServer : IAsyncLifetime
         {
             foreach (var (key, value) in Settings)
                 builder.UseSetting(key, value);
+            builder.ConfigureTestServices(services =>
+            {
+                services.AddSingleton<LicenseService>();
+                services.AddSingleton<TestLicenseService>();
+                services.AddSingleton<ILicenseService>(x => x.GetRequiredService<TestLicenseService>());
+            });
         }
     }
 
@@ -65,6 +77,58 @@ public sealed class InstrumentServer : IAsyncLifetime
         while (!Device.ActState.isReady() && DateTime.Now < end)
             await Task.Delay(50);
         Assert.True(Device.ActState.isReady(), $"device state {Device.ActState}");
+    }
+
+    /// <summary>The JSON options of the server's routes.</summary>
+    public JsonSerializerOptions Json => Services.GetRequiredService<IOptions<Microsoft.AspNetCore.Mvc.JsonOptions>>().Value.JsonSerializerOptions;
+
+    /// <summary>
+    /// Makes the option valid until disposed, on top of the instrument's licences; test code only.
+    /// </summary>
+    public IDisposable Grant(LicenseOption option)
+    {
+        var granted = Services.GetRequiredService<TestLicenseService>().Granted;
+        granted.Add(option);
+        return new Revoke(() => granted.Remove(option));
+    }
+
+    private sealed class Revoke(Action revoke) : IDisposable
+    {
+        public void Dispose() => revoke();
+    }
+
+    /// <summary>Posts the body as JSON of its declared type, whose converter writes its kind.</summary>
+    public Task<HttpResponseMessage> PostAsync<T>(HttpClient client, string route, T body) =>
+        client.PostAsync(route, JsonContent.Create(body, options: Json));
+
+    public async Task<T> ReadAsync<T>(HttpResponseMessage response)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
+        return JsonSerializer.Deserialize<T>(text, Json)!;
+    }
+
+    /// <summary>
+    /// As a client does: saves the test object, adds an inspection with the test plans that
+    /// all-methods offers for it (the licences decide), and enters the first method of the kind.
+    /// </summary>
+    public async Task<SelectedMeasurement> EnterMethodAsync(HttpClient client, TestObjectModel testObject, MeasurementKind kind)
+    {
+        var saved = await ReadAsync<TestObjectModel>(await PostAsync(client, "/api/v1/test-objects", testObject));
+        var id = Uri.EscapeDataString(saved.Id!);
+        var plans = await ReadAsync<TestPlan[]>(await client.GetAsync($"/api/v1/test-objects/{id}/all-methods"));
+        var inspection = await ReadAsync<InspectionModel>(await PostAsync(client, $"/api/v1/test-objects/{id}/add-inspection", new InspectionModel { TestPlans = plans }));
+        var plan = Array.FindIndex(inspection.TestPlans, x => x.Measurements.Any(m => m.Kind == kind));
+        Assert.True(plan >= 0, $"no {kind} method offered");
+        var selected = new SelectedMeasurement
+        {
+            TestObjectId = saved.Id!,
+            InspectionId = inspection.Id!,
+            TestPlanIndex = plan,
+            MeasurementMethodIndex = inspection.TestPlans[plan].Measurements.FindIndex(m => m.Kind == kind)
+        };
+        Assert.Equal(200, (int)(await PostAsync(client, "/api/v1/measurement/enter-method", selected)).StatusCode);
+        return selected;
     }
 
     /// <summary>A client logged in with the credentials of the "Authentication" section.</summary>
