@@ -22,7 +22,7 @@ using Xunit;
 namespace Peldetix.Instrument.Tests;
 
 /// <summary>
-/// The server as its user starts it, served in memory: Startup with its start-up work, so the
+/// The server as its user starts it, on Kestrel at a free local port: Startup with its start-up work, so the
 /// program's DeviceControlAdapter opens the instrument stand-in's port and brings the driver to
 /// Ready. It has a CouchDB database of its own (on the stand-in the settings name) and a folder
 /// for its settings file. One per test process: the driver is one instance per process.
@@ -72,7 +72,8 @@ public sealed class InstrumentServer : IAsyncLifetime
         _factory.Settings["SettingsFile"] = Path.Combine(_folder, "settings.json");
         _factory.Settings["UpdateLogFile"] = Path.Combine(_folder, "update.log");
         _factory.Settings["CouchDb:DatabaseUrl"] = _databaseUrl;
-        _ = _factory.Server; // starts the host: the adapter opens the port once the application has started
+        _factory.UseKestrel(0);
+        _factory.StartServer(); // the adapter opens the port once the application has started
         var end = DateTime.Now.AddSeconds(30);
         while (!Device.ActState.isReady() && DateTime.Now < end)
             await Task.Delay(50);
@@ -99,7 +100,7 @@ public sealed class InstrumentServer : IAsyncLifetime
 
     /// <summary>Posts the body as JSON of its declared type, whose converter writes its kind.</summary>
     public Task<HttpResponseMessage> PostAsync<T>(HttpClient client, string route, T body) =>
-        client.PostAsync(route, JsonContent.Create(body, options: Json));
+        client.PostAsync(route, new StringContent(JsonSerializer.Serialize(body, Json), Encoding.UTF8, "application/json"));
 
     public async Task<T> ReadAsync<T>(HttpResponseMessage response)
     {
@@ -149,10 +150,8 @@ public sealed class InstrumentServer : IAsyncLifetime
     {
         var token = loggedIn.DefaultRequestHeaders.Authorization!.Parameter;
         var connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(_factory.Server.BaseAddress, "/hubs/_master"), options =>
+            .WithUrl(new Uri(loggedIn.BaseAddress!, "/hubs/_master"), options =>
             {
-                options.Transports = HttpTransportType.LongPolling;
-                options.HttpMessageHandlerFactory = _ => _factory.Server.CreateHandler();
                 options.AccessTokenProvider = () => Task.FromResult(token);
             })
             .Build();
