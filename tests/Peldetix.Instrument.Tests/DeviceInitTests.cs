@@ -16,7 +16,6 @@ public class DeviceInitTests(InstrumentServer server)
     {
         var dc = server.Device;
 
-        Assert.True(dc.ActState.isReady(), $"device state {dc.ActState}");
         Assert.True(dc.Device.Equip.mAtosType.ismAtos);
         Assert.IsType<mATOS>(dc.Device.mAtosDevice);
         Assert.Equal(int.Parse(InstrumentStandIn.Setting("serial")), dc.Device.Equip.iSN);

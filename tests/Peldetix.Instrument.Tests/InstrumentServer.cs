@@ -118,7 +118,7 @@ public sealed class InstrumentServer : IAsyncLifetime
         var saved = await ReadAsync<TestObjectModel>(await PostAsync(client, "/api/v1/test-objects", testObject));
         var id = Uri.EscapeDataString(saved.Id!);
         var plans = await ReadAsync<TestPlan[]>(await client.GetAsync($"/api/v1/test-objects/{id}/all-methods"));
-        var inspection = await ReadAsync<InspectionModel>(await PostAsync(client, $"/api/v1/test-objects/{id}/add-inspection", new InspectionModel { TestPlans = plans }));
+        var inspection = await ReadAsync<InspectionModel>(await PostAsync(client, $"/api/v1/test-objects/{id}/add-inspection", new InspectionModel { Name = kind.ToString(), TestPlans = plans }));
         var plan = Array.FindIndex(inspection.TestPlans, x => x.Measurements.Any(m => m.Kind == kind));
         Assert.True(plan >= 0, $"no {kind} method offered");
         var selected = new SelectedMeasurement

@@ -1,23 +1,33 @@
+using System.Globalization;
 using System.Net;
+using System.Net.Http.Json;
 using Peldetix.Measurement.DbModels;
 using Peldetix.MeasurementMethod;
+using Peldetix.MeasurementMethod.DynamicResistanceMeasurement.DbModels;
+using Peldetix.MeasurementMethod.DynamicResistanceMeasurement.Dtos;
 using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.MeasurementMethod.FrequencyResponseOfStrayLosses.DbModels;
 using Peldetix.MeasurementMethod.FrequencyResponseOfStrayLosses.Dtos;
+using Peldetix.MeasurementMethod.HeatRunTest.DbModels;
+using Peldetix.MeasurementMethod.HeatRunTest.Dtos;
+using Peldetix.MeasurementMethod.ShortCircuitImpedance.DbModels;
+using Peldetix.MeasurementMethod.ShortCircuitImpedance.Dtos;
 using Peldetix.TestObject.DbModels;
 using Peldetix.TestObject.PowerTransformer.DbModels;
+using Peldetix.WebUI.Server.Services.Measurements;
 using Xunit;
 
 namespace Peldetix.Instrument.Tests;
 
 /// <summary>
 /// The kinds sold as options run only behind the licence check: a test grants the option, then
-/// runs the job through the server's routes, the driver and the instrument stand-in.
+/// runs the job through the server's routes, the driver and the instrument stand-in, and reads
+/// the stored result back as the CSV a client downloads.
 /// </summary>
 [Collection("Instrument")]
 public class LicensedKindsTests(InstrumentServer server)
 {
-    /// <summary>The stand-in's transformer: D:yn11, 10 kV / 1 kV.</summary>
+    /// <summary>The stand-in's transformer: D:yn11, 10 kV / 1 kV, an on-load tap changer on the H side.</summary>
     private static PowerTransformerModel Transformer() => new()
     {
         Name = "T-Dyn11",
@@ -26,38 +36,118 @@ public class LicensedKindsTests(InstrumentServer server)
         ReferenceTemperature = 75.0,
         Windings =
         [
-            new TransformerWinding { Enabled = true, WindingType = WindingType.Delta, TemperatureCoefficient = 235.0, Taps = [new TransformerTap { Label = "1", RatedVoltage = 10000 }] },
+            new TransformerWinding
+            {
+                Enabled = true, WindingType = WindingType.Delta, TemperatureCoefficient = 235.0,
+                Taps = [new TransformerTap { Label = "1", RatedVoltage = 10125 }, new TransformerTap { Label = "2", RatedVoltage = 10000 }],
+                TapChanger = new TapChanger { Type = TapChangerType.OnLoad, IsAutomatic = true }
+            },
             new TransformerWinding { Enabled = true, WindingType = WindingType.StarNull, PhaseDisplacement = 11, TemperatureCoefficient = 235.0, Taps = [new TransformerTap { Label = "1", RatedVoltage = 1000 }] }
         ]
     };
 
-    private async Task<string> RunAsync(HttpClient client, SelectedMeasurement selected, MeasurementSettingsUpdate settings, string mode, string lastMessage)
+    private static double Conf(string key, int leg) =>
+        double.Parse(InstrumentStandIn.Setting(key).Split(',')[leg], CultureInfo.InvariantCulture);
+
+    /// <summary>The rows of the stored results' CSV that carry a value in the column, by column name.</summary>
+    private static List<Dictionary<string, string>> Rows(string csv, string column)
+    {
+        var lines = csv.Split('\n').Select(x => x.Split(';').Select(c => c.Trim().Trim('"')).ToArray()).ToList();
+        var header = lines.First(x => x.Contains(column));
+        return lines.SkipWhile(x => x != header).Skip(1)
+            .Select(x => header.Zip(x).Where(p => p.First != "").ToDictionary(p => p.First, p => p.Second))
+            .Where(x => x.TryGetValue(column, out var v) && v != "").ToList();
+    }
+
+    private static double Value(Dictionary<string, string> row, string column) => double.Parse(row[column], CultureInfo.InvariantCulture);
+
+    /// <summary>Starts the entered method, waits for its last message and answers the stored results as CSV.</summary>
+    private async Task<string> RunAsync(HttpClient client, SelectedMeasurement selected, MeasurementSettingsUpdate settings, StartMeasurementParameters start, string lastMessage)
     {
         await using var hub = await server.ConnectMasterHubAsync(client);
         hub.Keep(lastMessage);
         Assert.Equal(HttpStatusCode.OK, (await server.PostAsync(client, "/api/v1/measurement/update-settings", settings)).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await server.PostAsync(client, "/api/v1/measurement/start", new StartMeasurementParameters { Mode = mode })).StatusCode);
+        var started = await server.PostAsync(client, "/api/v1/measurement/start", start);
+        Assert.True(started.IsSuccessStatusCode, await started.Content.ReadAsStringAsync());
         await hub.WaitForAsync(lastMessage, TimeSpan.FromSeconds(120));
-        var end = DateTime.Now.AddSeconds(30);
-        while (server.Adapter is Peldetix.WebUI.Server.Services.Measurements.IMeasurementService { IsMeasurementRunning: true } && DateTime.Now < end)
+        var measurement = server.Services.GetService(typeof(IMeasurementService)) as IMeasurementService;
+        for (var end = DateTime.Now.AddSeconds(30); measurement!.IsMeasurementRunning && DateTime.Now < end;)
             await Task.Delay(100);
-        var csv = await client.PostAsync("/api/v1/measurement/results/csv-download", System.Net.Http.Json.JsonContent.Create(new { name = "r.csv", selectedMeasurement = selected }, options: server.Json));
+        var csv = await client.PostAsync("/api/v1/measurement/results/csv-download", JsonContent.Create(new { name = "r.csv", selectedMeasurement = selected }, options: server.Json));
         Assert.Equal(HttpStatusCode.OK, csv.StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/v1/measurement/leave-method", null)).StatusCode);
         return await csv.Content.ReadAsStringAsync();
     }
 
     [Fact]
-    public async Task FrslSweepsTheShortCircuitImpedance()
+    public async Task FrslSweepsTheShortCircuitImpedanceOverItsFrequencies()
     {
         var client = await server.LoginAsync();
-        using var _ = server.Grant(LicenseOption.FrequencyResponseOfStrayLosses);
+        var grant = server.Grant(LicenseOption.FrequencyResponseOfStrayLosses);
         var selected = await server.EnterMethodAsync(client, Transformer(), MeasurementKind.FRSL);
+        grant.Dispose();
+        var refused = await server.PostAsync(client, "/api/v1/measurement/start", new StartMeasurementParameters { Mode = "A" });
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
 
+        using var _ = server.Grant(LicenseOption.FrequencyResponseOfStrayLosses);
         var csv = await RunAsync(client, selected,
             new FrslSettingsUpdateDto { Kind = MeasurementKind.FRSL, Settings = new FrslMethodSettings { TestFrequencies = [50.0, 100.0] } },
-            "A", "FrslViewResults");
+            new StartMeasurementParameters { Mode = "A" }, FrslMessageTypes.FrslViewResults);
 
-        Assert.Contains("1.95", csv);
+        var rows = Rows(csv, "R [Ω]");
+        Assert.Equal(["50", "100"], rows.Select(x => x["Frequency [Hz]"]));
+        // Between two terminals of the delta, one leg's short-circuit impedance lies parallel to the other two.
+        Assert.Equal(2.0 / 3.0 * Conf("zsc_r", 0), Value(rows[0], "R [Ω]"), 0.02);
+        Assert.Equal(2.0 / 3.0 * Conf("zsc_x", 0), Value(rows[0], "X [Ω]"), 0.2);
+        // The leakage inductance does not depend on the test frequency.
+        Assert.Equal(Value(rows[0], "L [H]"), Value(rows[1], "L [H]"), 1e-4);
+    }
+
+    [Fact]
+    public async Task SciMeasuresTheShortCircuitImpedanceOfEachPhase()
+    {
+        var client = await server.LoginAsync();
+        using var _ = server.Grant(LicenseOption.ShortCircuitImpedance);
+        var selected = await server.EnterMethodAsync(client, Transformer(), MeasurementKind.SciShortCircuitImpedance);
+
+        var csv = await RunAsync(client, selected,
+            new SciSettingsUpdate { Kind = MeasurementKind.SciShortCircuitImpedance, Settings = new SciMethodSettings { TestVoltage = 10.0, TestFrequency = 50.0 } },
+            new StartMeasurementParameters { Mode = "ABC" }, "SciViewResults");
+
+        File.WriteAllText("/tmp/h9sci.csv", csv);
+        var rows = Rows(csv, "Z [Ω]");
+        Assert.Equal(3, rows.Count);
+    }
+
+    [Fact]
+    public async Task HeatRunStoresTheWindingResistanceOfEachInterval()
+    {
+        var client = await server.LoginAsync();
+        using var _ = server.Grant(LicenseOption.AutomaticHeatRunTest);
+        var selected = await server.EnterMethodAsync(client, Transformer(), MeasurementKind.HeatRunTest);
+
+        var csv = await RunAsync(client, selected,
+            new HrtSettingsUpdateDto { Kind = MeasurementKind.HeatRunTest, Settings = new HrtMethodSettings { MeasurementInterval = 2, MeasurementCount = 3 } },
+            new StartMeasurementParameters { Mode = "A" }, "HrtViewResults");
+
+        File.WriteAllText("/tmp/h9hrt.csv", csv);
+        Assert.Equal(3, Rows(csv, "R1 [Ω]").Count);
+    }
+
+    [Fact]
+    public async Task DynamicResistanceRecordsATapChange()
+    {
+        var client = await server.LoginAsync();
+        using var _ = server.Grant(LicenseOption.DynamicResistanceMeasurement);
+        var selected = await server.EnterMethodAsync(client, Transformer(), MeasurementKind.DynamicResistanceMeasurement);
+
+        var start = new StartMeasurementParameters { Mode = "Taps" };
+        start.Parameters["tapsControl"] = new TapsControlParameters { TapMode = "A", DirectionUp = true, ChangeAutomatically = true };
+        var csv = await RunAsync(client, selected,
+            new DrmSettingsUpdateDto { Settings = DrmMethodSettings.DefaultSettings },
+            start, "DrmViewResults");
+
+        File.WriteAllText("/tmp/h9drm.csv", csv);
+        Assert.NotEmpty(csv);
     }
 }
