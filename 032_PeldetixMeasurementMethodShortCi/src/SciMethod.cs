@@ -132,8 +132,8 @@ internal class SciMethod : TransformerMethodBase
             throw new ArgumentException($"Mode not available {mode}.", nameof(mode));
         }
 
-        // Impedance setup on the H side at the set voltage and frequency; the frequency is given
-        // to the instrument in mHz.
+        // Impedance setup on the H side at the set voltage, measured as a sweep of the one test
+        // frequency: the sweep is the driver's routine that shorts the X side (SCI relays).
         TRMeasureParameter parameter = new()
         {
             Caption = new mAtosCaption(SciHelpers.Shortname),
@@ -145,11 +145,11 @@ internal class SciMethod : TransformerMethodBase
             GainI = TRGainMode.Gain_Itauto,
             TRNorInv = TRNorInvMode.NorInv_Normal,
             TRTestVolt = new TRTestVoltage(Settings.TestVoltage),
-            Freq = new TRFrequency((int)Math.Round(Settings.TestFrequency * 1000)),
+            FrequencySweep = new TRFrequencySweep([Settings.TestFrequency]),
             GoParameter = new mAtosGoParameter(SciHelpers.Shortname, mode, true)
         };
 
-        return Device.StartTRMeasure(DeviceControlDev.eTRMeasureMode.MeasureImpH, parameter, TransformerMethodInfo.TrTrafoCombinationKz);
+        return Device.StartTRMeasure(DeviceControlDev.eTRMeasureMode.MeasureImpHSweep, parameter, TransformerMethodInfo.TrTrafoCombinationKz);
     }
 
     protected override async Task ProcessResultAsync(GotResult measurementResult)

@@ -17,6 +17,7 @@ using Peldetix.MeasurementMethod.Dtos;
 using Peldetix.TestObject.DbModels;
 using Peldetix.WebUI.Server;
 using Peldetix.WebUI.Server.Services;
+using Peldetix.WebUI.Server.WebAPI.Models;
 using Xunit;
 
 namespace Peldetix.Instrument.Tests;
@@ -111,14 +112,17 @@ public sealed class InstrumentServer : IAsyncLifetime
 
     /// <summary>
     /// As a client does: saves the test object, adds an inspection with the test plans that
-    /// all-methods offers for it (the licences decide), and enters the first method of the kind.
+    /// all-methods offers for it (the licences decide), adds the given method to the first plan
+    /// (add-method), and enters the first method of the kind.
     /// </summary>
-    public async Task<SelectedMeasurement> EnterMethodAsync(HttpClient client, TestObjectModel testObject, MeasurementKind kind)
+    public async Task<SelectedMeasurement> EnterMethodAsync(HttpClient client, TestObjectModel testObject, MeasurementKind kind, MeasurementMethodBase? added = null)
     {
         var saved = await ReadAsync<TestObjectModel>(await PostAsync(client, "/api/v1/test-objects", testObject));
         var id = Uri.EscapeDataString(saved.Id!);
         var plans = await ReadAsync<TestPlan[]>(await client.GetAsync($"/api/v1/test-objects/{id}/all-methods"));
         var inspection = await ReadAsync<InspectionModel>(await PostAsync(client, $"/api/v1/test-objects/{id}/add-inspection", new InspectionModel { Name = kind.ToString(), TestPlans = plans }));
+        if (added != null)
+            inspection = await ReadAsync<InspectionModel>(await PostAsync(client, "/api/v1/measurement/add-method", new AddMeasurementMethodDto { Inspection = inspection, MeasurementMethod = added }));
         var plan = Array.FindIndex(inspection.TestPlans, x => x.Measurements.Any(m => m.Kind == kind));
         Assert.True(plan >= 0, $"no {kind} method offered");
         var selected = new SelectedMeasurement

@@ -14,7 +14,6 @@ using Peldetix.MeasurementMethod.ShortCircuitImpedance.DbModels;
 using Peldetix.MeasurementMethod.ShortCircuitImpedance.Dtos;
 using Peldetix.TestObject.DbModels;
 using Peldetix.TestObject.PowerTransformer.DbModels;
-using Peldetix.WebUI.Server.Services.Measurements;
 using Xunit;
 
 namespace Peldetix.Instrument.Tests;
@@ -61,18 +60,17 @@ public class LicensedKindsTests(InstrumentServer server)
 
     private static double Value(Dictionary<string, string> row, string column) => double.Parse(row[column], CultureInfo.InvariantCulture);
 
-    /// <summary>Starts the entered method, waits for its last message and answers the stored results as CSV.</summary>
-    private async Task<string> RunAsync(HttpClient client, SelectedMeasurement selected, MeasurementSettingsUpdate settings, StartMeasurementParameters start, string lastMessage)
+    /// <summary>Starts the entered method, waits until it has run and answers the stored results as CSV.</summary>
+    private async Task<string> RunAsync(HttpClient client, SelectedMeasurement selected, MeasurementSettingsUpdate settings, StartMeasurementParameters start)
     {
         await using var hub = await server.ConnectMasterHubAsync(client);
-        hub.Keep(lastMessage);
+        hub.Keep("StatusFlags");
         Assert.Equal(HttpStatusCode.OK, (await server.PostAsync(client, "/api/v1/measurement/update-settings", settings)).StatusCode);
         var started = await server.PostAsync(client, "/api/v1/measurement/start", start);
         Assert.True(started.IsSuccessStatusCode, await started.Content.ReadAsStringAsync());
-        await hub.WaitForAsync(lastMessage, TimeSpan.FromSeconds(120));
-        var measurement = server.Services.GetService(typeof(IMeasurementService)) as IMeasurementService;
-        for (var end = DateTime.Now.AddSeconds(30); measurement!.IsMeasurementRunning && DateTime.Now < end;)
-            await Task.Delay(100);
+        await hub.WaitForAsync("StatusFlags", TimeSpan.FromSeconds(10), x => x.GetProperty("measurementRunning").GetBoolean());
+        hub.Received.Clear();
+        await hub.WaitForAsync("StatusFlags", TimeSpan.FromSeconds(120), x => !x.GetProperty("measurementRunning").GetBoolean());
         var csv = await client.PostAsync("/api/v1/measurement/results/csv-download", JsonContent.Create(new { name = "r.csv", selectedMeasurement = selected }, options: server.Json));
         Assert.Equal(HttpStatusCode.OK, csv.StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/v1/measurement/leave-method", null)).StatusCode);
@@ -92,7 +90,7 @@ public class LicensedKindsTests(InstrumentServer server)
         using var _ = server.Grant(LicenseOption.FrequencyResponseOfStrayLosses);
         var csv = await RunAsync(client, selected,
             new FrslSettingsUpdateDto { Kind = MeasurementKind.FRSL, Settings = new FrslMethodSettings { TestFrequencies = [50.0, 100.0] } },
-            new StartMeasurementParameters { Mode = "A" }, FrslMessageTypes.FrslViewResults);
+            new StartMeasurementParameters { Mode = "A" });
 
         var rows = Rows(csv, "R [Ω]");
         Assert.Equal(["50", "100"], rows.Select(x => x["Frequency [Hz]"]));
@@ -112,11 +110,13 @@ public class LicensedKindsTests(InstrumentServer server)
 
         var csv = await RunAsync(client, selected,
             new SciSettingsUpdate { Kind = MeasurementKind.SciShortCircuitImpedance, Settings = new SciMethodSettings { TestVoltage = 10.0, TestFrequency = 50.0 } },
-            new StartMeasurementParameters { Mode = "ABC" }, "SciViewResults");
+            new StartMeasurementParameters { Mode = "ABC" });
 
         File.WriteAllText("/tmp/h9sci.csv", csv);
-        var rows = Rows(csv, "Z [Ω]");
-        Assert.Equal(3, rows.Count);
+        var rows = Rows(csv, "Z [Ohm]");
+        Assert.Equal(["A", "B", "C"], rows.Select(x => x["Phase"]));
+        Assert.Equal(2.0 / 3.0 * Conf("zsc_r", 0), Value(rows[0], "R [Ohm]"), 0.02);
+        Assert.Equal(2.0 / 3.0 * Conf("zsc_x", 0), Value(rows[0], "X [Ohm]"), 0.2);
     }
 
     [Fact]
@@ -128,10 +128,14 @@ public class LicensedKindsTests(InstrumentServer server)
 
         var csv = await RunAsync(client, selected,
             new HrtSettingsUpdateDto { Kind = MeasurementKind.HeatRunTest, Settings = new HrtMethodSettings { MeasurementInterval = 2, MeasurementCount = 3 } },
-            new StartMeasurementParameters { Mode = "A" }, "HrtViewResults");
+            new StartMeasurementParameters { Mode = "A" });
 
         File.WriteAllText("/tmp/h9hrt.csv", csv);
-        Assert.Equal(3, Rows(csv, "R1 [Ω]").Count);
+        var rows = Rows(csv, "Pri RMeas [Ω]");
+        Assert.Equal(3, rows.Count);
+        // Between two terminals of the delta, one leg lies parallel to the other two; copper at the winding temperature.
+        var resistance = 2.0 / 3.0 * Conf("r_h", 0) * (235.0 + Conf("winding_temp", 0)) / (235.0 + Conf("r_reference_temp", 0));
+        Assert.All(rows, x => Assert.Equal(resistance, Value(x, "Pri RMeas [Ω]"), resistance / 100));
     }
 
     [Fact]
@@ -139,13 +143,14 @@ public class LicensedKindsTests(InstrumentServer server)
     {
         var client = await server.LoginAsync();
         using var _ = server.Grant(LicenseOption.DynamicResistanceMeasurement);
-        var selected = await server.EnterMethodAsync(client, Transformer(), MeasurementKind.DynamicResistanceMeasurement);
+        // No test plan offers it: the client adds the method to the inspection.
+        var selected = await server.EnterMethodAsync(client, Transformer(), MeasurementKind.DynamicResistanceMeasurement, new DrmMethodModel());
 
         var start = new StartMeasurementParameters { Mode = "Taps" };
         start.Parameters["tapsControl"] = new TapsControlParameters { TapMode = "A", DirectionUp = true, ChangeAutomatically = true };
         var csv = await RunAsync(client, selected,
             new DrmSettingsUpdateDto { Settings = DrmMethodSettings.DefaultSettings },
-            start, "DrmViewResults");
+            start);
 
         File.WriteAllText("/tmp/h9drm.csv", csv);
         Assert.NotEmpty(csv);
