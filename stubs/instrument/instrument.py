@@ -91,6 +91,7 @@ class Settings:
         self.temp_board = tr.getfloat("temp_board")
         self.temp_ps = tr.getfloat("temp_ps")
         self.fan_rpm = tr.getint("fan_rpm")
+        self.demag_time_scale = tr.getfloat("demag_time_scale", fallback=1.0)
 
     def r_now(self, side):
         """Winding resistances at the winding temperature (copper)."""
@@ -103,17 +104,22 @@ class Eeprom:
 
     HEADER = ("# EEPROM block store of the instrument stand-in (stubs/instrument): one line per written\n"
               "# block, '<block> <32 hex digits>'. Blocks not listed are blank (FF). Delete the file to\n"
-              "# get a blank instrument again.\n")
+              "# get a blank instrument again.\n"
+              "# Calibration dates saved with WNVCSAFE follow as 'WCG,<0 date|1 due date> <ddmmyyyy>'.\n")
 
     def __init__(self, path):
         self.path = path
         self.blocks = {}
+        self.values = {}                     # saved settings: "WCG,<index>" -> value
         if os.path.exists(path):
             with open(path) as f:
                 for line in f:
                     line = line.strip()
                     if line and not line.startswith("#"):
                         n, data = line.split()
+                        if not n.isdigit():
+                            self.values[n] = data
+                            continue
                         self.blocks[int(n)] = bytes.fromhex(data)
 
     def read(self, n):
@@ -121,11 +127,20 @@ class Eeprom:
 
     def write(self, n, data):
         self.blocks[n] = bytes(data)
+        self.save()
+
+    def keep(self, values):
+        self.values.update(values)
+        self.save()
+
+    def save(self):
         tmp = self.path + ".tmp"
         with open(tmp, "w") as f:
             f.write(self.HEADER)
             for k in sorted(self.blocks):
                 f.write(f"{k} {self.blocks[k].hex().upper()}\n")
+            for k in sorted(self.values):
+                f.write(f"{k} {self.values[k]}\n")
         os.replace(tmp, self.path)
 
 
@@ -251,25 +266,73 @@ def path_legs(conn, a, b):
     return out
 
 
-def leg_voltages(conn, a, b, u):
+def leg_voltages(conn, a, b, u, tied=()):
     """Voltages of the three windings of one side when u is applied between terminals a and b
-    of a three-limb core (the winding voltages add up to zero; least-norm split)."""
-    path = path_legs(conn, a, b)
-    if not path:
+    of a three-limb core (the winding voltages add up to zero; least-norm split); `tied`: pairs
+    of terminals the relays tie together (no voltage between them)."""
+    rows = []
+    for p, q, x in [(a, b, u)] + [(p, q, 0.0) for p, q in tied]:
+        path = path_legs(conn, p, q)
+        if path is None:
+            if x:
+                return None
+            continue
+        row = [0.0, 0.0, 0.0]
+        for leg, s in path:
+            row[leg] += s
+        rows.append((row, x))
+    rows.append(([1.0, 1.0, 1.0], 0.0))
+    # v = A^T (A A^T)^-1 c
+    g = [[sum(r1[k] * r2[k] for k in range(3)) + (1e-12 if i == j else 0.0) for j, (r2, _) in enumerate(rows)]
+         for i, (r1, _) in enumerate(rows)]
+    lam = solve(g, [x for _, x in rows])
+    if lam is None:
         return None
-    row = [0.0, 0.0, 0.0]
-    for leg, s in path:
-        row[leg] += s
-    # v = A^T (A A^T)^-1 [u, 0] with A = [row; 1 1 1]
-    a11 = sum(x * x for x in row)
-    a12 = sum(row)
-    a22 = 3.0
-    det = a11 * a22 - a12 * a12
-    if abs(det) < 1e-12:
+    return [sum(lam[i] * rows[i][0][k] for i in range(len(rows))) for k in range(3)]
+
+
+def core_transfer(conn, zm, plus, minus, s_plus, s_minus):
+    """(voltage at the sense terminals, voltage across the fed terminals) per ampere fed in at
+    `plus` and out at `minus` of one side of a three-limb core with that side's magnetising
+    impedances: the limb fluxes add up to zero, each leg's current is its voltage over its
+    magnetising impedance plus a share common to all legs.  None: no path."""
+    if not plus or not minus or not any(connected(conn, a, b) for a in plus for b in minus):
         return None
-    l1 = a22 * u / det
-    l2 = -a12 * u / det
-    return [row[k] * l1 + l2 for k in range(3)]
+    rep = {t: t for t in range(4)}
+    for group in (plus, minus):
+        for t in group:
+            rep[t] = min(group)
+    p, m = rep[min(plus)], rep[min(minus)]
+    nodes = sorted({rep[t] for t in range(4)} - {m})
+    idx = {t: i for i, t in enumerate(nodes)}
+    n = len(nodes)
+    a = [[1e-12 + 0j if i == j else 0j for j in range(n + 1)] for i in range(n + 1)]
+    for leg, t1, t2 in winding_legs(conn):
+        y, r1, r2 = 1.0 / zm[leg], rep[t1], rep[t2]
+        for u, sign in ((r1, 1), (r2, -1)):                    # leg current y (V1 - V2) + share, t1 -> t2
+            if u in idx:
+                if r1 in idx:
+                    a[idx[u]][idx[r1]] += sign * y
+                if r2 in idx:
+                    a[idx[u]][idx[r2]] -= sign * y
+                a[idx[u]][n] += sign
+        if conn == "Y":                                        # the leg voltages (fluxes) add up to zero
+            if r1 in idx:
+                a[n][idx[r1]] += 1
+            if r2 in idx:
+                a[n][idx[r2]] -= 1
+    if conn != "Y":                                            # a delta's legs add up to zero by themselves
+        a[n] = [0j] * n + [1.0 + 0j]
+    b = [0j] * (n + 1)
+    b[idx[p]] = 1.0
+    v = solve(a, b)
+    if v is None:
+        return None
+
+    def pot(t):
+        return 0j if rep[t] == m else v[idx[rep[t]]]
+
+    return pot(s_plus) - pot(s_minus), pot(p) - pot(m)
 
 
 def path_voltage(conn, legs_v, a, b):
@@ -393,7 +456,7 @@ class Instrument:
         self.eeprom = eeprom
         self.printer = printer
         self.lock = threading.RLock()
-        self.t0 = time.monotonic()
+        self.wall, self.clock = time.monotonic(), 0.0
         self.rng = random.Random()
         self.drm = None                      # set by the fast-port server
         # status flags: [register] -> bits
@@ -412,7 +475,9 @@ class Instrument:
         self.last_step = self.now()
         self.next_result = self.now()
         self.result = None
-        self.integ = {"state": "-", "u": 0.0, "i": 0.0}
+        # integrator of the H side (mINT) and its pulse (mPULUt/mPULI): state "-" no pulse, "A" charging,
+        # "S" stopped at its target, with the values at that moment ("B", read by wrpulb)
+        self.integ = {"state": "-", "u": 0.0, "i": 0.0, "run": False, "r": 0.0, "target": 0.0, "pulse": "", "b": None}
         # transformer-ratio part
         self.freq_mhz = 50000
         self.tr_uset = 0.0
@@ -424,11 +489,17 @@ class Instrument:
         self.tr_last_read = self.now()
         self.tap = settings.tap_position
         self.tap_op = None                   # (motor start time, direction) of a tap change
-        self.nv = {}
+        self.nv = dict(eeprom.values)        # what WNV.../WC... set; the saved calibration dates come back at power-on
         self.proc = None                     # TR test procedure ("tp <n>"): (number, start time, results sent)
 
     def now(self):
-        return time.monotonic() - self.t0
+        """The stand-in's time, s: it runs demag_time_scale times faster while the integrator runs (demag)."""
+        with self.lock:
+            wall = time.monotonic()
+            scale = self.s.demag_time_scale if getattr(self, "integ", {}).get("run") else 1.0
+            self.clock += (wall - self.wall) * scale
+            self.wall = wall
+            return self.clock
 
     # ---------------------------------------------------------------- flags
     @staticmethod
@@ -502,9 +573,11 @@ class Instrument:
     def side_of_source(self, name):
         """Which winding side a current source feeds through the relays (None: none)."""
         cfg = self.mode
-        if len(cfg) != 4 or cfg[0] not in "H_" or cfg[1] not in "L_":
+        if not self.wr_mode_active():
             return None
         if name == "H":
+            if cfg[0] == "H" and self.auto_mode() and not self.rel["H"].power() and self.rel["X"].power():
+                return "X"
             return "H" if cfg[0] == "H" and self.rel["H"].power() else None
         if cfg[1] != "L":
             return None
@@ -520,7 +593,7 @@ class Instrument:
 
     def load_of(self, side):
         rel = self.rel[side]
-        z = transfer(self.s.conn[side], self.r_legs(side), rel.p_plus, rel.p_minus)
+        z = transfer(self.wr_conn(side), self.r_legs(side), rel.p_plus, rel.p_minus)
         if z is None:
             return None, 0.0
         r = abs(z.real)
@@ -549,7 +622,17 @@ class Instrument:
                     self.wr[1] |= 1 << 4                                  # ProcResult
 
     def wr_mode_active(self):
-        return len(self.mode) == 4 and self.mode[0] in "H_" and self.mode[1] in "L_" and self.mode != "____"
+        return (len(self.mode) == 4 or self.auto_mode()) and self.mode[0] in "H_" and self.mode[1] in "L_" and self.mode != "____"
+
+    def auto_mode(self):
+        """Auto-transformer modes (H_h_a, _Lh_a, H__la, _L_la, H_hla, _Lhla): the source feeds the
+        side that has power relays, and its current flows on through the other side's sensed
+        windings (series and common windings in series); both channels are read."""
+        return len(self.mode) == 5 and self.mode[4] == "a"
+
+    def wr_conn(self, side):
+        """An auto-transformer's windings are star-connected whatever the settings say."""
+        return "Y" if self.auto_mode() else self.s.conn[side]
 
     def channel_voltage(self, side):
         """Voltage at the sense terminals of one side from the source that feeds it."""
@@ -559,17 +642,28 @@ class Instrument:
             return 0.0
         for name, src in self.src.items():
             if self.side_of_source(name) == side:
-                z_path = transfer(self.s.conn[side], self.r_legs(side), rel.p_plus, rel.p_minus)
-                z_sense = transfer(self.s.conn[side], self.r_legs(side), rel.p_plus, rel.p_minus, *sense)
+                z_path = transfer(self.wr_conn(side), self.r_legs(side), rel.p_plus, rel.p_minus)
+                z_sense = transfer(self.wr_conn(side), self.r_legs(side), rel.p_plus, rel.p_minus, *sense)
                 if z_path is None or z_sense is None or abs(z_path) == 0:
                     return 0.0
                 return src.u * (z_sense.real / z_path.real)
+        for name, src in self.src.items():
+            if self.auto_mode() and self.side_of_source(name) not in (None, side):
+                z = transfer(self.wr_conn(side), self.r_legs(side), {sense[0]}, {sense[1]})
+                return src.i * abs(z.real) if z is not None else 0.0
         return 0.0
 
+    def h_current(self):
+        return sum(src.i for name, src in self.src.items() if self.side_of_source(name) == "H")
+
     def integrate(self, dt):
-        if self.integ["state"] != "-":
-            self.integ["u"] += self.channel_voltage("H") * dt
-            self.integ["i"] += self.src["H"].i * dt
+        g, i = self.integ, self.h_current()
+        ui = self.channel_voltage("H") - i * g["r"]
+        if g["run"]:
+            g["u"] += ui * dt
+            g["i"] += i * dt
+        if g["state"] == "A" and abs(g["u"] if g["pulse"] == "mPULUt" else i) >= g["target"]:
+            g["state"], g["b"] = "S", (g["u"], g["i"], i, ui)
 
     def noise(self, x, rel=2e-5, absolute=2e-7):
         return x + self.rng.gauss(0.0, abs(x) * rel + absolute)
@@ -583,8 +677,8 @@ class Instrument:
 
     def make_result(self, t):
         cfg = self.mode
-        u1 = self.noise(self.channel_voltage("H")) if cfg[2] == "h" else 0.0
-        u2 = self.noise(self.channel_voltage("X")) if cfg[3] == "l" else 0.0
+        u1 = self.noise(self.channel_voltage("H")) if cfg[2] == "h" or self.auto_mode() else 0.0
+        u2 = self.noise(self.channel_voltage("X")) if cfg[3] == "l" or self.auto_mode() else 0.0
         i1 = self.noise(self.src["H"].i, 1e-5, 1e-6)
         i2 = self.noise(self.src["L"].i, 1e-5, 1e-6)
         rsel = ("1" if cfg[0] == "H" else "2") + ("2" if cfg[1] == "L" else "1")
@@ -600,7 +694,7 @@ class Instrument:
         gains = self.gain_char(u1) + self.gain_char(u2) + self.gain_char(i1, (5.0, 0.5, 0.05)) + self.gain_char(i2, (20.0, 2.0, 0.2))
         f = [f"{t:.3f}", f"{u1:.7g}", f"{u2:.7g}", f"{i1:.7g}", f"{i2:.7g}", ratio(u1, rsel[0]), ratio(u2, rsel[1]),
              qual(u1), qual(u2), qual(i1), qual(i2), qual(u1), qual(u2), rsel, gains,
-             self.integ["state"], f"{self.integ['u']:.6g}", f"{self.integ['i']:.6g}", f"{self.src['H'].i:.5g}",
+             self.integ["state"], f"{self.integ['u']:.6g}", f"{self.integ['i']:.6g}", f"{self.h_current():.5g}",
              f"{self.channel_voltage('H'):.5g}"]
         return "RESP,Res," + ",".join(f)
 
@@ -645,6 +739,14 @@ class Instrument:
         other = "H" if inject == "X" else "X"
         scale = [1.0] * 3 if inject == "H" else [1.0 / (k * k) for k in n]
         rel_i = self.rel[inject]
+        if self.tr_rel == "gsrcalX" and rel_i.power():
+            # X channel on the internal reference (the applied voltage), the H channel on the sense
+            # terminals of the fed side (high impedance): the voltage the core induces there
+            k = core_transfer(self.s.conn[inject], [z * scale[j] for j, z in enumerate(zm_h)], rel_i.p_plus,
+                              rel_i.p_minus, *rel_i.sense())
+            if k is None or k[1] == 0:
+                return {"u1": 0j, "u2": u1, "i1": 0j, "mode": "UU"}
+            return {"u1": u1 * k[0] / k[1], "u2": u1, "i1": u1 / k[1], "mode": "UU"}
         if self.tr_rel.startswith("gsrcal"):                     # internal reference path
             return {"u1": u1, "u2": u1, "i1": u1 / 1e6, "mode": "UU"}
         if self.tr_meas in ("UI", "UIH"):
@@ -663,7 +765,8 @@ class Instrument:
         sense_o = self.rel[other].sense()
         if sense_i is None:
             return {"u1": u1, "u2": 0j, "i1": 0j, "mode": "UU"}
-        v = leg_voltages(self.s.conn[inject], sense_i[0], sense_i[1], u1)
+        tied = [(min(g), t) for g in (rel_i.p_plus, rel_i.p_minus) for t in g if t != min(g)]
+        v = leg_voltages(self.s.conn[inject], sense_i[0], sense_i[1], u1, tied)
         if v is None:
             return {"u1": u1, "u2": 0j, "i1": 0j, "mode": "UU"}
         # magnetising current and the small drop over half the leakage impedance
@@ -788,7 +891,8 @@ class Instrument:
         if re.fullmatch(r"wc(u|uo|i|io)[12]", cmd):
             return f"{cmd};1.000000,0.000000,0.000000,0.000000,{s.temp_board:.1f}"
         if cmd == "wgc":
-            return self.cal_block("wgc", [("Date", s.cal_date), ("DueDate", s.cal_due), ("Valid", 1)])
+            date, due = self.nv.get("WCG,0", s.cal_date), self.nv.get("WCG,1", s.cal_due)
+            return self.cal_block("wgc", [("Date", date), ("DueDate", due), ("Valid", 1)])
         if cmd == "wgcd":
             return self.cal_block("wgcd", [("Shunt", 0), ("I1_Mux_01", "0.100000,1.000000"), ("I2_Mux_01", "0.010000,0.100000")])
         if re.fullmatch(r"wgcal[1-4]?", cmd):
@@ -799,6 +903,9 @@ class Instrument:
             return self.cal_block("CalAll", items)
         if cmd == "tcvf":
             return self.cal_block("tcvf", [("ValidTR", 1), ("TRDate", s.cal_date)])
+        if cmd == "WNVCSAFE":                                   # calibration saved: its dates outlive a restart
+            self.eeprom.keep({k: v for k, v in self.nv.items() if k.startswith("WCG,")})
+            return STATUS_OK
         if cmd in ("Wnvmread", "Wnvcread", "wnvxread", "tnvmread", "wif", "mIGetAdj",
                    "WNVMSAFE", "WNVXSAFE", "WNVCSAFE", "TNVMSAFE"):
             return STATUS_OK
@@ -841,7 +948,8 @@ class Instrument:
             return (f"wruiset,{h.du_umax * 1000:.0f},{l.du_umax * 1000:.0f},{h.ucomp * 1000:.0f},{l.ucomp * 1000:.0f},"
                     f"{h.u * 1000:.0f},{l.u * 1000:.0f},0,0")
         if cmd == "wrpulb":
-            return f"wrpulb,{self.integ['u']:.6g},{self.integ['i']:.6g},{self.src['H'].i:.5g},{self.channel_voltage('H'):.5g}"
+            u, i, ia, ui = self.integ["b"] or (self.integ["u"], self.integ["i"], self.h_current(), self.channel_voltage("H"))
+            return f"wrpulb,{u:.6g},{i:.6g},{ia:.5g},{ui:.5g}"
 
         # EEPROM bulk blocks
         m = re.fullmatch(r"TRdBulk (\d+)", cmd)
@@ -904,9 +1012,14 @@ class Instrument:
             self.report_ms = max(0, int(float(args[0])))
             self.next_result = self.now()
             return STATUS_OK
-        if word in ("mINT", "mPULUt", "mPULI") and args:
-            off = word == "mPULI" and float(args[0] or 0) == 0
-            self.integ = {"state": "-" if off else "S", "u": 0.0, "i": 0.0}
+        if word == "mINT" and args:                               # I run / p pause, C clear, R taken off U
+            self.integ.update(run=args[0][:1] == "I", r=float(args[1]) if len(args) > 1 and args[1] else 0.0)
+            if args[0][1:2] == "C":
+                self.integ.update(u=0.0, i=0.0)
+            return STATUS_OK
+        if word in ("mPULUt", "mPULI") and args:                   # a pulse to V·s (mPULUt) or A (mPULI); 0: none
+            target = float(args[0] or 0)
+            self.integ.update(state="A" if target > 0 else "-", target=target, pulse=word, b=None)
             return STATUS_OK
         if re.fullmatch(r"MBOOST[HL][01]|mgu[12],\d,\d|mIGAINMAX[HL] \d|mfu12 [0-9.,]+|mPROT[HL]?|mPROTU[HL] [HDL]"
                         r"|mISet(Ofs|Scl)[HL] [-0-9.]+|mPMAuFi \d|mUNSAFE [01]|wLamp [01]|gHWD [01]|wwdt [01]"
