@@ -77,7 +77,7 @@ public class PdfReportTests
           "_id": "testobject:t1.inspection:1.results_tr_1", "kind": "TrRatio", "hSideTapCount": 2, "xSideTapCount": 1,
           "results": {
             "0_0_A": { "timestamp": "2026-12-18T10:00:00Z", "hSideTapIndex": 0, "xSideTapIndex": 0, "phase": "A",
-                       "iTest": 0.0012, "voltageRatio": 26.3, "angle": 150.01 }
+                       "iTest": 0.0012, "voltageRatio": 45.55, "angle": 150.01 }
           }
         }
         """;
@@ -144,7 +144,7 @@ public class PdfReportTests
         Assert.Contains("41.0%", words);
         Assert.Contains("1.23", words);
         // Turns ratio: the last columns of its twelve, the error and pass/fail of phase A.
-        Assert.Contains("0.19", words);
+        Assert.Contains("0.18", words);
         Assert.Contains("Yes", words);
         // The magnetic balance's bar graph and the turns ratio's two graphs.
         Assert.Equal(3, images);
