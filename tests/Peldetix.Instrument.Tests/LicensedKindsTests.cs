@@ -66,15 +66,22 @@ public class LicensedKindsTests(InstrumentServer server)
         await using var hub = await server.ConnectMasterHubAsync(client);
         hub.Keep("StatusFlags");
         Assert.Equal(HttpStatusCode.OK, (await server.PostAsync(client, "/api/v1/measurement/update-settings", settings)).StatusCode);
-        var started = await server.PostAsync(client, "/api/v1/measurement/start", start);
-        Assert.True(started.IsSuccessStatusCode, await started.Content.ReadAsStringAsync());
-        await hub.WaitForAsync("StatusFlags", TimeSpan.FromSeconds(10), x => x.GetProperty("measurementRunning").GetBoolean());
-        hub.Received.Clear();
-        await hub.WaitForAsync("StatusFlags", TimeSpan.FromSeconds(120), x => !x.GetProperty("measurementRunning").GetBoolean());
-        var csv = await client.PostAsync("/api/v1/measurement/results/csv-download", JsonContent.Create(new { name = "r.csv", selectedMeasurement = selected }, options: server.Json));
-        Assert.Equal(HttpStatusCode.OK, csv.StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/v1/measurement/leave-method", null)).StatusCode);
-        return await csv.Content.ReadAsStringAsync();
+        try
+        {
+            var started = await server.PostAsync(client, "/api/v1/measurement/start", start);
+            Assert.True(started.IsSuccessStatusCode, await started.Content.ReadAsStringAsync());
+            await hub.WaitForAsync("StatusFlags", TimeSpan.FromSeconds(10), x => x.GetProperty("measurementRunning").GetBoolean());
+            hub.Received.Clear();
+            await hub.WaitForAsync("StatusFlags", TimeSpan.FromSeconds(120), x => !x.GetProperty("measurementRunning").GetBoolean());
+            var csv = await client.PostAsync("/api/v1/measurement/results/csv-download", JsonContent.Create(new { name = "r.csv", selectedMeasurement = selected }, options: server.Json));
+            Assert.Equal(HttpStatusCode.OK, csv.StatusCode);
+            return await csv.Content.ReadAsStringAsync();
+        }
+        finally
+        {
+            // leaving stops a run that did not end, so the next test finds the instrument idle
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/v1/measurement/leave-method", null)).StatusCode);
+        }
     }
 
     [Fact]
