@@ -17,12 +17,13 @@ The flash (0xFFF80000-0xFFFFFFFF) persists as S-records in $PELDETIX_BOOTLOADER_
 can be compared with the file; delete it (with the stand-in stopped) for a blank device.
 """
 
+import ctypes
 import os
+import select
+import struct
 import sys
+import termios
 import threading
-
-sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "instrument"))
-from instrument import keep_line_settings  # noqa: E402  (the pseudo-terminal's line settings)
 
 FLASH_START, FLASH_SIZE = 0xFFF80000, 0x80000
 # erase blocks: eight of 8 KiB at the top, fourteen of 32 KiB below
@@ -206,6 +207,30 @@ class Board:
             return frame(cmd | 0x80, bytes([ERR_PROGRAM]))
         self.flash.mem[start - FLASH_START:end - FLASH_START + 1] = got
         return frame(cmd)
+
+
+def keep_line_settings(port):
+    """A pseudo-terminal keeps no parity bit, so an open with the same settings as the last one asks
+    for no change that it keeps, and .NET refuses it; a UART has no such trouble.  The loader opens
+    the port again at once (its constructor, then Programm).  So the stop-bit setting, which means
+    nothing here, is set back to two the moment the port is closed and, while it is open, as soon
+    as the loader has set it (inotify tells of each open and close), and the next open has
+    something to change.  Holding the port open also keeps socat from ending when it is closed."""
+    libc = ctypes.CDLL(None, use_errno=True)
+    path = os.path.realpath(port)
+    fd = os.open(path, os.O_RDWR | os.O_NOCTTY | os.O_NONBLOCK)
+    watch = libc.inotify_init()
+    libc.inotify_add_watch(watch, path.encode(), 0x08 | 0x10 | 0x20)    # IN_CLOSE_WRITE, _NOWRITE, IN_OPEN
+    opened = 0
+    while True:
+        if select.select([watch], [], [], 0.0002 if opened > 0 else None)[0]:
+            events = os.read(watch, 4096)
+            for i in range(0, len(events), 16):
+                opened += 1 if struct.unpack_from("iI", events, i)[1] & 0x20 else -1
+        attrs = termios.tcgetattr(fd)
+        if not attrs[2] & termios.CSTOPB:
+            attrs[2] |= termios.CSTOPB
+            termios.tcsetattr(fd, termios.TCSANOW, attrs)
 
 
 def main():

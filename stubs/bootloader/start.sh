@@ -28,7 +28,9 @@ alive() {
 if ! alive || [ ! -e "$PORT" ]; then
     alive && kill "$(cat "$RUN/bootloader.pid")"
     rm -f "$PORT"
-    nohup chrt -f 10 socat "PTY,link=$PORT,raw,echo=0,mode=666" "EXEC:$PY $HERE/bootloader.py" >>"$RUN/bootloader.log" 2>&1 &
+    # the boot ROM's answers are due within milliseconds: real-time priority where it may be had
+    RT=""; chrt -f 10 true 2>/dev/null && RT="chrt -f 10"
+    nohup $RT socat "PTY,link=$PORT,raw,echo=0,mode=666" "EXEC:$PY $HERE/bootloader.py" >>"$RUN/bootloader.log" 2>&1 &
     echo $! >"$RUN/bootloader.pid"
 fi
 
