@@ -13,8 +13,8 @@ and endian setting (4A).  It checks what the device checks: frame end and sum, t
 set-up commands, addresses within the flash and on a block or program unit, an erase only of a
 whole block, and a program only over blank flash.
 The flash (0xFFF80000-0xFFFFFFFF) persists as S-records in $PELDETIX_BOOTLOADER_STATE/flash.mot
-(default /var/lib/peldetix-bootloader), written when the board is reset, so that what was flashed
-can be compared with the file; delete it (with the stand-in stopped) for a blank device.
+(default /var/lib/peldetix-bootloader), written when the board is reset after a change, so that what
+was flashed can be compared with the file; delete it (with the stand-in stopped) for a blank device.
 """
 
 import ctypes
@@ -54,6 +54,7 @@ class Flash:
     def __init__(self, path):
         self.path = path
         self.mem = bytearray(b"\xFF" * FLASH_SIZE)
+        self.changed = False
         if os.path.exists(path):
             with open(path) as f:
                 for line in f:
@@ -65,7 +66,14 @@ class Flash:
     def blank(self, start, end):
         return self.mem.count(0xFF, start - FLASH_START, end - FLASH_START + 1) == end - start + 1
 
+    def write(self, start, data):
+        self.mem[start - FLASH_START:start - FLASH_START + len(data)] = data
+        self.changed = True
+
     def save(self):
+        if not self.changed:
+            return
+        self.changed = False
         lines = ["S0030000FC"]
         for off in range(0, FLASH_SIZE, 16):
             chunk = self.mem[off:off + 16]
@@ -115,8 +123,8 @@ class Board:
             log(f"{line}: boot mode")
             self.mode, self.buf = "start", b""
         elif line.startswith("ResetRXController"):
+            log(f"{line}: reset" + (f", flash written to {self.flash.path}" if self.flash.changed else ""))
             self.flash.save()
-            log(f"{line}: reset, flash written to {self.flash.path}")
             self.mode, self.buf = "run", b""
 
     def frames(self):
@@ -173,8 +181,7 @@ class Board:
         if cmd == 0x12:
             if len(words) != 1 or words[0] not in BLOCKS:
                 return err(ERR_ADDRESS)
-            off = words[0] - FLASH_START
-            self.flash.mem[off:off + block_size(words[0])] = b"\xFF" * block_size(words[0])
+            self.flash.write(words[0], b"\xFF" * block_size(words[0]))
             log(f"block {words[0]:08X} erased")
             return frame(cmd)
         if cmd == 0x48:
@@ -205,7 +212,7 @@ class Board:
         self.program = None
         if not self.flash.blank(start, end):
             return frame(cmd | 0x80, bytes([ERR_PROGRAM]))
-        self.flash.mem[start - FLASH_START:end - FLASH_START + 1] = got
+        self.flash.write(start, got)
         return frame(cmd)
 
 
