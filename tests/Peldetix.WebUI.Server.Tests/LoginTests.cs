@@ -15,7 +15,7 @@ public sealed class LoginTests : IDisposable
 
     public void Dispose() => _factory.Dispose();
 
-    private static async Task<string> LoginAsync(HttpClient client, string password = "peldetix")
+    internal static async Task<string> LoginAsync(HttpClient client, string password = "peldetix")
     {
         var response = await client.PostAsJsonAsync("/api/v1/users/session", new { username = "admin", password });
         response.EnsureSuccessStatusCode();
