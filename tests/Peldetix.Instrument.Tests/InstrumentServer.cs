@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
@@ -47,8 +48,8 @@ public sealed class InstrumentServer : IAsyncLifetime
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
-            foreach (var (key, value) in Settings)
-                builder.UseSetting(key, value);
+            // after the program's own settings files, so these win
+            builder.ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(Settings!));
             builder.ConfigureTestServices(services =>
             {
                 services.AddSingleton<LicenseService>();
