@@ -42,6 +42,9 @@ public sealed class InstrumentServer : IAsyncLifetime
 
     public DeviceControlDev Device => DeviceControlDev.GetInstance();
 
+    /// <summary>The file browser's USB root, a folder of the fixture.</summary>
+    public string UsbRoot => _folder;
+
     private sealed class Factory : WebApplicationFactory<Startup>
     {
         public Dictionary<string, string> Settings { get; } = new();
@@ -74,6 +77,7 @@ public sealed class InstrumentServer : IAsyncLifetime
         _factory.Settings["SettingsFile"] = Path.Combine(_folder, "settings.json");
         _factory.Settings["UpdateLogFile"] = Path.Combine(_folder, "update.log");
         _factory.Settings["CouchDb:DatabaseUrl"] = _databaseUrl;
+        _factory.Settings["FileBrowser:RootDirectory"] = _folder;
         _factory.UseKestrel(0);
         _factory.StartServer(); // the adapter opens the port once the application has started
         var end = DateTime.Now.AddSeconds(30);

@@ -27,7 +27,7 @@ namespace Peldetix.Instrument.Tests;
 public class LicensedKindsTests(InstrumentServer server)
 {
     /// <summary>The stand-in's transformer: D:yn11, 10 kV / 1 kV, an on-load tap changer on the H side.</summary>
-    private static PowerTransformerModel Transformer() => new()
+    internal static PowerTransformerModel Transformer() => new()
     {
         Name = "T-Dyn11",
         PhaseCount = 3,
@@ -45,7 +45,7 @@ public class LicensedKindsTests(InstrumentServer server)
         ]
     };
 
-    private static double Conf(string key, int leg) =>
+    internal static double Conf(string key, int leg) =>
         double.Parse(InstrumentStandIn.Setting(key).Split(',')[leg], CultureInfo.InvariantCulture);
 
     /// <summary>The rows of the stored results' CSV that carry a value in the column, by column name.</summary>
