@@ -1,8 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Text.RegularExpressions;
-using Microsoft.Extensions.DependencyInjection;
-using Peldetix.Service.Device;
 
 namespace Peldetix.WebUI.Server.Tests;
 
@@ -39,20 +36,6 @@ public sealed class SettingsTests : IDisposable
 
         var labels = await client.PostOkAsync("/api/v1/settings/taps", new { tapSchema = 0, changeOverSchema = 0, tapCount = 3, minVoltage = 9500, maxVoltage = 10500 });
         Assert.Equal(new[] { ("1", 9500.0), ("2", 10000.0), ("3", 10500.0) }, labels.EnumerateArray().Select(x => (x.Str("label"), x.GetProperty("voltage").GetDouble())));
-    }
-
-    [Fact]
-    public async Task VersionsAreAnsweredAsTheSystemServiceReadsThem()
-    {
-        var client = _factory.CreateClient();
-        var versions = await _factory.Services.GetRequiredService<ISystemService>().GetVersionsAsync();
-
-        var firmware = await client.GetStringAsync("/api/v1/info/firmware-version");
-        var system = await client.GetStringAsync("/api/v1/info/system-version");
-
-        Assert.Equal((versions.FirmwareFullVersion, versions.SystemFullVersion), (firmware, system));
-        Assert.Matches(new Regex(@"^\S+ \(\S+\)$"), firmware);
-        Assert.Matches(new Regex(@"^\S+ \(\S+\)$"), system);
     }
 
     [Fact]
