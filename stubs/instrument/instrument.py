@@ -1045,12 +1045,10 @@ class Instrument:
         if m:
             if self.drm:
                 self.drm.start(m.group(1), int(m.group(2)))
-            return STATUS_OK
+            return f"wfs{m.group(1)}t {m.group(2)}"                  # the segments it will send
         m = re.fullmatch(r"wfstop,(\d+)", cmd)
         if m:
-            if self.drm:
-                self.drm.stop(int(m.group(1)))
-            return STATUS_OK
+            return f"wfstop {self.drm.stop(int(m.group(1))) if self.drm else 0}"  # change of that count
         if re.fullmatch(r"wITsetRng, ?[-0-9.]+,[-0-9.]+", cmd):
             return STATUS_OK
 
@@ -1160,7 +1158,11 @@ class FastPort:
         self.thread.start()
 
     def stop(self, segments):
-        self.limit = min(self.limit, self.sent + segments) if self.thread else 0
+        """Ends the stream after that many more segments; answers the change of its length."""
+        if not self.thread:
+            return 0
+        old, self.limit = self.limit, min(self.limit, self.sent + segments)
+        return self.limit - old
 
     @staticmethod
     def b7(v, n):
