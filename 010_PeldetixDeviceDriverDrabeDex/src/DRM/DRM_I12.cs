@@ -206,9 +206,8 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
                   Trigger.TickAtCorner.Tick = tick;
                   Trigger.LevelMinimum = (float)this.i12fast_rel.Value;
                   CallTrigger?.Invoke(new TriggerFoundData(TriggerSource.I12, TriggerAction.HL, new DRM_Tick(tick), Trigger));
-                  // In continuity test mode the trigger keeps watching for the post-trigger time
-                  // instead of stopping.
-                  TrigState = Config.DRM_Mode.ContinuityTest ? TrigStates.WaitPostTime : TrigStates.triggered;
+                  // A recording keeps watching for the post-trigger time; a continuity test stops here.
+                  TrigState = Config.DRM_Mode.ContinuityTest ? TrigStates.triggered : TrigStates.WaitPostTime;
                   continue;
                 }
                 continue;
