@@ -119,7 +119,6 @@ public class LicensedKindsTests(InstrumentServer server)
             new SciSettingsUpdate { Kind = MeasurementKind.SciShortCircuitImpedance, Settings = new SciMethodSettings { TestVoltage = 10.0, TestFrequency = 50.0 } },
             new StartMeasurementParameters { Mode = "ABC" });
 
-        File.WriteAllText("/tmp/h9sci.csv", csv);
         var rows = Rows(csv, "Z [Ohm]");
         Assert.Equal(["A", "B", "C"], rows.Select(x => x["Phase"]));
         Assert.Equal(2.0 / 3.0 * Conf("zsc_r", 0), Value(rows[0], "R [Ohm]"), 0.02);
@@ -137,7 +136,6 @@ public class LicensedKindsTests(InstrumentServer server)
             new HrtSettingsUpdateDto { Kind = MeasurementKind.HeatRunTest, Settings = new HrtMethodSettings { MeasurementInterval = 2, MeasurementCount = 3 } },
             new StartMeasurementParameters { Mode = "A" });
 
-        File.WriteAllText("/tmp/h9hrt.csv", csv);
         var rows = Rows(csv, "Pri RMeas [Ω]");
         Assert.Equal(3, rows.Count);
         // Between two terminals of the delta, one leg lies parallel to the other two; copper at the winding temperature.
@@ -159,7 +157,9 @@ public class LicensedKindsTests(InstrumentServer server)
             new DrmSettingsUpdateDto { Settings = DrmMethodSettings.DefaultSettings },
             start);
 
-        File.WriteAllText("/tmp/h9drm.csv", csv);
-        Assert.NotEmpty(csv);
+        // The recorded transition: the test current dips by the share the stand-in's diverter switch takes.
+        var row = Rows(csv, "Idrop [%]")[0];
+        Assert.Equal(("A", "1", "2"), (row["Phase"], row["Tap From"], row["Tap To"]));
+        Assert.Equal(100.0 * (1.0 - Conf("tap_current_dip", 0)), Value(row, "Idrop [%]"), 1.0);
     }
 }
