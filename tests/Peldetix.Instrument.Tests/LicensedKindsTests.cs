@@ -152,7 +152,7 @@ public class LicensedKindsTests(InstrumentServer server)
         var selected = await server.EnterMethodAsync(client, Transformer(), MeasurementKind.DynamicResistanceMeasurement, new DrmMethodModel());
 
         var start = new StartMeasurementParameters { Mode = "Taps" };
-        start.Parameters["tapsControl"] = new TapsControlParameters { TapMode = "A", DirectionUp = true, ChangeAutomatically = true };
+        start.Parameters["tapsControl"] = new TapsControlParameters { TapMode = "A", DirectionUp = true, ChangeAutomatically = true, ReverseAutomatically = true };
         var csv = await RunAsync(client, selected,
             new DrmSettingsUpdateDto { Settings = DrmMethodSettings.DefaultSettings },
             start);
