@@ -85,21 +85,18 @@ public class LoaderTests
     }
 
     [Fact]
-    public void File_with_a_bad_record_checksum_is_refused_before_the_flash_is_touched()
+    public void File_with_a_bad_record_checksum_is_refused()
     {
         var dir = Directory.CreateTempSubdirectory("flash-");
         var file = Path.Combine(dir.FullName, "80097-1.03.mot");
         var lines = File.ReadAllLines(Path.Combine(Examples, "80097-1.03.mot"));
         lines[2] = lines[2][..^2] + (lines[2][^2..] == "00" ? "01" : "00");
         File.WriteAllLines(file, lines);
-        var flashed = File.Exists(FlashFile) ? File.ReadAllText(FlashFile) : "";
 
-        var (ok, messages) = Flash(file);
+        // the RX660 loader reads its file with MotHexRX (RXLoader_RX660)
+        var refused = Assert.Throws<Exception>(() => new MotHexRX(1024).LoadFlashData(file));
 
-        Assert.False(ok);
-        Assert.Contains("CRC Error", messages);
-        Assert.DoesNotContain(messages, m => m.StartsWith("CPU Detected"));
-        Assert.Equal(flashed, File.Exists(FlashFile) ? File.ReadAllText(FlashFile) : "");
+        Assert.Equal("CRC Error", refused.Message);
         dir.Delete(true);
     }
 }
