@@ -486,7 +486,7 @@ class Instrument:
         self.ramp_end = 0.0
         self.tr_meas = "UU"
         self.tr_rel = "gsrcalHX"
-        self.tr_last_read = self.now()
+        self.tr_set_at = self.now()
         self.tap = settings.tap_position
         self.tap_op = None                   # (motor start time, direction) of a tap change
         self.nv = dict(eeprom.values)        # what WNV.../WC... set; the saved calibration dates come back at power-on
@@ -782,16 +782,16 @@ class Instrument:
         return {"u1": u1, "u2": u2, "i1": i1, "mode": "UU"}
 
     def tr_result(self, code):
-        """TR line of the result poll "tr<filter> <n>": a new result (periods > 0) once per
-        averaging time, n x 100 ms for n < 0, n x 1 s for n > 0."""
+        """TR line of the result poll "tr<filter> <n>": the average over the last averaging time
+        (n x 100 ms for n < 0, n x 1 s for n > 0), with its periods once a whole averaging time has
+        passed since the voltage was set and ramped (periods 0 before)."""
         now = self.now()
         f_hz = self.freq_mhz / 1000.0
         window = -code * 0.1 if code < 0 else max(code, 1) * 1.0
         periods = 0
         flags = self.tr_flags()
-        if self.ac == "on" and now >= self.ramp_end + window and now - self.tr_last_read >= window:
+        if self.ac == "on" and now >= self.ramp_end + window and now - self.tr_set_at >= window:
             periods = max(1, int(window * f_hz))
-            self.tr_last_read = now
         m = self.tr_measure() if self.ac == "on" else {"u1": 0j, "u2": 0j, "i1": 0j, "mode": "UU"}
 
         def c(z, rel=2e-5):
@@ -1067,7 +1067,7 @@ class Instrument:
                 if self.ac != "on":
                     self.ramp_end = self.now() + 0.3
                 self.ac = "on"
-                self.tr_last_read = self.now()
+                self.tr_set_at = self.now()
             else:
                 self.ac = "off"
             return STATUS_OK
