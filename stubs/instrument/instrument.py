@@ -91,6 +91,7 @@ class Settings:
         self.temp_board = tr.getfloat("temp_board")
         self.temp_ps = tr.getfloat("temp_ps")
         self.fan_rpm = tr.getint("fan_rpm")
+        self.relay_ohm = tr.getfloat("relay_ohm")
         self.demag_time_scale = tr.getfloat("demag_time_scale", fallback=1.0)
 
     def r_now(self, side):
@@ -199,9 +200,10 @@ def connected(conn, a, b):
     return b in seen
 
 
-def transfer(conn, z_legs, plus, minus, s_plus=None, s_minus=None):
+def transfer(conn, z_legs, plus, minus, s_plus=None, s_minus=None, r_rel=0.0):
     """Voltage between the sense terminals per ampere fed in at the terminals `plus` and out at
-    `minus` (sets of terminals tied together by the relays).  None: no path (open circuit)."""
+    `minus` (sets of terminals tied together by the relays, each of r_rel ohm).  None: no path
+    (open circuit)."""
     if not plus or not minus:
         return None
     rep = {t: t for t in range(4)}
@@ -210,8 +212,14 @@ def transfer(conn, z_legs, plus, minus, s_plus=None, s_minus=None):
         for t in g:
             rep[t] = g[0]
     p, m = rep[min(plus)], rep[min(minus)]
-    if p == m:
-        return 0j
+    if plus & minus:
+        # a terminal on both power sides (the relay self tests): the current loops through its plus
+        # and minus relays inside the instrument; potentials per ampere, the minus relays' bus at 0
+        k = len(plus & minus)
+
+        def pot_loop(t, bus):
+            return bus if t is None else r_rel / k * ((t in plus) + (t in plus and t not in minus))
+        return complex(pot_loop(s_plus, 2 * r_rel / k) - pot_loop(s_minus, 0.0))
     merged_conn_ok = any(connected(conn, a, b) for a in plus for b in minus)
     if not merged_conn_ok:
         return None
@@ -593,7 +601,7 @@ class Instrument:
 
     def load_of(self, side):
         rel = self.rel[side]
-        z = transfer(self.wr_conn(side), self.r_legs(side), rel.p_plus, rel.p_minus)
+        z = transfer(self.wr_conn(side), self.r_legs(side), rel.p_plus, rel.p_minus, r_rel=self.s.relay_ohm)
         if z is None:
             return None, 0.0
         r = abs(z.real)
@@ -642,8 +650,8 @@ class Instrument:
             return 0.0
         for name, src in self.src.items():
             if self.side_of_source(name) == side:
-                z_path = transfer(self.wr_conn(side), self.r_legs(side), rel.p_plus, rel.p_minus)
-                z_sense = transfer(self.wr_conn(side), self.r_legs(side), rel.p_plus, rel.p_minus, *sense)
+                z_path = transfer(self.wr_conn(side), self.r_legs(side), rel.p_plus, rel.p_minus, r_rel=self.s.relay_ohm)
+                z_sense = transfer(self.wr_conn(side), self.r_legs(side), rel.p_plus, rel.p_minus, *sense, self.s.relay_ohm)
                 if z_path is None or z_sense is None or abs(z_path) == 0:
                     return 0.0
                 return src.u * (z_sense.real / z_path.real)

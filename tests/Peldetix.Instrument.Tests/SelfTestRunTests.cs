@@ -17,11 +17,26 @@ public class SelfTestRunTests(InstrumentServer server)
         await using var hub = await server.ConnectMasterHubAsync(client);
         hub.Keep("SelfTestResult");
 
-        var start = await client.PostAsJsonAsync("/api/v1/device/start-self-tests", new { selfTestsToRun = new[] { "TrTestAc" } });
+        await RunToItsEndAndPassAsync(client, hub, "TrTestAc", TimeSpan.FromSeconds(60));
+    }
+
+    /// <summary>A DC group: each point a quick WR measurement through its relays, with the relays' cleaning.</summary>
+    [Fact]
+    public async Task TheHSideRelayCleaningRunsThroughItsPointsAndEachPasses()
+    {
+        using var client = await server.LoginAsync();
+        await using var hub = await server.ConnectMasterHubAsync(client);
+        hub.Keep("SelfTestResult");
+        await RunToItsEndAndPassAsync(client, hub, "WrCleanH", TimeSpan.FromMinutes(4));
+    }
+
+    private async Task RunToItsEndAndPassAsync(HttpClient client, MasterHubClient hub, string selfTest, TimeSpan timeout)
+    {
+        var start = await client.PostAsJsonAsync("/api/v1/device/start-self-tests", new { selfTestsToRun = new[] { selfTest } });
         Assert.True(await start.Content.ReadFromJsonAsync<bool>(), await start.Content.ReadAsStringAsync());
 
         // the last point counted ends the run
-        var last = await hub.WaitForAsync("SelfTestResult", TimeSpan.FromSeconds(60),
+        var last = await hub.WaitForAsync("SelfTestResult", timeout,
             m => m.GetProperty("testCount").GetInt32() > 0 && m.GetProperty("testFinished").GetInt32() == m.GetProperty("testCount").GetInt32());
         var points = hub.Received.Where(r => r.Name == "SelfTestResult" && r.Message.GetProperty("testFinished").GetInt32() > 0)
             .Select(r => r.Message.GetProperty("line").GetString()!).ToList();

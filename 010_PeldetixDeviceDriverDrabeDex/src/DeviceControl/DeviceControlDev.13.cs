@@ -128,9 +128,10 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             // TrafoKZ is null because this measurement uses only the relay pair and belongs to no
             // transformer entry.
             TrafoWR trafo = new TrafoWR() {TrafoKZ = null, MeasParameter = WRMeasParam, WRMeasureMode = eWRMeasureMode.RelH_RelX };
-            Timer = 0;
+            Timer = TimerEnd;
             // When a message containing ", RH" arrives, Timer is reset to TimerEnd. Each delivered
-            // result then counts Timer down by one.
+            // result counts Timer down by one; the result that brings it to 0 is the last one kept
+            // (the discharge after it is not).
             DCMessage.delMessageHandler messageHandler = delegate(DCMessage.Data msg)
             {
                 if (msg.MessagePara.Contains(", RH"))
@@ -147,16 +148,18 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 var measNo = 1;
                 void Store(GotResultWR res)
                 {
+                    if (Timer <= 0) return;
                     res.CauseName = $"R{measNo}";
                     results[res.CauseName] = res;
                     if (ResultStatus != null) results[res.CauseName + "Stat"] = ResultStatus;
-                    Timer--;
+                    if (--Timer == 0) res.MeasFlgs.bLast = true;
                 }
                 WRMessen_Generic(WRMeas.WR, trafo, mAtosGoStep.Step_A, out result, Store);
                 if (DoClean && !Stop)
                 {
                     RelClean.ExecCommand();
                     measNo = 2;
+                    Timer = TimerEnd;
                     WRMessen_Generic(WRMeas.WR, trafo, mAtosGoStep.Step_A, out result, Store);
                 }
             }
