@@ -377,8 +377,9 @@ namespace Peldetix.WebUI.Server.Services
                     _methodMutex.Release();
                 }
             }
-            else
+            else if (IsMeasurementRunning)
             {
+                // an idle driver is not stopped: its queued Finish would clear a start that follows
                 _deviceControl?.StopMeasurement();
             }
         }
