@@ -491,6 +491,7 @@ class Instrument:
         self.tap_op = None                   # (motor start time, direction) of a tap change
         self.nv = dict(eeprom.values)        # what WNV.../WC... set; the saved calibration dates come back at power-on
         self.proc = None                     # TR test procedure ("tp <n>"): (number, start time, results sent)
+        self.wr_proc, self.wr_record = None, None  # WR check ("wmpcalzc"/"wmpcalpc"): (kind, start time); its record for wrp
 
     def now(self):
         """The stand-in's time, s: it runs demag_time_scale times faster while the integrator runs (demag)."""
@@ -514,6 +515,7 @@ class Instrument:
 
     def wr_flags(self):
         self.advance()
+        self.wr_proc_update()
         h, l = self.src["H"], self.src["L"]
         regs = self.wr
         self.set_bit(regs, 1, 1, h.on or l.on)                       # ProcRunning
@@ -551,6 +553,22 @@ class Instrument:
         u = 1.0 + sent * 3.0                                   # reference steps of 1, 4, 7, 10 V
         ratio = complex(self.noise(1.0, 2e-5, 0), self.noise(0.0, 0, 2e-5))
         return f"RESP,tp{n},{sent + 1},{u:.3f},{ratio.real:.7f},{ratio.imag:.7f}"
+
+    WR_PROC_TIME = 1.0
+    WR_FULL_SCALE = {"U1": 100.0, "U2": 100.0, "I1": 50.0, "I2": 200.0}   # gain 0 of make_result's gain steps, x10
+
+    def wr_proc_update(self):
+        """A WR check reads its channels on gains 0..3 (full scale /10 each) after WR_PROC_TIME: the zero
+        check their offsets (uV, uA; about 0.5 ppm of full scale), the reference check the reference's
+        deviation (ppm) on the voltage channels; then its record (ProcResult) and EndOfProc."""
+        if not self.wr_proc or self.now() - self.wr_proc[1] < self.WR_PROC_TIME:
+            return
+        kind, chans = self.wr_proc[0], ("U1", "U2", "I1", "I2") if self.wr_proc[0] == "CheckZero" else ("U1", "U2")
+        pre, sd = ("Sum", lambda ch, g: 0.5 * self.WR_FULL_SCALE[ch] / 10 ** g) if kind == "CheckZero" else ("Vref", lambda ch, g: 5.0)
+        recs = [pre + ch + "," + ",".join(f"{self.noise(0.0, 0, sd(ch, g)):.3f}" for g in range(4)) for ch in chans]
+        self.wr_record = "RESP," + ";".join([kind] + recs)
+        self.wr_proc = None
+        self.wr[1] |= (1 << 4) | 1                                           # ProcResult, EndOfProc
 
     def tr_flags(self):
         self.proc_update()
@@ -933,6 +951,14 @@ class Instrument:
         if word in ("WXIR", "TXIR") and args:
             self.clear_bits(self.wr if word == "WXIR" else self.tr, args[0])
             return STATUS_OK
+        if cmd in ("wmpcalzc", "wmpcalpc"):
+            self.wr_proc, self.wr_record = ("CheckZero" if cmd == "wmpcalzc" else "CalRef", self.now()), None
+            self.wr[1] &= ~1                                                  # EndOfProc
+            return STATUS_OK
+        if cmd == "wrp" and self.wr_record:
+            self.wr[1] &= ~(1 << 4)
+            record, self.wr_record = self.wr_record, None
+            return record
         if cmd == "wrp":
             if self.result is None:
                 return STATUS_NOT_ALLOWED

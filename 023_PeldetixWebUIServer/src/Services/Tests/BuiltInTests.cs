@@ -116,10 +116,10 @@ internal static class BuiltInWrTestHelpers
         switch (type)
         {
             case BuiltInWrTestType.BuiltInWrCheckZero:
-                return new CalibWRParameter(CalibWRParameter.eCalibType.CheckZero, CalibWRParameter.eCond.Auto);
+                return new CalibWRParameter(CalibWRParameter.eCalibType.CheckZero, CalibWRParameter.eCond.Forced);
             
             case BuiltInWrTestType.BuiltInWrCheckURef:
-                return new CalibWRParameter(CalibWRParameter.eCalibType.CheckVref, CalibWRParameter.eCond.Auto);
+                return new CalibWRParameter(CalibWRParameter.eCalibType.CheckVref, CalibWRParameter.eCond.Forced);
             
             case BuiltInWrTestType.BuiltInWrCalibZero:
                 return new CalibWRParameter(CalibWRParameter.eCalibType.CalZero, CalibWRParameter.eCond.Auto);

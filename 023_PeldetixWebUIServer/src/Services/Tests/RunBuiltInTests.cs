@@ -59,7 +59,9 @@ public abstract class RunBuiltInTestsBase : RunTestsBase
             return true;
         }
 
-        if (msg.DeviceMessage == MAtosMessage.LogResultMessage || msg.DeviceMessage == MAtosMessage.LogResultMessageText)
+        // the values a test measures come as the TR board's (DataCalib) and the main board's (DataWR) process data
+        if (msg.DeviceMessage == MAtosMessage.LogResultMessage || msg.DeviceMessage == MAtosMessage.LogResultMessageText
+            || msg.DeviceMessage == MAtosMessage.DataCalib || msg.DeviceMessage == MAtosMessage.DataWR)
         {
             var line = msg.Message;
             SendTestResult(line);
