@@ -92,6 +92,11 @@ class Settings:
         self.temp_ps = tr.getfloat("temp_ps")
         self.fan_rpm = tr.getint("fan_rpm")
         self.demag_time_scale = tr.getfloat("demag_time_scale", fallback=1.0)
+        self.tr_noise = tr.getfloat("tr_input_noise_uv", fallback=20.0) * 1e-6
+        self.tr_offset = tr.getfloat("tr_input_offset_uv", fallback=5.0) * 1e-6
+        self.sense_ohm = tr.getfloat("sense_switch_ohm", fallback=60.0)
+        self.protect_v = tr.getfloat("protect_diode_v", fallback=80.0)
+        self.protect_clamp_v = tr.getfloat("protect_clamp_v", fallback=1.2)
 
     def r_now(self, side):
         """Winding resistances at the winding temperature (copper)."""
@@ -410,6 +415,7 @@ class Relays:
 
     def __init__(self):
         self.p_plus, self.p_minus, self.s_plus, self.s_minus = set(), set(), None, None
+        self.sw = None                       # terminals the sense+ and sense- switches tie their line to (PS/S forms)
 
     @staticmethod
     def terms(text):
@@ -421,6 +427,8 @@ class Relays:
         m = re.match(r"^(PS|P|S)?\s*(.*)$", rest)
         kind, fields = m.group(1) or "", [f for f in m.group(2).split(",")]
         fields += [""] * (4 - len(fields))
+        self.sw = (self.terms(fields[2]), self.terms(fields[3])) if kind == "PS" else \
+            (self.terms(fields[0]), self.terms(fields[1])) if kind == "S" else None
         if kind == "PS":
             self.p_plus, self.p_minus = self.terms(fields[0]), self.terms(fields[1])
             s1, s2 = self.terms(fields[2]), self.terms(fields[3])
@@ -491,6 +499,9 @@ class Instrument:
         self.tap_op = None                   # (motor start time, direction) of a tap change
         self.nv = dict(eeprom.values)        # what WNV.../WC... set; the saved calibration dates come back at power-on
         self.proc = None                     # TR test procedure ("tp <n>"): (number, start time, results sent)
+        self.tr_gain = {"n": 5, "x": 5}      # gain stage of the H (n) and X channel: the highest one tgn/tgx allow
+        self.prot_on = {"H": False, "X": False}   # input protection forced on (mPROTH/mPROTL) until mPROT
+        self.rel_named = set()               # relays set by name (mRelLSet), e.g. the protection diodes' RE20 (H), RE17 (X)
 
     def now(self):
         """The stand-in's time, s: it runs demag_time_scale times faster while the integrator runs (demag)."""
@@ -727,6 +738,8 @@ class Instrument:
             self.tap = min(self.s.tap_positions, max(1, self.tap + op[1]))
             self.tap_op = (op[0], 0) if self.now() < op[0] + self.s.tap_motor_time else None
 
+    PROT_RELAY = {"H": "RE20", "X": "RE17"}     # tie a side's protection diodes to its terminals
+
     def tr_measure(self):
         """One ratio or impedance reading from the simulated transformer (complex values)."""
         f = self.freq_mhz / 1000.0 / 50.0
@@ -738,6 +751,8 @@ class Instrument:
         inject = "X" if mux.startswith("TL") or mux == "TZL" else "H"
         other = "H" if inject == "X" else "X"
         scale = [1.0] * 3 if inject == "H" else [1.0 / (k * k) for k in n]
+        if self.prot_on[inject] or (self.PROT_RELAY[inject] in self.rel_named and self.tr_uset > self.s.protect_v):
+            u1 = complex(min(self.tr_uset, self.s.protect_clamp_v), 0)   # the protection shorts the fed side's input
         rel_i = self.rel[inject]
         if self.tr_rel == "gsrcalX" and rel_i.power():
             # X channel on the internal reference (the applied voltage), the H channel on the sense
@@ -752,6 +767,8 @@ class Instrument:
         if self.tr_meas in ("UI", "UIH"):
             z_legs = zsc_h if self.rel[other].shorted() else [complex(z.real, z.imag) for z in zm_h]
             z_legs = [z * scale[k] for k, z in enumerate(z_legs)]
+            if rel_i.sw is not None:
+                return self.sense_measure(self.s.conn[inject], z_legs, rel_i, u1)
             z = transfer(self.s.conn[inject], z_legs, rel_i.p_plus, rel_i.p_minus)
             if z is None or z == 0:
                 return {"u1": u1, "u2": 0j, "i1": 0j, "y": 0j, "mode": "UI"}
@@ -780,6 +797,38 @@ class Instrument:
             w = [v[k] * n[k] * err[k] for k in range(3)]
         u2 = path_voltage(self.s.conn[other], w, sense_o[0], sense_o[1]) if sense_o else 0j
         return {"u1": u1, "u2": u2, "i1": i1, "mode": "UU"}
+
+    SENSE_OFF_OHM, SENSE_INPUT_OHM = 1e10, 4e5
+
+    def sense_measure(self, conn, z_legs, rel, u):
+        """Impedance reading with the sense switches set: the source between the power terminals,
+        each sense line tied to its terminals by switches of sense_switch_ohm (open ones leak
+        SENSE_OFF_OHM) and the channel's input between the lines; U1 is read between the lines,
+        I is the source's current (nodes 0-3 terminals, 4 sense+, 5 sense-)."""
+        if not rel.power():
+            return {"u1": 0j, "u2": 0j, "i1": 0j, "y": 0j, "mode": "UI"}
+        br = [(a, b, 1.0 / z) for leg, a, b in winding_legs(conn) for z in [z_legs[leg]] if z != 0]
+        for node, on in ((4, rel.sw[0]), (5, rel.sw[1])):
+            br += [(node, t, 1.0 / (self.s.sense_ohm if t in on else self.SENSE_OFF_OHM)) for t in range(4)]
+        br.append((4, 5, 1.0 / self.SENSE_INPUT_OHM))
+        known = {t: (u if t in rel.p_plus else 0j) for t in rel.p_plus | rel.p_minus}
+        free = [n for n in range(6) if n not in known]
+        idx = {n: k for k, n in enumerate(free)}
+        g = [[1e-12 + 0j if i == j else 0j for j in free] for i in free]
+        rhs = [0j] * len(free)
+        for a, b, y in br:
+            for x, o in ((a, b), (b, a)):
+                if x in idx:
+                    g[idx[x]][idx[x]] += y
+                    if o in idx:
+                        g[idx[x]][idx[o]] -= y
+                    else:
+                        rhs[idx[x]] += y * known[o]
+        v = solve(g, rhs)
+        pot = {**known, **{n: v[idx[n]] for n in free}}
+        i = sum(y * (pot[a] - pot[b]) * (1 if a in rel.p_plus else -1) for a, b, y in br
+                if (a in rel.p_plus) != (b in rel.p_plus))
+        return {"u1": pot[4] - pot[5], "u2": 0j, "i1": i, "y": i / u if u else 0j, "mode": "UI"}
 
     def tr_result(self, code):
         """TR line of the result poll "tr<filter> <n>": the average over the last averaging time
@@ -812,6 +861,20 @@ class Instrument:
                   kind, c(pairs[0]), c(pairs[1]), c(pairs[2]), "9.9", "9.9", "9.9", gn + gx + gi, str(periods),
                   f"{abs(self.noise(0.0, 0, 1e-4)):.4g}", "0", "0"]
         return ",".join(fields)
+
+    def tr_noise_counts(self):
+        """Offsets and noise of the two channels with no voltage applied: the input's offset and
+        noise (settings) amplified by the gain stage (full scale 10^(3-stage) V = 5e6 counts),
+        the noise on top of the converter's own (~100 counts)."""
+        out = []
+        for what in ("offset", "noise"):
+            for ch in ("n", "x"):
+                k = 5e6 / 10.0 ** (3 - self.tr_gain[ch])
+                if what == "offset":
+                    out.append(self.noise(self.s.tr_offset * k, 0.05, 20.0))
+                else:
+                    out.append(math.hypot(100.0, self.s.tr_noise * k) * self.rng.uniform(0.9, 1.1))
+        return out
 
     def volt_range(self):
         for r in (1, 10, 40, 100, 250):
@@ -1021,6 +1084,18 @@ class Instrument:
             target = float(args[0] or 0)
             self.integ.update(state="A" if target > 0 else "-", target=target, pulse=word, b=None)
             return STATUS_OK
+        m = re.fullmatch(r"mPROT([HL]?)", cmd)
+        if m:                                                     # forced on, or both back to automatic
+            if m.group(1):
+                self.prot_on["H" if m.group(1) == "H" else "X"] = True
+            else:
+                self.prot_on = {"H": False, "X": False}
+                self.rel_named -= set(self.PROT_RELAY.values())
+            return STATUS_OK
+        m = re.fullmatch(r"mRel(LSet|LRel) (\w+)", cmd)
+        if m:
+            (self.rel_named.add if m.group(1) == "LSet" else self.rel_named.discard)(m.group(2))
+            return STATUS_OK
         if re.fullmatch(r"MBOOST[HL][01]|mgu[12],\d,\d|mIGAINMAX[HL] \d|mfu12 [0-9.,]+|mPROT[HL]?|mPROTU[HL] [HDL]"
                         r"|mISet(Ofs|Scl)[HL] [-0-9.]+|mPMAuFi \d|mUNSAFE [01]|wLamp [01]|gHWD [01]|wwdt [01]"
                         r"|wCLU|mAdsSNow|wrSync|WCPUClear|WCPU\d,.*|mRel(LSet|LRel) \w+|wmp\w+|tpr115k2|MBeep,\d+", cmd):
@@ -1096,6 +1171,12 @@ class Instrument:
             return STATUS_OK
         if cmd == "trp":
             return self.proc_result()
+        m = re.fullmatch(r"tg(n|x),(\d),(\d)", cmd)
+        if m:
+            self.tr_gain[m.group(1)] = int(m.group(3))
+            return STATUS_OK
+        if cmd == "tws":                                         # offset and wideband noise of both channels, ADC counts
+            return "tws," + ";".join(f"{c:.0f}" for c in self.tr_noise_counts())
         if re.fullmatch(r"tg(n|x|it),\d,\d|tga|tNORINV [=xa]|tUEC [-0-9.]+|tc|tr 0,0|Tcalf?,.*", cmd):
             return STATUS_OK
 

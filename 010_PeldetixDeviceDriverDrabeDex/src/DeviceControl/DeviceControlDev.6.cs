@@ -272,7 +272,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 {
                     // Commands that SetParameterTR accepts are applied as parameters; all others
                     // are sent to the device directly.
-                    if (!SetParameterTR(cmd)) cmd.ExecCommand();
+                    if (!SetParameterTR(cmd, false)) cmd.ExecCommand();
                 }
             }
 
@@ -471,7 +471,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             {
                 foreach (var cmd in cmds)
                 {
-                    if (!SetParameterTR(cmd)) cmd.ExecCommand();
+                    if (!SetParameterTR(cmd, false)) cmd.ExecCommand();
                 }
             }
 
