@@ -502,6 +502,7 @@ class Instrument:
         self.tr_gain = {"n": 5, "x": 5}      # gain stage of the H (n) and X channel: the highest one tgn/tgx allow
         self.prot_on = {"H": False, "X": False}   # input protection forced on (mPROTH/mPROTL) until mPROT
         self.rel_named = set()               # relays set by name (mRelLSet), e.g. the protection diodes' RE20 (H), RE17 (X)
+        self.rel_released = set()            # relays released by name (mRelLRel) until the firmware sets them again
 
     def now(self):
         """The stand-in's time, s: it runs demag_time_scale times faster while the integrator runs (demag)."""
@@ -738,6 +739,7 @@ class Instrument:
             self.tap = min(self.s.tap_positions, max(1, self.tap + op[1]))
             self.tap_op = (op[0], 0) if self.now() < op[0] + self.s.tap_motor_time else None
 
+    X_SENSE_RELAY = ("PR10", "PR12")           # in the X sense+ and sense- lines
     PROT_RELAY = {"H": "RE20", "X": "RE17"}     # tie a side's protection diodes to its terminals
 
     def tr_measure(self):
@@ -808,7 +810,8 @@ class Instrument:
         if not rel.power():
             return {"u1": 0j, "u2": 0j, "i1": 0j, "y": 0j, "mode": "UI"}
         br = [(a, b, 1.0 / z) for leg, a, b in winding_legs(conn) for z in [z_legs[leg]] if z != 0]
-        for node, on in ((4, rel.sw[0]), (5, rel.sw[1])):
+        for node, on, cut in ((4, rel.sw[0], "PR10"), (5, rel.sw[1], "PR12")):
+            on = set() if rel is self.rel["X"] and cut in self.rel_released else on
             br += [(node, t, 1.0 / (self.s.sense_ohm if t in on else self.SENSE_OFF_OHM)) for t in range(4)]
         br.append((4, 5, 1.0 / self.SENSE_INPUT_OHM))
         known = {t: (u if t in rel.p_plus else 0j) for t in rel.p_plus | rel.p_minus}
@@ -1039,6 +1042,8 @@ class Instrument:
         m = re.fullmatch(r"MR([HX])(.*)", cmd)
         if m:
             self.rel[m.group(1)].set(m.group(2))
+            if m.group(1) == "X":                                 # the X sense lines' relays close with the switches
+                self.rel_released -= set(self.X_SENSE_RELAY)
             return STATUS_OK
         m = re.fullmatch(r"MPS([HL]) ([03])", cmd)
         if m:
@@ -1095,6 +1100,7 @@ class Instrument:
         m = re.fullmatch(r"mRel(LSet|LRel) (\w+)", cmd)
         if m:
             (self.rel_named.add if m.group(1) == "LSet" else self.rel_named.discard)(m.group(2))
+            (self.rel_released.discard if m.group(1) == "LSet" else self.rel_released.add)(m.group(2))
             return STATUS_OK
         if re.fullmatch(r"MBOOST[HL][01]|mgu[12],\d,\d|mIGAINMAX[HL] \d|mfu12 [0-9.,]+|mPROT[HL]?|mPROTU[HL] [HDL]"
                         r"|mISet(Ofs|Scl)[HL] [-0-9.]+|mPMAuFi \d|mUNSAFE [01]|wLamp [01]|gHWD [01]|wwdt [01]"

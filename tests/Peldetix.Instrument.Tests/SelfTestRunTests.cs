@@ -5,28 +5,33 @@ using Xunit;
 namespace Peldetix.Instrument.Tests;
 
 /// <summary>
-/// A self test as its user starts it: the route with one self test of the AC list, its lines on the master hub.
+/// A self test as its user starts it: the route with one self test of the AC list, its lines on the master hub
+/// (points measured through the TR check, procedural points, points with protection commands).
 /// </summary>
 [Collection("Instrument")]
 public class SelfTestRunTests(InstrumentServer server)
 {
-    [Fact]
-    public async Task TheTrAcSelfTestRunsThroughItsPointsAndEachPasses()
+    [Theory]
+    [InlineData("TrTestAc")]
+    [InlineData("TrTestAcNoise")]
+    [InlineData("TrTestProtH")]
+    public async Task AnAcSelfTestRunsThroughItsPointsAndEachPasses(string selfTest)
     {
         using var client = await server.LoginAsync();
         await using var hub = await server.ConnectMasterHubAsync(client);
         hub.Keep("SelfTestResult");
 
-        var start = await client.PostAsJsonAsync("/api/v1/device/start-self-tests", new { selfTestsToRun = new[] { "TrTestAc" } });
+        var start = await client.PostAsJsonAsync("/api/v1/device/start-self-tests", new { selfTestsToRun = new[] { selfTest } });
         Assert.True(await start.Content.ReadFromJsonAsync<bool>(), await start.Content.ReadAsStringAsync());
 
         // the last point counted ends the run
-        var last = await hub.WaitForAsync("SelfTestResult", TimeSpan.FromSeconds(60),
+        var last = await hub.WaitForAsync("SelfTestResult", TimeSpan.FromSeconds(180),
             m => m.GetProperty("testCount").GetInt32() > 0 && m.GetProperty("testFinished").GetInt32() == m.GetProperty("testCount").GetInt32());
         var points = hub.Received.Where(r => r.Name == "SelfTestResult" && r.Message.GetProperty("testFinished").GetInt32() > 0)
             .Select(r => r.Message.GetProperty("line").GetString()!).ToList();
         Assert.Equal(last.GetProperty("testCount").GetInt32(), points.Count);
-        Assert.All(points, p => Assert.EndsWith("Pass", p.TrimEnd()));
+        // a noise point reports its level with no verdict (?)
+        Assert.All(points, p => Assert.Matches(@"(Pass|\?)$", p.TrimEnd()));
         for (var i = 0; i < 50 && server.Adapter.IsMeasurementRunning; i++) await Task.Delay(100);
         Assert.False(server.Adapter.IsMeasurementRunning);
     }
