@@ -5,43 +5,35 @@ using Xunit;
 namespace Peldetix.Instrument.Tests;
 
 /// <summary>
-/// A self test as its user starts it: the route with one self test of the AC list, its lines on the master hub.
+/// A self test as its user starts it: the route with one self test of the AC or DC list, its lines on the master hub
+/// (points measured through the TR check, procedural points, points with protection commands; quick WR measurements
+/// through the relays with their cleaning).
 /// </summary>
 [Collection("Instrument")]
 public class SelfTestRunTests(InstrumentServer server)
 {
-    [Fact]
-    public async Task TheTrAcSelfTestRunsThroughItsPointsAndEachPasses()
+    [Theory]
+    [InlineData("TrTestAc")]
+    [InlineData("TrTestAcNoise")]
+    [InlineData("TrTestProtH")]
+    [InlineData("WrCleanH")]
+    public async Task ASelfTestRunsThroughItsPointsAndEachPasses(string selfTest)
     {
         using var client = await server.LoginAsync();
         await using var hub = await server.ConnectMasterHubAsync(client);
         hub.Keep("SelfTestResult");
 
-        await RunToItsEndAndPassAsync(client, hub, "TrTestAc", TimeSpan.FromSeconds(60));
-    }
-
-    /// <summary>A DC group: each point a quick WR measurement through its relays, with the relays' cleaning.</summary>
-    [Fact]
-    public async Task TheHSideRelayCleaningRunsThroughItsPointsAndEachPasses()
-    {
-        using var client = await server.LoginAsync();
-        await using var hub = await server.ConnectMasterHubAsync(client);
-        hub.Keep("SelfTestResult");
-        await RunToItsEndAndPassAsync(client, hub, "WrCleanH", TimeSpan.FromMinutes(4));
-    }
-
-    private async Task RunToItsEndAndPassAsync(HttpClient client, MasterHubClient hub, string selfTest, TimeSpan timeout)
-    {
         var start = await client.PostAsJsonAsync("/api/v1/device/start-self-tests", new { selfTestsToRun = new[] { selfTest } });
         Assert.True(await start.Content.ReadFromJsonAsync<bool>(), await start.Content.ReadAsStringAsync());
 
         // the last point counted ends the run
-        var last = await hub.WaitForAsync("SelfTestResult", timeout,
+        var last = await hub.WaitForAsync("SelfTestResult", TimeSpan.FromMinutes(4),
             m => m.GetProperty("testCount").GetInt32() > 0 && m.GetProperty("testFinished").GetInt32() == m.GetProperty("testCount").GetInt32());
         var points = hub.Received.Where(r => r.Name == "SelfTestResult" && r.Message.GetProperty("testFinished").GetInt32() > 0)
             .Select(r => r.Message.GetProperty("line").GetString()!).ToList();
         Assert.Equal(last.GetProperty("testCount").GetInt32(), points.Count);
-        Assert.All(points, p => Assert.EndsWith("Pass", p.TrimEnd()));
+        // a noise point reports its level with no verdict (?)
+        Assert.All(points, p => Assert.Matches(@"(Pass|\?)$", p.TrimEnd()));
         for (var i = 0; i < 50 && server.Adapter.IsMeasurementRunning; i++) await Task.Delay(100);
         Assert.False(server.Adapter.IsMeasurementRunning);
     }
