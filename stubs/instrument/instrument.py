@@ -1136,9 +1136,9 @@ class Instrument:
             (self.rel_named.add if m.group(1) == "LSet" else self.rel_named.discard)(m.group(2))
             (self.rel_released.discard if m.group(1) == "LSet" else self.rel_released.add)(m.group(2))
             return STATUS_OK
-        if re.fullmatch(r"MBOOST[HL][01]|mgu[12],\d,\d|mIGAINMAX[HL] \d|mfu12 [0-9.,]+|mPROT[HL]?|mPROTU[HL] [HDL]"
+        if re.fullmatch(r"MBOOST[HL][01]|mgu[12],\d,\d|mIGAINMAX[HL] \d|mfu12 [0-9.,]+|mPROTU[HL] [HDL]"
                         r"|mISet(Ofs|Scl)[HL] [-0-9.]+|mPMAuFi \d|mUNSAFE [01]|wLamp [01]|gHWD [01]|wwdt [01]"
-                        r"|wCLU|mAdsSNow|wrSync|WCPUClear|WCPU\d,.*|mRel(LSet|LRel) \w+|wmp\w+|tpr115k2|MBeep,\d+", cmd):
+                        r"|wCLU|mAdsSNow|wrSync|WCPUClear|WCPU\d,.*|wmp\w+|tpr115k2|MBeep,\d+", cmd):
             if cmd.startswith("mUNSAFE"):
                 self.unsafe_forced = cmd.endswith("1")
             if cmd.startswith("wLamp"):
@@ -1217,7 +1217,7 @@ class Instrument:
             return STATUS_OK
         if cmd == "tws":                                         # offset and wideband noise of both channels, ADC counts
             return "tws," + ";".join(f"{c:.0f}" for c in self.tr_noise_counts())
-        if re.fullmatch(r"tg(n|x|it),\d,\d|tga|tNORINV [=xa]|tUEC [-0-9.]+|tc|tr 0,0|Tcalf?,.*", cmd):
+        if re.fullmatch(r"tgit,\d,\d|tga|tNORINV [=xa]|tUEC [-0-9.]+|tc|tr 0,0|Tcalf?,.*", cmd):
             return STATUS_OK
 
         # a known command with a value it cannot take
