@@ -122,7 +122,7 @@ internal class WriMethod : TransformerMethodBase
             GoParameter = new mAtosGoParameter(WriHelpers.Shortname, mode, true),
             StabilityAssistant = new WRStabilityAssistantNoTest(2.0),
             TempCalc = TemperatureHelpers.GetTempCalc(Settings.TemperatureSettings),
-            TimeOffset = new WRTimeOffset(0, 0),
+            TimeOffset = WRTimeOffset.SyncMeasurement,
             Nameplate = WindingResistanceHelpers.GetNameplate(MeasurementInfo),
             TapChanger = WindingResistanceHelpers.GetTapChanger(TransformerMethodInfo, true)
         };

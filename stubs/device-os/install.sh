@@ -13,6 +13,8 @@ ln -sf /opt/firmware/act/starter/Peldetix.DrabeDex.Tools.Starter /opt/firmware/a
 # The system's version and build (this machine's release and its date), which the server reads.
 (. /etc/os-release; echo "${VERSION_ID:-0}") > /REVISION
 date -r /etc/os-release +%Y%m%d%H%M%S > /REVBUILD
+# The software's version and build, which the settings script reports beside the system's.
+install -m 644 "$repo/023_PeldetixWebUIServer/REVISION" "$repo/023_PeldetixWebUIServer/REVBUILD" /opt/firmware/act/
 
 for script in record.sh drabeDex-settings.sh drabeDex-logging.sh drabeDex-collect-logs.sh; do
    install -m 755 "$here/$script" /opt/firmware/act/scripts/$script

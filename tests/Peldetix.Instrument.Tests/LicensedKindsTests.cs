@@ -49,7 +49,7 @@ public class LicensedKindsTests(InstrumentServer server)
         double.Parse(InstrumentStandIn.Setting(key).Split(',')[leg], CultureInfo.InvariantCulture);
 
     /// <summary>The rows of the stored results' CSV that carry a value in the column, by column name.</summary>
-    private static List<Dictionary<string, string>> Rows(string csv, string column)
+    internal static List<Dictionary<string, string>> Rows(string csv, string column)
     {
         var lines = csv.Split('\n').Select(x => x.Split(';').Select(c => c.Trim().Trim('"')).ToArray()).ToList();
         var header = lines.First(x => x.Contains(column));
@@ -58,10 +58,10 @@ public class LicensedKindsTests(InstrumentServer server)
             .Where(x => x.TryGetValue(column, out var v) && v != "").ToList();
     }
 
-    private static double Value(Dictionary<string, string> row, string column) => double.Parse(row[column], CultureInfo.InvariantCulture);
+    internal static double Value(Dictionary<string, string> row, string column) => double.Parse(row[column], CultureInfo.InvariantCulture);
 
     /// <summary>Starts the entered method, waits until it has run and answers the stored results as CSV.</summary>
-    private async Task<string> RunAsync(HttpClient client, SelectedMeasurement selected, MeasurementSettingsUpdate settings, StartMeasurementParameters start)
+    internal async Task<string> RunAsync(HttpClient client, SelectedMeasurement selected, MeasurementSettingsUpdate settings, StartMeasurementParameters start)
     {
         await using var hub = await server.ConnectMasterHubAsync(client);
         hub.Keep("StatusFlags");

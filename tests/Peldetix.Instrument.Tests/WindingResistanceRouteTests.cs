@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using Peldetix.Measurement.DbModels;
+using Peldetix.MeasurementMethod.Dtos;
+using Peldetix.MeasurementMethod.WindingResistanceInterval.DbModels;
+using Peldetix.MeasurementMethod.WindingResistanceInterval.Dtos;
 using Peldetix.WebUI.Server.Tests;
 using Xunit;
 
@@ -9,7 +12,8 @@ namespace Peldetix.Instrument.Tests;
 /// <summary>
 /// A winding resistance run as a client follows it: the master hub's status flags show the
 /// measurement running and ended, the stored result is exported as CSV to the stick and
-/// downloaded, and deleting the inspection's results removes it.
+/// downloaded, and deleting the inspection's results removes it; interval readings timed from
+/// their own run.
 /// </summary>
 [Collection("Instrument")]
 public class WindingResistanceRouteTests(InstrumentServer server)
@@ -51,5 +55,23 @@ public class WindingResistanceRouteTests(InstrumentServer server)
         await client.PostOkAsync("/api/v1/inspections/batch-delete-results", new { ids = new[] { resultsId } });
         var gone = await client.PostAsJsonAsync("/api/v1/measurement/results/csv-download", new { name = "wr.csv", selectedMeasurement = selected });
         Assert.DoesNotContain(resistance.ToString("F4", System.Globalization.CultureInfo.InvariantCulture)[..5], await gone.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task IntervalReadingsAreTimedFromTheirOwnRun()
+    {
+        var client = await server.LoginAsync();
+        var selected = await server.EnterMethodAsync(client, LicensedKindsTests.Transformer(), MeasurementKind.WrInterval);
+
+        var run = System.Diagnostics.Stopwatch.StartNew();
+        var csv = await new LicensedKindsTests(server).RunAsync(client, selected,
+            new WriSettingsUpdateDto { Kind = MeasurementKind.WrInterval, Settings = new WriMethodSettings { MeasurementInterval = 2, MeasurementCount = 3 } },
+            new StartMeasurementParameters { Mode = "A" });
+
+        // the instrument's clock has run since earlier measurements; each reading counts from this run's start
+        var times = LicensedKindsTests.Rows(csv, "RH [Ω]").Select(x => LicensedKindsTests.Value(x, "Time [s]")).ToList();
+        Assert.Equal(3, times.Count);
+        Assert.InRange(times[0], 0.0, run.Elapsed.TotalSeconds);
+        Assert.All(times.Zip(times.Skip(1)), x => Assert.Equal(2.0, x.Second - x.First, 1.0));
     }
 }

@@ -5,7 +5,7 @@ namespace Peldetix.WebUI.Server.Tests;
 
 /// <summary>
 /// Settings the client reads and writes: the application's (in the settings file), the device's
-/// host name (through the starter's `setting`, recorded by the device-OS stand-in), tap labels;
+/// host name and software version (through the starter's `setting`, recorded by the device-OS stand-in), tap labels;
 /// the versions and the profiles.
 /// </summary>
 public sealed class SettingsTests : IDisposable
@@ -23,7 +23,10 @@ public sealed class SettingsTests : IDisposable
         var application = await client.GetAsync("/api/v1/settings/application").OkJsonAsync();
         Assert.Equal((true, "de"), (application.GetProperty("enableRemoteAccess").GetBoolean(), application.Str("language")));
 
-        var hostname = (await client.GetAsync("/api/v1/settings/device").OkJsonAsync()).Str("hostname");
+        var current = await client.GetAsync("/api/v1/settings/device").OkJsonAsync();
+        var hostname = current.Str("hostname");
+        // the software's version and build, read through the device OS as the server reads its own
+        Assert.Equal(await client.GetStringAsync("/api/v1/info/firmware-version"), $"{current.Str("swVersion")} ({current.Str("swBuild")})");
         try
         {
             var device = await client.PutAsJsonAsync("/api/v1/settings/device", new { hostname = "peldetix-test" }).OkJsonAsync();
