@@ -65,6 +65,7 @@ class Settings:
         self.cal_due = idn.get("calibration_due").replace(".", "")
         self.power_on_reset = idn.getboolean("power_on_reset")
         self.emergency = idn.getboolean("emergency_pressed")
+        self.wr_cal = {k: idn.get(k).replace(" ", "") for k in ("wr_cal_ref", "wr_cal_ofs", "wr_cal_mux", "wr_cal_phmos_uv")}
 
         def legs(key):
             v = [float(x) for x in tr.get(key).split(",")]
@@ -986,12 +987,16 @@ class Instrument:
             date, due = self.nv.get("WCG,0", s.cal_date), self.nv.get("WCG,1", s.cal_due)
             return self.cal_block("wgc", [("Date", date), ("DueDate", due), ("Valid", 1)])
         if cmd == "wgcd":
-            return self.cal_block("wgcd", [("Shunt", 0), ("I1_Mux_01", "0.100000,1.000000"), ("I2_Mux_01", "0.010000,0.100000")])
-        if re.fullmatch(r"wgcal[1-4]?", cmd):
-            part = cmd[5:] or "0"
+            return self.cal_block("wgcd", [("Shunt", 0), ("I1_Mux_01", s.wr_cal["wr_cal_mux"]), ("I2_Mux_01", s.wr_cal["wr_cal_mux"])])
+        if re.fullmatch(r"wgcal[1-4]?", cmd):                  # the stored calibration in four parts (one before 2.49)
+            part, chans = cmd[5:] or "0", ("U1", "U2", "I1", "I2")
             items = [(f"U1_Gain_{part}", "1.000000"), (f"U2_Gain_{part}", "1.000000")]
+            if part in ("0", "1"):
+                items += [(f"{ch}_Ref_G0123", s.wr_cal["wr_cal_ref"]) for ch in chans]
+            if part in ("0", "2"):
+                items += [(f"{ch}_Ofs_0123", s.wr_cal["wr_cal_ofs"]) for ch in chans]
             if part in ("0", "4"):
-                items.append(("U2_PhMOfs_xy", "0.000000"))
+                items += [(f"{ch}_PhMOfs_xy", ",".join([s.wr_cal["wr_cal_phmos_uv"]] * 16)) for ch in ("U1", "U2")]
             return self.cal_block("CalAll", items)
         if cmd == "tcvf":
             return self.cal_block("tcvf", [("ValidTR", 1), ("TRDate", s.cal_date)])

@@ -188,14 +188,15 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 
         /// <summary>
         /// Runs a procedural test. It executes the start command and then polls the WR status every
-        /// 50 ms until a message whose data contain ", RH" arrives.
+        /// 50 ms until a message whose data contain ", RH" arrives, or one the point takes as its
+        /// answer (its NewProcData returns true).
         /// </summary>
         private void WRTest_ProcWR(TestPunktWRProc tst)
         {
             var AnswerFound = false;
             DCMessage.delMessageHandler messageHandler = delegate(DCMessage.Data msg)
             {
-                if (msg.MessagePara.Contains(", RH"))
+                if (msg.MessagePara.Contains(", RH") || tst.NewProcData?.Invoke(msg.MessagePara) == true)
                     AnswerFound = true;
             };
             try
@@ -205,7 +206,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 if (tst.StartCommand != null)
                 {
                     tst.StartCommand.ExecCommand();
-                    // This loop has no timeout or Stop check, so it ends only when that answer
+                    // This loop has no timeout or Stop check, so it ends only when an answer
                     // appears.
                     while (!AnswerFound)
                     {
