@@ -5,10 +5,15 @@
  * them into ReportData and ReportService renders it. The PDF is read back with PdfPig.
  */
 using System.Text.Json;
+using System.Xml.Linq;
 using Microsoft.Extensions.Logging.Abstractions;
+using OxyPlot;
+using OxyPlot.SkiaSharp;
 using Peldetix.Measurement.DbModels;
 using Peldetix.Measurement.Factory;
+using Peldetix.MeasurementMethod.Contracts;
 using Peldetix.MeasurementMethod.DbModels;
+using Peldetix.Service.Graphs;
 using Peldetix.Service.Models;
 using Peldetix.Service.Report.Data;
 using Peldetix.TestObject.DbModels;
@@ -92,6 +97,19 @@ public class PdfReportTests
         JsonSerializer.Deserialize<T>(json, ModelSerialization.DefaultJsonSerializerOptions)!;
 
     /// <summary>
+    /// The result provider of the inspection's measurement at index, made and loaded as the
+    /// measurement server factory does.
+    /// </summary>
+    private static IResultProvider LoadedProvider(TestObjectModel testObject, InspectionModel inspection, int index)
+    {
+        var info = MeasurementFactory.CreateMeasurementInfo(testObject, inspection, 0, index);
+        var resultProvider = MethodFactory.CreateResultProviderType(info.MeasurementMethod.Kind, NullLogger.Instance);
+        resultProvider.Initialize(info);
+        resultProvider.SetResults(Stored<MeasurementResultBase>(new[] { MbResultsJson, DemagResultsJson, TrResultsJson }[index]));
+        return resultProvider;
+    }
+
+    /// <summary>
     /// GeneratePdfAsync's steps with every measurement of the inspection printed; the parameters
     /// are handed in so a test can set page flags the way GeneratePdfAsync does.
     /// </summary>
@@ -101,19 +119,14 @@ public class PdfReportTests
         _ = FactoryInitialized.Value;
         var testObject = Stored<TestObjectModel>(TestObjectJson);
         var inspection = Stored<InspectionModel>(InspectionJson);
-        var storedResults = new[] { Stored<MeasurementResultBase>(MbResultsJson), Stored<MeasurementResultBase>(DemagResultsJson),
-            Stored<MeasurementResultBase>(TrResultsJson) };
 
         var reportData = new ReportData { Parameters = parameters };
         var converter = new ReportDataConverter(parameters, testObject, inspection);
         reportData.TestObject = converter.ConvertTestObject();
         reportData.Inspection = converter.ConvertInspection();
-        for (var index = 0; index < storedResults.Length; index++)
+        for (var index = 0; index < 3; index++)
         {
-            var info = MeasurementFactory.CreateMeasurementInfo(testObject, inspection, 0, index);
-            var resultProvider = MethodFactory.CreateResultProviderType(info.MeasurementMethod.Kind, NullLogger.Instance);
-            resultProvider.Initialize(info);
-            resultProvider.SetResults(storedResults[index]);
+            var resultProvider = LoadedProvider(testObject, inspection, index);
             var reportMeasurement = converter.ConvertMeasurement(resultProvider, false, null, measurementParameters ?? new ParametersDictionary());
             Assert.NotNull(reportMeasurement);
             reportData.Inspection.AddMeasurement(reportMeasurement);
@@ -171,5 +184,36 @@ public class PdfReportTests
         var (withoutVoltages, _) = await RenderAsync(new ReportParameters(), new ParametersDictionary { ["mbPdfShowVoltageTable"] = false });
         Assert.Contains("41.0%", withoutVoltages);
         Assert.DoesNotContain("16.40V", withoutVoltages);
+    }
+
+    [Fact]
+    public void PercentAxesOfTheReportGraphsAreLabelledInPercentOnce()
+    {
+        var error = GraphText(2, "TR-ErrorGraph", GraphBase.CreateStandardGraph);
+        var balance = GraphText(0, "MB-Graph", GraphBase.CreateMagneticBalanceBarGraph);
+
+        // Turns ratio: the ±0.5 % limits (stored as ±0.005) inside an axis of -0.6 … 0.6.
+        Assert.Contains("-0.6", error);
+        Assert.Contains("0.6", error);
+        Assert.DoesNotContain("0.006", error);
+        // Magnetic balance: 0 … 100 with one "%" each; the bars keep their own labels.
+        Assert.Contains("0%", balance);
+        Assert.Contains("100%", balance);
+        Assert.Contains("41.0%", balance);
+        Assert.DoesNotContain(balance, text => text.Contains("%%"));
+    }
+
+    /// <summary>
+    /// The text of a graph view's plot as the report draws it (GraphCreator renders the same plot
+    /// to the report's picture), written as SVG so its labels can be read.
+    /// </summary>
+    private static List<string> GraphText(int index, string viewName, Func<GraphData, PlotModel> createPlot)
+    {
+        _ = FactoryInitialized.Value;
+        var resultProvider = LoadedProvider(Stored<TestObjectModel>(TestObjectJson), Stored<InspectionModel>(InspectionJson), index);
+        var view = resultProvider.GetResults().Views.Single(view => view.Name == viewName);
+        view.Generate?.Invoke(CancellationToken.None);
+        var svg = OxyPlot.SvgExporter.ExportToString(createPlot(view.GraphData!), 800, 500, false, new SkiaRenderContext());
+        return XDocument.Parse(svg).Descendants().Where(element => element.Name.LocalName == "text").Select(element => element.Value.Trim()).ToList();
     }
 }

@@ -1,7 +1,8 @@
 /*
  * Makes the label formatter of an axis from its value type and from the step between its ticks:
- * the step decides how many decimals a label shows, so neighbouring labels always differ. An axis
- * with its own ValueFormatter keeps it.
+ * the step decides how many decimals a label shows, so neighbouring labels always differ. A percent
+ * axis holds fractions and is labelled in percent (0.005 as 0.5); any other axis with its own
+ * ValueFormatter keeps it.
  */
 using System.Globalization;
 
@@ -40,7 +41,7 @@ public static class RangeFormatterFactory
 
     public static RangeFormatter CreateRangeFormatter(GraphAxis axis, double minimum, double maximum, double step, bool isXAxis)
     {
-        if (axis.ValueFormatter != null)
+        if (axis.ValueFormatter != null && axis.ValueType != AxisValueType.Percent)
             return new RangeFormatter(axis.ValueFormatter);
 
         var culture = CultureInfo.InvariantCulture;
@@ -51,6 +52,7 @@ public static class RangeFormatterFactory
         {
             AxisValueType.Category => new RangeFormatter(value => FormatCategory(axis, value)),
             AxisValueType.Eng => new RangeFormatter(value => FormatEngineering(value, largest, step)),
+            AxisValueType.Percent => new RangeFormatter(value => (value * 100).ToString("F" + GetDecimals(step * 100), culture)),
             AxisValueType.Time or AxisValueType.TimeInSeconds when largest >= 60 && step >= 1 =>
                 new RangeFormatter(value => FormatElapsedTime(value, largest)),
             _ => new RangeFormatter(value => value.ToString("F" + decimals, culture))
