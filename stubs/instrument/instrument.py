@@ -837,7 +837,7 @@ class Instrument:
         if not rel.power():
             return {"u1": 0j, "u2": 0j, "i1": 0j, "y": 0j, "mode": "UI"}
         br = [(a, b, 1.0 / z) for leg, a, b in winding_legs(conn) for z in [z_legs[leg]] if z != 0]
-        for node, on, cut in ((4, rel.sw[0], "PR10"), (5, rel.sw[1], "PR12")):
+        for node, on, cut in zip((4, 5), rel.sw, self.X_SENSE_RELAY):
             on = set() if rel is self.rel["X"] and cut in self.rel_released else on
             br += [(node, t, 1.0 / (self.s.sense_ohm if t in on else self.SENSE_OFF_OHM)) for t in range(4)]
         br.append((4, 5, 1.0 / self.SENSE_INPUT_OHM))
