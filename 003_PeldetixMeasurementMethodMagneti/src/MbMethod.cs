@@ -345,6 +345,7 @@ namespace Peldetix.MeasurementMethod.MagneticBalance
             if(parameters.Count > 0)
             {
                 _actualViewSettings.DisplayVoltage = parameters.GetOrDefault("mbDisplayVoltage", _actualViewSettings.DisplayVoltage);
+                _actualStateMethodParameters["mbDisplayVoltage"] = _actualViewSettings.DisplayVoltage;
             }
         }
 
