@@ -25,6 +25,7 @@ public class UnknownTestObjectModel : TestObjectModel
 
     public UnknownTestObjectModel(UnknownTestObjectModel other) : base(other)
     {
+        Kind = other.Kind;
         UnknownProperties = new Dictionary<string, JsonElement>(other.UnknownProperties);
     }
 
