@@ -229,7 +229,14 @@ namespace Peldetix.Device.Driver.Flash
             {
                 // Runs on success and on failure, so the device is always given the power-on and
                 // reset commands afterwards.
-                RunProgramm();              // DTG Software starten
+                try
+                {
+                    RunProgramm();          // DTG Software starten
+                }
+                catch (Exception ex)
+                {
+                    sd.Add(ex.Message);
+                }
                 CloseSerialPort();          // COM Schliessen
             }
         }
