@@ -53,10 +53,14 @@ public class MotHex : IMotHex
     {
         if (!File.Exists(FileName)) throw new Exception("File not found");
         var srecin = new StreamReader(FileName);    // Textdatei laden
-
-        LoadFlashData(srecin);
-
-        srecin.Close();
+        try
+        {
+            LoadFlashData(srecin);
+        }
+        finally
+        {
+            srecin.Close();
+        }
     }
     //*************************************************************************************
     // Inhalt der Motorola Srec Datei in den Datenpuffer laden
