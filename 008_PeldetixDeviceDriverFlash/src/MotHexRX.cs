@@ -41,7 +41,7 @@ public class MotHexRX : IMotHex
 
         // The null check forces a lookup on the first call, where the cached address 0 would
         // otherwise match block 0.
-        if (blockAdr != blockAdr_cached || blockData_cached == null)
+        if (blockAdr != blockAdr_cached || blockData_cached == null || (CreateWhenNotFound && blockData_cached.Length == 0))
         {
             blockAdr_cached = blockAdr;
             if (dicArr.ContainsKey(blockAdr))
@@ -115,8 +115,14 @@ public class MotHexRX : IMotHex
             throw new Exception("File not found");
 
         var srecin = new StreamReader(FileName);    // Textdatei laden
-        LoadFlashData(srecin);
-        srecin.Close();
+        try
+        {
+            LoadFlashData(srecin);
+        }
+        finally
+        {
+            srecin.Close();
+        }
     }
 
     //*************************************************************************************
