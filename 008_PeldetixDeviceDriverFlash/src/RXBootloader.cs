@@ -261,7 +261,8 @@ namespace Peldetix.Device.Driver.Flash
 
 					// _256ByteProg copies data into a 262-byte frame (command, 4 address bytes,
 					// 256 data bytes, checksum). A BlockSize above 256 would overrun that frame.
-					_256ByteProg(start + myData.DataOffset, tmp);
+					if (!_256ByteProg(start + myData.DataOffset, tmp))
+						throw new Exception(String.Format("Programming failed at block {0}", BlockNum));
 					progress++;
                     this.OnEventProgress(100 * progress / myData.UsedBlocks);
                     // A status line is written every 20 blocks to keep the log short.
@@ -468,11 +469,14 @@ namespace Peldetix.Device.Driver.Flash
             Thread.Sleep(20);
             if (ser.ReadByte() == 0x32)
             {
-                do
+                int size = ser.ReadByte();
+                listRet.Add((byte)size);
+                for (int i = 0; i < size; i++)
                 {
                     byte val = (byte)ser.ReadByte();
                     listRet.Add(val);
-                } while (ser.BytesToRead != 1);
+                }
+                ser.ReadByte();
             }
 
             ser.DiscardInBuffer();
@@ -826,12 +830,12 @@ namespace Peldetix.Device.Driver.Flash
                 case (0xc0):
                     byte errcode = (byte)ser.ReadByte();
                     var fehlertxt = baret.ToString() + "|" + errcode.ToString() + " faild to complete erasure due to error";
-                    break;
+                    throw new Exception(fehlertxt);
 
                 case 0x80:
                     baret = (byte)ser.ReadByte();
                     var cmdtext = string.Format("Invalid Command {0:X02}", baret);
-                    break;
+                    throw new Exception(cmdtext);
 
                 case 0x16:      //communication successful
                     break;
@@ -842,13 +846,13 @@ namespace Peldetix.Device.Driver.Flash
                 default:
                     convertAsciiTextToHex(baret.ToString());
                     var fehlermeld = string.Format("Program/Erasure State Transition faild: 0x{0:X02}", baret);
-                    break;
+                    throw new Exception(fehlermeld);
             }
 
             ser.DiscardInBuffer();
 
-            // The raw reply byte is returned. For 80h it has already been replaced by the
-            // following byte.
+            // The raw reply byte is returned. Error replies such as 80h raise an exception
+            // instead.
             return baret;
         }
 
@@ -978,6 +982,7 @@ namespace Peldetix.Device.Driver.Flash
             }
             
             ser.DiscardInBuffer();
+            if (bRet == 0x5f && minor1 != 0) throw new Exception(preRet);
         }
 
         /// <summary>
@@ -1130,6 +1135,7 @@ namespace Peldetix.Device.Driver.Flash
                 sd?.Add("Programming Error: TimeOut ");
             }
 
+            retVal = (ret == 0x06);
             if (ret != 0x06)
             {
                 if (ret == 0xD0)
@@ -1298,7 +1304,7 @@ namespace Peldetix.Device.Driver.Flash
 
             string toConvert = "";
             // The text is split on '-', so the last byte of the array, which is not followed by a
-            // dash, never reaches the output.
+            // dash, is appended after the loop.
             foreach(char character in result)
             {
                 if (character == '-')
@@ -1312,6 +1318,8 @@ namespace Peldetix.Device.Driver.Flash
                     toConvert += character.ToString();
                 }
             }
+            if (toConvert.Length > 0)
+                hexArray.Append(toConvert.Insert(0, "0x") + " ");
 
             return hexArray.ToString();
         }

@@ -305,8 +305,7 @@ namespace Peldetix.Device.Driver.Flash
 		}
 
 		/// <summary>
-		/// Collects bytes until exactly one byte remains unread. This relies on the whole reply
-		/// already being buffered after the 20 ms delay, and it leaves the final byte to be
+		/// Collects the size byte and the bytes it counts; the checksum after them is read and
 		/// discarded.
 		/// </summary>
 		public byte[] multiplRatioInq()
@@ -315,12 +314,13 @@ namespace Peldetix.Device.Driver.Flash
 			this.SendCmd(34, 20);
 			if (this.ser.ReadByte() == 50)
 			{
-				do
+				int size = this.ser.ReadByte();
+				list.Add((byte)size);
+				for (int i = 0; i < size; i++)
 				{
-					byte item = (byte)this.ser.ReadByte();
-					list.Add(item);
+					list.Add((byte)this.ser.ReadByte());
 				}
-				while (this.ser.BytesToRead != 1);
+				this.ser.ReadByte();
 			}
 			this.ser.DiscardInBuffer();
 			if (this.sd != null)
