@@ -128,7 +128,7 @@ namespace Peldetix.Device.Driver.Flash
             ser.Parity = Parity.None;
             this.OpenCom();
 
-            while (RxStartedTicks > Environment.TickCount) Thread.Sleep(1);
+            while (RxStartedTicks != 0 && unchecked(RxStartedTicks - Environment.TickCount) > 0) Thread.Sleep(1);
             ser.DiscardInBuffer();
 
             // Loop allows five wake-up attempts. Each one sends ten zero bytes and waits 10 ms for

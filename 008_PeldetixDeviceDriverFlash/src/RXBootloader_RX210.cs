@@ -53,8 +53,8 @@ namespace Peldetix.Device.Driver.Flash
 			this.ser.Parity = Parity.None;
 			this.OpenCom();
 			// Busy-waits until the deadline that StartBootLoader set. If that method never ran,
-			// RxStartedTicks is 0, and the loop exits at once while TickCount is positive.
-			while (this.RxStartedTicks > Environment.TickCount)
+			// RxStartedTicks is 0, and the loop exits at once.
+			while (this.RxStartedTicks != 0 && unchecked(this.RxStartedTicks - Environment.TickCount) > 0)
 			{
 				Thread.Sleep(1);
 			}
@@ -1072,7 +1072,7 @@ namespace Peldetix.Device.Driver.Flash
 				this.SendPSOCCommand(H8Board.Cmd_StartBoot);
 				this.RxStartedTicks = Environment.TickCount + 220;
 			}
-			while (this.RxStartedTicks > Environment.TickCount)
+			while (this.RxStartedTicks != 0 && unchecked(this.RxStartedTicks - Environment.TickCount) > 0)
 			{
 				Thread.Sleep(10);
 			}

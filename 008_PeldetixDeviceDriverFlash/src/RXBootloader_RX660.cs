@@ -970,8 +970,6 @@ private sBlankCheck AllBlankCheckCommand()
 
         bool WaitUntilNBytesinBuffer (int ReadTimeout, int n)
         {
-            // TickCount wraps around roughly every 24.9 days, and the deadline comparison breaks
-            // when it does.
             int c = Environment.TickCount + ReadTimeout;
 
             do
@@ -980,7 +978,7 @@ private sBlankCheck AllBlankCheckCommand()
                     return true;
                 Thread.Sleep(5);
             }
-            while (Environment.TickCount < c);
+            while (unchecked(c - Environment.TickCount) > 0);
 
             return false;
         }
@@ -1068,7 +1066,7 @@ private sBlankCheck AllBlankCheckCommand()
                     RxStartedTicks = Environment.TickCount+400;
                 }
 
-            while (RxStartedTicks > Environment.TickCount)
+            while (RxStartedTicks != 0 && unchecked(RxStartedTicks - Environment.TickCount) > 0)
                 Thread.Sleep(10);
         }
 
