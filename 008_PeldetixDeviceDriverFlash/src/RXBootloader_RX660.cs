@@ -185,7 +185,7 @@ namespace Peldetix.Device.Driver.Flash
                 sw1.Restart();
                 sBlankCheck blkchk = AllBlankCheckCommand();
                 if (blkchk.Checkcode != CheckCode.ok)
-                    throw new Exception(ErrMsg("Err 5 Flash not blank", cc, sw1, blkchk.Block));
+                    throw new Exception(ErrMsg("Err 5 Flash not blank", blkchk.Checkcode, sw1, blkchk.Block));
 
                 sd.Add("Flash is blank");
 
@@ -257,7 +257,11 @@ namespace Peldetix.Device.Driver.Flash
                 if (Verbose != eVerbose.Production)
                     return;
 
-                if (blk == 0) sd.Add("Programming ....");
+                if (blk == 0)
+                    {
+                        sd.Add("Programming ....");
+                        sbProgress = new StringBuilder();
+                    }
 
                 // A line begins at r == 0 with the address and ends at BlocksPerLine - 1; with 16
                 // blocks per line, block 15 closes the first line.
@@ -925,7 +929,9 @@ private sBlankCheck AllBlankCheckCommand()
                 // baud gives 10 ms + ReadTimeout.
                 ser.ReadTimeout = (rxlen * 12 * 1000) / ser.BaudRate + ReadTimeout;
 
-                WaitUntilNBytesinBuffer(ser.ReadTimeout, rxlen);
+                // Waits for the rxlen bytes plus checksum and terminator; if they do not all
+                // arrive in time, the short Read below reports LenWrong.
+                WaitUntilNBytesinBuffer(ser.ReadTimeout, rxlen + 2);
                 // The buffer holds the 3 header bytes plus rxlen bytes of command and data, plus
                 // the checksum and the terminator.
                 resp = new byte[rxlen + 5];
