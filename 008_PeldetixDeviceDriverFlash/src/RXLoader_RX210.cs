@@ -150,7 +150,7 @@ namespace Peldetix.Device.Driver.Flash
                 Thread.Sleep(1);
                 timeOut--;
                 wait = ser.BytesToRead;
-                if (timeOut <= 0)
+                if ((timeOut <= 0) && (wait < Count))
                 {
                     tout = true;
                 }

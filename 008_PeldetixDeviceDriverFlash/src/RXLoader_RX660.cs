@@ -122,11 +122,11 @@ namespace Peldetix.Device.Driver.Flash
             {
                 // The sleep comes before the first check, so even data that is already waiting
                 // costs at least one poll. A timeOut of zero or less still runs one poll and then
-                // reports a timeout.
+                // reports a timeout unless all requested bytes are already buffered.
                 Thread.Sleep(1);
                 timeOut--;
                 cnt = ser.BytesToRead;
-                if (timeOut <= 0)
+                if ((timeOut <= 0) && (cnt < Count))
                 {
                     timeout = true;
                 }
