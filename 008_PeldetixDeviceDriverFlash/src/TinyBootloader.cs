@@ -202,8 +202,7 @@ namespace Peldetix.Device.Driver.Flash
                 throw new Exception("Err 4 Boot Erase Error");
             }
 
-            // Number of image bytes sent; must stay below the 2048-byte buffer because one byte
-            // beyond it is read after the loop.
+            // Number of image bytes sent; must not exceed the 2048-byte buffer.
             int size = 1904;
 
             SendByte2[0] = (byte)(size >> 8);
@@ -240,7 +239,7 @@ namespace Peldetix.Device.Driver.Flash
 
             // Final echo for the last byte sent.
             rec = ser.ReadByte();
-            if (rec != data.Arr[size])
+            if (rec != data.Arr[size - 1])
             {
                 throw new Exception("Err 8 Echoback Prog");
             }
