@@ -195,6 +195,7 @@ namespace Peldetix.Device.Driver.Flash
         public bool WriteBlocks(int AdrFlash, byte[] Data, int AdrInBuffer, int NumOfBlocks, bool[] CondBuf)
         {
             int countBlocks = 0;
+            int written = 0;
             // calculate the number of blocks to write
             for (int i = 0; i < CondBuf.Length; i++)
             {
@@ -216,19 +217,21 @@ namespace Peldetix.Device.Driver.Flash
                     LocalState = FLState.FL_write;
                 }
             }
+            if (LocalState != FLState.FL_write)
+                throw new Exception("Error Flash write mode");
             if (LocalState == FLState.FL_write)
             {
                 for (int i = 0; i < NumOfBlocks; i++)
                 {
 
-                    // Progress is scaled to the count of flagged blocks, so i is the block index,
-                    // not the count written.
+                    // Progress is scaled to the count of flagged blocks, using the count written.
                     if ((CondBuf == null) || (CondBuf[i] == true))
                     {
                         bool b1 = SendWriteCmd(AdrFlash + i * 128, Data, AdrInBuffer + i * 128);
                         if (b1)
                         {
-                            if (NumOfBlocks != 0) OnEventProgress(Math.Min(100, (100 * i) / countBlocks));
+                            written++;
+                            if (NumOfBlocks != 0) OnEventProgress(Math.Min(100, (100 * written) / countBlocks));
                         }
                         else
                         {
@@ -508,7 +511,7 @@ namespace Peldetix.Device.Driver.Flash
             }
             ser.DiscardInBuffer(); // scan Frame to sync
 
-            return exit;
+            return rcvd < Count;
         }
 
         /// <summary>
