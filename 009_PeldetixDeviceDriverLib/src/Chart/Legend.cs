@@ -111,7 +111,7 @@ namespace Peldetix.Device.Driver.Lib.Chart
                     _chart.Graphics.FillRectangle(solidBrush2, gLegendLocation);
                     if (ShowLegendBorder)
                     {
-                        var cPen2 = new Pen(_chart.BorderColor);
+                        using var cPen2 = new Pen(_chart.BorderColor);
                         _chart.Graphics.DrawRectangle(cPen2, gLegendLocation);
                     }
 
@@ -123,7 +123,7 @@ namespace Peldetix.Device.Driver.Lib.Chart
 
                             if (Position == Position.Top)
                             {
-                                var cMarkLeft = (int)((_chart.ChartArea.CanvasRect.Width / LegendsALine) * (cIndex - (Math.Floor((double)(cIndex / LegendsALine)) * (LegendsALine - 1)))) + _chart.ChartArea.CanvasRect.X + 2;
+                                var cMarkLeft = (int)((_chart.ChartArea.CanvasRect.Width / LegendsALine) * (cIndex - (Math.Floor((double)(cIndex / LegendsALine)) * LegendsALine))) + _chart.ChartArea.CanvasRect.X + 2;
                                 var cMarkTop = (int)(Math.Floor((double)(cIndex / LegendsALine)) * fontHeight) + 1;
                                 DrawGraphic(s, color, cMarkLeft, cMarkTop + ((fontHeight - colTextWith) / 2), col, colTextWith);
                                 if (_chart.ChartAttr.ChartShowBorder)
@@ -134,7 +134,7 @@ namespace Peldetix.Device.Driver.Lib.Chart
                             }
                             else if (Position == Position.Bottom)
                             {
-                                var cMarkLeft = (int)((_chart.ChartArea.CanvasRect.Width / LegendsALine) * (cIndex - (Math.Floor((double)(cIndex / LegendsALine)) * (LegendsALine - 1)))) + _chart.ChartArea.CanvasRect.X + 2;
+                                var cMarkLeft = (int)((_chart.ChartArea.CanvasRect.Width / LegendsALine) * (cIndex - (Math.Floor((double)(cIndex / LegendsALine)) * LegendsALine))) + _chart.ChartArea.CanvasRect.X + 2;
                                 var cMarkTop = _chart.ChartArea.CanvasRect.Bottom + (int)(Math.Floor((double)(cIndex / LegendsALine)) * fontHeight) + fontHeight / 2 + 1;
                                 if (_chart.ChartAttr.ShowXScale)
                                     cMarkTop += fontHeight;
@@ -228,13 +228,15 @@ namespace Peldetix.Device.Driver.Lib.Chart
                         Scatter.DrawCross(_chart.Graphics, middle.X, middle.Y, shapeSize, color, 2, false);
                         break;
                     default:
-                        _chart.Graphics.FillRectangle(new SolidBrush(color), x, y, width, height);
+                        using (var brush = new SolidBrush(color))
+                            _chart.Graphics.FillRectangle(brush, x, y, width, height);
                         break;
                 }
             }
             else
             {
-                _chart.Graphics.FillRectangle(new SolidBrush(color), x, y, width, height);
+                using var brush = new SolidBrush(color);
+                _chart.Graphics.FillRectangle(brush, x, y, width, height);
             }
         }
 
