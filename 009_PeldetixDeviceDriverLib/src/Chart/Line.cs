@@ -24,7 +24,7 @@ namespace Peldetix.Device.Driver.Lib.Chart
         {
             SizeF stringSize;
             double yAxelPixelsPerUnit;
-            if (_chart.Series[0].Count > 1)
+            if (s.Count > 1)
             {
                 yAxelPixelsPerUnit = _chart.ChartArea.CanvasRect.Height / (double)_chart.ChartAttr.SeriesValueRange;
             }
