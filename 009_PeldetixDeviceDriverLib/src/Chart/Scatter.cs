@@ -34,16 +34,16 @@ namespace Peldetix.Device.Driver.Lib.Chart
         {
             var r = size / 2;
             var rect = new Rectangle(x - r, y - r, size, size);
-            if (Fill) g.FillEllipse(new SolidBrush(c), rect);
-            if (Border) g.DrawEllipse(new Pen(c, 2), rect);
+            if (Fill) { using var myBrush = new SolidBrush(c); g.FillEllipse(myBrush, rect); }
+            if (Border) { using var myPen = new Pen(c, 2); g.DrawEllipse(myPen, rect); }
         }
 
         public static void DrawDiamond(Graphics g, int x, int y, int size, Color c, bool Border, bool Fill)
         {
             var r = size / 2;
             var diamond = new[] { new Point(x, y - r), new Point(x + r, y), new Point(x, y + r), new Point(x - r, y) };
-            if (Fill) g.FillPolygon(new SolidBrush(c), diamond);
-            if (Border) g.DrawPolygon(new Pen(c, 2), diamond);
+            if (Fill) { using var myBrush = new SolidBrush(c); g.FillPolygon(myBrush, diamond); }
+            if (Border) { using var myPen = new Pen(c, 2); g.DrawPolygon(myPen, diamond); }
         }
 
         public void DrawSeries(Series s, int seriesIndex)
