@@ -116,7 +116,7 @@ namespace Peldetix.Device.Driver.Lib.DeviceControl
             public DeviceMessage(eMessageCat cat, string txt, bool showGUI, string guiTitle, string guiTxt = null)
             {
                 GUITitle = guiTitle;
-                if (guiTxt == null)
+                if (guiTitle == null)
                 {
                     switch (cat)
                     {
@@ -695,12 +695,7 @@ namespace Peldetix.Device.Driver.Lib.DeviceControl
 
         public void Exec()
         {
-            if (ExecState == null)
-            {
-                return;
-            }
-
-            ExecState.Invoke();
+            ExecState?.Invoke();
             SubGrp?.Actual?.Exec();
         }
 
@@ -788,7 +783,6 @@ namespace Peldetix.Device.Driver.Lib.DeviceControl
             {
                 if (isFinished())
                 {
-                    Error = eResp.Ok;
                     return Error;
                 }
 
@@ -800,17 +794,16 @@ namespace Peldetix.Device.Driver.Lib.DeviceControl
 
         public eResp GOandWAIT(int Timeout, int parameter, bool DoEvents)
         {
-            var t1 = Environment.TickCount + Timeout;
+            var t1 = Environment.TickCount64 + Timeout;
 
 
             Parameter = parameter;
             Error = eResp.Ok;
             GO();
-            while (t1 > Environment.TickCount)
+            while (t1 > Environment.TickCount64)
             {
                 if (isFinished())
                 {
-                    Error = eResp.Ok;
                     return Error;
                 }
                 System.Threading.Thread.Sleep(5);
@@ -849,8 +842,8 @@ namespace Peldetix.Device.Driver.Lib.DeviceControl
 
         public void FINISH(bool err)
         {
-            State = eState.Finished;
             Error = err ? eResp.Error : eResp.Ok;
+            State = eState.Finished;
             OnFinish?.Invoke();
         }
 
