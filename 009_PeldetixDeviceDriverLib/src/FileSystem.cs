@@ -81,7 +81,10 @@ public static partial class FileSystem
         {
             foreach (string file in Directory.GetFiles(path))
             {
-                FileDelete(file);
+                if (FileDelete(file))
+                {
+                    return false;
+                }
             }
 
             foreach (string dir in Directory.GetDirectories(path))
