@@ -98,6 +98,8 @@ namespace Peldetix.Device.Driver.Lib.Gpio
             catch (Exception ex)
             {
                 Log.Error(ex, $"Unable to open GPIO pin {GpioChip}/{Pin}: {ex.Message}");
+                _controller?.Dispose();
+                _controller = null;
                 // Errors are logged and rethrown, so a failed open never returns false.
                 throw;
             }
