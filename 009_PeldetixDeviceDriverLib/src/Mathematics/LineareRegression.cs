@@ -26,7 +26,7 @@ namespace Peldetix.Device.Driver.Lib.Mathematics
 
             else if (X.Length == 1)
             {
-                a = X[0];
+                a = Y[0];
                 b = 0;
                 return;
             }
@@ -171,7 +171,7 @@ namespace Peldetix.Device.Driver.Lib.Mathematics
                 return;
             else if (X.Length == 1)
             {
-                a = X[0];
+                a = Y[0];
                 b = 0;
                 return;
             }
