@@ -52,7 +52,7 @@ namespace Peldetix.Device.Driver.Lib.Mathematics
         public static int RoundUp(int x, int rnd)
         {
             if (rnd <= 1) return x;
-            return rnd * ((x + rnd - 1) / rnd);
+            return rnd * (x / rnd + ((x % rnd > 0) ? 1 : 0));
         }
 
         public static double RoundDn(double x, double rnd)
