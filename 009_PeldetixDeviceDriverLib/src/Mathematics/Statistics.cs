@@ -86,6 +86,7 @@ namespace Peldetix.Device.Driver.Lib.Mathematics
             var sumOfDerivation = doubleList.Sum(value => value * value);
             var StdDev = Math.Abs(Math.Sqrt(Math.Abs(sumOfDerivation / doubleList.Count - average * average)));
             var reso = Math.Abs(StdDev / average);
+            if (double.IsInfinity(reso)) return 0;
             if (reso < 1e-10) return 9.9f;
             return Math.Min(-Math.Log10(reso), 9.9);
         }
@@ -128,6 +129,7 @@ namespace Peldetix.Device.Driver.Lib.Mathematics
 
             var StdDev = Math.Abs(Math.Sqrt(sumDerivation / doubleList.Count));
             var reso = Math.Abs(StdDev / average);
+            if (double.IsInfinity(reso)) return 0;
 
             if (reso < 1e-10) return 9.9f;
             return Math.Min(-Math.Log10(reso), 9.9);
