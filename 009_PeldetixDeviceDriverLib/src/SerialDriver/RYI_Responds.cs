@@ -92,7 +92,7 @@ public class RYI_Responds : IEquatable<RYI_Responds>
     public static RYI_Responds cRYI_Terminator = new RYI_Responds(RYI_Term, "\\r");
     public static RYI_Responds cRYI_ParityErr = new RYI_Responds(RYI_PE, "PE");
     public static RYI_Responds cRYI_Error = new RYI_Responds(RYI_Error, "Error");
-    public static RYI_Responds cRYI_NoCom = new RYI_Responds(RYI_NoCom, "Error");
+    public static RYI_Responds cRYI_NoCom = new RYI_Responds(RYI_NoCom, "NoCom");
 
     /// <summary>
     /// Listed in ascending code order, so the element at index n has Code n, from 0 through 16; an
