@@ -119,6 +119,8 @@ public abstract class LoggingBase : ILogging
 
     private bool MutEx;
 
+    protected readonly object LogLock = new object();
+
     public abstract void LogCommand(string Data);
 
     public abstract void LogRespond(RYI_Responds resp, string Msg);
@@ -160,7 +162,7 @@ public abstract class LoggingBase : ILogging
 
         if (!Directory.Exists(LogFileDirectory))
         {
-            LogBuffer.Clear();
+            lock (LogLock) { LogBuffer.Clear(); }
             return;
         }
 
@@ -178,8 +180,12 @@ public abstract class LoggingBase : ILogging
 
         try
         {
-            StringBuilder sb = LogBuffer;
-            LogBuffer = new StringBuilder();
+            StringBuilder sb;
+            lock (LogLock)
+            {
+                sb = LogBuffer;
+                LogBuffer = new StringBuilder();
+            }
             if (!string.IsNullOrEmpty(LogFile))
             {
                 using StreamWriter sw = new StreamWriter(Path.Combine(LogFileDirectory, LogFile), true);
@@ -209,7 +215,7 @@ public class LoggingBinary : LoggingBase, ILogging
             return;
         }
 
-        LogBuffer.Append(Data);
+        lock (LogLock) { LogBuffer.Append(Data); }
     }
 
     public override void LogRespond(RYI_Responds resp, string Msg)
@@ -219,8 +225,11 @@ public class LoggingBinary : LoggingBase, ILogging
             return;
         }
 
-        LogBuffer.Append(Msg);
-        LogBuffer.Append((char)resp.Code);
+        lock (LogLock)
+        {
+            LogBuffer.Append(Msg);
+            LogBuffer.Append((char)resp.Code);
+        }
     }
 }
 
@@ -247,7 +256,7 @@ public class LoggingText : LoggingBase, ILogging
             return;
         }
 
-        LogBuffer.AppendLine(s);
+        lock (LogLock) { LogBuffer.AppendLine(s); }
     }
 
     public void NewCommand()
@@ -387,13 +396,14 @@ public class RYI_SerialDriver
                     Logging.LogCommand(Cmd);
                 }
 
+                byte[] buf = Cmd.Length <= Buffer.Length ? Buffer : new byte[Cmd.Length];
                 for (int i = 0; i < Cmd.Length; i++)
                 {
                     byte b = (Cmd[i] < 256) ? (byte)Cmd[i] : (byte)255;
-                    Buffer[i] = b;
+                    buf[i] = b;
                 }
 
-                SerPort.Write(Buffer, 0, Cmd.Length);
+                SerPort.Write(buf, 0, Cmd.Length);
             }
         }
         catch
@@ -718,7 +728,7 @@ public class SerialPortAsync : ISerialPort2
     /// <returns>Erstezeichen in Eingabepuffer. -1 wenn kein Zeichen, -2 bei Timeout.</returns>
     public int ReadByte()
     {
-        int c = SerPort.BytesToRead;
+        int c = SerPort.IsOpen ? SerPort.BytesToRead : 0;
 
         if (SerPort.IsOpen && (c > 0))
         {
