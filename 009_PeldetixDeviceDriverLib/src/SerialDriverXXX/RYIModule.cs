@@ -83,7 +83,7 @@ public class RYIModule
     /// <summary>
     /// All modules.
     /// </summary>
-    public static RYIModule[] ModAll = { ModUUa, ModUUb, ModUUc, ModWR14, ModFCID, ModIU, ModLDU, ModPCU, ModGlbA, ModGlbB };
+    public static RYIModule[] ModAll = { ModUUa, ModUUb, ModUUc, ModUUd, ModWR14, ModFCID, ModIU, ModLDU, ModPCU, ModGlbA, ModGlbB };
 
     // ReSharper restore InconsistentNaming
 }
