@@ -132,6 +132,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
                     }
                     else if (p == AdcFastProtocol_V1.FastADC_EOF)
                     {
+                        if (start != Length) throw new Exception("Block != 100");
                         break;
                     }
                 }
@@ -348,6 +349,11 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
                 Typ = typ;
                 this.tiiu = new AdcFast_short_tiiu(Len, time, iac, i12, u12, typ);
             }
+            protected void CopyTypFrom(AdcFast_TableBase src)
+            {
+                Typ = src.Typ;
+                this.tiiu.Iac.Channel = this.tiiu.I12.Channel = this.tiiu.U12.Channel = Typ == AdcFastType.IacI1U1 ? "1" : "2";
+            }
         }
         private class AdcFast_LongTrace_100us : AdcFast_TableBase
         {
@@ -367,6 +373,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
                 if (this.NumOfDataPoints == 0)
                 {
                     this.tiiu.CopyHeaderFrom(newSeg.tiiu);
+                    CopyTypFrom(newSeg);
                 }
                 // Segments that would overflow the capacity are dropped without error.
                 if (this.NumOfDataPoints <= this.tiiu.Length - SegLength)
@@ -541,8 +548,8 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
             {
                 // Iac goes out as 13 bits: 6 in the code byte and 7 after it. The lowest 3 bits of
                 // the 16-bit value are lost.
-                WriteCode(AdcFastProtocol_V2.FastADC_IIUData, (iac >> 7) & 0x3F);
-                Write7Bit(iac);
+                WriteCode(AdcFastProtocol_V2.FastADC_IIUData, (iac >> 10) & 0x3F);
+                Write7Bit(iac >> 3);
                 // >>2 drops the lowest 2 bits, so the 16-bit value fits in 14 bits.
                 Write14Bit(i12 >> 2);
                 Write14Bit(u12 >> 2);
