@@ -72,7 +72,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
             st.WriteLine(GetCSVHeader(ary));
 
             // Row count is the longest trace so no samples are cut off.
-            int max = ary.Max(s => s.Trace.Values.Length);
+            int max = ary.Max(s => s.Trace?.Values.Length ?? 0);
             for (int i=0;i<max;i++)
             {
                 st.WriteLine(GetCSVLine(i,ary,RefFirst));
