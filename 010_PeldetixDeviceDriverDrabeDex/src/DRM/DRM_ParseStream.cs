@@ -224,7 +224,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
             {
               // Only the first 100 samples of each section are stored; further samples are still
               // read to stay in step with the stream.
-              if (this.CntData < 100)
+              if (this.CntData <= 100)
               {
                 this.CntData++;
               }
