@@ -337,8 +337,9 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
                                 var syncToRealTime = new DRM_SyncToRealTime(Config.LoadFAB_Time4Block_ms);
                                 // The same loop serves the live port and a recorded file, since
                                 // both match the Read signature.
-                                Func<byte[], int, int, int> reader = FastPort.Read;
+                                Func<byte[], int, int, int> reader;
                                 if (Config.LoadFABFile) reader = Config.FABFileStream.Read;
+                                else reader = FastPort.Read;
                                 DataRaw.Clear();
                                 foreach (var count in StreamSegments)
                                 {
@@ -367,11 +368,11 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
                                         if (StopAccquistion) break;
                                     }
                                     // May return fewer bytes than asked on a timeout or end of
-                                    // file. The error is logged, but BytesReceived still adds the
-                                    // full count.
+                                    // file. The error is logged, and BytesReceived adds only the
+                                    // bytes actually read.
                                     var bStream = FastReadBytes(count, reader);
                                     if (bStream.Length != count) DeviceControlDev.LogMessage($"DRM Fastport error: read {bStream.Length:N0} should be {count:N0}");
-                                    Stats.BytesReceived += count;
+                                    Stats.BytesReceived += bStream.Length;
                                     Stats.StrangeReadByteCount = StreamSegments.isByteCountStrange(Stats.BytesReceived);
                                     if (Stats.StrangeReadByteCount) DeviceControlDev.LogMessage($"DRM Fastport: StrangeReadByteCount read {bStream.Length:N0} should be {count:N0}, Stats.BytesReceived={Stats.BytesReceived}");
                                     Stats.ExecTimeReadStream.Stop();
@@ -515,9 +516,9 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
                 // truncated to short.
                 DataRaw.Data.Imo.Offset = (short)(DRM_Config.Imotor_offset_A / DataRaw.Data.Imo.ScalingFactor);
             }
-            // After the NaN branch, imoOffset holds the measured value, so this branch adds it a
-            // second time unless it is zero.
-            if (imoOffset == 0)
+            // The NaN branch has already applied the measured value, so these branches only
+            // handle a given offset.
+            else if (imoOffset == 0)
             {
                 DRM_Config.Imotor_offset_A = 0;
                 DataRaw.Data.Imo.Offset = 0;
