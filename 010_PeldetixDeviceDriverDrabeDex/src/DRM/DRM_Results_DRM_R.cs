@@ -69,7 +69,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
 			double TriggerLevelDRM = 0.5 * (Rw1 + Rw1t1);
 
 			// search for trigger Rw2
-			for (int i = traceDRM_R.Values.Length - 1; i >= 0; i--)
+			for (int i = traceDRM_R.Values.Length - traceDRM_R.idxPre - 1; i >= 0; i--)
 			{
 				float v = traceDRM_R.GetValue(i);
 				if (v > TriggerLevelDRM)
@@ -123,7 +123,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
 		/// </summary>
 		public void ReAnalylzeData(DRM_Results_Trace traceDRM_R)
 		{
-			Rw1 = traceDRM_R.AvgValue(Rng_Rw1, 0);
+			Rw1 = traceDRM_R.AvgValue(Rng_Rw1, tMask);
 			Rw1t1 = traceDRM_R.AvgValue(Rng_T1, tMask);
 			Rw12t12 = traceDRM_R.AvgValue(Rng_T12, tMask);
 			Rw2t2 = traceDRM_R.AvgValue(Rng_T2, tMask);
