@@ -122,8 +122,8 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
                 
                 if (Pegel100==0) 
                 {
-                    // Here the corner tick is used directly as the range bound.
-                    Pegel100 = motor.SlowBuffer.I12_avg.Avg(new DRM_TickRange(trig.TickAtCorner.Tick-6, trig.TickAtCorner.Tick-1));
+                    // Here the corner period is used as the range bound.
+                    Pegel100 = motor.SlowBuffer.I12_avg.Avg(new DRM_TickRange(config.LineFrequencyMotor.NumOfPeriods(trig.TickAtCorner.sec)-6, config.LineFrequencyMotor.NumOfPeriods(trig.TickAtCorner.sec)-1));
                 }
                 int PeriodCorner = config.LineFrequencyMotor.NumOfPeriods(trig.TickAtCorner.sec);
 
@@ -192,6 +192,18 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
         }
         public static DRM_Results_Trace DRM_Results_Trace_Uf12DRM(DRM_Config config,DRM_I12 drm)
         {
+            if (drm.Trigger == null)
+            {
+                return new DRM_Results_Trace
+                {
+                    Trns = config.TapChangerTransition,
+                    Caption = $"U{config.DRM_Mode.UCh}DRM",
+                    Idx_2_s = config.LineFrequencyMotor.FastSamplingTime,
+                    idxPre = 0,
+                    Values = Array.Empty<float>(),
+                    Pegel100 = float.NaN,
+                };
+            }
             int iPre = config.FastBuf_PreTriggerTime.Tick;
             int s = iPre + config.FastBuf_PostTriggerTime.Tick + 1;
             float[] vs = new float[s];
@@ -222,6 +234,18 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
         }
         public static DRM_Results_Trace DRM_Results_Trace_Us12DRM(DRM_Config config,DRM_I12 drm)
         {
+            if (drm.Trigger == null)
+            {
+                return new DRM_Results_Trace
+                {
+                    Trns = config.TapChangerTransition,
+                    Caption = $"Us{(config.DRM_Mode.UCh=='2'?'1':'2')}DRM",
+                    Idx_2_s = config.LineFrequencyMotor.FastSamplingTime,
+                    idxPre = 0,
+                    Values = Array.Empty<float>(),
+                    Pegel100 = float.NaN,
+                };
+            }
             int iPre = config.FastBuf_PreTriggerTime.Tick;
             int s = iPre + config.FastBuf_PostTriggerTime.Tick + 1;
             float[] vs = new float[s];
