@@ -149,9 +149,10 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
 				double u12_avg, double u12_min, double u12_max,
 				int clipping)
 		{
-			// Period is written first, and the slot it returns becomes IdxLastResult, a position
-			// within the ring of Lenght slots.
-			IdxLastResult = Period.Add(period);
+			// Period is written first, and its running index of the last result becomes
+			// IdxLastResult; GetValue maps it onto the ring of Lenght slots.
+			Period.Add(period);
+			IdxLastResult = Period.IdxlastResult;
 			_TickFrom.Add(range.From.Tick);
 			_TickTo.Add(range.To.Tick);
 
