@@ -108,9 +108,9 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
 		{
 			for (int i = 0; i < SegPerBlock; i++)
 			{
-				// Stops waiting once the port holds more bytes than the block; sleeps at most ten
+				// Stops waiting once the port holds at least the bytes of the block; sleeps at most ten
 				// times 30 ms.
-				if (BytesInBlock - port.BytesToRead < 0)
+				if (BytesInBlock - port.BytesToRead <= 0)
 					break;
 				System.Threading.Thread.Sleep(30);
 			}
