@@ -279,9 +279,8 @@ public class DRM_FastDataBuffer
     {
       int num = D[from % Lenght] - Offset;
       sum += num;
-      // num*num is computed in int; with values from shorts minus a short offset it stays within
-      // int range.
-      sum2 += num * num;
+      // num*num is computed in long; a short minus a short offset can square beyond int range.
+      sum2 += (long) num * num;
       sumAbs += Math.Abs(num);
     }
     return (sum, sum2, sumAbs);
