@@ -18,16 +18,22 @@ public class CurrentProbeMonitoring {
     }
   }
 
+  private readonly EventHandler<bool> onChange;
+
   /// <summary>
-  /// The handler is tied to the shared flag; only the finalizer removes it, so the instance stays
-  /// referenced until then.
+  /// The handler is tied to the shared flag but holds the instance only weakly, so an instance
+  /// that is no longer used can be collected.
   /// </summary>
   public CurrentProbeMonitoring() {
     Enabled =  false;
-    DeviceControlDev.MAtosFlgs.WR_CurrentProbeAvailable.OnChange += WR_CurrentProbeAvailable_OnChange;
+    var self = new WeakReference<CurrentProbeMonitoring>(this);
+    DeviceControlDev.MAtosFlgs.WR_CurrentProbeAvailable.OnChange += onChange = (s, e) => {
+      if (self.TryGetTarget(out var m))
+        m.WR_CurrentProbeAvailable_OnChange(s, e);
+    };
   }
   ~CurrentProbeMonitoring() {
-    DeviceControlDev.MAtosFlgs.WR_CurrentProbeAvailable.OnChange -= WR_CurrentProbeAvailable_OnChange;
+    DeviceControlDev.MAtosFlgs.WR_CurrentProbeAvailable.OnChange -= onChange;
   }
 
   private void WR_CurrentProbeAvailable_OnChange(object sender, bool e) {
