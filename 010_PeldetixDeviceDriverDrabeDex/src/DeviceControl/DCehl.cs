@@ -653,7 +653,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl {
         public void SendDrabeDexMessage(Action<DCMessage.DeviceMessage, object[]> send) {
             // The send delegate may be null, in which case nothing is sent.
             send?.Invoke(drabeDexMessage, Array.Empty<object>());
-            MessageSent = false;
+            MessageSent |= send != null;
         }
 
         #endregion Methods
