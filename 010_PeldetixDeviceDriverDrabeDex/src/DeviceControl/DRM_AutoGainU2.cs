@@ -20,7 +20,7 @@ public static class DRM_AutoGainU2 {
       // With a finite expected resistance the estimate comes from the current and a factor of 2;
       // otherwise from the measured voltage and a factor of 20.
       if (double.IsFinite(drmConfig.Rt_expected) && !Double.IsNaN(drmConfig.Rt_expected)) {
-        u2exp = res.CH_1.I * drmConfig.Rt_expected / tr;
+        u2exp = Math.Abs(res.CH_1.I * drmConfig.Rt_expected / tr);
         f_ResFac = 2.0;
       } else {
         u2exp = Math.Abs(u1 / tr);
