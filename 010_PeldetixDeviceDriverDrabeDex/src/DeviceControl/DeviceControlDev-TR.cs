@@ -88,6 +88,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 EventNewSettings(this, new NewSettingsButtonEventArgs(NewSettingsButtonEventArgs.Buttoncontrol.Go));
                 ActState.SetSubState(Status.TRReady);
                 TRPower(TRPowerStates.Off, false);
+                trafo.MeasParameter.TRTestVolt = trOld;
             }
             return (0);
         }
@@ -141,10 +142,16 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 // Calibration runs at half the test voltage, for example 200 V becomes 100 V. The
                 // original voltage object is restored afterwards.
                 trafo.MeasParameter.TRTestVolt = new TRTestVoltage(OrgV.Utest_V * 0.5);
-                MessenTR2_Generic(trafo, Cal_HiZ_1212, new mAtosGoStep('A', NewSettingsButtonEventArgs.Buttoncontrol.None, NewSettingsButtonEventArgs.Buttoncontrol.None, false), out GotResultTR grTR, dummySend);
-                // grTR can be null when no result arrives. TRCalVec then stays Complex.Zero.
-                if (grTR != null) { HiZCaliParameter.TRCalVec = grTR.U2_U1; }
-                trafo.MeasParameter.TRTestVolt = OrgV;
+                try
+                {
+                    MessenTR2_Generic(trafo, Cal_HiZ_1212, new mAtosGoStep('A', NewSettingsButtonEventArgs.Buttoncontrol.None, NewSettingsButtonEventArgs.Buttoncontrol.None, false), out GotResultTR grTR, dummySend);
+                    // grTR can be null when no result arrives. TRCalVec then stays Complex.Zero.
+                    if (grTR != null) { HiZCaliParameter.TRCalVec = grTR.U2_U1; }
+                }
+                finally
+                {
+                    trafo.MeasParameter.TRTestVolt = OrgV;
+                }
                 return (true);
             }
             return (false);
@@ -182,7 +189,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                     switch (trafo.TrafoKZ.TrafoCombi.WindingCombi.TypPrim.Terminals)
                     {
                         case 3:
-                            MessenTR2_Generic(trafo, rel1, go2, out dummy, r1 => { OnGotResult(new GotResultTR { Phase = step.Step, MeasFlgs = r1.MeasFlgs.Clone() }); });
+                            MessenTR2_Generic(trafo, rel1, go2, out dummy, r1 => { OnGotResult(r1); OnGotResult(new GotResultTR { Phase = step.Step, MeasFlgs = r1.MeasFlgs.Clone() }); });
                             break;
                         case 4:
                             MessenTR2_Generic(trafo, rel1, go2, out dummy, OnGotResult);
@@ -352,9 +359,11 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                         }
                         return (false);
                     }
+                    var orgVolt = trafo.MeasParameter.TRTestVolt;
                     if (trafo.MeasParameter.FrequencySweep.SweepDuringOn)
                     {
                         if (Exec(1.0d) && Exec(0.8d)) { Exec(0.6d); }
+                        trafo.MeasParameter.TRTestVolt = orgVolt;
                         if (Stop) { break; }
                     }
                     else
@@ -373,6 +382,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                             MessenTR2_Generic(trafo, rel, step, out _);
                             if (Stop) { break; }
                         }
+                        trafo.MeasParameter.TRTestVolt = orgVolt;
                         if (Stop) { break; }
                     }
                 }
