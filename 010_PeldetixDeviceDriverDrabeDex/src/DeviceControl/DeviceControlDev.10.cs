@@ -438,8 +438,8 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 					// est is held at 2 s or more, so tPast is never divided by less than 2.
 					double tPast = Up / est;
 
-					// Settings is a struct, so a tPast of exactly 0.5 matches none of the branches
-					// and keeps the zero values from the initializer.
+					// Settings is a struct, so a tPast of exactly 0.5 is handled by the last branch
+					// together with the smaller values.
 					if (tPast > 4.0)
 					{// bis 48V von der Prim-Seite laden; für die zweite Hälfte des Pulses mit 1/3 U und Diodenbypass
 						Settings.ChargePSVolt = Math.Min(48, tPast);
@@ -465,7 +465,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 						Settings.UseDUZero = true;
 						Settings.UseDiodeBypass = true;
 					}
-					else if (tPast < 0.5)
+					else if (tPast <= 0.5)
 					{
 						// Fast kein Zustand
 						Settings.ChargePSVolt = 0.9;
