@@ -309,8 +309,8 @@ public partial class DeviceControlDev
 				switch(ryState.Code)
 				{
 
-					// A third range-2 report without a visible result in between aborts the run.
-					// range2 is reset only on passes where outsideRY13 stays 0.
+					// A third range-2 report aborts the run. range2 is reset only on passes where
+					// the averaging buffer is empty.
 					case 2:
 						range2++;
 						if(range2 > 2)
@@ -800,7 +800,7 @@ public partial class DeviceControlDev
 
 							int nothingtoshow = WRMeasCtr.WR_AVG.NumOfValuesInAvgBuffer;
 
-							if(outsideRY13 > 0)
+							if(nothingtoshow > 0)
 							{
 								RelSettings?.applySettings(ShowResult);
 								if(Stop)
