@@ -156,7 +156,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 
 			public double WR_H_SmoothStartCurrentCorrection(char Side, double Itest)
 			{
-				return WR_SmoothStart.H && Itest > Option.WR_H_SmoothStart_Ilim.SelHL(Side == 'H') ? Option.WR_H_SmoothStart_Ilim.SelHL(Side == 'H') : Itest;
+				return WR_SmoothStart.SelHL(Side == 'H') && Itest > Option.WR_H_SmoothStart_Ilim.SelHL(Side == 'H') ? Option.WR_H_SmoothStart_Ilim.SelHL(Side == 'H') : Itest;
 			}
 
 		}
@@ -483,10 +483,10 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 				if (Parameter.MeasureType == MeasureType.DRM)
 				{
 					TapInPosition(true);
-					// The timer stops and TimerEvents is set to 0 so that a pending recovery
+					// The timer stops and TimerEvents is set to -1 so that a pending recovery
 					// countdown cannot move the tap a second time.
 					TapUpDnTimer.Stop();
-					TimerEvents = 0;
+					TimerEvents = -1;
 				}
 			}
 
@@ -712,9 +712,10 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 						else if (Parameter.ControllerType == TapControllerType.RelTap && Parameter.ChangerType == TapChangerType.DeTC)
 						{
 							TcState = TCState.waiting;
-							// Here the relay moves in Parameter.Direction, while ActivateTapUpDn
-							// uses NextTap_.dir. The two can differ after an AutoReverse turn.
-							var Device = new mAtosTapUpDn("Tap", Parameter.Direction == TapControllerDir.Up, Parameter.Delay_s, Parameter.PulseDuration);
+							// Here the relay moves in NextTap_.dir, as in ActivateTapUpDn, so an
+							// AutoReverse turn is followed.
+							CalcNextTap();
+							var Device = new mAtosTapUpDn("Tap", NextTap_.dir == TapControllerDir.Up, Parameter.Delay_s, Parameter.PulseDuration);
 							Device.ExecCommand();
 							CalcNextTap();
 							TimerEvents = (int)Math.Round(Parameter.TotalTime);
