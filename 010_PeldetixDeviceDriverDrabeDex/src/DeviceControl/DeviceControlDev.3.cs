@@ -504,10 +504,9 @@ public partial class DeviceControlDev : IDisposable, IDeviceControl
         int dt = t_ms - TimeStartTR_ms;
         if (dt < 0)
         {
-            // Time went backwards, so the start is reset and the next sample takes a new base.
-            // This sample is still stamped with a base of -0.001 s and a dt truncated to 20 ms
-            // steps.
-            TimeStartTR_ms = -1;
+            // Time went backwards, so a new base is taken from this sample.
+            TimeStartTR_ms = t_ms / 1000 * 1000;
+            dt = t_ms - TimeStartTR_ms;
         }
         res.SetTime(TimeStartTR_ms * 0.001, dt / 20 * 20);
     }
@@ -768,12 +767,11 @@ public partial class DeviceControlDev : IDisposable, IDeviceControl
                         calTab =true;
                     }
                 }
-                // The lookup uses "Shunt!" while the removal uses "SHUNT!". With case-sensitive
-                // keys the entry stays in place.
+                // A user-set shunt value is sent once and then removed.
                 if(Device.Parameter.CalibInfo.ContainsKey("Shunt!"))
                 {
                     error |= SetParameter("GCALS,{0}", Device.Parameter.CalibInfo["Shunt!"]).IsNotOk();
-                    Device.Parameter.CalibInfo.Remove("SHUNT!");
+                    Device.Parameter.CalibInfo.Remove("Shunt!");
                     calTab = true;
                 }
                 if (calTab)
