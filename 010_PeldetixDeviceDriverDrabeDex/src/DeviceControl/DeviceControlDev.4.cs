@@ -81,8 +81,8 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 // if resp ends with ';' ignore this ';'
                 var parts = resp.Trim(';').Split(';');
                 // Element 0 holds the reply header and is skipped. Each later ';' group must have
-                // at least five comma fields. Every entry is added under the same name, so Add
-                // throws on a second group or a name already in the list.
+                // at least five comma fields. Every entry is stored under the same name, so a later
+                // group or a repeated query replaces the earlier entry.
                 for (int i = 1; i < parts.Length; i++)
                 {
                     var items = parts[i].Split(',');
@@ -96,7 +96,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 #pragma warning restore S1450 // Private fields only used as local variables in methods should become local variables
                     ParameterHandling.GetValue(items[3], out float d);
                     ParameterHandling.GetValue(items[4], out float t);
-                    list.Add(name, new(name, a, b, c, d, t));
+                    list[name] = new(name, a, b, c, d, t);
                 }
                 if (bLogSysInfo)
                     SendInfo(DCMessage.InfoSys, cmd, resp);
