@@ -313,6 +313,7 @@ public partial class DeviceControlDev : IDisposable, IDeviceControl
                 messung = TR_Check_MeasImpQuick(TRMeasureSetup.Imp_H, new TRTestVoltage_10VProtect(8), Rel, "X");
                 break;
 
+            case "X":
             case "L":
                 messung = TR_Check_MeasImpQuick(TRMeasureSetup.Imp_L, new TRTestVoltage_10VProtect(2), "X", Rel);
                 break;
