@@ -314,7 +314,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                     if (!Silent) SendInfo(DCMessage.Debug, Res.ToString().ToString());
                 } while (!ready && TimeOut1.IsNotEnd);
             }
-            catch { }
+            catch { throw; }
             finally
             {
                 // The caller's measure time is restored, protection goes back to automatic, power
@@ -499,7 +499,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                     if (!Silent) SendInfo(DCMessage.Debug, Res.ToString().ToString());
                 } while (!ready && TimeOut1.IsNotEnd);
             }
-            catch { }
+            catch { throw; }
             finally
             {
                 ActualParameterTR.MeasureTime = oldTRMeasureTime;
