@@ -52,10 +52,11 @@ public partial class DeviceControlDev
 		// start-up	messung. protect release
 		wrMeasState = WrMeasState.Off;
 		en(false);
-		// Blocks until both protect-release flags have dropped. Each pass calls en(false), and
-		// there is no timeout, so a flag that stays set keeps the method here.
+		// Blocks until both protect-release flags have dropped, or until the operator requests a
+		// stop. Each pass calls en(false).
 		while(MAtosFlgs.WR_ProtRel_H.Value || MAtosFlgs.WR_ProtRel_X.Value)
 		{
+			if(Stop) return;
 			LogMessage($"MessenWR2_ABC() WR_ProtRel_H={MAtosFlgs.WR_ProtRel_H.Value} WR_ProtRel_X={MAtosFlgs.WR_ProtRel_X.Value}");
 			en(false);
 		}

@@ -245,11 +245,11 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             SetOptions(OptionsTest, LogMessage);
             SetParameterTR(mATOS.Freq_55Hz);
             CheckStatus();
-            // Blocks until all WR protection relays and sense flags have dropped. There is no
-            // timeout and no Stop check, so a protection state that stays set keeps this thread
-            // here.
+            // Blocks until all WR protection relays and sense flags have dropped, or until the
+            // operator requests a stop, in which case the test point is skipped.
             while (MAtosFlgs.WR_ProtRel_H.Value | MAtosFlgs.WR_ProtRel_X.Value | MAtosFlgs.WR_ProtSenseH.Value | MAtosFlgs.WR_ProtSenseX.Value)
             {
+                if (Stop) return;
                 LogMessage("TRTest2_SNS() Protect active");
                 CheckStatus();
                 Thread.Sleep(100);
