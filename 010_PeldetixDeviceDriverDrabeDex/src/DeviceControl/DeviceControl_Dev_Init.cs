@@ -101,10 +101,11 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             // skipped.
             foreach (string com in System.IO.Ports.SerialPort.GetPortNames().Where(x => x.StartsWith("COM") || x.StartsWith("/dev/ttyLP")))
             {
+                ISerialPort2 p3 = null;
                 try
                 {
                     // FireAndForget:
-                    ISerialPort2 p3 = new SerialPortAsync(com);
+                    p3 = new SerialPortAsync(com);
                     p3.Settings(500000, System.IO.Ports.Parity.Even);
                     p3.Open();
                     p3.Write("wgid\r");
@@ -114,6 +115,13 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 }
                 catch
                 {
+                    try
+                    {
+                        p3?.Close();
+                    }
+                    catch
+                    {
+                    }
                 }
             }
 
@@ -123,10 +131,16 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             {
                 // The first port whose pending input contains "mATOS" wins; if none does, an empty
                 // string is returned.
-                if ((r3.Value.SerPort.BytesToRead > 0) && ((r3.Value.ReadExisting()).Contains("mATOS")))
+                try
                 {
-                    bestCom = r3.Key;
-                    break;
+                    if ((r3.Value.SerPort.BytesToRead > 0) && ((r3.Value.ReadExisting()).Contains("mATOS")))
+                    {
+                        bestCom = r3.Key;
+                        break;
+                    }
+                }
+                catch
+                {
                 }
             }
 
