@@ -210,7 +210,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 {
 					try
                     {
-                        string sDate = o.ToString();
+                        string sDate = o.ToString().TrimStart('!');
                         // Dates are stored as ddMMyyyy, so a seven-character value lost its
                         // leading zero of the day, e.g. 5032020 becomes 05032020.
                         if (sDate.Length==7)
@@ -233,8 +233,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             }
 			set
             {
-				// The stored form has a leading "!", which makes it nine characters; the getter
-				// then reads "!d" as the day, fails, and falls back.
+				// The stored form has a leading "!", which the getter strips before parsing.
 				this.Parameter.CalibInfo["Date"] = $"!{value.Day:D02}{value.Month:D02}{value.Year:D04}";
             }
         }
@@ -248,7 +247,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 				{
 					try
 					{
-						string sDate = o.ToString();
+						string sDate = o.ToString().TrimStart('!');
 						if (sDate.Length == 7)
 						{
 							sDate = "0" + sDate;
