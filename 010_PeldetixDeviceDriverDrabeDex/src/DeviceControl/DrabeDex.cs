@@ -197,7 +197,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             new TestPunktImp_Off_H("ASImp.H0d", "PR17 Off "  , "H0-1/S1-"),
             new TestPunktImp_Low_H("ASImp.H0e", "PR17 On  "  , "H0-1/S1-0"),
 
-            new TestPunktImp_Off_X("ASImp.X1a", "         " , "X1-2/S-2 "),
+            new TestPunktImp_Off_X("ASImp.X1a", "         " , "X1-2/S   "),
             new TestPunktImp_Off_X("ASImp.X1b", "PR9  Off "  , "X1-2/S-2 "),
             new TestPunktImp_Low_X("ASImp.X1c", "PR9  On  "  , "X1-2/S1-2"),
             new TestPunktImp_Off_X("ASImp.X1d", "PR5  Off "  , "X1-2/S2- "),
@@ -224,7 +224,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             new TestPunktImp_Low_X("ASImp.Ba", "PR10 On  "  , "X1-2/S1-2"),
             new TestPunktImp_Off_X("ASImp.Bb", "PR10 Off " , "X1-2/S1-2") {RelByNames="R:PR10"},
             new TestPunktImp_Low_X("ASImp.Bc", "PR12 On  "  , "X1-2/S2-1"),
-            new TestPunktImp_Off_X("ASImp.Bd", "PR12 Off "  , "X2-2/S2-1") {RelByNames="R:PR10"},
+            new TestPunktImp_Off_X("ASImp.Bd", "PR12 Off "  , "X1-2/S2-1") {RelByNames="R:PR12"},
         };
       }
 
