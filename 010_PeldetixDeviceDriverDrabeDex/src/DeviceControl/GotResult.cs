@@ -213,7 +213,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
         /// Parallel reactance from the imaginary part of the admittance; it is infinite when that
         /// part is zero.
         /// </summary>
-        public double Calc_Xp { get { return 1 / (1/Z1).Imaginary; } }
+        public double Calc_Xp { get { return -1 / (1/Z1).Imaginary; } }
         public double Calc_Rs { get { return Z1.Real; } }
         /// <summary>
         /// Series inductance is Xs / (2πf): Xs = 31.4 Ω at 50 Hz gives about 0.1 H. Freq of zero
