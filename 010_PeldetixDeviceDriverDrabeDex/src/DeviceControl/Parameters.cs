@@ -216,6 +216,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             bStable = f.bStable;
             bEnd = f.bEnd;
             bHold = f.bHold;
+            bSkipDemag = f.bSkipDemag;
 
         }
 
@@ -358,9 +359,9 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 
         public static bool GetValue(string parameterReal, string parameterImaginary, out System.Numerics.Complex val)
         {
-            // The non-short-circuit & makes sure both parts are always parsed and both out values
+            // The non-short-circuit | makes sure both parts are always parsed and both out values
             // are set.
-            bool r = GetValue(parameterReal, out double real) & GetValue(parameterImaginary, out double imaginary);
+            bool r = GetValue(parameterReal, out double real) | GetValue(parameterImaginary, out double imaginary);
 
             val = new System.Numerics.Complex(real, imaginary);
             return r;
