@@ -215,11 +215,12 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             // order.
             _Major.StateChange += (o, n) =>
                                   {
-                                      if (StateChanged != null)
+                                      var handler = StateChanged;
+                                      if (handler != null)
                                       {
                                           new System.Threading.Tasks.TaskFactory().StartNew(() =>
                                                                                             {
-                                                                                                StateChanged(o, n);
+                                                                                                handler(o, n);
                                                                                                 return;
                                                                                             });
                                       }
@@ -308,7 +309,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 
         [DebuggerStepThrough]
         public bool isHighVolt()
-            => ((Major.Actual == WR) && ((Major.Actual.SubGrp.Actual == WRPowerOn) || (Major.Actual.SubGrp.Actual == WRPowerOn)));
+            => ((Major.Actual == WR) && ((Major.Actual.SubGrp.Actual == WRPowerOn) || (Major.Actual.SubGrp.Actual == WRTest)));
 
         [DebuggerStepThrough]
         public bool isMeasuring()
