@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 
 using Peldetix.Device.Driver.DrabeDex.Devices;
 
@@ -158,7 +159,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 
                     // An unparsable field leaves Pass and strResult unchanged, but SendInfo still
                     // reports the point.
-                    if (Double.TryParse(s, out var u))
+                    if (Double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var u))
                     {
                         t.strResult = ToString_bez_res(t.Bez, $"{t.Txt} {u,6:F1} {Unit}  (Lim={t.Limit,6:F0} {Unit})");
                         t.Pass = Math.Abs(u) < t.Limit;
@@ -212,7 +213,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             {
                 foreach (var t in AllTest)
                 {
-                    if (Double.TryParse(ProcResult[t.Module].Split(',')[t.Gain + 1], out var u))
+                    if (Double.TryParse(ProcResult[t.Module].Split(',')[t.Gain + 1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var u))
                     {
                         // u is in ppm, and the P format multiplies by 100. For example, u=50 gives
                         // 50e-6, shown as 0.0050 %.
@@ -313,7 +314,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                     {
                         // Field t.Gain is read directly, with no +1, because these strings have no
                         // leading name field.
-                        if (Double.TryParse((ht[t.Module].ToString() ?? string.Empty).Split(',')[t.Gain], out var u))
+                        if (Double.TryParse((ht[t.Module].ToString() ?? string.Empty).Split(',')[t.Gain], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var u))
                         {
                             // Entries whose text mentions "Ofs" are absolute offsets. All other
                             // entries are relative values compared against a limit given in ppm.
