@@ -58,10 +58,13 @@ public class VirtualPrinter : IPrinterPort
     /// </summary>
     public void Reset()
     {
-        lock (PrinterData) PrinterData.Clear();
-        BufOut.Clear();
-        BufOut.Append(CommandReset);
-        State = VPBufferState.BufferNotFull;
+        lock (PrinterData)
+        {
+            PrinterData.Clear();
+            BufOut.Clear();
+            BufOut.Append(CommandReset);
+            State = VPBufferState.BufferNotFull;
+        }
     }
 
     public void WaitUntilBufferEmpty()
@@ -100,18 +103,26 @@ public class VirtualPrinter : IPrinterPort
             switch (State)
             {
                 case VPBufferState.BufferNotFull:
-                    if (BufOut.Length == 0)
+                    string line;
+                    lock (PrinterData)
                     {
-                        if (GetSafePrinterDataCount() == 0)
-                            return;
-                        MakeVPrintLine();
+                        if (BufOut.Length == 0)
+                        {
+                            if (PrinterData.Count == 0)
+                                return;
+                            MakeVPrintLine();
+                        }
+                        line = BufOut.ToString();
                     }
                     // BufOut is cleared only when accepted; on NOK it is kept and sent again once
                     // the printer reports room.
-                    switch (SendCommand(BufOut.ToString(), bNoLog))
+                    switch (SendCommand(line, bNoLog))
                     {
                         case VirtResponds.OK or VirtResponds.OKFull:
-                            BufOut.Clear();
+                            lock (PrinterData)
+                            {
+                                if (BufOut.ToString() == line) BufOut.Clear();
+                            }
                             break;
                         default:
                             break;
