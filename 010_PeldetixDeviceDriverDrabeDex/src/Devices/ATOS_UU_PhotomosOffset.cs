@@ -7,7 +7,7 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
         /// </summary>
         public WR_UU_PhotomosOffset(int ch, int p, int m, double uofs_uV)
         {
-            Set("WR PhMos Offset", $"WCPU{ch},{p},{m},{uofs_uV:F1}");
+            Set("WR PhMos Offset", $"WCPU{ch},{p},{m},{uofs_uV.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)}");
         }
     }
 
