@@ -280,6 +280,8 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
             // An existing instance is returned as it is, not copied.
             if (obj is TRFrequency)
                 return (TRFrequency)obj;
+            if (obj == null)
+                return null;
             // Any other input goes through its text and the non-throwing string constructor. Text
             // without a number falls back to 49 Hz, so only results below 10 Hz, such as "5",
             // return null.
