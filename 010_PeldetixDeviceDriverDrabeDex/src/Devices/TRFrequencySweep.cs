@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -18,13 +19,13 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
 
         /// <summary>
         /// Entries that do not parse, after spaces and the Hz suffix are removed, are skipped. The
-        /// Frequency parsing uses the current culture.
+        /// Frequency parsing uses the invariant culture.
         /// </summary>
         public TRFrequencySweep(string frequencylist)
         {
             var frqs = frequencylist.Split(',');
             foreach (var f in frqs)
-                if (double.TryParse(f.Replace(" ", "").Replace("Hz", "").Replace("HZ", ""), out double v))
+                if (double.TryParse(f.Replace(" ", "").Replace("Hz", "").Replace("HZ", ""), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double v))
                     Frequencies.Add(v);
         }
 
@@ -70,7 +71,7 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
         public override string ToString()
         {
             StringBuilder sb = new();
-            sb.Append(string.Join(",", Frequencies.Select(f => f.ToString("F3"))));
+            sb.Append(string.Join(",", Frequencies.Select(f => f.ToString("F3", CultureInfo.InvariantCulture))));
             return sb.ToString();
         }
 
