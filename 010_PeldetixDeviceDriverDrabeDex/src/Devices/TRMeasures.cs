@@ -443,7 +443,7 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
 
         }
 
-        public TRMeasureTime(TRTPFilter filter, TRMeasureTime alt) : this(alt.Mode, alt.MeasTime_ms, alt.AverageTime_ms, filter, 1000)
+        public TRMeasureTime(TRTPFilter filter, TRMeasureTime alt) : this(alt.Mode, alt.MeasTime_ms, alt.AverageTime_ms, filter, alt.SamplingRate)
         {
 
         }
