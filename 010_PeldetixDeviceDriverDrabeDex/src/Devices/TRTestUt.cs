@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Peldetix.Device.Driver.Lib.Misc;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
@@ -86,11 +87,11 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
                 {
                     // A value that fails to parse leaves 0, not the default, because the out
                     // argument is overwritten.
-                    double.TryParse(wf.Parameters["tsmpl"], out wf.SamplingTime);
+                    double.TryParse(wf.Parameters["tsmpl"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out wf.SamplingTime);
                 }
                 if (wf.Parameters.ContainsKey("freqSel"))
                 {
-                    double.TryParse(wf.Parameters["freqSel"], out wf.BaseFreq);
+                    double.TryParse(wf.Parameters["freqSel"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out wf.BaseFreq);
                 }
 
                 return wf;
