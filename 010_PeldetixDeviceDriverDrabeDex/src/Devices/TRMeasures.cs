@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
@@ -777,7 +778,7 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
         /// </summary>
         public TRPhaseDisplacement(string angle) : base($"Angle {angle}")
         {
-            if (Double.TryParse(angle, out double actAngle))
+            if (Double.TryParse(angle, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double actAngle))
             {
                 Angle_deg = actAngle;
             }
@@ -914,8 +915,8 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
 
         public TRUearthOffset(string Caption, double Ue_ofs) : base(Caption)
         {
-            // The offset is sent with two decimals, formatted in the current culture.
-            Set(Caption, $"tUEC {Ue_ofs:F2}");
+            // The offset is sent with two decimals, formatted in the invariant culture.
+            Set(Caption, FormattableString.Invariant($"tUEC {Ue_ofs:F2}"));
         }
     }
 }

@@ -82,16 +82,16 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
                 // 50 Hz gives "TACF,40.00,50000".
                 if (Freq_mHz >= 10000)
                 {
-                    return $"TACF,{volt:F2},{Freq_mHz:F0}";
+                    return FormattableString.Invariant($"TACF,{volt:F2},{Freq_mHz:F0}");
                 }
                 else
                 {
-                    return $"TACF,{volt:F2},0";
+                    return FormattableString.Invariant($"TACF,{volt:F2},0");
                 }
             }
             // The range is sent as its enum number, so Ut_10Vp gives "TACR,10.00,3", and a zero
             // voltage with range Off gives "TACR,0.00,0".
-            return $"TACR,{volt:F2},{(int)Range}";
+            return FormattableString.Invariant($"TACR,{volt:F2},{(int)Range}");
         }
 
 
@@ -227,7 +227,7 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
                 // A 'P' anywhere marks 10 V protect; the number left after trimming spaces, 'V'
                 // and 'P' is used, so "10VP" gives 10, and text that does not parse falls back to
                 // 10.
-                if (double.TryParse(Ut_V.Trim(" VP".ToCharArray()), out double pvalue)) return new TRTestVoltage_10VProtect(pvalue);
+                if (double.TryParse(Ut_V.Trim(" VP".ToCharArray()), NumberStyles.Float, CultureInfo.InvariantCulture, out double pvalue)) return new TRTestVoltage_10VProtect(pvalue);
                 else return new TRTestVoltage_10VProtect(10);
             }
             // Auto
@@ -235,7 +235,7 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
             {
                 // A case-insensitive 'a' selects auto detect; if the trimmed text does not parse,
                 // value stays 0, which set() turns into range Off.
-                double.TryParse(Ut_V.Trim(" VAa".ToCharArray()), out double value);
+                double.TryParse(Ut_V.Trim(" VAa".ToCharArray()), NumberStyles.Float, CultureInfo.InvariantCulture, out double value);
                 return new TRTestVoltage(value) { AutoDetect = true };
             }
             else
