@@ -36,8 +36,8 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
             private void Set(double ITrange, double sens)
             {
                 // For range 20 and sensitivity 20 this sends "wITsetRng, 20,20"; the numbers are
-                // formatted in the current culture.
-                Set("DRM It Range", $"wITsetRng, {ITrange},{sens}");
+                // formatted in the invariant culture.
+                Set("DRM It Range", FormattableString.Invariant($"wITsetRng, {ITrange},{sens}"));
             }
             public DRM_ItRange(double Itrange, double ProbeSensitivity)
             {
