@@ -568,6 +568,7 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
             Slc_R1 = new SlopeChecker(R1MinLimit, StabAssist.RelChange_rel) { Caption = "Slc_R1re" };
             Slc_R2 = new SlopeChecker(R2MinLimit, StabAssist.RelChange_rel) { Caption = "Slc_R2re" };
             Stab_R___Clear();
+            WR_AVG.Clear();
             State = WRMeasureStates.Hide;
             OkCounter = 0;
             SendFirstClearOnce = false;
