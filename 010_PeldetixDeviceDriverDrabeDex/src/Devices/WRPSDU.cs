@@ -142,7 +142,7 @@ public class WRPSDUUmax : mATOSCommand
       case 'L':
         if (Umax < 0) Umax = 0;
         if (Umax > 100) Umax = 100;
-        Set(Caption, $"MDUM{ps} {Umax:F3}");
+        Set(Caption, FormattableString.Invariant($"MDUM{ps} {Umax:F3}"));
         break;
 
       default:
