@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 
 namespace Peldetix.Device.Driver.DrabeDex.Devices;
@@ -59,7 +60,7 @@ public class WRPSTestCurrent : mATOSCommand
     {
       // Accepts text such as "1,5 A N". Unit and flag letters are trimmed from both ends and a
       // comma becomes a dot; the Itest setter then clamps the value.
-      Itest = Convert.ToDouble(It_A.Trim('A', ' ', 'N', 'C', 'U').Replace(',', '.'));
+      Itest = Convert.ToDouble(It_A.Trim('A', ' ', 'N', 'C', 'U').Replace(',', '.'), CultureInfo.InvariantCulture);
       // "N" anywhere in the text turns off correction. "U" sets Change2Usource.
       NoCorr = It_A.Contains("N");
       Change2Usource = It_A.Contains("U");
@@ -114,7 +115,7 @@ public class WRPSTestCurrent : mATOSCommand
 
     // The ramp end time is appended only when it is positive, e.g. "MISETH,1.500,2.00" versus
     // "MISETH,1.500".
-    return TimeRampEnd > 0 ? $"MISET{PS},{Icorr_A:F3},{TimeRampEnd:F2}" : $"MISET{PS},{Icorr_A:F3}";
+    return TimeRampEnd > 0 ? FormattableString.Invariant($"MISET{PS},{Icorr_A:F3},{TimeRampEnd:F2}") : FormattableString.Invariant($"MISET{PS},{Icorr_A:F3}");
 
   }
 
@@ -218,7 +219,7 @@ public class WRPSTestCurrent_AdjustOfs : mATOSCommand
   public WRPSTestCurrent_AdjustOfs(bool PS_H, double offset_A)
   {
       string scmd = PS_H ? "mISetOfsH" : "mISetOfsL";
-      Set(scmd, $"{scmd} {offset_A:F4}");
+      Set(scmd, FormattableString.Invariant($"{scmd} {offset_A:F4}"));
   }
 }
 
@@ -227,6 +228,6 @@ public class WRPSTestCurrent_AdjustScale : mATOSCommand
   public WRPSTestCurrent_AdjustScale(bool PS_H, double scale)
   {
       var scmd = PS_H ? "mISetSclH" : "mISetSclL";  
-      Set(scmd, $"{scmd} {scale:F4}");
+      Set(scmd, FormattableString.Invariant($"{scmd} {scale:F4}"));
   }
 }
