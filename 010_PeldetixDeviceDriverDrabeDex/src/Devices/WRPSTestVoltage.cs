@@ -68,7 +68,7 @@ public class WRPSTestVoltage : mATOSCommand
   public string GetCommand()
   {
     // The compensation is sent in milliohms, e.g. 0.05 Ω becomes "50".
-    return $"MUSET{PS},{Utest:F3},{Rcomp_Ohm*1000:F0},{TimeRampEnd_s:F2}";
+    return FormattableString.Invariant($"MUSET{PS},{Utest:F3},{Rcomp_Ohm*1000:F0},{TimeRampEnd_s:F2}");
   }
 
   public bool isInVoltageRange(double Ix) => Umin <= Ix && Ix <= Umax;
