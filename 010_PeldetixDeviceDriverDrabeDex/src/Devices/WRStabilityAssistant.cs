@@ -5,6 +5,7 @@
  * length.
  */
 using System;
+using System.Globalization;
 using Peldetix.Device.Driver.Lib.SerialDriver;
 
 namespace Peldetix.Device.Driver.DrabeDex.Devices;
@@ -40,15 +41,15 @@ public class WRStabilityAssistant : mATOSCommand
         switch (pairs.Length)
         {
             case 1: // time Only, 
-                if (Double.TryParse(pairs[0].TrimEnd('s'), out double t1))
+                if (Double.TryParse(pairs[0].TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out double t1))
                     Delta = t1;
                 break;
             case 2: //Relative + Zeit
                 // With a % sign the number is a percentage, without one it is a fraction: "0.05%"
                 // and "0.0005" both give 0.0005.
-                if (Double.TryParse(pairs[0].TrimEnd('%'), out double t2))
+                if (Double.TryParse(pairs[0].TrimEnd('%'), NumberStyles.Float, CultureInfo.InvariantCulture, out double t2))
                     Relative = (t2 * (pairs[0].Contains("%") ? 0.01 : 1));
-                if (Double.TryParse(pairs[1].TrimEnd('s'), out double t3))
+                if (Double.TryParse(pairs[1].TrimEnd('s'), NumberStyles.Float, CultureInfo.InvariantCulture, out double t3))
                     Delta = t3;
                 break;
         }
