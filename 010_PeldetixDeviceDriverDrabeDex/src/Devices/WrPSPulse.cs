@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using Peldetix.Device.Driver.DrabeDex.DeviceControl;
 
 namespace Peldetix.Device.Driver.DrabeDex.Devices;
@@ -18,11 +19,11 @@ public class WRPSPulse : mATOSCommand
   {
     if (pulseWidht_Vs > 0)
     {
-      Set("Pulse", $"mPULUt,{pulseWidht_Vs:F3}");            
+      Set("Pulse", "mPULUt," + pulseWidht_Vs.ToString("F3", CultureInfo.InvariantCulture));            
     }
     else if (pulseWidth_I > 0)
     {
-      Set("Pulse", $"mPULI,{pulseWidth_I:F5}");      
+      Set("Pulse", "mPULI," + pulseWidth_I.ToString("F5", CultureInfo.InvariantCulture));      
     }
     else
     {
