@@ -65,7 +65,8 @@ namespace Peldetix.Device.Driver.DrabeDex.Format
                 }
                 else
                 {
-                    return TimeSpan.FromSeconds(value).ToString(@"h\:mm\:ss", provider);
+                    var ts = TimeSpan.FromSeconds(value);
+                    return ((long)ts.TotalHours).ToString(provider) + ts.ToString(@"\:mm\:ss", provider);
                 }
             }
 
