@@ -621,7 +621,7 @@ namespace Peldetix.Device.Driver.DrabeDex.Format
                 new FormatInfo2(9.0e-6, "{0:F5}", 'u'),
                 new FormatInfo2(9.0e-5, "{0:F4}", 'u'),
                 new FormatInfo2(9.0e-4, "{0:F3}", 'u'),
-                new FormatInfo2(9.0e-3, "{0:F4}", 'm'),
+                new FormatInfo2(9.0e-3, "{0:F5}", 'm'),
                 new FormatInfo2(9.0e-2, "{0:F4}", 'm'),
                 new FormatInfo2(9.0e-1, "{0:F3}", 'm'),
                 new FormatInfo2(9.0e0, "{0:F5}", '1'),
