@@ -89,11 +89,12 @@ namespace Peldetix.Device.Driver.DrabeDex.Temperature
             // Reuses an existing source so observers share one stream; cancelling any caller's
             // token cancels that shared source and ends the stream for every subscriber.
             _cancelSource = _cancelSource ?? new CancellationTokenSource();
-            token.Register(source => { ((CancellationTokenSource)source).Cancel(); }, _cancelSource);
-            
-            CreateObservable(_cancelSource.Token, interval);
+            var cancelSource = _cancelSource;
+            CreateObservable(cancelSource.Token, interval);
+            var subject = _subject;
+            token.Register(source => { ((CancellationTokenSource)source).Cancel(); }, cancelSource);
 
-            return _subject.AsObservable();
+            return subject.AsObservable();
         }
 
         private void CreateObservable(CancellationToken token, TimeSpan interval)
@@ -110,6 +111,7 @@ namespace Peldetix.Device.Driver.DrabeDex.Temperature
             _ntcConverter.AverageWeight = Math.Min(1.0, Math.Max(0.1, DefaultNtcAverageWeight * interval.TotalSeconds));
 
             _subject = new Subject<TemperatureValues>();
+            var source = _cancelSource;
 
             // Reads run on one named background thread, so they neither block callers nor keep the
             // process alive.
@@ -127,6 +129,7 @@ namespace Peldetix.Device.Driver.DrabeDex.Temperature
                         _ = System.Threading.Tasks.Task.Run(() => TemperaturesValuesRaised?.Invoke(this, args), token);
                     }
                 })
+                .Finally(() => source?.Cancel())
                 .Subscribe(_subject);
 
             IsRunning = true;
@@ -200,8 +203,16 @@ namespace Peldetix.Device.Driver.DrabeDex.Temperature
 
                 }).ToArray(), temperatureTime);
 
-            // Stored before returning, so GetLastTemperatures matches what subscribers receive.
-            SetLastTemperatures(newTemperatureValues);
+            // Stored before returning while running, so GetLastTemperatures matches what subscribers receive.
+            _lastTemperaturesLock.EnterWriteLock();
+            try
+            {
+                if (IsRunning) _lastTemperatures = newTemperatureValues;
+            }
+            finally
+            {
+                _lastTemperaturesLock.ExitWriteLock();
+            }
 
             return newTemperatureValues;
         }
