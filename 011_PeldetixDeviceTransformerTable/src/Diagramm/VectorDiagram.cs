@@ -156,10 +156,10 @@ namespace Peldetix.Device.TransformerTable.Diagramm
             public eL L { get; set; }
             public ushort Ph { get; set; }
             /// <summary>
-            /// Hour 0 points straight up, so the cosine of hour h is the table entry for h+9, which
+            /// Hour 0 points straight up, so the cosine of hour h is the table entry for h+3, which
             /// equals sin(h+3). For example, h=0 gives 1.
             /// </summary>
-            public float Cosinus => SinTab[(Ph + 9) % 12];
+            public float Cosinus => SinTab[(Ph + 3) % 12];
             public float Sinus => SinTab[(Ph + 12) % 12];
             public float Length
             {
