@@ -206,7 +206,7 @@ namespace Peldetix.Device.TransformerTable.TapLabeling
                 sb.Append(
                     $"{GetLabel(0)},{GetLabel(1)},{GetLabel(2)},{GetLabel(3)}..");
 
-                int F = Calc_NeutralFirst(NeutralsLabels.Count + Offset);
+                int F = Calc_NeutralFirst(NeutralsLabels.Count) - Offset;
                 switch (NeutralsLabels.Count)
                 {
                     case 1:
