@@ -48,7 +48,7 @@ namespace Peldetix.Device.TransformerTable.Transformer
 			{
 				double nominalTR = Calc_Nominal_TR(combi, NominalPrimVoltage, NominalSecVoltage, kennzahl, ph);
 				double deviation = measuredTR / nominalTR - 1.0;
-				if (double.IsInfinity(deviation) || double.IsNaN(deviation))
+				if (double.IsInfinity(deviation) || double.IsNaN(deviation) || double.IsInfinity(nominalTR))
 				{
 					return double.NaN;
 				}
