@@ -265,7 +265,7 @@ namespace Peldetix.Device.TransformerTable.Transformer
                 new RelaisCombination(11, RelaisCodeH.H1_H2,  RelaisCodeX.X1_X0)
             }
         , "✔️", ePPPN.PPPN , eMag.Opt);
-        static public TrafoCombinationsWR CombiWR_D_y__PPPP = new TrafoCombinationsWR(strWindingCombi.Combi_D_yn, WR_D_y__PPPP, "✔️", ePPPN.PPPP , eMag.NotOpt);
+        static public TrafoCombinationsWR CombiWR_D_y__PPPP = new TrafoCombinationsWR(strWindingCombi.Combi_D_y_, WR_D_y__PPPP, "✔️", ePPPN.PPPP , eMag.NotOpt);
 
 
 
@@ -371,7 +371,7 @@ namespace Peldetix.Device.TransformerTable.Transformer
 
         static public TrafoCombinationsWR CombiWR_Ynzn_PPPP = new TrafoCombinationsWR(strWindingCombi.Combi_Ynzn, WR_Y_d__PPPP, "✔️", ePPPN.PPPP, eMag.NotOpt);
         static public TrafoCombinationsWR CombiWR_Ynzn_XXPP = new TrafoCombinationsWR(strWindingCombi.Combi_Ynzn, WR_Y_z__xxPP,  "✔️", ePPPN.xxPP, eMag.Opt);
-        static public TrafoCombinationsWR CombiWR_Y_zn_XXPP = new TrafoCombinationsWR(strWindingCombi.Combi_Y_zn, WR_Y_d__PPPP,  "✔️", ePPPN.xxPP, eMag.Opt);
+        static public TrafoCombinationsWR CombiWR_Y_zn_XXPP = new TrafoCombinationsWR(strWindingCombi.Combi_Y_zn, WR_Y_z__xxPP,  "✔️", ePPPN.xxPP, eMag.Opt);
 
         static public TrafoCombinationsWR CombiWR_Ynzn_PNPN = new TrafoCombinationsWR(strWindingCombi.Combi_Ynzn, WR_Ynzn_PNPN,  "✔️", ePPPN.PNPN, eMag.Opt);
 
@@ -405,9 +405,9 @@ namespace Peldetix.Device.TransformerTable.Transformer
             {
                 new RelaisCombination(1, RelaisCodeH.H1_H3, RelaisCodeX.X1_X0),
                 new RelaisCombination(3, RelaisCodeH.H2_H3, RelaisCodeX.X1_X0),
-                new RelaisCombination(5, RelaisCodeH.H1_H2, RelaisCodeX.X1_X0),
-                new RelaisCombination(7, RelaisCodeH.H1_H3, RelaisCodeX.X1_X0),
-                new RelaisCombination(9, RelaisCodeH.H2_H3, RelaisCodeX.X1_X0),
+                new RelaisCombination(5, RelaisCodeH.H1_H2, RelaisCodeX.X0_X1),
+                new RelaisCombination(7, RelaisCodeH.H1_H3, RelaisCodeX.X0_X1),
+                new RelaisCombination(9, RelaisCodeH.H2_H3, RelaisCodeX.X0_X1),
                 new RelaisCombination(11, RelaisCodeH.H1_H2, RelaisCodeX.X1_X0)
             },  "✔️", ePPPN.PPPN , eMag.Opt);
 
