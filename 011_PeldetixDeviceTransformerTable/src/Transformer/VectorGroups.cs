@@ -80,8 +80,8 @@ namespace Peldetix.Device.TransformerTable.Transformer
             if (angle_deg < -2) angle_deg += 360; // fix for some devices, who giving you angle offset
 
             // Accepts ±2° around each multiple of 30. For example, 58° gives group 2 and 45° gives
-            // Ukn. Angles above 332° never match, so 359° gives Ukn.
-            for (int i = 0; i < 12; ++i)
+            // Ukn. Angles from 358° to 362° wrap around, so 359° gives group 0.
+            for (int i = 0; i <= 12; ++i)
             {
                 double k2 = angle_deg - (30 * i);
                 if ((-2 <= k2) && (k2 <= 2))
