@@ -25,7 +25,7 @@ namespace Peldetix.Device.TransformerTable.Transformer
 
         public static List<VoltageType> Voltages_10_250A = new List<VoltageType>( new VoltageType[] { Voltage_4V, Voltage_10V, Voltage_40V, Voltage_100V, Voltage_250V, Voltage_Auto});
         public static VoltageType[] Voltages_1_40 = new [] { Voltage_1V, Voltage_10V, Voltage_40V };
-        public static List<VoltageType> Voltages_All = new List<VoltageType>(new VoltageType[] { Voltage_1V, Voltage_4V, Voltage_10V, Voltage_40V, Voltage_100V, Voltage_250V, Voltage_Auto  });
+        public static List<VoltageType> Voltages_All = new List<VoltageType>(new VoltageType[] { Voltage_1V, Voltage_4V, Voltage_10V, Voltage_10VP, Voltage_40V, Voltage_100V, Voltage_250V, Voltage_Auto  });
 
         public bool AutoSelect;
         private VoltageType(string Bez, float Unom)
