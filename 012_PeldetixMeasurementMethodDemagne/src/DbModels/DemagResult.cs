@@ -17,6 +17,7 @@ namespace Peldetix.MeasurementMethod.Demagnetization.DbModels
     public DemagResult(DemagResult other)
     {
       Timestamp = other.Timestamp;
+      PhaseConfiguration = other.PhaseConfiguration;
       Phase = other.Phase;
       TotalCycles = other.TotalCycles;
       CycleNr = other.CycleNr;
