@@ -35,6 +35,8 @@ public class DrmResult
         Phase = other.Phase;
         FromTapIndex = other.FromTapIndex;
         ToTapIndex = other.ToTapIndex;
+        OtherTapIndex = other.OtherTapIndex;
+        OtherWindingIndex = other.OtherWindingIndex;
         SummaryDrm = new SummaryDrm(other.SummaryDrm);
         SummaryMotor = new SummaryMotor(other.SummaryMotor);
     }
