@@ -743,8 +743,8 @@ internal class DrmMethod : TransformerMethodBase
 
     private DrmResult ConvertResult(DRM_RecordFinished drmResult)
     {
-        // OtherTapIndex takes the X-side selected tap when the X-side changer is used, otherwise
-        // the H-side one.
+        // OtherTapIndex takes the H-side selected tap when the X-side changer is used, otherwise
+        // the X-side one.
         var result = new DrmResult
         {
             Timestamp = DateTimeOffset.Now,
@@ -753,7 +753,7 @@ internal class DrmMethod : TransformerMethodBase
             FromTapIndex = drmResult.Result.Transition.TapFrom,
             ToTapIndex = drmResult.Result.Transition.TapTo,
             OtherWindingIndex = _resultProvider.GetOtherWindingIndex(),
-            OtherTapIndex = Settings.UseXSideTapChanger ? XSideSelectedTapIndex : HSideSelectedTapIndex
+            OtherTapIndex = Settings.UseXSideTapChanger ? HSideSelectedTapIndex : XSideSelectedTapIndex
         };
 
         // Summary DRM
@@ -942,6 +942,7 @@ internal class DrmMethod : TransformerMethodBase
                 if (!_allowedViewTypes.Contains(ConvertViewType(_actualViewSettings.SelectedView)))
                 {
                     ActiveViewType = _allowedViewTypes[0];
+                    _actualViewSettings.SelectedView = ConvertViewType(ActiveViewType);
                     sendViewChanged = true;
                 }
             }
