@@ -662,7 +662,7 @@ internal class HrtMethod : TransformerMethodBase
 
 		if (oldValue != _actualViewSettings.DisplayAsTemperature)
 		{
-			SendActualState();
+			UpdateActualState();
 			CreateAndSendViewResults();
 		}
 
