@@ -326,13 +326,18 @@ namespace Peldetix.MeasurementMethod.WindingResistance
             // resistances.
             if (phaseResults.Any(x => x.Timestamp != null))
             {
-                var activeResistances = phaseResults.Select(x => x.ActualResistance).ToArray();
-                var correctedResistances = phaseResults.Select(x => x.CorrectedResistance).ToArray();
+                var activeResistances = phaseResults.Select(x => x.Timestamp != null ? (double)x.ActualResistance : double.NaN).ToArray();
+                var correctedResistances = phaseResults.Select(x => x.Timestamp != null ? (double)x.CorrectedResistance : double.NaN).ToArray();
 
                 foreach (WrMeasurementResultDto phaseResult in phaseResults)
                 {
-                    // Phases without a result contribute their default resistance here. This
-                    // differs from EnumerateResults, which passes NaN for missing values.
+                    // Phases without a result contribute NaN here, as in EnumerateResults, and
+                    // keep their own deviation fields at their defaults.
+                    if (phaseResult.Timestamp == null)
+                    {
+                        continue;
+                    }
+
                     phaseResult.ActualPhDeviation = ResultsHelper.CalculateDeviation(activeResistances, phaseResult.ActualResistance);
                     phaseResult.CorrectedPhDeviation = ResultsHelper.CalculateDeviation(correctedResistances, phaseResult.CorrectedResistance);
                     phaseResult.ActualPhDeviationPassed = ResultsHelper.GetDeviationPassed(phaseResult.ActualPhDeviation, Settings.MaximumDeviation);
