@@ -89,13 +89,11 @@ namespace Peldetix.Service.Device
                 return _systemBuildVersion;
             }
 
-            // The placeholder is stored before the platform check and the read, so it stays the
-            // result on Windows and when the read throws; the catch therefore does not set it
-            // again.
-            _systemBuildVersion = "x";
-
+            // The placeholder is the result on Windows and when the read throws; it is stored
+            // only once the outcome is known.
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
+                _systemBuildVersion = "x";
                 return _systemBuildVersion;
             }
 
@@ -107,6 +105,7 @@ namespace Peldetix.Service.Device
             catch (Exception e)
             {
                 _logger.LogWarning(e, "Unable to read system version build.");
+                _systemBuildVersion = "x";
             }
 
             return _systemBuildVersion;
