@@ -97,9 +97,9 @@ public class AxisRange {
 	/// </summary>
 	/// <param name="values"></param>
 	public void UpdateMin(IEnumerable<float> values) {
-		// The Any() guard avoids the InvalidOperationException that Min throws on an empty float
-		// sequence; the result still passes the single-value NaN check.
-		if (values.Any()) { this.UpdateMin(values.Min()); }
+		// NaN is left out before Min, which returns NaN for a sequence holding one; the Any() guard
+		// avoids the InvalidOperationException that Min throws on an empty float sequence.
+		if (values.Any(v => !float.IsNaN(v))) { this.UpdateMin(values.Where(v => !float.IsNaN(v)).Min()); }
 	}
 	/// <summary>
 	/// Given multiple numbers, find the maximum one and compare with existing maximum result.
