@@ -28,6 +28,7 @@ namespace Peldetix.WebUI.Server.Hubs
         private readonly IStateService _state;
         private readonly IProfileService _profileService;
         private readonly IAuthService _authService;
+        private static readonly object RegistrationLock = new object();
 
         /// <summary>
         /// Compares with the id stored in shared state, because each invocation's Context only
@@ -65,13 +66,16 @@ namespace Peldetix.WebUI.Server.Hubs
             var clientId = Context.ExtractUuidFromQuery();
             // A second device is refused while any connection id is stored, so the first device
             // keeps its place until it disconnects.
-            if (!string.IsNullOrEmpty(_state.DeviceConnectionId))
+            lock (RegistrationLock)
             {
-                _logger.LogWarning($"Connection hub {OwnPath} ID '{Context.ConnectionId}'. Another device is already connected: '{_state.DeviceConnectionId}'.");
-                throw new HubException("Forbidden. Another localhost device is already connected.");
+                if (!string.IsNullOrEmpty(_state.DeviceConnectionId))
+                {
+                    _logger.LogWarning($"Connection hub {OwnPath} ID '{Context.ConnectionId}'. Another device is already connected: '{_state.DeviceConnectionId}'.");
+                    throw new HubException("Forbidden. Another localhost device is already connected.");
+                }
+                _state.DeviceConnectionId = Context.ConnectionId;
+                _state.DeviceClientId = clientId;
             }
-            _state.DeviceConnectionId = Context.ConnectionId;
-            _state.DeviceClientId = clientId;
             _logger.LogDebug($"Connection hub {OwnPath} connected. ID: '{Context.ConnectionId}'.");
             await base.OnConnectedAsync().ConfigureAwait(false);
             // The status is sent only after registration, because SendAsync addresses the stored
