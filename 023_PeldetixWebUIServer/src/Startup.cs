@@ -234,9 +234,8 @@ namespace Peldetix.WebUI.Server
                 }).RequireCors(CorsPolicyMaster);
             });
 
-            var standalone = Configuration.GetValue("Standalone", false);
+            var standalone = Configuration.GetValue("Standalone", true);
 
-            standalone = true;
             if (standalone)
             {
                 app.UseSpa(spa =>
