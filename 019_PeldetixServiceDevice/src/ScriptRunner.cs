@@ -184,7 +184,7 @@ public static class ScriptRunner
     /// </summary>
     private static async Task<(string Output, int ExitCode)> StartAsync(string program, string args)
     {
-        var process = StartProcess(program, args);
+        using var process = StartProcess(program, args);
 
         var result =  await process.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
         await process.WaitForExitAsync().ConfigureAwait(false);
@@ -200,7 +200,7 @@ public static class ScriptRunner
     /// </summary>
     private static (string Output, int ExitCode) Start(string program, string args)
     {
-        var process = StartProcess(program, args);
+        using var process = StartProcess(program, args);
 
         var result = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
@@ -217,6 +217,7 @@ public static class ScriptRunner
     private static Process StartProcessWithoutWaiting(string program, string args)
     {
         var process = StartProcess(program, args);
+        process.BeginOutputReadLine();
 
         return process;
     }
