@@ -65,8 +65,8 @@ public class InspectionsController : RepositoryControllerBase<InspectionModel>
                     recentMeasurement.MeasurementMethodIndex >=
                     inspection.TestPlans[recentMeasurement.TestPlanIndex].Measurements.Count)
                 {
-                    recentMeasurement.TestPlanIndex = Math.Clamp(recentMeasurement.TestPlanIndex, 0, inspection.TestPlans.Length - 1);
-                    recentMeasurement.MeasurementMethodIndex = Math.Clamp(recentMeasurement.MeasurementMethodIndex, 0, inspection.TestPlans[recentMeasurement.TestPlanIndex].Measurements.Count - 1);
+                    recentMeasurement.TestPlanIndex = Math.Clamp(recentMeasurement.TestPlanIndex, 0, Math.Max(0, inspection.TestPlans.Length - 1));
+                    recentMeasurement.MeasurementMethodIndex = inspection.TestPlans.Length == 0 ? 0 : Math.Clamp(recentMeasurement.MeasurementMethodIndex, 0, Math.Max(0, inspection.TestPlans[recentMeasurement.TestPlanIndex].Measurements.Count - 1));
 
                     await _recentService.UpdateRecentMeasurementAsync(recentMeasurement).ConfigureAwait(false);
                 }
@@ -146,6 +146,7 @@ public class InspectionsController : RepositoryControllerBase<InspectionModel>
 
             var allEntries = new List<CouchDbEntry>();
             var recent = _recentService.GetCachedRecentMeasurement();
+            var clearRecent = false;
 
             foreach (var id in ids.Ids)
             {
@@ -160,8 +161,7 @@ public class InspectionsController : RepositoryControllerBase<InspectionModel>
 
                 if (recent.Inspection is not null && recent.Inspection.Id == id)
                 {
-                    recent.Clear();
-                    await _recentService.UpdateRecentMeasurementAsync(recent).ConfigureAwait(false);
+                    clearRecent = true;
                 }
             }
 
@@ -175,6 +175,12 @@ public class InspectionsController : RepositoryControllerBase<InspectionModel>
             {
                 _logger.LogWarning($"Unable to delete multiple inspections.");
                 return Problem("Unable to delete multiple inspections.");
+            }
+
+            if (clearRecent)
+            {
+                recent.Clear();
+                await _recentService.UpdateRecentMeasurementAsync(recent).ConfigureAwait(false);
             }
 
             return Ok();
@@ -247,6 +253,7 @@ public class InspectionsController : RepositoryControllerBase<InspectionModel>
                 // would end up in invalid state, unable to remove the remaining stuff using the UI.
                 // With a little bit of luck, a new request would succeeds finally.
                 _logger.LogWarning($"BatchDeleteResults: not all results could be deleted.");
+                return Problem("Unable to delete multiple results.");
             }
 
             return Ok();
