@@ -12,7 +12,7 @@ namespace Peldetix.WebUI.Server.WebAPI.Controllers
         private readonly ILogger<MeasurementController> _logger;
         private readonly IMeasurementService _measurementService;
         private readonly IFileSystemService _fileSystemService;
-        private readonly SemaphoreSlim _semaphore = new(1, 1);
+        private static readonly SemaphoreSlim _semaphore = new(1, 1);
 
         public MeasurementController(ILogger<MeasurementController> logger,
                                      IMeasurementService measurementService,
