@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -190,8 +191,11 @@ namespace Peldetix.DrabeDex.Tools.Starter {
          catch (FileNotFoundException) {
             // pkill is not available on this system - probably OpenWrt
          }
+         catch (Win32Exception) {
+            // pkill could not be started on this system - probably OpenWrt
+         }
 
-         if (exited) {
+         if (exited && process.HasExited) {
             return true;
          }
 
