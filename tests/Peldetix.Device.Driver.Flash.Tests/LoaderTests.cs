@@ -85,6 +85,14 @@ public class LoaderTests
     }
 
     [Fact]
+    public void Flashing_through_a_port_that_is_not_there_reports_failure()
+    {
+        var board = new TargetController(TargetController.eTargetBoard.mATOS_Main);
+
+        Assert.False(new Loader("/dev/ttyBOOT-none", board, Path.Combine(Examples, "80097-1.03.mot")).Programm());
+    }
+
+    [Fact]
     public void File_with_a_bad_record_checksum_is_refused()
     {
         var dir = Directory.CreateTempSubdirectory("flash-");
