@@ -97,6 +97,14 @@ public class JsonKindConverterTests
     }
 
     [Fact]
+    public void ACopyOfATestObjectOfAnUnknownKindKeepsItsKind()
+    {
+        var unknown = JsonSerializer.Deserialize<TestObjectModel>("""{"_id":"t2","kind":"Reactor","name":"R1"}""", Options)!;
+
+        Assert.Contains("\"kind\":\"Reactor\"", JsonSerializer.Serialize<TestObjectModel>(unknown.Clone(), Options));
+    }
+
+    [Fact]
     public void TemplateOfAnInspectionHasFreshMethodsOfTheSameKinds()
     {
         var inspection = CreateInspection();
