@@ -126,6 +126,23 @@ public class LicensedKindsTests(InstrumentServer server)
     }
 
     [Fact]
+    public async Task SciBelow50HzFeedsEachPhaseTheSameReducedVoltage()
+    {
+        var client = await server.LoginAsync();
+        using var _ = server.Grant(LicenseOption.ShortCircuitImpedance);
+        var selected = await server.EnterMethodAsync(client, Transformer(), MeasurementKind.SciShortCircuitImpedance);
+
+        var csv = await RunAsync(client, selected,
+            new SciSettingsUpdate { Kind = MeasurementKind.SciShortCircuitImpedance, Settings = new SciMethodSettings { TestVoltage = 10.0, TestFrequency = 25.0 } },
+            new StartMeasurementParameters { Mode = "ABC" });
+
+        // below 50 Hz the test voltage is scaled by f / 50, for every phase from the set voltage
+        var rows = Rows(csv, "U [V]");
+        Assert.Equal(["A", "B", "C"], rows.Select(x => x["Phase"]));
+        Assert.All(rows, x => Assert.Equal(5.0, Value(x, "U [V]"), 0.1));
+    }
+
+    [Fact]
     public async Task HeatRunStoresTheWindingResistanceOfEachInterval()
     {
         var client = await server.LoginAsync();
