@@ -118,4 +118,22 @@ public class HeatRunTests
         Assert.True(report.HSideAnalysisResult.IsValid);
         Assert.Equal(25.0.FormatTemperatureWithUnit(), report.HSideAnalysisResult.DeltaTemperature);
     }
+
+    [Fact]
+    public async Task AnIntervalAfterMoreThanADayIsReportedWithAllItsHours()
+    {
+        var control = new RecordingControl();
+        var info = CreateMeasurementInfo(HrtFactory.Instance, Transformer(Winding(WindingType.Star), Winding(WindingType.Star)));
+        var method = await CreateMethodAsync(HrtFactory.Instance, info, control);
+        Assert.True(await method.UpdateSettingsAsync(new HrtSettingsUpdateDto { Kind = MeasurementKind.HeatRunTest, Settings = Settings(OilTemperatureModel.Constant) }));
+        method.ProcessResult(IntervalResult(0, double.NaN, first: true));
+        method.ProcessResult(IntervalResult(25 * 3600, 1.0, last: true));
+        await control.WaitForMessageAsync<HrtViewResultsDto>("HrtViewResults", 3);
+
+        var report = (ReportHrtMeasurement)method.ResultProvider
+            .GetMeasurementReportCreator([new ReportWindingInfo { Index = 0 }, new ReportWindingInfo { Index = 1 }])!
+            .CreateReportMeasurements(false, null, new ParametersDictionary());
+
+        Assert.Equal("25:00:00", report.Results[1].ElapsedSeconds);
+    }
 }

@@ -96,6 +96,25 @@ public class WrTests
     }
 
     [Fact]
+    public async Task AnUnmeasuredPhaseGivesTheViewNoVerdictAsInTheTable()
+    {
+        var control = new RecordingControl(LicenseOption.Firmware);
+        var info = CreateMeasurementInfo(WrFactory.Instance, new PowerTransformerMethodInfo(CreateTransformer(), 0, 1), control.GetValidOptions());
+        var method = await CreateMethodAsync(WrFactory.Instance, info, control);
+        int viewsBefore = control.Messages.Count(x => x.Type == "WrViewResults");
+
+        method.ProcessResult(WrResult("A", mAtosMeasMode.H_h_, 1.00, 0, 20.0, last: false));
+        method.ProcessResult(WrResult("B", mAtosMeasMode.H_h_, 1.00, 0, 20.0));
+        var view = await control.WaitForMessageAsync<WrViewResultsDto>("WrViewResults", viewsBefore + 1);
+
+        // Phase C is not measured yet, so A and B are not judged against a mean that counts C as 0 Ω.
+        var measured = view.HSideTapResults.SelectMany(x => x.PhaseResults).Where(x => x.Timestamp != null).ToList();
+        Assert.Equal(2, measured.Count);
+        Assert.All(measured, x => Assert.Null(x.ActualPhDeviationPassed));
+        Assert.All(MeasuredRows(method.ResultProvider), x => Assert.Null(x.ActualPhDeviationPassed));
+    }
+
+    [Fact]
     public async Task ARemeasuredPhaseDropsItsEarlierReadingWhenTheDriverClearsIt()
     {
         var control = new RecordingControl(LicenseOption.Firmware);
