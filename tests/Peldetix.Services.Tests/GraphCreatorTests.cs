@@ -67,4 +67,13 @@ public class GraphCreatorTests
 
         Assert.Throws<InvalidDataException>(() => GraphCreator.CreateMagneticBalanceBarGraph(data));
     }
+
+    [Fact]
+    public void AxisRangeLeavesOutMissingValues()
+    {
+        var range = new AxisRange();
+        range.UpdateMinMax([0.3f, float.NaN, 0.5f]);
+
+        Assert.Equal(new ValueRange(0.3f, 0.5f), range.GetRange());
+    }
 }

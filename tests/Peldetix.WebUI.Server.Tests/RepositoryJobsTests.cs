@@ -61,4 +61,17 @@ public sealed class RepositoryJobsTests : IDisposable
         var recent = await client.GetAsync("/api/v1/test-objects/recent-measurement").OkJsonAsync();
         Assert.Equal(added.Id(), recent.GetProperty("inspection").Id());
     }
+
+    [Fact]
+    public async Task RecentInspectionIsSavedWithoutItsTestPlans()
+    {
+        var client = await _factory.LoginAsync();
+        var testObject = await client.PostOkAsync("/api/v1/test-objects", Client.Transformer);
+        var added = await client.PostOkAsync($"/api/v1/test-objects/{testObject.Id()}/add-inspection", $$"""{ "name": "Commissioning", "testPlans": [{{Client.WrTestPlan}}] }""");
+
+        await client.PutAsync("/api/v1/inspections", added.Edited(x => x["testPlans"] = new JsonArray())).OkJsonAsync();
+
+        var inspection = await client.GetAsync($"/api/v1/inspections/{added.Id()}").OkJsonAsync();
+        Assert.Equal(0, inspection.GetProperty("testPlans").GetArrayLength());
+    }
 }
