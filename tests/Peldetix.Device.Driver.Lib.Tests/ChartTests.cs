@@ -66,4 +66,20 @@ public class ChartTests
         var legendMark = Enumerable.Range(0, canvas.Top).Any(y => Enumerable.Range(0, 640).Any(x => IsColor(bmp.GetPixel(x, y), Color.Blue)));
         Assert.True(legendMark);
     }
+
+    [Fact]
+    public void Fifth_legend_entry_starts_the_second_row_at_the_left()
+    {
+        using var chart = new Chart.Chart(640, 384, FontFamily.GenericMonospace, 12f) { LegendPosition = Position.North, ShowLegendBorder = false, XAxisMax = 10 };
+        foreach (var c in new[] { Color.Blue, Color.Green, Color.Blue, Color.Green, Color.Red })
+            chart.AddSeries(new Series("S", c, ChartType.XY, ScatterShape.None));
+
+        var bmp = chart.GetBitmap();
+        var canvas = chart.ChartArea.CanvasRect;
+
+        // the red mark lies in the first quarter of the legend, below the first row
+        var red = Enumerable.Range(0, canvas.Top).SelectMany(y => Enumerable.Range(0, 640).Where(x => IsColor(bmp.GetPixel(x, y), Color.Red))).ToList();
+        Assert.NotEmpty(red);
+        Assert.All(red, x => Assert.InRange(x, canvas.Left, canvas.Left + canvas.Width / 4));
+    }
 }
