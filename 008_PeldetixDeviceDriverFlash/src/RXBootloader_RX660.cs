@@ -185,7 +185,7 @@ namespace Peldetix.Device.Driver.Flash
                 sw1.Restart();
                 sBlankCheck blkchk = AllBlankCheckCommand();
                 if (blkchk.Checkcode != CheckCode.ok)
-                    throw new Exception(ErrMsg("Err 5 Flash not blank", cc, sw1, blkchk.Block));
+                    throw new Exception(ErrMsg("Err 5 Flash not blank", blkchk.Checkcode, sw1, blkchk.Block));
 
                 sd.Add("Flash is blank");
 
@@ -257,7 +257,11 @@ namespace Peldetix.Device.Driver.Flash
                 if (Verbose != eVerbose.Production)
                     return;
 
-                if (blk == 0) sd.Add("Programming ....");
+                if (blk == 0)
+                    {
+                        sd.Add("Programming ....");
+                        sbProgress = new StringBuilder();
+                    }
 
                 // A line begins at r == 0 with the address and ends at BlocksPerLine - 1; with 16
                 // blocks per line, block 15 closes the first line.
@@ -925,7 +929,9 @@ private sBlankCheck AllBlankCheckCommand()
                 // baud gives 10 ms + ReadTimeout.
                 ser.ReadTimeout = (rxlen * 12 * 1000) / ser.BaudRate + ReadTimeout;
 
-                WaitUntilNBytesinBuffer(ser.ReadTimeout, rxlen);
+                // Waits for the rxlen bytes plus checksum and terminator; if they do not all
+                // arrive in time, the short Read below reports LenWrong.
+                WaitUntilNBytesinBuffer(ser.ReadTimeout, rxlen + 2);
                 // The buffer holds the 3 header bytes plus rxlen bytes of command and data, plus
                 // the checksum and the terminator.
                 resp = new byte[rxlen + 5];
@@ -970,8 +976,6 @@ private sBlankCheck AllBlankCheckCommand()
 
         bool WaitUntilNBytesinBuffer (int ReadTimeout, int n)
         {
-            // TickCount wraps around roughly every 24.9 days, and the deadline comparison breaks
-            // when it does.
             int c = Environment.TickCount + ReadTimeout;
 
             do
@@ -980,7 +984,7 @@ private sBlankCheck AllBlankCheckCommand()
                     return true;
                 Thread.Sleep(5);
             }
-            while (Environment.TickCount < c);
+            while (unchecked(c - Environment.TickCount) > 0);
 
             return false;
         }
@@ -1068,7 +1072,7 @@ private sBlankCheck AllBlankCheckCommand()
                     RxStartedTicks = Environment.TickCount+400;
                 }
 
-            while (RxStartedTicks > Environment.TickCount)
+            while (RxStartedTicks != 0 && unchecked(RxStartedTicks - Environment.TickCount) > 0)
                 Thread.Sleep(10);
         }
 

@@ -52,10 +52,11 @@ public partial class DeviceControlDev
 		// start-up	messung. protect release
 		wrMeasState = WrMeasState.Off;
 		en(false);
-		// Blocks until both protect-release flags have dropped. Each pass calls en(false), and
-		// there is no timeout, so a flag that stays set keeps the method here.
+		// Blocks until both protect-release flags have dropped, or until the operator requests a
+		// stop. Each pass calls en(false).
 		while(MAtosFlgs.WR_ProtRel_H.Value || MAtosFlgs.WR_ProtRel_X.Value)
 		{
+			if(Stop) return;
 			LogMessage($"MessenWR2_ABC() WR_ProtRel_H={MAtosFlgs.WR_ProtRel_H.Value} WR_ProtRel_X={MAtosFlgs.WR_ProtRel_X.Value}");
 			en(false);
 		}
@@ -309,8 +310,8 @@ public partial class DeviceControlDev
 				switch(ryState.Code)
 				{
 
-					// A third range-2 report without a visible result in between aborts the run.
-					// range2 is reset only on passes where outsideRY13 stays 0.
+					// A third range-2 report aborts the run. range2 is reset only on passes where
+					// the averaging buffer is empty.
 					case 2:
 						range2++;
 						if(range2 > 2)
@@ -800,7 +801,7 @@ public partial class DeviceControlDev
 
 							int nothingtoshow = WRMeasCtr.WR_AVG.NumOfValuesInAvgBuffer;
 
-							if(outsideRY13 > 0)
+							if(nothingtoshow > 0)
 							{
 								RelSettings?.applySettings(ShowResult);
 								if(Stop)
