@@ -1,5 +1,5 @@
 // Second copy of DeviceControlDev.MAtosFlgs (flags keyed with Key([...]) and 0x80 bytes).
-// Left out of the build (see the csproj): DeviceControlDev.15.cs holds the copy that is built; ResetFail stays in DeviceControlDev.14.cs.
+// Left out of the build (see the csproj): DeviceControlDev.MAtosFlgs.cs holds the copy that is built; ResetFail stays in DeviceControlDev.RelayCombinations.cs.
 using Peldetix.Device.Driver.Lib.DeviceControl;
 
 namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
