@@ -101,12 +101,12 @@ public class Logging
 
 public abstract class LoggingBase : ILogging
 {
-    private bool aj;
+    private bool _enabled;
 
     public bool Enabled
     {
-        get => aj;
-        set => aj = value;
+        get => _enabled;
+        set => _enabled = value;
     }
 
     public string LogFile;

@@ -19,7 +19,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
     public partial class DeviceControlDev : IDisposable, IDeviceControl
     {
         public RYI_SerialDriver _Drv;
-        private Status di;
+        private Status _ActState;
         private bool _Stop;
         private bool Stop2;
         private bool Stop3;
@@ -27,8 +27,8 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
         private BlockingCollection<GotResult> GotResultQueue;
         private const string BYPASSEXE = @"C:\Users\devuser\dev\capoNet\capo\bin\Debug\capo.exe";
         public Process ByPassProcess;
-        private TRMeasureParameter dk;
-        private WRMeasureParameter dl;
+        private TRMeasureParameter _ActualParameterTR;
+        private WRMeasureParameter _ActualParameterWR;
         public mAtosNameplate Nameplate;
         public mAtosTapChanger TapChanger;
         private ErrorCounter WRErrCnt;
@@ -74,12 +74,12 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             [DebuggerStepThrough]
             get
             {
-                return di;
+                return _ActState;
             }
 
             private set
             {
-                di = value;
+                _ActState = value;
             }
         }
 
@@ -127,7 +127,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
         public MAtosMessage Msg = new MAtosMessage();
         private object lok = new object();
         private readonly CorrValues Correction = new CorrValues();
-        private readonly Queue<mATOSCommand> dj = new Queue<mATOSCommand>();
+        private readonly Queue<mATOSCommand> _NewParameter = new Queue<mATOSCommand>();
 
         private readonly TimerTakt Takt1s = new TimerTakt(1000);
         private readonly TimerTakt Takt500ms = new TimerTakt(500);
@@ -798,7 +798,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             [DebuggerStepThrough]
             get
             {
-                return dj;
+                return _NewParameter;
             }
         }
 
@@ -807,12 +807,12 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             [DebuggerStepThrough]
             get
             {
-                return dk;
+                return _ActualParameterTR;
             }
 
             private set
             {
-                dk = value;
+                _ActualParameterTR = value;
             }
         }
 
@@ -821,12 +821,12 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
             [DebuggerStepThrough]
             get
             {
-                return dl;
+                return _ActualParameterWR;
             }
 
             private set
             {
-                dl = value;
+                _ActualParameterWR = value;
             }
         }
 
