@@ -1,14 +1,14 @@
 #!/usr/bin/env bash
 # CouchDB stand-in for the Peldetix server and tests (see server.js): installs its npm packages
 # when needed, starts it in the background on the host and port of CouchDb:DatabaseUrl in
-# 023_PeldetixWebUIServer/appsettings.json, and returns once the database and the admin named
+# Peldetix.WebUI.Server/appsettings.json, and returns once the database and the admin named
 # there exist. Running it again while the server runs only checks the database and admin.
 #
 # Environment: PELDETIX_COUCHDB_DATA  data and log folder (default /var/tmp/peldetix-couchdb)
 set -euo pipefail
 
 cd "$(dirname "$0")"
-settings="../../023_PeldetixWebUIServer/appsettings.json"
+settings="../../Peldetix.WebUI.Server/appsettings.json"
 data_dir="${PELDETIX_COUCHDB_DATA:-/var/tmp/peldetix-couchdb}"
 
 read -r database_url user password < <(node -e '

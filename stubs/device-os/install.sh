@@ -7,14 +7,14 @@ here="$(cd "$(dirname "$0")" && pwd)"
 repo="$(cd "$here/../.." && pwd)"
 
 mkdir -p /opt/firmware/act/scripts /var/www/drabedex-log /var/lib/peldetix-device-os /media/peldetix/usb1
-PELDETIX_BUILD_ID=device-os dotnet publish "$repo/024_PeldetixDrabeDexToolsStarter/Peldetix.DrabeDex.Tools.Starter.csproj" \
+PELDETIX_BUILD_ID=device-os dotnet publish "$repo/Peldetix.DrabeDex.Tools.Starter/Peldetix.DrabeDex.Tools.Starter.csproj" \
    -c Release -o /opt/firmware/act/starter --nologo -v quiet >/dev/null
 ln -sf /opt/firmware/act/starter/Peldetix.DrabeDex.Tools.Starter /opt/firmware/act/Starter
 # The system's version and build (this machine's release and its date), which the server reads.
 (. /etc/os-release; echo "${VERSION_ID:-0}") > /REVISION
 date -r /etc/os-release +%Y%m%d%H%M%S > /REVBUILD
 # The software's version and build, which the settings script reports beside the system's.
-install -m 644 "$repo/023_PeldetixWebUIServer/REVISION" "$repo/023_PeldetixWebUIServer/REVBUILD" /opt/firmware/act/
+install -m 644 "$repo/Peldetix.WebUI.Server/REVISION" "$repo/Peldetix.WebUI.Server/REVBUILD" /opt/firmware/act/
 
 for script in record.sh drabeDex-settings.sh drabeDex-logging.sh drabeDex-collect-logs.sh; do
    install -m 755 "$here/$script" /opt/firmware/act/scripts/$script
