@@ -438,7 +438,7 @@ namespace Peldetix.Device.Driver.Flash
             ser.Close();
             Thread.Sleep(10);
 
-            ser.BaudRate = (int)9600;
+            ser.BaudRate = 9600;
             ser.Parity = System.IO.Ports.Parity.None;
             Thread.Sleep(10);
             ser.Open();

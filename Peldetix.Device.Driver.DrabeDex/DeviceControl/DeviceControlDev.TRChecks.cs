@@ -311,7 +311,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                         ready = i >= 5 && (Res.U1.Magnitude > 1 || Res.Itrms > 0.05);
                     }
 
-                    if (!Silent) SendInfo(DCMessage.Debug, Res.ToString().ToString());
+                    if (!Silent) SendInfo(DCMessage.Debug, Res.ToString());
                 } while (!ready && TimeOut1.IsNotEnd);
             }
             catch { throw; }
@@ -496,7 +496,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                     i++;
                     ready = i >= 5 && (Res.U1.Magnitude > 1 || Res.Itrms > 0.05);
 
-                    if (!Silent) SendInfo(DCMessage.Debug, Res.ToString().ToString());
+                    if (!Silent) SendInfo(DCMessage.Debug, Res.ToString());
                 } while (!ready && TimeOut1.IsNotEnd);
             }
             catch { throw; }
