@@ -466,8 +466,7 @@ namespace Peldetix.Device.Driver.Flash
         {
             if (Board.ExtractInfo != null)
             {
-                var res = Board.ExtractInfo(GetVersion());
-                return res;
+                return Board.ExtractInfo(GetVersion());
             }
             
             return new FWInfo

@@ -220,8 +220,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 						int d = Convert.ToInt32(sDate.Substring(0, 2));
 						int m = Convert.ToInt32(sDate.Substring(2, 2));
 						int y = Convert.ToInt32(sDate.Substring(4, 4));
-						DateTime actDate = new DateTime(y, m, d);
-						return actDate;
+						return new DateTime(y, m, d);
 					}
 					catch
 					{
@@ -255,8 +254,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
 						int d = Convert.ToInt32(sDate.Substring(0, 2));
 						int m = Convert.ToInt32(sDate.Substring(2, 2));
 						int y = Convert.ToInt32(sDate.Substring(4, 4));
-						DateTime actDate = new DateTime(y, m, d);
-						return actDate;
+						return new DateTime(y, m, d);
 					}
 					catch
 					{

@@ -28,8 +28,7 @@ public class AutoTransformerModel : TransformerModel
     /// </summary>
     public override TestObjectModel CreateCopy()
     {
-        AutoTransformerModel copy = new AutoTransformerModel(this);
-        return copy;
+        return new AutoTransformerModel(this);
     }
 
     public override int GetActualDocumentVersion()

@@ -136,8 +136,7 @@ namespace Peldetix.WebUI.Server.Hubs
         public async Task<ProfileDto> GetCurrentProfile()
         {
             CheckIsLocalDevice();
-            var result = await _profileService.GetCurrentProfileAsync().ConfigureAwait(false);
-            return result;
+            return await _profileService.GetCurrentProfileAsync().ConfigureAwait(false);
         }
 
         public Task SetCurrentProfile(string profileId)
@@ -149,8 +148,7 @@ namespace Peldetix.WebUI.Server.Hubs
         public ListResultDto<ProfileDto> GetProfiles()
         {
             CheckIsLocalDevice();
-            var result = _profileService.GetProfiles();
-            return result;
+            return _profileService.GetProfiles();
         }
 
         public Task ActivateRemoteAccess()

@@ -266,8 +266,7 @@ public class FileSystemService : IFileSystemService, IDisposable
 
             await using var stream = path.OpenRead();
 
-            var returnValue = await JsonSerializer.DeserializeAsync<T>(stream, options).ConfigureAwait(false);
-            return returnValue;
+            return await JsonSerializer.DeserializeAsync<T>(stream, options).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

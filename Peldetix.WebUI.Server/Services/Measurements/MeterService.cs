@@ -232,8 +232,7 @@ namespace Peldetix.WebUI.Server.Services.Measurements
             var value = actualValue / targetValue;
             // The ratio is kept between 2% and 115%: 5 of 10 gives 0.5, 0.1 of 10 gives 0.02
             // instead of 0.01, and 20 of 10 gives 1.15 instead of 2.
-            var result = Math.Clamp(value, 0.02, 1.15);
-            return result;
+            return Math.Clamp(value, 0.02, 1.15);
         }
     }
 }

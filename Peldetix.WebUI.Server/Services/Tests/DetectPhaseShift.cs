@@ -53,8 +53,7 @@ public class DetectPhaseShift : DetectBase
             return null;
         }
 
-        var ret = await WaitResultAsync(_resultDetected).ConfigureAwait(false);
-        return ret;
+        return await WaitResultAsync(_resultDetected).ConfigureAwait(false);
     }
 
     public override bool PreProcessResult(GotResult result)

@@ -55,8 +55,7 @@ public class DetectSciTestVoltage : DetectBase
             return -1;
         }
 
-        var ret = await WaitResultAsync(_resultDetected).ConfigureAwait(false);
-        return ret;
+        return await WaitResultAsync(_resultDetected).ConfigureAwait(false);
     }
 
     public override bool PreProcessMessage(DCMessage.Data msg)

@@ -52,8 +52,7 @@ public class DetectVectorGroup : DetectBase
             return null;
         }
 
-        var ret = await WaitResultAsync(_resultDetected).ConfigureAwait(false);
-        return ret;
+        return await WaitResultAsync(_resultDetected).ConfigureAwait(false);
     }
 
     public override bool PreProcessMessage(DCMessage.Data msg)

@@ -120,8 +120,7 @@ namespace Peldetix.WebUI.Server.WebAPI.Controllers
         {
           return Problem("Measurement is running.", statusCode: 409);
         }
-        AutoDetectResultDto response = await _autoDetect.QueryTransformerConfigurationAsync(testObjectInfo).ConfigureAwait(false);
-        return response;
+        return await _autoDetect.QueryTransformerConfigurationAsync(testObjectInfo).ConfigureAwait(false);
       }
       catch (Exception ex)
       {
@@ -232,8 +231,7 @@ namespace Peldetix.WebUI.Server.WebAPI.Controllers
     [ProducesResponseType(409)]
     public async Task<IActionResult> GoTapUpAsync([FromBody] GoTapDto configuration)
     {
-      IActionResult result = await GoTapAsync(true, configuration);
-      return result;
+      return await GoTapAsync(true, configuration);
     }
 
     [HttpPost("tap/go-down")]
@@ -241,8 +239,7 @@ namespace Peldetix.WebUI.Server.WebAPI.Controllers
     [ProducesResponseType(409)]
     public async Task<IActionResult> GoTapDownAsync([FromBody] GoTapDto configuration)
     {
-      IActionResult result = await GoTapAsync(false, configuration);
-      return result;
+      return await GoTapAsync(false, configuration);
     }
 
     private async Task<IActionResult> GoTapAsync(bool goNextTap, GoTapDto configuration)

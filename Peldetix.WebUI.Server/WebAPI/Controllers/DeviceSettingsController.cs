@@ -73,8 +73,7 @@ public class DeviceSettingsController : ControllerBase
     {
         try
         {
-            var result = await _settings.GetDeviceInformationAsync().ConfigureAwait(false);
-            return result;
+            return await _settings.GetDeviceInformationAsync().ConfigureAwait(false);
         }
         catch (Exception e)
         {
@@ -93,8 +92,7 @@ public class DeviceSettingsController : ControllerBase
         try
         {
             await _settings.SetDeviceSettingsAsync(body).ConfigureAwait(false);
-            var result = await _settings.GetDeviceInformationAsync().ConfigureAwait(false);
-            return result;
+            return await _settings.GetDeviceInformationAsync().ConfigureAwait(false);
         }
         catch (Exception e)
         {

@@ -200,8 +200,7 @@ namespace Peldetix.WebUI.Server.WebAPI.Controllers
             {
                 path = _fileSystemService.Canonicalize(path);
                 var data = await _fileSystemService.ReadFileAsync(path).ConfigureAwait(false);
-                var base64data = Convert.ToBase64String(data);
-                return base64data;
+                return Convert.ToBase64String(data);
             }
             catch (System.Exception e)
             {

@@ -64,8 +64,7 @@ public class RepositoryControllerBase<T> : ControllerBase where T : DocumentBase
         try
         {
             var entries = await _repositoryService.GetAllDocEntriesAsync(ids).ConfigureAwait(false);
-            var result = await BulkDeleteAsync(entries).ConfigureAwait(false);
-            return result;
+            return await BulkDeleteAsync(entries).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

@@ -513,8 +513,7 @@ namespace Peldetix.WebUI.Server.WebAPI.Controllers
                     })
                     .SetFields(new string[] { "_id", "_rev" });
 
-                var all = await _repositoryService.FindDocumentsAsync<CouchDbEntry>(query.ToString()).ConfigureAwait(false);
-                return all;
+                return await _repositoryService.FindDocumentsAsync<CouchDbEntry>(query.ToString()).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
