@@ -202,9 +202,9 @@ public class MotHexRX : IMotHex
     public void extractRXVersion()
     {
         var text    = new StringBuilder();
-        // If the file has no data in this block, the returned empty array makes the reads below
-        // throw IndexOutOfRangeException from LoadFlashData.
+        // If the file has no data in this block, the version stays unset.
         var ByteArr = GetBlock(Adr_Name);
+        if (ByteArr.Length == 0) return;
         var Begin   = IdxFromAdr(Adr_Name);
 
         for (int i = 0; i < 8; i++)

@@ -288,7 +288,19 @@ public class RepositoryService : IRepositoryService
 		if (!string.IsNullOrWhiteSpace(revision))
 			request = request.SetQueryParam("rev", revision);
 
-		var response = await request.PutAsync(content).ConfigureAwait(false);
+		IFlurlResponse? response = null;
+		try
+		{
+			response = await request.PutAsync(content).ConfigureAwait(false);
+		}
+		finally
+		{
+			// A failed upload, thrown or not, drops the name from the attachment cache, so the next
+			// read loads what the database holds instead of the unsaved value.
+			if (response?.ResponseMessage.StatusCode != HttpStatusCode.Created)
+				RemoveAttachmentFromCache(attachmentsId, attachmentName);
+		}
+
 		// Only 201 Created counts as success. Any other allowed status gives null and no revision.
 		if (response == null || response.ResponseMessage.StatusCode != HttpStatusCode.Created)
 			return null;
@@ -302,7 +314,7 @@ public class RepositoryService : IRepositoryService
 	                                                 string attachmentName)
 	{
 		// The cache is written before the request is sent, so readers can see the new value while
-		// the upload is still running.
+		// the upload is still running; a failed upload removes it again.
 		SetAttachmentInCache(attachmentsId, attachmentName, value);
 
 		var content = AttachmentHelpers.GetHttpContentFromJson(value);

@@ -363,12 +363,13 @@ namespace Peldetix.Device.Driver.DrabeDex.DRM
         /// </summary>
         public float GetValue(int idx)
         {
-            // Index is relative to the trigger and clamped to the first or last stored value.
+            // Index is relative to the trigger and clamped to the first or last stored value; an
+            // empty trace (no trigger) has no value and gives NaN, like its level.
             idx += idxPre;
             idx = Math.Max(idx, 0);
             idx = Math.Min(idx, Values.Length-1);
             
-            return Values[idx];
+            return Values.Length == 0 ? float.NaN : Values[idx];
         }
 
         public double AvgValue(DRM_TickRange r,int tm=0)

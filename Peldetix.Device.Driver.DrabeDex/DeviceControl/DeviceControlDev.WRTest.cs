@@ -189,7 +189,7 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
         /// <summary>
         /// Runs a procedural test. It executes the start command and then polls the WR status every
         /// 50 ms until a message whose data contain ", RH" arrives, or one the point takes as its
-        /// answer (its NewProcData returns true).
+        /// answer (its NewProcData returns true), or until a stop.
         /// </summary>
         private void WRTest_ProcWR(TestPunktWRProc tst)
         {
@@ -206,9 +206,8 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 if (tst.StartCommand != null)
                 {
                     tst.StartCommand.ExecCommand();
-                    // This loop has no timeout or Stop check, so it ends only when an answer
-                    // appears.
-                    while (!AnswerFound)
+                    // The loop ends when an answer appears or the operator stops.
+                    while (!AnswerFound && !Stop)
                     {
                         GotResultWR res;
                         StatusHandler_WR_MAIN(false, out res);
@@ -282,8 +281,8 @@ namespace Peldetix.Device.Driver.DrabeDex.DeviceControl
                 {
                 foreach (var tst in tsts)
                 {
-                        // Stop is checked only between test points, so the test that is already
-                        // running always finishes.
+                        // Stop is checked between test points; of a running test, only a
+                        // procedural test's poll ends at a stop.
                         if (Stop)
                             return;
                     switch (tst)

@@ -234,8 +234,8 @@ namespace Peldetix.Device.Driver.DrabeDex.Devices
             else if (Ut_V.ToLower().Contains("a"))
             {
                 // A case-insensitive 'a' selects auto detect; if the trimmed text does not parse,
-                // value stays 0, which set() turns into range Off.
-                double.TryParse(Ut_V.Trim(" VAa".ToCharArray()), NumberStyles.Float, CultureInfo.InvariantCulture, out double value);
+                // as with the caption "Auto", Ut_Auto's voltage is used.
+                if (!double.TryParse(Ut_V.Trim(" VAa".ToCharArray()), NumberStyles.Float, CultureInfo.InvariantCulture, out double value)) value = Ut_Auto.Utest_V;
                 return new TRTestVoltage(value) { AutoDetect = true };
             }
             else

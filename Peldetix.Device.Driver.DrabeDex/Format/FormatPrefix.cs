@@ -318,10 +318,14 @@ namespace Peldetix.Device.Driver.DrabeDex.Format
             var p = fmtinfo.PrFix.FindPrefix(MinVal); // searches for the "bigges" fitting pref
 
             MinVal /= p.Faktor; // now we have a value which fits with the short prefix 
+            if (MinVal == 0) MinVal = 1; // a zero is sized as one unit of its prefix, e.g. 0.000 n
 
             // exp10 becomes the count of decimal places, e.g. 1.5 k with MinReso 200 scales 1.5 to
             // 1500 and returns 3.
             var exp10 = AdjustNumber(ref MinVal, fmtinfo.MinReso); // move value up to meet the Resolution requirement
+            // No negative decimal count, and no more decimals than the buffer holds beside sign,
+            // one digit, point, space and prefix.
+            exp10 = Math.Clamp(exp10, (sbyte)0, (sbyte)(Result.Length - 5));
 
             // AbsVal is brought to the same integer scale, e.g. 1500 with exp10 3 and 'k' exponent
             // 3 stays 1500.
@@ -356,12 +360,11 @@ namespace Peldetix.Device.Driver.DrabeDex.Format
                 default:                lastDigit = (lastDigit + 1) / 2;     n = NumDigits(lastDigit); break;
             }
 
-            // A negative exp10 wraps in the byte cast and leaves a very large decimal count.
             var decimalDigits = (byte)exp10; // decimalDigits for the Output 
 
-            // Rounding up can add a digit, e.g. 9.96 to 10.0; one decimal is dropped to keep the
-            // width.
-            if (n < NumDigits(lastDigit)) // special case again : 0.96 means we have one more digit and one less decimal
+            // Rounding up can add a digit, e.g. 9.96 to 10.0; one decimal, where there is one, is
+            // dropped to keep the width.
+            if (n < NumDigits(lastDigit) && decimalDigits > 0) // special case again : 0.96 means we have one more digit and one less decimal
             {
                 --decimalDigits;
                 lastDigit /= 10;

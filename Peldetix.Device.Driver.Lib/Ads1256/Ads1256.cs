@@ -74,13 +74,13 @@ namespace Peldetix.Device.Driver.Lib.Ads1256
         public bool IsInitialized { get; set; }
 
         /// <summary>
-        /// Calculates the value to write to the ADCON register.
+        /// Calculates the value to write to the STATUS register (its ORDER, ACAL and BUFEN bits).
         /// </summary>
         /// <remarks>Refer to the Ads1256 datasheet for additional details.</remarks>
         /// <param name="isBufferEnable">Enables the internal buffer.</param>
         /// <param name="isAutoCalibrationEnable">Enables automatic calibration.</param>
         /// <param name="isOrderLsb">Reverses the order of bits in the 24-bit data output when set to true.</param>
-        /// <returns>Value to write to the ADCON register.</returns>
+        /// <returns>Value to write to the STATUS register.</returns>
         public static byte CalculateAdconRegisterValue(bool isBufferEnable = false,
             bool isAutoCalibrationEnable = false, bool isOrderLsb = false)
         {

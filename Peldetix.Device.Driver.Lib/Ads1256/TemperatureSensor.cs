@@ -32,7 +32,7 @@ namespace Peldetix.Device.Driver.Lib.Ads1256
                 // ADS1256: SPI mode 1, SCLK at most fCLKIN / 4.
                 Initialize(new SpiConnectionSettings(SpiBusId, SpiChipSelectLine) { Mode = SpiMode.Mode1, ClockFrequency = 1_000_000 },
                     new TemperatureChipSelectGpio());
-                WriteRegister(Register.ADCON, CalculateAdconRegisterValue());
+                WriteRegister(Register.STATUS, CalculateAdconRegisterValue());
                 SendCommand(Command.SELFCAL);
                 Thread.Sleep(10);
             }

@@ -22,7 +22,7 @@ public class DeviceControlLogger
             DCMessage.eMessageCat.Warning => LogLevel.Error,
             DCMessage.eMessageCat.Question => LogLevel.Warning,
             DCMessage.eMessageCat.Answer => LogLevel.Information,
-            DCMessage.eMessageCat.Fatal => LogLevel.Trace,
+            DCMessage.eMessageCat.Fatal => LogLevel.Critical,
             DCMessage.eMessageCat.Fail => LogLevel.Debug,
             DCMessage.eMessageCat.Success => LogLevel.Debug,
             _ => LogLevel.Debug,

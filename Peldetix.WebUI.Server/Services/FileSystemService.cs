@@ -614,7 +614,9 @@ public class FileSystemService : IFileSystemService, IDisposable
         }
 
         var canonicalPath = Path.GetFullPath(location);
-        return canonicalPath.StartsWith(Root, StringComparison.OrdinalIgnoreCase) ? canonicalPath : null;
+        // Root itself or a path below it; a sibling whose name only begins with Root's name is outside.
+        var rootWithSeparator = Root.EndsWith(Path.DirectorySeparatorChar) ? Root : Root + Path.DirectorySeparatorChar;
+        return canonicalPath.Equals(Root, StringComparison.OrdinalIgnoreCase) || canonicalPath.StartsWith(rootWithSeparator, StringComparison.OrdinalIgnoreCase) ? canonicalPath : null;
     }
 
     private bool IsRoot(string location)

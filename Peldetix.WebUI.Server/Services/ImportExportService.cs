@@ -193,7 +193,6 @@ public class ImportExportService : IImportExportService
             }
         }
 
-        summary.Success = true;
         return summary;
     }
 
@@ -492,8 +491,8 @@ public class ImportExportService : IImportExportService
         }
 
         var id = await _repositoryService.PutDocumentAsync(newTestObject, true).ConfigureAwait(false);
-        summary.NewTestObjects++;
-        summary.Success = true;
+        summary.NewTestObjects += id != null ? 1 : 0;
+        summary.Success &= id != null;
         return summary;
     }
 

@@ -48,4 +48,13 @@ public class DrmTests
 
         Assert.Equal(1.0, r.Rw1, 9);
     }
+
+    [Fact]
+    public void TraceWithoutTrigger_GivesNoValue()
+    {
+        // What the no-trigger paths return: no samples, level NaN.
+        var trace = new DRM_Results_Trace(default, "RDRM", DRM_Tick.TickPeriod_s, 0, Array.Empty<float>());
+
+        Assert.True(float.IsNaN(trace.GetValue(0)));
+    }
 }

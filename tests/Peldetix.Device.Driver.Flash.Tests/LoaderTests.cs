@@ -107,4 +107,20 @@ public class LoaderTests
         Assert.Equal("CRC Error", refused.Message);
         dir.Delete(true);
     }
+
+    [Fact]
+    public void File_without_data_in_the_version_block_is_read_without_a_version()
+    {
+        var dir = Directory.CreateTempSubdirectory("flash-");
+        var file = Path.Combine(dir.FullName, "80097-1.03.mot");
+        // the 1024-byte block from 0xFFFFFC00 holds name, RAN and version
+        File.WriteAllLines(file, File.ReadAllLines(Path.Combine(Examples, "80097-1.03.mot"))
+            .Where(line => !line.StartsWith("S3") || Convert.ToUInt32(line[4..12], 16) < 0xFFFFFC00));
+
+        var data = new MotHexRX(1024);
+        data.LoadFlashData(file);
+
+        Assert.Equal((null, 0), (data.RXVersion.Name, data.RXVersion.RAN));
+        dir.Delete(true);
+    }
 }

@@ -143,6 +143,11 @@ public class RepositoryServiceTests : IClassFixture<CouchDbFixture>
         revision = await attachmentProvider.SaveAttachmentAsync(attachmentsId, "samples", revision, values);
         Assert.NotNull(revision);
 
+        // A write with a stale revision is refused; the writer then reads what is stored, not its
+        // unsaved value.
+        await Assert.ThrowsAnyAsync<Exception>(() => attachmentProvider.SaveAttachmentAsync(attachmentsId, "samples", "1-00000000000000000000000000000000", new[] { 1.0 }));
+        Assert.Equal(values, await repository.GetJsonAttachmentsAsync<double[]>(attachmentsId, "samples"));
+
         // The stored bytes are gzip data.
         var raw = await (await _couchDb.GetAsync($"{Uri.EscapeDataString(attachmentsId)}/samples")).Content.ReadAsByteArrayAsync();
         Assert.Equal(new byte[] { 0x1F, 0x8B }, raw.Take(2).ToArray());

@@ -51,4 +51,22 @@ public sealed class FileBrowserTests : IDisposable
         var remounts = Enumerable.Repeat(new[] { $"remount-usb rw {_stick}", $"remount-usb ro {_stick}" }, 6).SelectMany(x => x);
         Assert.Equal(string.Join("\n", remounts.Append($"eject-usb {_stick}")), string.Join("\n", Requests()));
     }
+
+    [Fact]
+    public async Task AFolderBesideTheRootWhoseNameBeginsWithTheRootsNameIsNotRead()
+    {
+        using var factory = new ServerFactory();
+        var client = await factory.LoginAsync();
+        var sibling = factory.Folder + "-other";
+        Directory.CreateDirectory(sibling);
+        try
+        {
+            await File.WriteAllTextAsync(Path.Combine(sibling, "secret.txt"), "hello");
+            Assert.Equal("", await client.GetStringAsync($"/api/v1/filesystem/file?path=../{Path.GetFileName(sibling)}/secret.txt"));
+        }
+        finally
+        {
+            Directory.Delete(sibling, true);
+        }
+    }
 }
